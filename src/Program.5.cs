@@ -4,21 +4,7 @@ using System.Drawing.Imaging;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using VelteRix.Prototype.UI;
-using VelteRix.Prototype.UI.Explorer;
-using VelteRix.Prototype.UI.Starlight;
-using VelteRix.Prototype.UI.Common;
-using VelteRix.Prototype.UI.Discovery;
-using VelteRix.Prototype.UI.NovaSpace;
-using VelteRix.Prototype.UI.Privacy;
-using VelteRix.Prototype.UI.RocketFire;
-using VelteRix.Prototype.UI.Tools;
-using VelteRix.Prototype.UI.Weather;
-using VelteRix.Prototype.UI.Sidebar;
-using VelteRix.Prototype.UI.Panda;
-using VelteRix.Prototype.UI.WindowCtl;
 using VelteRix.Prototype.UI.Nest;
-using VelteRix.Prototype.UI.GeniusPetManager;
-using VelteRix.Prototype.UI.Tile;
 
 
 namespace VelteRix.Prototype;

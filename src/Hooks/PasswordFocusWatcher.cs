@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Accessibility;
 using VelteRix.Prototype.UI;
+using Timer = System.Threading.Timer;
 
 namespace VelteRix.Prototype.Hooks;
 

@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Data.Sqlite;
-using VelteRix.Prototype.Core;
 
 namespace VelteRix.Prototype.Services
 {

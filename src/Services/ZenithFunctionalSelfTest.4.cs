@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows.Forms;
 using VelteRix.Prototype.UI;
-using VelteRix.Prototype.Utils;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.Assets;
 

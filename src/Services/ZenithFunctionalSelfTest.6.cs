@@ -7,9 +7,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows.Forms;
-using VelteRix.Prototype.Models;
 using VelteRix.Prototype.Storage;
-using VelteRix.Prototype.Themes;
 using VelteRix.Prototype.UI;
 
 namespace VelteRix.Prototype.Services;

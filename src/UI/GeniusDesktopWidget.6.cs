@@ -4,7 +4,6 @@ using System.Drawing.Text;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using VelteRix.Prototype.Storage;
-using VelteRix.Prototype.UI.Capture;
 using VelteRix.Prototype.UI.Notes;
 
 namespace VelteRix.Prototype.UI;

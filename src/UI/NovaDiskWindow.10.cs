@@ -22,7 +22,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using VelteRix.Prototype.Infrastructure;
 
 public partial class NovaDiskWindow : Form
 {

@@ -1,11 +1,8 @@
 using System.Drawing.Text;
 using System.Drawing.Drawing2D;
-using VelteRix.Prototype.Core;
 using System.Text.Json;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using DiagLogger = VelteRix.Prototype.Services.DiagnosticsLogger;
-using FileLogger = VelteRix.Prototype.Services.Logger;
 using System.Security.Principal;
 
 namespace VelteRix.Prototype.UI;

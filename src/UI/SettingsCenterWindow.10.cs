@@ -2,10 +2,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Windows.Forms;
-using VelteRix.Prototype.Helpers;
-using VelteRix.Prototype.Platform;
 using VelteRix.Prototype.Services;
-using VelteRix.Prototype.UI.Controls;
 using PromoText = VelteRix.Prototype.Services.Promo.PromoText;
 
 namespace VelteRix.Prototype.UI

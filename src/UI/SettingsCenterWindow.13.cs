@@ -3,7 +3,6 @@ using VelteRix.Prototype.Services;
 using VelteRix.Prototype.Services.Agents;
 using VelteRix.Prototype.Services.ExternalTodo;
 using VelteRix.Prototype.Storage;
-using VelteRix.Prototype.UI.Genius;
 using VelteRix.Prototype.UI.Nest;
 
 namespace VelteRix.Prototype.UI;

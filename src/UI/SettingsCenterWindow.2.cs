@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.Services;
-using VelteRix.Prototype.Services.Cards;
 using System.Linq;
 
 namespace VelteRix.Prototype.UI;

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using VelteRix.Prototype.Native;
 using VelteRix.Prototype.Services;
 using System.Linq;
+using Timer = System.Windows.Forms.Timer;
 
 namespace VelteRix.Prototype.UI
 {

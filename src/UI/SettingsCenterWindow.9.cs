@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using VelteRix.Prototype.Services;
 using VelteRix.Prototype.Services.Promo;
-using VelteRix.Prototype.Services.NaturalVoice;
 using VelteRix.Prototype.Storage;
 
 namespace VelteRix.Prototype.UI;

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows.Forms;
 using VelteRix.Prototype.Services;
-using VelteRix.Prototype.Services.NaturalVoice;
 using VelteRix.Prototype.Services.Promo;
 using VelteRix.Prototype.Storage;
 

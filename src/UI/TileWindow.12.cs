@@ -7,7 +7,6 @@ using System.Drawing.Text;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using VelteRix.Prototype.NativeMethods;
 using VelteRix.Prototype.Services;
 using VelteRix.Prototype.Storage;
 

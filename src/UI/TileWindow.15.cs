@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.Services;
-using VelteRix.Prototype.Engine;
 using VelteRix.Prototype.Assets;
 
 namespace VelteRix.Prototype.UI

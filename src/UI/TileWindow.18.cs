@@ -4,8 +4,6 @@ using VelteRix.Prototype.FileSystem;
 using VelteRix.Prototype.Native;
 using VelteRix.Prototype.Services;
 using VelteRix.Prototype.Storage;
-using VelteRix.Prototype.Sync;
-using VelteRix.Prototype.Extensions;
 using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
 using Size = System.Drawing.Size;

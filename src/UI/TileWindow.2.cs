@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using VelteRix.Prototype.FileSystem;
 using VelteRix.Prototype.Native;
 using VelteRix.Prototype.Storage;
-using VelteRix.Prototype.UI.Components;
 
 namespace VelteRix.Prototype.UI;
 

@@ -5,12 +5,8 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
 using VelteRix.Prototype.Services;
-using VelteRix.Prototype.Services.Notes;
-using VelteRix.Prototype.Services.Theme;
-using VelteRix.Prototype.Services.Toggle;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.UI.Notes;
-using VelteRix.Prototype.UI.Settings;
 
 namespace VelteRix.Prototype.UI
 {

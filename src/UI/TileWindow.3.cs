@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using WinForms = System.Windows.Forms;
 using VelteRix.Prototype.Native;
 using VelteRix.Prototype.Storage;
-using VelteRix.Prototype.UI.TileBox;
 namespace VelteRix.Prototype.UI{
 public unsafe partial class TileWindow : IDisposable {
     #region 折叠态收纳盒 / 侧边吸附小窗

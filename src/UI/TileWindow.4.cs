@@ -13,15 +13,7 @@ using RCalendar = System.Globalization.Calendar;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.Services;
 using VelteRix.Prototype.Native;
-using VelteRix.Prototype.Gatherbox;
-using VelteRix.Prototype.Automation;
-using VelteRix.Prototype.Helpers;
-using VelteRix.Prototype.Skidbladnir;
-using ZenithRoute = VelteRix.Prototype.Routing.ZenithOperationRouteHub;
-using ZenithSearch = VelteRix.Prototype.Services.SearchAggregator;
 using CFontManager = VelteRix.Prototype.Services.ZenithFontManager;
-using FileSortMode = VelteRix.Prototype.Services.FileEngine.SortMode;
-using VelteRix.Prototype.Photopia;
 
 namespace VelteRix.Prototype.UI
 {

@@ -8,7 +8,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using VelteRix.Prototype.Models;
 using VelteRix.Prototype.Services;
 using VelteRix.Prototype.Storage;
 

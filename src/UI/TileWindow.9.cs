@@ -1,7 +1,6 @@
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using VelteRix.Prototype.Services;
-using VelteRix.Prototype.Features;
 
 namespace VelteRix.Prototype.UI;
 

@@ -10,9 +10,6 @@ namespace VelteRix.Prototype.UI
     using System.Text.Json;
     using System.Windows.Forms;
     using VelteRix.Prototype.Services;
-    using VelteRix.Prototype.Services.Settings;
-    using VelteRix.Prototype.Settings;
-    using VelteRix.Prototype.Shared;
 
     public partial class TileWindow : IDisposable
     {

@@ -13,6 +13,7 @@ using VelteRix.Prototype.Services;
 using VelteRix.Prototype.Services.Promo;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.UI.Notes;
+using Timer = System.Windows.Forms.Timer;
 
 namespace VelteRix.Prototype.UI
 {

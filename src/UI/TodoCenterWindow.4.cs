@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Drawing.Text;
-using VelteRix.Prototype.Providers;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.UI.Notes;
 using Win32 = VelteRix.Prototype.Native.Win32;

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using VelteRix.Prototype.Services.Files;
-using VelteRix.Prototype.UI.Dialogs;
 using VelteRix.Prototype.UI.NoticeIsland;
 
 namespace VelteRix.Prototype.UI.Files;

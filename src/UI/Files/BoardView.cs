@@ -6,9 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using VelteRix.Prototype.Core;
 using VelteRix.Prototype.Services;
-using VelteRix.Prototype.UI.Genius;
 
 namespace VelteRix.Prototype.UI.Files
 {

@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
 using VelteRix.Prototype.Services.Files;
-using VelteRix.Prototype.UI.Common;
 
 namespace VelteRix.Prototype.UI.Files;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
-using VelteRix.Prototype.Models;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.UI.Notes;
 

@@ -1,10 +1,8 @@
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using WinForms = System.Windows.Forms;
-using VelteRix.Prototype.Config;
 using VelteRix.Prototype.Services;
 using VelteRix.Prototype.Services.Files;
-using VelteRix.Prototype.Services.Thumbnails;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.UI.Files;
 

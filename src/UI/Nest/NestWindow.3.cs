@@ -3,7 +3,6 @@ using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using System.Text;
 using WinForms = System.Windows.Forms;
-using VelteRix.Prototype.UI.Themes;
 using VelteRix.Prototype.Storage;
 
 namespace VelteRix.Prototype.UI.Nest;

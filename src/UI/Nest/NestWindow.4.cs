@@ -3,12 +3,9 @@ using System.IO;
 using System.Runtime.InteropServices;
 using VelteRix.Prototype.Native;
 using VelteRix.Prototype.Services.Files;
-using VelteRix.Prototype.UI.Capture;
 using VelteRix.Prototype.UI.Files;
 using VelteRix.Prototype.UI.Notes;
-using VelteRix.Prototype.UI.Theme;
 using VelteRix.Prototype.Services.ExternalTodo;
-using VelteRix.Prototype.Utils;
 
 namespace VelteRix.Prototype.UI.Nest;
 

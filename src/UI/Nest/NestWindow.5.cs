@@ -1,12 +1,7 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using VelteRix.Prototype.Services.AI;
-using VelteRix.Prototype.Services.Automation;
-using VelteRix.Prototype.Services.Automation.Steps;
-using VelteRix.Prototype.Services.Input;
 using VelteRix.Prototype.Services.Files;
-using VelteRix.Prototype.Services.Notes;
 using VelteRix.Prototype.UI.Notes;
 
 namespace VelteRix.Prototype.UI.Nest;

@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using VelteRix.Prototype.NativeBridge;
 using VelteRix.Prototype.Services.Files;
 using VelteRix.Prototype.Services.Promo;
 using VelteRix.Prototype.UI.Files;

@@ -4,8 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Media;
 using System.Windows.Forms;
-using VelteRix.Prototype.Core;
-using VelteRix.Prototype.Platform;
 using VelteRix.Prototype.Services.Files;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.UI.Files;

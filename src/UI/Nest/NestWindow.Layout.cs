@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using VelteRix.Prototype.Core;
 using VelteRix.Prototype.Services.Files;
 using VelteRix.Prototype.UI.Files;
 

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using VelteRix.Prototype.Interop;
 using VelteRix.Prototype.Services;
 using VelteRix.Prototype.Services.Mail;
 using VelteRix.Prototype.UI.Notes;

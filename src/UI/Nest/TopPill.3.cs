@@ -6,7 +6,6 @@ using VelteRix.Prototype.Native;
 using VelteRix.Prototype.Services.Files;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.UI.Notes;
-using VelteRix.Prototype.UI.Windows;
 
 namespace VelteRix.Prototype.UI.Nest;
 

@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Runtime.InteropServices;
-using VelteRix.Prototype.Automation;
 using VelteRix.Prototype.Services;
 using static VelteRix.Prototype.UI.Fluent.FluentUi;
 
