@@ -9,7 +9,7 @@ using Microsoft.Data.Sqlite;
 namespace VelteRix.Prototype.Services
 {
     // ==================== Data Models ====================
-    public enum ClipKind { Text, Image, Files, RichText }
+    public enum ClipKind { Text, Image, Files, RichText, Color, Code }
 
     public sealed class ClipItem
     {

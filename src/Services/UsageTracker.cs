@@ -229,7 +229,7 @@ public static class UsageTracker
                         GeniusMenus.BringTileToFront(attic);
                     }, true, true)
                 },
-                8000, null, "attic", null, NoticeIsland.NoticeKind.Auto, null, null
+                8000, null, "attic", null, UI.NoticeIsland.NoticeKind.Auto, null, null
             );
         }
         return stale.Count;
@@ -271,7 +271,7 @@ public static class UsageTracker
                     new GeniusNoticeToast.Action2("不用了", () => { }, false, true),
                     new GeniusNoticeToast.Action2("收进旧物", () => MoveStaleToAttic(wm, tile), true, true)
                 },
-                0, null, "stale_suggest", null, NoticeIsland.NoticeKind.Auto, null, null);
+                0, null, "stale_suggest", null, UI.NoticeIsland.NoticeKind.Auto, null, null);
         }
         catch { }
     }

@@ -21,6 +21,8 @@ namespace VelteRix.Prototype.Storage
         // ★ 兼容层：旧调用方仍读 CurrentConfig；WorkspaceManager 未初始化时回退文件（如 Save 期间）
         public static ZenithConfig CurrentConfig =>
             WorkspaceManager.Current?.Config ?? LoadOrCreateDefault();
+        /// <summary>设置页取配置：与 CurrentConfig 同一份，改完 Save 不会盖掉工作区里的其它改动。</summary>
+        public static ZenithConfig Load() => CurrentConfig;
 
         public static bool LastLoadFromFile { get; private set; }
         private static bool _pendingDefaultSave;   // 默认配置降级：尚未写盘，首次 Save 前需复核损坏副本

@@ -241,6 +241,11 @@ public class ZenithConfig
     public int GlassDensity { get; set; }
     public int WidgetGlassDensity { get; set; }
     public string AccentHex { get; set; } = ""; // 空 = 各收纳盒自己的主题色
+    /// 设置页读强调色用的名字，与 AccentHex 是同一个值。
+    [System.Text.Json.Serialization.JsonIgnore] public string AccentColor => AccentHex;
+    /// 全局“模糊背景 / 文件视图”开关显示的值：设置页逐盒写入，这里跟第一个收纳盒走。
+    [System.Text.Json.Serialization.JsonIgnore] public bool BlurBackground => Tiles.FirstOrDefault()?.BlurBackground ?? true;
+    [System.Text.Json.Serialization.JsonIgnore] public TileViewMode ViewMode => Tiles.FirstOrDefault()?.ViewMode ?? TileViewMode.Grid;
     public GeniusPetSettings Pet { get; set; } = new();
     // ---- 魔盒 ----
     public List<MagicBoxConfig> MagicBoxes { get; set; } = new List<MagicBoxConfig>();
@@ -289,6 +294,8 @@ public class ZenithConfig
     /// </summary>
     public double NestEdgeYFrac { get; set; } = 0.382;
     public int NestEdgeHandleLenDip { get; set; } = 89;
+    /// 把手沿屏幕边的偏移（DIP）；-1 = 默认位置。
+    public int NestEdgeHandleOffsetDip { get; set; } = -1;
     public int NestEdgeDwellMs { get; set; } = 150;
     /// 收纳站边缘停靠所在的屏幕标识。
     public string? NestEdgeScreen { get; set; }
@@ -301,6 +308,13 @@ public class ZenithConfig
     public string BoxStowMode { get; set; } = "nest"; // nest=常备柜 / tile=单盒(旧兼容)
     public string? NestOpenTarget { get; set; } = "last"; // last | root | custom
     public string NestOpenCustomPath { get; set; } = "";
+    /// 设置页“固定打开到该文件夹”：写入即改为指定文件夹（与 NestOpenCustomPath 同一个值）。
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string NestOpenPath
+    {
+        get => NestOpenCustomPath;
+        set { NestOpenCustomPath = value; if (!string.IsNullOrEmpty(value)) NestOpenTarget = "custom"; }
+    }
     public bool NestPinned { get; set; }
     /// 收纳站详情面板尺寸（DIP）。
     public int NestPopWidthDip { get; set; } = 377;
@@ -386,6 +400,8 @@ public class GeniusPetSettings
     public string HomeMode { get; set; } = "pet"; // pet | none
     /// 启动时显示桌宠主页。
     public bool ShowHomeOnStartup { get; set; } = true;
+    /// 开机自动启动：读的是系统里的真实登记（StartupManager），不另存。
+    [System.Text.Json.Serialization.JsonIgnore] public bool StartupEnabled => Services.StartupManager.IsStartupEnabled();
     public bool IntroShown { get; set; }
     public float Scale { get; set; } = 1.0f;
     public bool TopMost { get; set; } = true;

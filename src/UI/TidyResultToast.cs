@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using VelteRix.Prototype.Services;
+using VelteRix.Prototype.Storage;
 
 namespace VelteRix.Prototype.UI
 {

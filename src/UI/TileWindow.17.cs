@@ -40,7 +40,7 @@ public partial class TileWindow : IDisposable
     private Rectangle GetPortalItemBounds(int index, int totalItems)
     {
         int contentTop = GetContentTop();
-        if (Config.ViewMode == PortalViewMode.Grid)
+        if (Config.ViewMode == TileViewMode.Grid)
         {
             int cellW = 80, cellH = 88;
             int cols = Math.Max(1, (Config.Width - CompactDragThresholdSq) / cellW);

@@ -65,7 +65,7 @@ namespace VelteRix.Prototype.UI
                     var boxMenu = new List<VelteRix.Prototype.UI.GeniusMenuItem>
                     {
                         new VelteRix.Prototype.UI.GeniusMenuItem("新建图标收纳盒", "box", VelteRix.Prototype.UI.GeniusMenus.PromptCreateBox),
-                        new VelteRix.Prototype.UI.GeniusMenuItem("新建映射文件夹", "folder-link", () => VelteRix.Prototype.UI.WorkspaceManager.Current?.CreateNewTile(VelteRix.Prototype.Storage.TileType.FolderPortal))
+                        new VelteRix.Prototype.UI.GeniusMenuItem("新建映射文件夹", "folder-link", () => VelteRix.Prototype.WorkspaceManager.Current?.CreateNewTile(VelteRix.Prototype.Storage.TileType.FolderPortal))
                     };
                     VelteRix.Prototype.UI.GeniusMenuWindow.ShowAt(null, boxMenu, x, y);
                     break;
@@ -74,7 +74,7 @@ namespace VelteRix.Prototype.UI
                 case "files":
                     VelteRix.Prototype.UI.GeniusMenuWindow.ShowAt(null, new List<VelteRix.Prototype.UI.GeniusMenuItem>
                     {
-                        new VelteRix.Prototype.UI.GeniusMenuItem("空间管家（C 盘体检）", "sparkle", () => VelteRix.Prototype.UI.WorkspaceManager.Current?.OpenFileManager(true)),
+                        new VelteRix.Prototype.UI.GeniusMenuItem("空间管家（C 盘体检）", "sparkle", () => VelteRix.Prototype.WorkspaceManager.Current?.OpenFileManager(true)),
                         new VelteRix.Prototype.UI.GeniusMenuItem("天才猫文件", "folder", () => VelteRix.Prototype.UI.Files.FileManager.Open(VelteRix.Prototype.Services.Files.NestOpenPlaces.Resolve(VelteRix.Prototype.Storage.ConfigurationService.CurrentConfig!)))
                     }, x, y);
                     break;

@@ -94,8 +94,8 @@ public partial class TileWindow : IDisposable
         using var todoSecTitleFont = ZenithFontManager.Create(10.5f, FontStyle.Bold);
         g.DrawString("今日待办与提醒", todoSecTitleFont, Brushes.White, new Rectangle(tIconRect.Right + 6, todoCardRect.Y + 6, 120, 20), centerFmt);
 
-        List<TileCustomItem> openTodos = Config.Items.Where(it => it.ItemType == TileItemType.TodoTask && !it.IsCompleted).ToList();
-        List<TileCustomItem> doneTodos = Config.Items.Where(it => it.ItemType == TileItemType.TodoTask && it.IsCompleted).ToList();
+        List<TileCustomItem> openTodos = Config.Items.Where(it => it.ItemType == TodoItemType.Normal && !it.IsCompleted).ToList();
+        List<TileCustomItem> doneTodos = Config.Items.Where(it => it.ItemType == TodoItemType.Normal && it.IsCompleted).ToList();
         int totalTodos = openTodos.Count + doneTodos.Count;
 
         Rectangle todoProgressRect = new Rectangle(todoCardRect.Right - 110, todoCardRect.Y + 6, 102, 20);

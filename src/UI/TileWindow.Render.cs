@@ -502,7 +502,7 @@ public partial class TileWindow
         int maxScroll = Math.Max(0, contentTotalHeight - bottomLimit);
         _portalScrollOffset = Math.Clamp(_portalScrollOffset, 0, maxScroll);
 
-        if (Config.ViewMode == PortalViewMode.Explorer)
+        if (Config.ViewMode == TileViewMode.Grid)
         {
             int cellWidth = 80;
             int cellHeight = 88;
@@ -683,7 +683,7 @@ public partial class TileWindow
             return -1;
         }
 
-        if (Config.ViewMode == PortalViewMode.Explorer)
+        if (Config.ViewMode == TileViewMode.Grid)
         {
             int cellWidth = 80;
             int cellHeight = 88;
@@ -728,7 +728,7 @@ public partial class TileWindow
         // An empty folder has zero height, so maxScroll clamps to zero and no scrollbar is drawn.
         if (totalItems == 0) return 0;
 
-        if (Config.ViewMode == PortalViewMode.Explorer)
+        if (Config.ViewMode == TileViewMode.Grid)
         {
             int cellWidth = 80;
             int cellHeight = 88;

@@ -243,7 +243,7 @@ namespace VelteRix.Prototype.UI
             DateTime pickTime = DateTime.MaxValue;
             foreach (var it in Config.Items)
             {
-                if (it.ItemType != CustomItemType.CheckItem) continue;
+                if (it.ItemType != TodoItemType.Normal) continue;
                 if (!it.IsCompleted)
                 {
                     m.Pending++;

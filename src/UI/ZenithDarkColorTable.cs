@@ -33,4 +33,7 @@ namespace VelteRix.Prototype.UI
         public override Color ButtonCheckedHighlight { get { return Color.FromArgb(0x2E, ZenithUiPalette.Accent); } }
         public override Color ButtonCheckedHighlightBorder { get { return ZenithUiPalette.Accent; } }
     }
+
+    // 设置页沿用的旧名：同一张深色菜单配色表。
+    public class DarkMenuColorTable : ZenithDarkColorTable { }
 }

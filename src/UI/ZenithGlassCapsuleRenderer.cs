@@ -43,6 +43,11 @@ public static class ZenithGlassCapsuleRenderer
     public static readonly Color TextSecondary = Color.FromArgb(166, 172, 184);
     public static readonly Color TextMuted = Color.FromArgb(118, 124, 136);
 
+    // 状态提示与主按钮渐变.
+    public static readonly Color StatusCaution = Color.FromArgb(251, 191, 36);
+    public static readonly Color ButtonPrimaryTop = Color.FromArgb(59, 130, 246);
+    public static readonly Color ButtonPrimaryBottom = Color.FromArgb(37, 99, 235);
+
     /// <summary>
     /// 生成全视口等比例圆角矩形裁剪路径 (Adaptive Rounded Path).
     /// </summary>
@@ -147,6 +152,12 @@ public static class ZenithGlassCapsuleRenderer
             }
         }
     }
+
+    /// <summary>
+    /// 同上, 以 hovered / radius 命名参数调用 (radius 可为小数, 取整后绘制).
+    /// </summary>
+    public static void DrawGlassCapsule(Graphics g, Rectangle bounds, Color? accentGlow, bool hovered, float radius = 24f, float borderAlphaMultiplier = 1.0f)
+        => DrawGlassCapsule(g, bounds, accentGlow, hovered, (int)Math.Round(radius), borderAlphaMultiplier);
 
     /// <summary>
     /// 绘制新衍玻璃球体实时额度仪表 (Liquid glass orb dashboard).
@@ -332,6 +343,12 @@ public static class ZenithGlassCapsuleRenderer
             }
         }
     }
+
+    /// <summary>
+    /// 同上, 以 hover / isActive 命名参数调用; isActive 即按下态.
+    /// </summary>
+    public static void DrawPillButton(Graphics g, Rectangle bounds, string text, Color accentColor, bool hover, float fontSize, bool isActive = false)
+        => DrawPillButton(g, bounds, text, accentColor, hover, isActive, fontSize);
 
     /// <summary>
     /// 绘制小药丸标识 (Small Pill Badge).

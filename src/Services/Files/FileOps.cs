@@ -253,11 +253,11 @@ public static class FileOps
         // checks whether the target exists.
         if (Directory.Exists(from))
         {
-            FileSystem.MoveDirectory(from, to, ui, UICancelOption.DoNothing);
+            Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(from, to, ui, UICancelOption.DoNothing);
         }
         else if (File.Exists(from))
         {
-            FileSystem.MoveFile(from, to, ui, UICancelOption.DoNothing);
+            Microsoft.VisualBasic.FileIO.FileSystem.MoveFile(from, to, ui, UICancelOption.DoNothing);
         }
     }
 
@@ -316,11 +316,11 @@ public static class FileOps
 
             if (Directory.Exists(sourcePath))
             {
-                FileSystem.CopyDirectory(sourcePath, target, UIOption.AllDialogs, UICancelOption.DoNothing);
+                Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(sourcePath, target, UIOption.AllDialogs, UICancelOption.DoNothing);
             }
             else if (File.Exists(sourcePath))
             {
-                FileSystem.CopyFile(sourcePath, target, UIOption.AllDialogs, UICancelOption.DoNothing);
+                Microsoft.VisualBasic.FileIO.FileSystem.CopyFile(sourcePath, target, UIOption.AllDialogs, UICancelOption.DoNothing);
             }
             else
             {
@@ -381,11 +381,11 @@ public static class FileOps
 
             if (Directory.Exists(sourcePath))
             {
-                FileSystem.MoveDirectory(sourcePath, target, UIOption.AllDialogs, UICancelOption.DoNothing);
+                Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(sourcePath, target, UIOption.AllDialogs, UICancelOption.DoNothing);
             }
             else if (File.Exists(sourcePath))
             {
-                FileSystem.MoveFile(sourcePath, target, UIOption.AllDialogs, UICancelOption.DoNothing);
+                Microsoft.VisualBasic.FileIO.FileSystem.MoveFile(sourcePath, target, UIOption.AllDialogs, UICancelOption.DoNothing);
             }
             else
             {
@@ -431,11 +431,11 @@ public static class FileOps
 
             if (Directory.Exists(path))
             {
-                FileSystem.DeleteDirectory(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+                Microsoft.VisualBasic.FileIO.FileSystem.DeleteDirectory(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
             }
             else if (File.Exists(path))
             {
-                FileSystem.DeleteFile(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+                Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
             }
             else
             {
@@ -610,7 +610,7 @@ public static class FileOps
     /// 剪贴板要求 STA 线程：不在 STA 线程上时另起一个 STA 线程并同步等待，
     /// 保证之后的粘贴能在剪贴板里看到这次复制。
     /// </summary>
-    public static void CopyToClipboard(IReadOnlyList<string> paths, bool isCut)
+    public static void CopyToClipboard(IReadOnlyList<string> paths, bool cut)
     {
         if (paths is null || paths.Count == 0)
         {
@@ -620,11 +620,11 @@ public static class FileOps
         // 已在 STA 线程上：直接内联执行（省掉一次 spawn STA 线程 + Join 的往返）
         if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
         {
-            CopyToClipboardInternal(paths, isCut);
+            CopyToClipboardInternal(paths, cut);
             return;
         }
 
-        var th = new Thread(() => CopyToClipboardInternal(paths, isCut));
+        var th = new Thread(() => CopyToClipboardInternal(paths, cut));
         th.SetApartmentState(ApartmentState.STA);
         th.Start();
         // The caller blocks until the clipboard has been written, so a paste started right after
@@ -698,13 +698,13 @@ public static class FileOps
 
     /// <summary>
     /// 把剪贴板里的文件粘贴到 targetDirectory：剪切（DropEffect = 2）走移动，复制（或缺省）走拷贝。
-    /// 整段在 STA 线程上执行，结束后回调 onCompleted。
+    /// 整段在 STA 线程上执行，结束后回调 onDone。
     /// </summary>
-    public static void PasteFromClipboard(string targetDirectory, Action? onCompleted = null)
+    public static void PasteFromClipboard(string targetDirectory, Action? onDone = null)
     {
         if (string.IsNullOrWhiteSpace(targetDirectory) || !Directory.Exists(targetDirectory))
         {
-            onCompleted?.Invoke();
+            onDone?.Invoke();
             return;
         }
 
@@ -724,13 +724,13 @@ public static class FileOps
 
                 if (data is null || !data.GetDataPresent(DataFormats.FileDrop))
                 {
-                    onCompleted?.Invoke();
+                    onDone?.Invoke();
                     return;
                 }
 
                 if (data.GetData(DataFormats.FileDrop) is not string[] files || files.Length == 0)
                 {
-                    onCompleted?.Invoke();
+                    onDone?.Invoke();
                     return;
                 }
 
@@ -759,13 +759,13 @@ public static class FileOps
                     }
                 }
 
-                onCompleted?.Invoke();
+                onDone?.Invoke();
                 StateChanged?.Invoke();
             }
             catch
             {
-                // On any failure onCompleted is still called, but StateChanged is not raised.
-                onCompleted?.Invoke();
+                // On any failure onDone is still called, but StateChanged is not raised.
+                onDone?.Invoke();
             }
         });
     }
@@ -804,11 +804,11 @@ public static class FileOps
                             // Undoing a create sends the item to the recycle bin rather than
                             // deleting it outright. A path that no longer exists is still reported
                             // as undone.
-                            FileSystem.DeleteDirectory(record.SourcePath, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+                            Microsoft.VisualBasic.FileIO.FileSystem.DeleteDirectory(record.SourcePath, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
                         }
                         else if (File.Exists(record.SourcePath))
                         {
-                            FileSystem.DeleteFile(record.SourcePath, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+                            Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(record.SourcePath, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
                         }
                         message = $"已撤销新建：{Path.GetFileName(record.SourcePath)}";
                         StateChanged?.Invoke();
@@ -819,11 +819,11 @@ public static class FileOps
                         // 反向移动：从落点搬回原处
                         if (Directory.Exists(undoSrc))
                         {
-                            FileSystem.MoveDirectory(undoSrc, undoDst, UIOption.OnlyErrorDialogs, UICancelOption.DoNothing);
+                            Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(undoSrc, undoDst, UIOption.OnlyErrorDialogs, UICancelOption.DoNothing);
                         }
                         else if (File.Exists(undoSrc))
                         {
-                            FileSystem.MoveFile(undoSrc, undoDst, UIOption.OnlyErrorDialogs, UICancelOption.DoNothing);
+                            Microsoft.VisualBasic.FileIO.FileSystem.MoveFile(undoSrc, undoDst, UIOption.OnlyErrorDialogs, UICancelOption.DoNothing);
                         }
                         message = $"已还原移动：{Path.GetFileName(record.SourcePath)}";
                         StateChanged?.Invoke();

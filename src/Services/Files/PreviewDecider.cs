@@ -9,7 +9,10 @@ internal enum PreviewMode
     Video,
     Web,
     Text,
-    File
+    File,
+    Info,
+    None,
+    Native
 }
 
 /// <summary>

@@ -229,7 +229,7 @@ internal static class PreviewHtml
     }
 
     /// <summary>套完整的预览页骨架：DOCTYPE / META 注释占位 / 变量 / 公共 CSS / 自定义 CSS / body / 按键脚本。</summary>
-    public static string Page(string title, bool dark, bool fixedBody, string extraCss, string body, string script = "")
+    public static string Page(string title, bool dark, bool scroll, string extraCss, string body, string script = "")
     {
         StringBuilder sb = new StringBuilder(body.Length + 6000);
         sb.Append("<!DOCTYPE html>\n<!--META-->\n<html lang=\"zh-CN\" data-theme=\"")
@@ -239,7 +239,7 @@ internal static class PreviewHtml
         // --acc exists only here, and the ::selection rule in BaseCss depends on it.
         sb.Append(":root{").Append(dark ? DarkVars : LightVars).Append("--acc:").Append(AccentHex()).Append(";}\n");
         sb.Append(BaseCss).Append('\n').Append(extraCss).Append("\n</style></head>\n")
-            .Append("<body class=\"").Append(fixedBody ? "fixed" : "").Append("\">\n");
+            .Append("<body class=\"").Append(scroll ? "fixed" : "").Append("\">\n");
         sb.Append(body);
         sb.Append("\n<script>").Append(KeysJs).Append('\n').Append(script).Append("</script>\n</body></html>\n");
         return sb.ToString();

@@ -161,7 +161,7 @@ internal static class PreviewTrust
             Marshal.StructureToPtr(data, dataPtr, false);
 
             // An hwnd of -1 tells WinVerifyTrust not to show any UI.
-            int hr = WinVerifyTrust(new nint(-1), GenericVerifyV2, dataPtr);
+            int hr = WinVerifyTrust((nint)(-1), GenericVerifyV2, dataPtr);
 
             // The struct is read back because the verify call stored a state handle in it, and the
             // close call needs that handle.
@@ -170,7 +170,7 @@ internal static class PreviewTrust
             // state open.
             data.dwStateAction = 2;
             Marshal.StructureToPtr(data, dataPtr, true);
-            WinVerifyTrust(new nint(-1), GenericVerifyV2, dataPtr);
+            WinVerifyTrust((nint)(-1), GenericVerifyV2, dataPtr);
 
             return hr;
         }
@@ -247,20 +247,20 @@ internal static class PreviewTrust
 
                 Marshal.StructureToPtr(data, dataPtr, false);
 
-                int hr = WinVerifyTrust(new nint(-1), GenericVerifyV2, dataPtr);
+                int hr = WinVerifyTrust((nint)(-1), GenericVerifyV2, dataPtr);
 
                 if (hr != 0)
                 {
                     // The driver policy reuses the same state block. Its success alone is enough
                     // to accept the file.
-                    int hr2 = WinVerifyTrust(new nint(-1), DriverActionVerify, dataPtr);
+                    int hr2 = WinVerifyTrust((nint)(-1), DriverActionVerify, dataPtr);
                     if (hr2 == 0) hr = 0;
                 }
 
                 data = Marshal.PtrToStructure<WINTRUST_DATA>(dataPtr);
                 data.dwStateAction = 2;
                 Marshal.StructureToPtr(data, dataPtr, true);
-                WinVerifyTrust(new nint(-1), GenericVerifyV2, dataPtr);
+                WinVerifyTrust((nint)(-1), GenericVerifyV2, dataPtr);
 
                 return hr == 0;
             }

@@ -260,7 +260,7 @@ public static class ShellIcons
         }
     }
 
-    public static (int icon, string type) GetFileIconAndType(string fileName)
+    public static (int icon, string typeName) GetFileIconAndType(string fileName)
     {
         string ext = Path.GetExtension(fileName);
         // Files without an extension share the "." cache key, so they get one common icon and

@@ -19,7 +19,7 @@ internal static class ImageDecoder
 {
 	private const int CodecMissingHResult = -2003292336;
 
-	public static PreviewImage Decode(string path, int boxW, int boxH, bool full)
+	public static PreviewImage Decode(string path, int boxW, int boxH, bool full = false)
 	{
 		// A scale cap of 1.0 means images smaller than the box are never enlarged.
 		return DecodeCore(path, boxW, boxH, full, 1.0);

@@ -61,7 +61,7 @@ internal static class PreviewCache
     }
 
     // UI 线程同步取已解码图（命中即零延迟，不碰后台任务）
-    public static PreviewImage? TryGetReady(string path, int w, int h, bool full, float maxScale)
+    public static PreviewImage? TryGetReady(string path, int w, int h, bool full = false, float maxScale = 1f)
     {
         string key = KeyOf(path, w, h, full, maxScale);
         lock (Gate)
@@ -75,7 +75,7 @@ internal static class PreviewCache
         }
     }
 
-    public static Task<PreviewImage> GetOrStart(string path, int w, int h, bool full, float maxScale, bool prefetch = false)
+    public static Task<PreviewImage> GetOrStart(string path, int w, int h, bool full = false, float maxScale = 1f, bool prefetch = false)
     {
         string key = KeyOf(path, w, h, full, maxScale);
         // Captured before the decode is queued, so a cancel issued while it waits is seen once it

@@ -23,13 +23,13 @@ internal sealed class PreviewImage : IDisposable
     public bool Full { get; }            // 全分辨率的 Bitmap（=> 后续无放大则精确 1:1）
     public long DecodeMs { get; }        // 这一次解码花了多少 ms
 
-    public PreviewImage(Bitmap bmp, int ow, int oh, string format, bool isRaw, bool isGif, bool half, bool full, long decodeMs)
+    public PreviewImage(Bitmap bmp, int ow, int oh, string format, bool rawEmbedded, bool isGif, bool half, bool full, long decodeMs)
     {
         Bitmap = bmp;
         OriginalWidth = ow;
         OriginalHeight = oh;
         Format = format;
-        IsRawPreview = isRaw;
+        IsRawPreview = rawEmbedded;
         IsGif = isGif;
         Half = half;
         Full = full;

@@ -135,7 +135,7 @@ internal static class PromoBoard
         using var dstBmp = new Bitmap(W, H, PixelFormat.Format24bppRgb);
         using (var g = Graphics.FromImage(dstBmp))
         {
-            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQuality;
+            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
             g.DrawImage(im, new Rectangle(0, 0, W, H), src2.X, src2.Y, src2.Width, src2.Height, GraphicsUnit.Pixel);
         }

@@ -48,9 +48,12 @@ internal sealed partial class BoardView : Control, IFilesView
         _cts = null;
     }
 
-    private void StartLoad(bool initial)
+    private void StartLoad(bool initial = false, bool restoreSelection = true)
     {
         if (IsDisposed) return;
+        // A reload after a change made through the menu does not keep the old selection; any
+        // pending selection (a new item) takes its place once the columns arrive.
+        if (!restoreSelection && _sel.Count > 0) { _sel.Clear(); _selCol = null; SelectionChanged?.Invoke(); }
         CancelLoad();
         _cts = new CancellationTokenSource();
         var token = _cts.Token;
@@ -541,9 +544,9 @@ internal sealed partial class BoardView : Control, IFilesView
     }
 
     /// <summary>延时动作（一次性 Timer）。</summary>
-    private void Defer(Action a, int ms = 150)
+    private void Defer(Action a, int delayMs = 150)
     {
-        var t = new System.Windows.Forms.Timer { Interval = ms };
+        var t = new System.Windows.Forms.Timer { Interval = delayMs };
         t.Tick += (_, _) => { t.Stop(); t.Dispose(); if (!IsDisposed) a(); };
         t.Start();
     }

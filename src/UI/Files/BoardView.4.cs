@@ -689,6 +689,9 @@ sealed partial class BoardView : Control, IFilesView
         public string CurrentFolder => _folder;
         public IReadOnlyList<string> SelectedPaths => _paths;
         public bool IsTestInstance => TestGuard.IsTest(_v);
+        public bool IsSearchMode => false;
+        public void AfterTagChange() => _v.Invalidate();
+        public bool AddViewSortItems(ZenithContextMenuStrip menu) => false;
         public void OpenPaths(IReadOnlyList<string> paths)
         {
             foreach (var p in paths)

@@ -36,7 +36,7 @@ internal sealed partial class BoardView : Control, IFilesView
             // On failure _watcher stays null, so a later call can try again.
             _watcher = new FileSystemWatcher(fullPath)
             {
-                NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.Creation,
+                NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.CreationTime,
                 IncludeSubdirectories = false,
             };
             _watcher.Created += (s, e) => { if (IsThisFolder(e.FullPath)) ScheduleReload(); };

@@ -2857,6 +2857,14 @@ internal sealed class ColumnView : Control, IFilesView
         public string CurrentFolder => _folder;
         public IReadOnlyList<string> SelectedPaths => _paths;
         public bool IsTestInstance => TestGuard.IsTest(_v);
+        // 分栏没有「兄弟栏」可移到，也没有查看/排序项。
+        public bool IsSearchMode => false;
+        public IReadOnlyList<(string path, string title)>? SiblingFolders => null;
+        public void MoveTo(string folder) { }
+        public void CopyTo(string folder) { }
+        public void AfterTagChange() => _v.Invalidate();
+        public void BeforeShellMenu() { }
+        public bool AddViewSortItems(ZenithContextMenuStrip menu) => false;
 
         public void OpenPaths(IReadOnlyList<string> paths)
         {

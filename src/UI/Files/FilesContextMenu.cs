@@ -50,7 +50,7 @@ internal static class FilesContextMenu
 
     internal static ZenithContextMenuStrip Build(IFilesMenuHost host, bool background,
         string? target, Point screenPt, Func<string, bool>? isDir = null,
-        bool? canPasteOverride = null)
+        bool? canPaste = null)
     {
         Control owner = host.Owner;
         var menu = new ZenithContextMenuStrip(!FinderTheme.Dark);
@@ -245,13 +245,13 @@ internal static class FilesContextMenu
             menu.Items.Add(new ToolStripSeparator());
             // The override lets headless tests fix the Paste state without touching the real
             // clipboard. Paste also does nothing when the current folder is null or empty.
-            bool canPaste = canPasteOverride ?? FileOps.CanPaste();
+            bool pasteOn = canPaste ?? FileOps.CanPaste();
             AddMenuItem(menu, "粘贴", () =>
             {
                 if (TestGuard.Block(owner, "粘贴（剪贴板）")) return;
                 if (!string.IsNullOrEmpty(host.CurrentFolder))
                     FileOps.PasteFromClipboard(host.CurrentFolder, onDone: () => host.RefreshAfterChange());
-            }, null, "Ctrl+V").Enabled = canPaste;
+            }, null, "Ctrl+V").Enabled = pasteOn;
             menu.Items.Add(new ToolStripSeparator());
             // The separator is added only when the host actually added view or sort items. This
             // avoids two separators in a row.
@@ -326,14 +326,14 @@ internal static class FilesContextMenu
 
     /// <summary>可测入口：按上下文组装右键菜单项标签序列（不弹出）。
     /// background=空白处菜单；selectedCount=选中条数（0 表示空白/无选中）；hasFolder=选中项是否为文件夹；
-    /// clipboardHasFiles=「粘贴」是否可用；listExtras=主菜单尾部是否出查看/排序项。</summary>
+    /// canPaste=「粘贴」是否可用；hasSort=主菜单尾部是否出查看/排序项。</summary>
     internal static IReadOnlyList<string> BuildItemLabels(bool background, int selectedCount, bool hasFolder,
-        bool clipboardHasFiles, bool listExtras = false)
+        bool canPaste, bool hasSort = false)
     {
         // A non-background menu always gets at least one stub path, so the item branch runs even
         // when selectedCount is 0. A background menu gets none.
-        var host = new StubHost(background ? 0 : Math.Max(1, selectedCount), hasFolder, listExtras);
-        using ZenithContextMenuStrip menu = Build(host, background, null, Point.Empty, isDir: p => host.IsDir(p), canPasteOverride: clipboardHasFiles);
+        var host = new StubHost(background ? 0 : Math.Max(1, selectedCount), hasFolder, hasSort);
+        using ZenithContextMenuStrip menu = Build(host, background, null, Point.Empty, isDir: p => host.IsDir(p), canPaste: canPaste);
         return LabelsOf(menu);
     }
 
@@ -400,6 +400,17 @@ internal static class FilesContextMenu
         public void NewFolder() { }
         public void RefreshAfterChange() { }
         public bool AddViewSortItems(ZenithContextMenuStrip menu) => AddStubViewSort(menu, _extras);
+        // 构建菜单时用不到的宿主成员：空实现。
+        public bool IsTestInstance => false;
+        public bool IsSearchMode => false;
+        public IReadOnlyList<(string path, string title)>? SiblingFolders => null;
+        public void Status(string message) { }
+        public void MoveTo(string folder) { }
+        public void CopyTo(string folder) { }
+        public void AfterTagChange() { }
+        public void AfterNewItem(string newPath) { }
+        public void BeforeShellMenu() { }
+        public void AfterShellMenu() { }
     }
 
     /// <summary>菜单里的标签圆点行：一行绘制（点亮的那枚环绕），自管悬停与点击。</summary>

@@ -194,5 +194,16 @@ internal static class FilesContextMenuTest
         public void BeginRename(string path) { }
         public void NewFolder() { }
         public void RefreshAfterChange() { }
+        public bool IsTestInstance => false;
+        public bool IsSearchMode => false;
+        public IReadOnlyList<(string path, string title)>? SiblingFolders => null;
+        public void Status(string message) { }
+        public void MoveTo(string folder) { }
+        public void CopyTo(string folder) { }
+        public void AfterTagChange() { }
+        public void AfterNewItem(string newPath) { }
+        public void BeforeShellMenu() { }
+        public void AfterShellMenu() { }
+        public bool AddViewSortItems(ZenithContextMenuStrip menu) => false;
     }
 }

@@ -161,7 +161,7 @@ internal sealed class FinderToolbar : Control
                 var p = _pathEdit.Text.Trim();
                 EndPathEdit();
                 if (p.Length > 0)
-                    PathSubmitted?.Invoke(BreadcrumbBar.ResolvePath(p));
+                    PathSubmitted?.Invoke(PathBar.ResolvePath(p));
             }
             else if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; EndPathEdit(); }
         };

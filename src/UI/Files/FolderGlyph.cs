@@ -75,7 +75,7 @@ public static class FolderGlyph
         });
     }
 
-    public static void Draw(Graphics g, Rectangle rect, Color baseColor, bool isOpen = false)
+    public static void Draw(Graphics g, Rectangle rect, Color baseColor, bool isOpen = false, bool selected = false)
     {
         if (rect.Width <= 0 || rect.Height <= 0) return;
         var oldSmoothing = g.SmoothingMode;
@@ -124,7 +124,8 @@ public static class FolderGlyph
             using (var frontBrush = new SolidBrush(frontColor))
             {
                 g.FillPath(frontBrush, frontPath);
-                using (var pen = new Pen(highlightColor, 1.0f))
+                // 选中的行上（深色底）前片的高光线改成白色。
+                using (var pen = new Pen(selected ? Color.White : highlightColor, 1.0f))
                     g.DrawLine(pen, x + r, frontTop + 0.5f, x + w - r, frontTop + 0.5f);
             }
         }

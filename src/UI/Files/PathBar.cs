@@ -28,6 +28,29 @@ internal sealed class PathBar : Control
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
     }
 
+    /// <summary>
+    /// 地址栏里敲进来的文字 → 要去的路径：去掉引号、展开 %环境变量% 和 ~，
+    /// 「桌面 / 下载 / 文档 / 图片 / 音乐 / 视频」（中英文都认）换成系统库的真实路径，其余原样返回。
+    /// </summary>
+    public static string ResolvePath(string text)
+    {
+        var p = (text ?? "").Trim().Trim('"').Trim();
+        if (p.Length == 0) return p;
+        try { p = Environment.ExpandEnvironmentVariables(p); } catch { }
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        if (p == "~") return home;
+        if (p.StartsWith("~\\") || p.StartsWith("~/")) return Path.Combine(home, p.Substring(2));
+        foreach (var key in Services.Files.SystemFolders.Keys)
+        {
+            if (string.Equals(p, Services.Files.SystemFolders.NameOf(key), StringComparison.OrdinalIgnoreCase)
+                || string.Equals(p, key, StringComparison.OrdinalIgnoreCase))
+                return Services.Files.SystemFolders.RawPath(key);
+        }
+        // 「D:」这样只写盘符的当成盘的根。
+        if (p.Length == 2 && p[1] == ':') return p + "\\";
+        return p;
+    }
+
     // 按显示器 DPI 缩放
     private int S(int v) => (int)Math.Round(v * FinderTheme.Ui(DeviceDpi));
 

@@ -152,7 +152,7 @@ internal static class RenameSelfTest
             Directory.CreateDirectory(Path.Combine(dir, "dirA"));
             Lines.Add("测试目录：" + dir);
 
-            win = new FileManagerWindow(testMode: true);
+            win = new FileManagerWindow(test: true);
             // The window is placed 200 px past the right edge of every screen and shown without
             // activation, so it stays out of sight and does not take focus.
             int right = Screen.AllScreens.Max(s => s.Bounds.Right);

@@ -48,7 +48,7 @@ internal static class BoxOps
         if (src == null || dst == null || item == null) return false;
         if (ReferenceEquals(src, dst)
             || string.Equals(src.Config.Id, dst.Config.Id, StringComparison.Ordinal)) return false;
-        if (dst.Config.Type != WindowTileType.CustomBox) return false;
+        if (dst.Config.Type != TileType.IconBox) return false;
 
         string srcDir  = WorkspaceManager.GetBoxStorageFolder(src.Config.Id);
         string destDir = WorkspaceManager.GetBoxStorageFolder(dst.Config.Id);
@@ -103,7 +103,7 @@ internal static class BoxOps
         string tileId = payload[..sep], itemId = payload[(sep + 1)..];
 
         var box = WorkspaceManager.Current?.Tiles.FirstOrDefault(t =>
-            t.Config.Type == WindowTileType.CustomBox
+            t.Config.Type == TileType.IconBox
             && string.Equals(t.Config.Id, tileId, StringComparison.Ordinal));
         if (box == null) return null;
 

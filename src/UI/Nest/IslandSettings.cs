@@ -46,6 +46,9 @@ internal static class IslandSettings
     public static bool StatusPower { get => D.StatusPower; set => D.StatusPower = value; }
     public static bool StatusNet { get => D.StatusNet; set => D.StatusNet = value; }
     public static bool StatusBt { get => D.StatusBt; set => D.StatusBt = value; }
+    // —— 状态栏细节：时间带秒 / 插电时闪电提示 ——
+    public static bool HudTimeSeconds { get => D.HudTimeSeconds; set => D.HudTimeSeconds = value; }
+    public static bool HudPowerEdge { get => D.HudPowerEdge; set => D.HudPowerEdge = value; }
 
     // —— 胶囊卡片：待办 / 精确倒计时 ——
     public static bool ShowTodo { get => D.ShowTodo; set => D.ShowTodo = value; }
@@ -68,6 +71,13 @@ internal static class IslandSettings
     public static int CodeSeconds { get => Math.Clamp(D.CodeSeconds, 5, 30); set => D.CodeSeconds = Math.Clamp(value, 5, 30); }
     public static bool ImNotify { get => D.ImNotify; set => D.ImNotify = value; }
     public static bool AutoCopyCode { get => D.AutoCopyCode; set => D.AutoCopyCode = value; }
+    // —— 验证码自动填入（AutoFill）、只在国产应用里填（CodeChineseOnly）；
+    //    IM 提示音（ImSound = default / none / custom，custom 时用 ImCustomSound 文件）、手机发来的也提醒（ImCrossDevice）——
+    public static bool AutoFill { get => D.AutoFill; set => D.AutoFill = value; }
+    public static bool CodeChineseOnly { get => D.CodeChineseOnly; set => D.CodeChineseOnly = value; }
+    public static string ImSound { get => D.ImSound ?? "default"; set => D.ImSound = value; }
+    public static string ImCustomSound { get => D.ImCustomSound ?? ""; set => D.ImCustomSound = value; }
+    public static bool ImCrossDevice { get => D.ImCrossDevice; set => D.ImCrossDevice = value; }
 
     // —— IM app 静音：存盘只存被静音的 app 清单（默认空）；不在清单里的 app 视为开启 ——
     public static bool ImAppOn(string app) => !(D.ImMuted is { } m && m.Contains(app));
@@ -128,5 +138,12 @@ internal static class IslandSettings
         public System.Collections.Generic.List<string>? ImMuted { get; set; } = new();
         public string FillHotkey { get; set; } = "Ctrl+Alt+V";
         public bool AutoCopyCode { get; set; }
+        public bool HudTimeSeconds { get; set; }
+        public bool HudPowerEdge { get; set; } = true;
+        public bool AutoFill { get; set; } = true;
+        public bool CodeChineseOnly { get; set; }
+        public string? ImSound { get; set; } = "default";
+        public string? ImCustomSound { get; set; } = "";
+        public bool ImCrossDevice { get; set; }
     }
 }

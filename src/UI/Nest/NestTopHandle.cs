@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using VelteRix.Prototype.Services.Files;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.UI.Notes;
+using WinFormsTimer = System.Windows.Forms.Timer;
 
 namespace VelteRix.Prototype.UI.Nest;
 

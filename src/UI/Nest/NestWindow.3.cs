@@ -543,7 +543,7 @@ public sealed partial class NestWindow : WinForms.Form
     public static void DebugCreateBox()
     {
         var nest = Instance;
-        var tm = VelteRix.Prototype.UI.WorkspaceManager.Current;
+        var tm = VelteRix.Prototype.WorkspaceManager.Current;
         if (tm == null) return;
         // A snapshot of the existing tiles lets the new box be found as the one tile not in it.
         var before = new HashSet<TileWindow>(tm.Tiles);
@@ -560,13 +560,13 @@ public sealed partial class NestWindow : WinForms.Form
     public static void DebugDeleteBoxByTitle(string title)
     {
         var nest = Instance;
-        var tm = VelteRix.Prototype.UI.WorkspaceManager.Current;
+        var tm = VelteRix.Prototype.WorkspaceManager.Current;
         var tile = tm?.Tiles.FirstOrDefault(t => t.Config.InNest && t.Config.Title == title);
         if (tile == null) return;
         // Clears the open box reference before deletion, so the panel never keeps a deleted tile
         // as the open page.
         if (nest._openBox == tile) nest._openBox = null;
-        VelteRix.Prototype.UI.WorkspaceManager.Current?.DeleteTile(tile);
+        VelteRix.Prototype.WorkspaceManager.Current?.DeleteTile(tile);
         nest.ReloadBoxes();
         nest.Invalidate();
     }

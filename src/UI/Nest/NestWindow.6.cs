@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Drawing.Drawing2D;
 using System.Threading;
+using VelteRix.Prototype.UI.Files;
 
 namespace VelteRix.Prototype.UI.Nest;
 

@@ -219,7 +219,8 @@ namespace VelteRix.Prototype.UI.Nest
             Fav,
             Boxes,
             Todo,
-            Recent
+            Recent,
+            Allmin
         }
 
         private struct DbgRect

@@ -6,6 +6,7 @@ using VelteRix.Prototype.Native;
 using VelteRix.Prototype.Services.Files;
 using VelteRix.Prototype.Storage;
 using VelteRix.Prototype.UI.Notes;
+using TSIZE = VelteRix.Prototype.Native.Win32.SIZE;
 
 namespace VelteRix.Prototype.UI.Nest;
 

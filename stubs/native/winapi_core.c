@@ -1,0 +1,378 @@
+/* Stand-in for Windows itself (user32/kernel32/... message machinery), for running under Mono on Linux only.
+ * Windows is a host Linux lacks: this small library answers the program's P/Invokes by their entry-point names (mapped in
+ * by the <dllmap> entries of App.config, which only apply off Windows). Windows made by RegisterClassEx/CreateWindowEx get
+ * a message queue: PostMessage/SendMessage reach their window procedure, also from another process of this program (a
+ * datagram socket per process under $XDG_RUNTIME_DIR or /tmp), so a second start can hand on to the first.
+ * GetMessage waits like an empty queue while it keeps Mono's Windows Forms pumped through a callback into managed code,
+ * and returns 0 after PostQuitMessage. Everything else (winapi_plain.c) returns plain values. */
+#define _GNU_SOURCE
+#include <stdint.h>
+#include <stdlib.h>
+#include <string.h>
+#include <stdio.h>
+#include <unistd.h>
+#include <time.h>
+#include <dirent.h>
+#include <sys/socket.h>
+#include <sys/un.h>
+#include <sys/stat.h>
+#include <poll.h>
+#include <signal.h>
+
+typedef intptr_t (*WNDPROC)(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp);
+typedef void (*PUMP)(void);
+
+/* MSG as the 64-bit Windows ABI lays it out. */
+typedef struct { intptr_t hwnd; uint32_t message; intptr_t wParam; intptr_t lParam; uint32_t time; int32_t x, y; } MSG;
+typedef struct { uintptr_t dwData; uint32_t cbData; void *lpData; } COPYDATASTRUCT;
+/* WNDCLASSEXW: cbSize, style, lpfnWndProc ... lpszClassName at offset 64 (x64). */
+typedef struct { uint32_t cbSize, style; WNDPROC lpfnWndProc; int32_t cbClsExtra, cbWndExtra; intptr_t hInstance, hIcon, hCursor, hbrBackground;
+                 const uint16_t *lpszMenuName; const uint16_t *lpszClassName; intptr_t hIconSm; } WNDCLASSEXW;
+
+#define MAXCLS 64
+#define MAXWND 256
+#define MAXQ 1024
+static struct { char name[128]; WNDPROC proc; } classes[MAXCLS];
+static int nclasses;
+static struct { intptr_t hwnd; WNDPROC proc; char cls[128]; char title[128]; } windows[MAXWND];
+static int nwindows;
+static MSG queue[MAXQ];
+static int qhead, qtail;
+static volatile int quit_posted;
+static int quit_code;
+static PUMP pump;
+static int sock = -1;
+static char dir[256];
+static int next_id = 1;
+
+static void utf16_to_utf8(const uint16_t *s, char *out, size_t n)
+{
+    size_t i = 0;
+    if (!s) { out[0] = 0; return; }
+    if ((uintptr_t)s < 0x10000) { snprintf(out, n, "#%u", (unsigned)(uintptr_t)s); return; } /* an atom */
+    for (; *s && i + 4 < n; s++) {
+        uint32_t c = *s;
+        if (c < 0x80) out[i++] = (char)c;
+        else if (c < 0x800) { out[i++] = 0xC0 | (c >> 6); out[i++] = 0x80 | (c & 0x3F); }
+        else { out[i++] = 0xE0 | (c >> 12); out[i++] = 0x80 | ((c >> 6) & 0x3F); out[i++] = 0x80 | (c & 0x3F); }
+    }
+    out[i] = 0;
+}
+
+static uint32_t now_ms(void)
+{
+    struct timespec ts; clock_gettime(CLOCK_MONOTONIC, &ts);
+    return (uint32_t)(ts.tv_sec * 1000 + ts.tv_nsec / 1000000);
+}
+
+static const char *run_dir(void)
+{
+    if (!dir[0]) {
+        const char *base = getenv("XDG_RUNTIME_DIR");
+        if (!base || access(base, W_OK) != 0) base = "/tmp";
+        snprintf(dir, sizeof dir, "%s/winapi-standin-%u", base, (unsigned)getuid());
+        mkdir(dir, 0700);
+    }
+    return dir;
+}
+
+/* hwnd = pid << 12 | n, so a handle names its process. Functions that take strings exist only as ...A (UTF-8, Mono's
+ * ANSI) and ...W (UTF-16): Mono tries the plain name first, then adds the suffix of the declaration's CharSet. */
+static pid_t owner_of(intptr_t hwnd) { return (pid_t)(hwnd >> 12); }
+
+static void sock_path(pid_t pid, struct sockaddr_un *a)
+{
+    memset(a, 0, sizeof *a); a->sun_family = AF_UNIX;
+    snprintf(a->sun_path, sizeof a->sun_path, "%s/%d.sock", run_dir(), (int)pid);
+}
+
+static void open_socket(void)
+{
+    struct sockaddr_un a;
+    if (sock >= 0) return;
+    sock = socket(AF_UNIX, SOCK_DGRAM | SOCK_CLOEXEC, 0);
+    sock_path(getpid(), &a);
+    unlink(a.sun_path);
+    bind(sock, (struct sockaddr *)&a, sizeof a);
+}
+
+static int find_local(intptr_t hwnd)
+{
+    for (int i = 0; i < nwindows; i++) if (windows[i].hwnd == hwnd) return i;
+    return -1;
+}
+
+static int enqueue(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp)
+{
+    int next = (qtail + 1) % MAXQ;
+    if (next == qhead) return 0;
+    queue[qtail].hwnd = hwnd; queue[qtail].message = msg; queue[qtail].wParam = wp; queue[qtail].lParam = lp;
+    queue[qtail].time = now_ms(); queue[qtail].x = queue[qtail].y = 0;
+    qtail = next;
+    return 1;
+}
+
+/* Wire format between processes: kind (0 post, 1 send, 2 reply), hwnd, msg, wParam, lParam, reply-to pid, payload. */
+typedef struct { int32_t kind; int32_t from; int64_t hwnd; uint32_t msg; int64_t wp, lp; uint32_t len; uint64_t dwData; } WIRE;
+
+static intptr_t call_proc(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp)
+{
+    int i = find_local(hwnd);
+    if (i < 0 || !windows[i].proc) return 0;
+    return windows[i].proc(hwnd, msg, wp, lp);
+}
+
+static void handle_datagram(const char *buf, ssize_t n)
+{
+    WIRE w;
+    if (n < (ssize_t)sizeof w) return;
+    memcpy(&w, buf, sizeof w);
+    if (w.kind == 0) { enqueue((intptr_t)w.hwnd, w.msg, (intptr_t)w.wp, (intptr_t)w.lp); return; }
+    if (w.kind != 1) return;
+    intptr_t r;
+    if (w.msg == 0x004A) { /* WM_COPYDATA: the payload travels with the message */
+        COPYDATASTRUCT cds = { (uintptr_t)w.dwData, w.len, (void *)(buf + sizeof w) };
+        r = call_proc((intptr_t)w.hwnd, w.msg, (intptr_t)w.wp, (intptr_t)&cds);
+    } else r = call_proc((intptr_t)w.hwnd, w.msg, (intptr_t)w.wp, (intptr_t)w.lp);
+    WIRE rep; memset(&rep, 0, sizeof rep); rep.kind = 2; rep.from = getpid(); rep.wp = r;
+    struct sockaddr_un a; sock_path(w.from, &a);
+    sendto(sock, &rep, sizeof rep, 0, (struct sockaddr *)&a, sizeof a);
+}
+
+static void poll_socket(int timeout_ms)
+{
+    static char buf[65536 + sizeof(WIRE)];
+    if (sock < 0) { if (timeout_ms > 0) usleep(timeout_ms * 1000); return; }
+    struct pollfd p = { sock, POLLIN, 0 };
+    while (poll(&p, 1, timeout_ms) > 0) {
+        ssize_t n = recv(sock, buf, sizeof buf, 0);
+        if (n > 0) handle_datagram(buf, n);
+        timeout_ms = 0;
+    }
+}
+
+static intptr_t send_remote(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp, int kind)
+{
+    static char buf[65536 + sizeof(WIRE)];
+    WIRE w; memset(&w, 0, sizeof w);
+    size_t len = sizeof w;
+    open_socket();
+    w.kind = kind; w.from = getpid(); w.hwnd = hwnd; w.msg = msg; w.wp = wp; w.lp = lp;
+    if (kind == 1 && msg == 0x004A && lp) {
+        COPYDATASTRUCT *c = (COPYDATASTRUCT *)lp;
+        w.dwData = c->dwData; w.len = c->cbData > 65536 ? 65536 : c->cbData;
+        memcpy(buf + sizeof w, c->lpData, w.len); len += w.len;
+    }
+    memcpy(buf, &w, sizeof w);
+    struct sockaddr_un a; sock_path(owner_of(hwnd), &a);
+    if (sendto(sock, buf, len, 0, (struct sockaddr *)&a, sizeof a) < 0) return 0;
+    if (kind == 0) return 1;
+    /* SendMessage waits for the answer (5 s at most), serving its own messages meanwhile. */
+    uint32_t t0 = now_ms();
+    struct pollfd p = { sock, POLLIN, 0 };
+    while (now_ms() - t0 < 5000) {
+        if (poll(&p, 1, 50) <= 0) continue;
+        ssize_t n = recv(sock, buf, sizeof buf, 0);
+        if (n >= (ssize_t)sizeof w) {
+            WIRE r; memcpy(&r, buf, sizeof r);
+            if (r.kind == 2) return (intptr_t)r.wp;
+            handle_datagram(buf, n);
+        }
+    }
+    return 0;
+}
+
+/* ---- managed side hands its pump over at start (stubs/WinApiStandIn.cs) ---- */
+void winapi_standin_set_pump(PUMP p) { pump = p; }
+
+/* ---- window classes and windows ---- */
+static uint16_t register_class(const char *name, WNDPROC proc)
+{
+    for (int i = 0; i < nclasses; i++) if (!strcmp(classes[i].name, name)) { classes[i].proc = proc; return (uint16_t)(0xC000 + i); }
+    if (nclasses >= MAXCLS) return 0;
+    snprintf(classes[nclasses].name, sizeof classes[nclasses].name, "%s", name);
+    classes[nclasses].proc = proc;
+    return (uint16_t)(0xC000 + nclasses++);
+}
+
+uint16_t RegisterClassExW(const WNDCLASSEXW *wc) { char n[128]; utf16_to_utf8(wc->lpszClassName, n, sizeof n); return register_class(n, wc->lpfnWndProc); }
+uint16_t RegisterClassExA(const WNDCLASSEXW *wc)
+{ char n[128]; if ((uintptr_t)wc->lpszClassName < 0x10000) snprintf(n, sizeof n, "#%u", (unsigned)(uintptr_t)wc->lpszClassName); else snprintf(n, sizeof n, "%s", (const char *)wc->lpszClassName); return register_class(n, wc->lpfnWndProc); }
+uint16_t RegisterClassW(const void *wc) { (void)wc; return 0; }
+int UnregisterClassW(const uint16_t *n, intptr_t h) { (void)n; (void)h; return 1; }
+int UnregisterClassA(const char *n, intptr_t h) { (void)n; (void)h; return 1; }
+
+static intptr_t create_window(const char *cls, const char *title)
+{
+    WNDPROC proc = 0;
+    for (int i = 0; i < nclasses; i++) if (!strcmp(classes[i].name, cls)) proc = classes[i].proc;
+    if (nwindows >= MAXWND) return 0;
+    intptr_t h = ((intptr_t)getpid() << 12) | next_id++;
+    windows[nwindows].hwnd = h; windows[nwindows].proc = proc;
+    snprintf(windows[nwindows].cls, sizeof windows[nwindows].cls, "%s", cls);
+    snprintf(windows[nwindows].title, sizeof windows[nwindows].title, "%s", title);
+    nwindows++;
+    open_socket();
+    char p[512]; snprintf(p, sizeof p, "%s/%ld.wnd", run_dir(), (long)h);
+    FILE *f = fopen(p, "w");
+    if (f) { fprintf(f, "%s\n%s\n", cls, title); fclose(f); }
+    if (proc) proc(h, 0x0001 /* WM_CREATE */, 0, 0);
+    return h;
+}
+
+intptr_t CreateWindowExW(uint32_t ex, const uint16_t *cls, const uint16_t *title, uint32_t style, int x, int y, int w, int h,
+                         intptr_t parent, intptr_t menu, intptr_t inst, void *param)
+{
+    char c[128], t[128]; (void)ex; (void)style; (void)x; (void)y; (void)w; (void)h; (void)parent; (void)menu; (void)inst; (void)param;
+    utf16_to_utf8(cls, c, sizeof c); utf16_to_utf8(title, t, sizeof t);
+    return create_window(c, t);
+}
+intptr_t CreateWindowExA(uint32_t ex, const char *cls, const char *title, uint32_t style, int x, int y, int w, int h,
+                         intptr_t parent, intptr_t menu, intptr_t inst, void *param)
+{
+    (void)ex; (void)style; (void)x; (void)y; (void)w; (void)h; (void)parent; (void)menu; (void)inst; (void)param;
+    return create_window(cls ? cls : "", title ? title : "");
+}
+
+int DestroyWindow(intptr_t hwnd)
+{
+    int i = find_local(hwnd);
+    if (i < 0) return 0;
+    char p[512]; snprintf(p, sizeof p, "%s/%ld.wnd", run_dir(), (long)hwnd); unlink(p);
+    windows[i] = windows[--nwindows];
+    return 1;
+}
+
+static int process_alive(pid_t pid) { return pid > 0 && kill(pid, 0) == 0; }
+
+/* FindWindow: this process's windows first, then the windows other live processes of this program registered. */
+static intptr_t find_window(const char *cls, const char *title)
+{
+    for (int i = 0; i < nwindows; i++)
+        if ((!cls || !strcmp(windows[i].cls, cls)) && (!title || !strcmp(windows[i].title, title))) return windows[i].hwnd;
+    DIR *d = opendir(run_dir());
+    struct dirent *e;
+    intptr_t found = 0;
+    if (!d) return 0;
+    while (!found && (e = readdir(d))) {
+        char *dot = strstr(e->d_name, ".wnd");
+        if (!dot) continue;
+        intptr_t h = (intptr_t)strtoll(e->d_name, 0, 10);
+        char p[512], c[128] = "", t[128] = "";
+        snprintf(p, sizeof p, "%s/%s", run_dir(), e->d_name);
+        if (!process_alive(owner_of(h))) { unlink(p); continue; }
+        FILE *f = fopen(p, "r");
+        if (!f) continue;
+        if (fgets(c, sizeof c, f)) c[strcspn(c, "\n")] = 0;
+        if (fgets(t, sizeof t, f)) t[strcspn(t, "\n")] = 0;
+        fclose(f);
+        if ((!cls || !strcmp(c, cls)) && (!title || !strcmp(t, title))) found = h;
+    }
+    closedir(d);
+    return found;
+}
+
+intptr_t FindWindowW(const uint16_t *cls, const uint16_t *title)
+{
+    char c[128], t[128];
+    utf16_to_utf8(cls, c, sizeof c); utf16_to_utf8(title, t, sizeof t);
+    return find_window(cls ? c : 0, title ? t : 0);
+}
+intptr_t FindWindowA(const char *cls, const char *title) { return find_window(cls, title); }
+intptr_t FindWindowExW(intptr_t parent, intptr_t after, const uint16_t *cls, const uint16_t *title)
+{ if (parent || after) return 0; return FindWindowW(cls, title); }
+intptr_t FindWindowExA(intptr_t parent, intptr_t after, const char *cls, const char *title)
+{ if (parent || after) return 0; return find_window(cls, title); }
+
+int IsWindow(intptr_t hwnd) { return find_local(hwnd) >= 0 || (hwnd > 0xFFF && owner_of(hwnd) != getpid() && process_alive(owner_of(hwnd)) && find_window(0, 0) != 0); }
+
+/* ---- messages ---- */
+int PostMessageW(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp)
+{
+    if (find_local(hwnd) >= 0 || hwnd == 0) return enqueue(hwnd, msg, wp, lp);
+    if (hwnd > 0xFFF && process_alive(owner_of(hwnd))) return (int)send_remote(hwnd, msg, wp, lp, 0);
+    return 0;
+}
+int PostMessage(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { return PostMessageW(hwnd, msg, wp, lp); }
+int PostMessageA(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { return PostMessageW(hwnd, msg, wp, lp); }
+int PostThreadMessageW(uint32_t tid, uint32_t msg, intptr_t wp, intptr_t lp) { (void)tid; return enqueue(0, msg, wp, lp); }
+int PostThreadMessage(uint32_t tid, uint32_t msg, intptr_t wp, intptr_t lp) { return PostThreadMessageW(tid, msg, wp, lp); }
+
+intptr_t SendMessageW(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp)
+{
+    if (find_local(hwnd) >= 0) return call_proc(hwnd, msg, wp, lp);
+    if (hwnd > 0xFFF && process_alive(owner_of(hwnd))) return send_remote(hwnd, msg, wp, lp, 1);
+    return 0;
+}
+intptr_t SendMessage(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { return SendMessageW(hwnd, msg, wp, lp); }
+intptr_t SendMessageA(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { return SendMessageW(hwnd, msg, wp, lp); }
+intptr_t SendMessageTimeoutW(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp, uint32_t flags, uint32_t timeout, intptr_t *result)
+{
+    (void)flags; (void)timeout;
+    intptr_t r = SendMessageW(hwnd, msg, wp, lp);
+    if (result) *result = r;
+    return find_local(hwnd) >= 0 || (hwnd > 0xFFF && process_alive(owner_of(hwnd)));
+}
+intptr_t SendMessageTimeout(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp, uint32_t flags, uint32_t timeout, intptr_t *result)
+{ return SendMessageTimeoutW(hwnd, msg, wp, lp, flags, timeout, result); }
+
+void PostQuitMessage(int code) { quit_code = code; quit_posted = 1; }
+
+static int take(MSG *m, intptr_t hwnd, int remove)
+{
+    for (int i = qhead; i != qtail; i = (i + 1) % MAXQ) {
+        if (hwnd && queue[i].hwnd != hwnd) continue;
+        *m = queue[i];
+        if (remove) {
+            for (int j = i; j != qhead; j = (j - 1 + MAXQ) % MAXQ) queue[j] = queue[(j - 1 + MAXQ) % MAXQ];
+            qhead = (qhead + 1) % MAXQ;
+        }
+        return 1;
+    }
+    return 0;
+}
+
+/* GetMessage: waits like an empty queue while Mono's Windows Forms keep running; 0 after PostQuitMessage. */
+int GetMessageW(MSG *m, intptr_t hwnd, uint32_t fmin, uint32_t fmax)
+{
+    (void)fmin; (void)fmax;
+    for (;;) {
+        if (take(m, hwnd, 1)) return 1;
+        if (quit_posted) { memset(m, 0, sizeof *m); m->message = 0x0012; m->wParam = quit_code; quit_posted = 0; return 0; }
+        if (pump) pump();
+        if (qhead != qtail || quit_posted) continue;
+        poll_socket(10);
+    }
+}
+int GetMessage(MSG *m, intptr_t hwnd, uint32_t fmin, uint32_t fmax) { return GetMessageW(m, hwnd, fmin, fmax); }
+int GetMessageA(MSG *m, intptr_t hwnd, uint32_t fmin, uint32_t fmax) { return GetMessageW(m, hwnd, fmin, fmax); }
+
+int PeekMessageW(MSG *m, intptr_t hwnd, uint32_t fmin, uint32_t fmax, uint32_t flags)
+{
+    (void)fmin; (void)fmax;
+    poll_socket(0);
+    if (quit_posted && qhead == qtail) { memset(m, 0, sizeof *m); m->message = 0x0012; if (flags & 1) quit_posted = 0; return 1; }
+    return take(m, hwnd, flags & 1);
+}
+int PeekMessage(MSG *m, intptr_t hwnd, uint32_t fmin, uint32_t fmax, uint32_t flags) { return PeekMessageW(m, hwnd, fmin, fmax, flags); }
+
+int TranslateMessage(const MSG *m) { (void)m; return 0; }
+intptr_t DispatchMessageW(const MSG *m) { return m->hwnd ? call_proc(m->hwnd, m->message, m->wParam, m->lParam) : 0; }
+intptr_t DispatchMessage(const MSG *m) { return DispatchMessageW(m); }
+intptr_t DefWindowProcW(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { (void)hwnd; (void)msg; (void)wp; (void)lp; return 0; }
+intptr_t DefWindowProc(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { return DefWindowProcW(hwnd, msg, wp, lp); }
+intptr_t CallWindowProcW(WNDPROC p, intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { return p ? p(hwnd, msg, wp, lp) : 0; }
+intptr_t CallWindowProc(WNDPROC p, intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { return CallWindowProcW(p, hwnd, msg, wp, lp); }
+
+uint32_t GetWindowThreadProcessId(intptr_t hwnd, uint32_t *pid)
+{
+    if (pid) *pid = (hwnd > 0xFFF) ? (uint32_t)owner_of(hwnd) : 0;
+    return hwnd > 0xFFF ? 1 : 0;
+}
+
+intptr_t GetModuleHandleW(const uint16_t *name) { (void)name; return 0x400000; }
+intptr_t GetModuleHandleA(const char *name) { (void)name; return 0x400000; }
+uint32_t GetCurrentThreadId(void) { return (uint32_t)getpid(); }
+uint32_t GetCurrentProcessId(void) { return (uint32_t)getpid(); }
+uint32_t GetTickCount(void) { return now_ms(); }
+uint64_t GetTickCount64(void) { return now_ms(); }
