@@ -359,6 +359,44 @@ internal static class NetFills
                 count -= n;
             }
         }
+
+        public Task WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) =>
+            MemoryMarshal.TryGetArray(buffer, out var seg)
+                ? stream.WriteAsync(seg.Array!, seg.Offset, seg.Count, cancellationToken)
+                : stream.WriteAsync(buffer.ToArray(), 0, buffer.Length, cancellationToken);
+    }
+
+    extension(HttpContent content)
+    {
+        public async Task<string> ReadAsStringAsync(CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            return await content.ReadAsStringAsync().ConfigureAwait(false);
+        }
+    }
+
+    extension(Process process)
+    {
+        public void Kill(bool entireProcessTree)
+        {
+            if (entireProcessTree && OnWindows)
+            {
+                using var taskkill = Process.Start(new ProcessStartInfo("taskkill", $"/T /F /PID {process.Id}") { UseShellExecute = false, CreateNoWindow = true });
+                taskkill!.WaitForExit();
+                return;
+            }
+            // Children first (read from /proc/<pid>/stat: "pid (name) state ppid …"), so none is left to be adopted.
+            if (entireProcessTree)
+                foreach (var dir in Directory.EnumerateDirectories("/proc"))
+                {
+                    if (!int.TryParse(Path.GetFileName(dir), out int pid)) continue;
+                    string stat;
+                    try { stat = File.ReadAllText(Path.Combine(dir, "stat")); } catch (IOException) { continue; }
+                    if (int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]) != process.Id) continue;
+                    try { Process.GetProcessById(pid).Kill(true); } catch (ArgumentException) { } // already gone
+                }
+            process.Kill();
+        }
     }
 
     extension(BinaryWriter writer)

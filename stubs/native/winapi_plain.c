@@ -11,6 +11,8 @@ intptr_t BitBlt(void) { return 0; }
 intptr_t BringWindowToTop(void) { return 0; }
 intptr_t CallNextHookEx(void) { return 0; }
 intptr_t ChangeWindowMessageFilterEx(void) { return 0; }
+intptr_t ChildWindowFromPoint(void) { return 0; }
+intptr_t ClientToScreen(void) { return 0; }
 intptr_t CloseHandle(void) { return 0; }
 intptr_t CombineRgn(void) { return 0; }
 intptr_t CreateCompatibleBitmap(void) { return 0; }
@@ -33,6 +35,7 @@ intptr_t DestroyIcon(void) { return 0; }
 intptr_t DestroyMenu(void) { return 0; }
 intptr_t DragAcceptFiles(void) { return 0; }
 intptr_t DwmEnableBlurBehindWindow(void) { return 0; }
+intptr_t DwmFlush(void) { return 0; }
 intptr_t DwmGetWindowAttribute(void) { return 0; }
 intptr_t DwmSetWindowAttribute(void) { return 0; }
 intptr_t EnumWindows(void) { return 0; }
@@ -40,6 +43,8 @@ intptr_t GdiFlush(void) { return 0; }
 intptr_t GetAncestor(void) { return 0; }
 intptr_t GetAsyncKeyState(void) { return 0; }
 intptr_t GetClassName(void) { return 0; }
+intptr_t GetClassNameW(void) { return 0; }
+intptr_t GetClientRect(void) { return 0; }
 intptr_t GetCursorPos(void) { return 0; }
 intptr_t GetDC(void) { return 0; }
 intptr_t GetDIBits(void) { return 0; }
@@ -111,10 +116,12 @@ intptr_t SHObjectProperties(void) { return 0; }
 intptr_t SHParseDisplayName(void) { return 0; }
 intptr_t ScreenToClient(void) { return 0; }
 intptr_t SelectObject(void) { return 0; }
+intptr_t SendInput(void) { return 0; }
 intptr_t SetCapture(void) { return 0; }
 intptr_t SetCursor(void) { return 0; }
 intptr_t SetCursorPos(void) { return 0; }
 intptr_t SetForegroundWindow(void) { return 0; }
+intptr_t SetLayeredWindowAttributes(void) { return 0; }
 intptr_t SetProcessDpiAwarenessContext(void) { return 0; }
 intptr_t SetWinEventHook(void) { return 0; }
 intptr_t SetWindowCompositionAttribute(void) { return 0; }

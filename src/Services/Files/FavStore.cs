@@ -27,6 +27,9 @@ public static class FavStore
 
     public static bool Remove(string idOrPath) => _list.Remove(idOrPath);
 
+    /// <summary>按路径移除（不区分大小写、尾部斜杠无关）。</summary>
+    public static bool RemoveByPath(string path) => _list.Remove(path);
+
     public static int RemoveTestData() => _list.RemoveTestData();
 
     public static void RecordOpen(string path) => _list.RecordOpen(path);

@@ -19,6 +19,7 @@ internal static class NestTokens {
     public const int Radius8 = 8;
     public const int Radius13 = 13;
     public const int Radius21 = 21; // 壳板
+    public const int CornerRadius = Radius21; // 猫窝窗口外壳圆角
 
     // ── 字号(Pt)──
     public const int Font11 = 11;

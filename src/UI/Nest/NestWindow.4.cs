@@ -48,7 +48,7 @@ public sealed partial class NestWindow : Form
     private static Font SegFontBold => _segFontBold ??= new Font(FinderTheme.Body.FontFamily, 10.5f, FontStyle.Bold, GraphicsUnit.Point);
     private static Font BoxBottomFont => _boxBottomFont ??= new Font(FinderTheme.Body.FontFamily, 10.5f, FontStyle.Bold, GraphicsUnit.Point);
 
-    private void SetPage(bool boxes) => SetPage(boxes ? NestPage.Boxes : NestPage.Allmin);
+    private void SetPage(bool box) => SetPage(box ? NestPage.Boxes : NestPage.Fav);
 
     private void SetPage(NestPage p)
     {
@@ -407,7 +407,7 @@ public sealed partial class NestWindow : Form
     }
 
     /// <summary>从盒卡片位置展开该盒的内容页。</summary>
-    private void OpenFolder(TileWindow tile, bool renameAfter = false)
+    private void OpenFolder(TileWindow tile, bool renameAfter = false, bool animate = true)
     {
         if (IsDisposed || !Visible || _fadingOut) return;
         CloseFlyout();
@@ -417,14 +417,14 @@ public sealed partial class NestWindow : Form
         // A prepared render for this tile and current size skips the fresh window capture.
         if (_folder.IsPreparedFor(tile, Size))
         {
-            _folder.OpenFor(tile, null, originRect, renameAfter);
+            _folder.OpenFor(tile, null, originRect, renameAfter, animate);
             return;
         }
         // The snapshot is disposed on return, so OpenFor must copy or finish with it
         // synchronously.
         using var snap = new Bitmap(Width, Height);
         DrawToBitmap(snap, new Rectangle(0, 0, Width, Height));
-        _folder.OpenFor(tile, snap, originRect, renameAfter);
+        _folder.OpenFor(tile, snap, originRect, renameAfter, animate);
     }
 
     private void CloseFolder()
@@ -475,7 +475,7 @@ public sealed partial class NestWindow : Form
     }
 
     /// <summary>打开盒子页：切到盒页并显示该盒内容，可选立即重命名。</summary>
-    private void OpenBoxPage(TileWindow tile, bool rename = false)
+    private void OpenBoxPage(TileWindow tile, bool rename = false, bool animate = true)
     {
         if (IsDisposed) return;
         CloseFlyout();

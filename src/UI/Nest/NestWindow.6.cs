@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Drawing.Drawing2D;
 using System.Threading;
 using VelteRix.Prototype.UI.Files;
+using VelteRix.Prototype.UI.Files;
 
 namespace VelteRix.Prototype.UI.Nest;
 

@@ -366,7 +366,7 @@ public sealed partial class NestWindow : Form
     }
 
     /// <summary>某行图标的屏幕矩形。</summary>
-    private Rectangle? RowIconScreenRect(NestRow row, bool folder)
+    private Rectangle? RowIconScreenRect(NestRow row, bool? folder = null, bool pin = false)
     {
         // Rows that are not in the shown list (scrolled or filtered out) have no on-screen
         // rectangle.
@@ -380,7 +380,7 @@ public sealed partial class NestWindow : Form
         var iconW = S(19);
         // A folder icon is S(19) wide by S(15) high; other icons are S(19) square. Both are
         // vertically centred in the row and S(16) in from its left edge.
-        var item = folder
+        var item = (folder ?? row.Kind == RowKind.Folder)
             ? new Rectangle(rr.X + S(16), rr.Y + (rr.Height - S(15)) / 2, iconW, S(15))
             : new Rectangle(rr.X + S(16), rr.Y + (rr.Height - iconW) / 2, iconW, iconW);
         return RectangleToScreen(item);
@@ -964,7 +964,7 @@ public sealed partial class NestWindow : Form
         }
     }
 
-    private sealed partial class EdgeDragTest
+    private sealed partial class EdgeTestRun
     {
         private const uint MouseLeftDown = 0x0002;
         private const uint MouseLeftUp = 0x0004;

@@ -308,6 +308,8 @@ namespace VelteRix.Prototype.UI.Nest
     {
         public RowKind Kind;
 
+        public FavItem? Fav;
+
         public string FullPath = "";
 
         public string Title = "";

@@ -252,7 +252,7 @@ public sealed partial class NestWindow
     }
 
     // ---------- 绘制小件 ----------
-    private Font NF(int px, bool bold) => NestTokens.NestFont(px, bold, NestTokens.FontK(this));
+    private Font NF(int px, bool bold = false) => NestTokens.NestFont(px, bold, NestTokens.FontK(this));
 
     private float LineW() => 1.5f * S(100) / 100f;
     private static void FillCircle(Graphics g, Rectangle r, Color c) { using var b = new SolidBrush(c); g.FillEllipse(b, r); }

@@ -67,7 +67,7 @@ public sealed partial class NestWindow : Form
         return new Point(x, y);
     }
 
-    private bool ShowPinnedIfConfigured(bool activate = true)
+    private bool ShowPinnedIfConfigured(bool activate = true, bool silent = false)
     {
         var cfg = NestCfg;
         if (!cfg.NestPinned) return false;
@@ -77,7 +77,7 @@ public sealed partial class NestWindow : Form
         if (sc == null) { cfg.NestPinned = false; SaveNestConfig(); return false; }
         EnterMode(NestMode.Pinned);
         UpdateLayoutAndSize(sc);
-        PresentPanel(PinnedLocation(sc), 0, S(13), "固定", activate);
+        PresentPanel(PinnedLocation(sc), 0, S(13), "固定", activate && !silent);
         return true;
     }
 

@@ -75,7 +75,7 @@ internal sealed partial class TopPill : Form {
         // The bubble rect is stored so later hit tests match the drawn bubble.
         _bubbleRect = new RectangleF(bx, by, d, d);
 
-        using (var bp = RR(bx, by, d, d, d / 2))
+        using var bp = RR(bx, by, d, d, d / 2);
         using (var bb = new SolidBrush(dark ? Color.FromArgb(C(a * 0.95), 44, 44, 48) : Color.FromArgb(C(a * 0.96), 250, 250, 252)))
             g.FillPath(bb, bp);
         using (var bd = new Pen(dark ? Color.FromArgb(C(a * 0.16), 255, 255, 255) : Color.FromArgb(C(a * 0.12), 0, 0, 0), 1))
