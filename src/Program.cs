@@ -1370,13 +1370,13 @@ public static partial class Program
             var snapTimer = new System.Windows.Forms.Timer { Interval = 2000 };
             // The baseline is set to the request file's current timestamp, so a request file left
             // over from before startup is not acted on.
-            _lastSnapshotRequest = DateTime.MinValue;
+            lastSnapshotRequest = DateTime.MinValue;
             try
             {
                 string snapReqPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZenithWorkspace", "snapshot.request");
                 if (File.Exists(snapReqPath))
                 {
-                    _lastSnapshotRequest = File.GetLastWriteTimeUtc(snapReqPath);
+                    lastSnapshotRequest = File.GetLastWriteTimeUtc(snapReqPath);
                 }
             }
             catch { }

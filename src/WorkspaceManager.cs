@@ -77,6 +77,11 @@ public class WorkspaceManager : IDisposable
     /// </summary>
     public bool IsAllLocked => _tiles.Count > 0 && _tiles.All(t => t.Config.IsLocked);
 
+    /// <summary>「旧物」盒子的角色名。</summary>
+    public const string AtticRole = "attic";
+
+    public void ToggleAllLock() => ToggleLockAll();
+
     public void ToggleLockAll()
     {
         bool newState = !IsAllLocked;
@@ -2334,6 +2339,8 @@ public class WorkspaceManager : IDisposable
         }
         catch (Exception) { }
     }
+
+    public void SaveConfig() => SaveState();
 
     public void SaveState()
     {

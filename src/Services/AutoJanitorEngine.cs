@@ -152,6 +152,9 @@ namespace VelteRix.Prototype.Services
 
         // ─── 规则执行 ───────────────────────────────────────────
 
+        // 按指定整理方式执行一次（菜单「按类型整理▸」用）
+        public static JanitorExecutionResult Execute(WorkspaceManager manager, JanitorOrganizeMode mode) => Execute(manager, modeOverride: mode);
+
         public static JanitorExecutionResult Execute(WorkspaceManager manager = null, JanitorConfig customConfig = null,
             string customScanPath = null, bool isPreview = false, JanitorOrganizeMode? modeOverride = null)
         {

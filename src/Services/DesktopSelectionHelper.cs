@@ -63,7 +63,8 @@ namespace VelteRix.Prototype.Services {
 			IShellWindows? shellWindows = null;
 			object? folder = null;
 			try {
-				var t = Type.GetTypeFromCLSID(CLSID_ShellWindows);
+				// Mono has no COM server (CreateInstance would end the process): treated as missing.
+				var t = Type.GetType("Mono.Runtime") == null ? Type.GetTypeFromCLSID(CLSID_ShellWindows) : null;
 				if (t == null)
 					return paths;
 				shellWindows = Activator.CreateInstance(t) as IShellWindows;

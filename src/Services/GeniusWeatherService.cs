@@ -46,7 +46,7 @@ public static class GeniusWeatherService
     /// WeatherCity 留空时自动定位；城市有缓存坐标就一次请求拿回全量。
     /// </summary>
     public static void RefreshInBackground(GeniusWidgetSettings settings,
-        Action? onSettingsChanged = null)
+        Action? markDirty = null)
     {
         // 节流：已经有一次在跑就丢弃本次请求
         if (Interlocked.Exchange(ref _busy, 1) == 1) return;
@@ -57,7 +57,7 @@ public static class GeniusWeatherService
         {
             try
             {
-                await RefreshAsync(settings, onSettingsChanged).ConfigureAwait(false);
+                await RefreshAsync(settings, markDirty).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

@@ -4,7 +4,7 @@ namespace VelteRix.Prototype.Services;
 
 public static class NovaDiskFileMover
 {
-    public static async Task<(bool Success, string Message, string Destination)> MoveAsync(string source, string targetDirectory)
+    public static async Task<(bool OK, string Message, string Destination)> MoveAsync(string source, string targetDirectory)
     {
         string staging = "";
         try

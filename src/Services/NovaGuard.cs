@@ -212,13 +212,13 @@ internal static class NovaGuard
             var full = Path.GetFullPath(p);
             // Drive roots such as "C:\" are 3 characters and keep their slash; longer paths lose
             // trailing slashes, so "D:\a\" becomes "D:\a".
-            return full.Length > 3 ? full.TrimEnd('\\') : full;
+            return full.Length > 3 ? full.TrimEnd(Path.DirectorySeparatorChar) : full;
         }
         catch
         {
             // If GetFullPath throws, the trimmed input is used as it is, so the comparison still
             // works on the raw text.
-            return p.Length > 3 ? p.TrimEnd('\\') : p;
+            return p.Length > 3 ? p.TrimEnd(Path.DirectorySeparatorChar) : p;
         }
     }
 
@@ -246,9 +246,9 @@ internal static class NovaGuard
         var r = Norm(root);
         // A separator is added so that C:\Users2 does not count as inside C:\Users. Drive roots
         // already end with "\".
-        if (!r.EndsWith("\\"))
+        if (!r.EndsWith(Path.DirectorySeparatorChar.ToString()))
         {
-            r += "\\";
+            r += Path.DirectorySeparatorChar;
         }
 
         // Requiring a longer string excludes the root itself, so IsInside(x, x) is false.
@@ -447,7 +447,7 @@ internal static class NovaGuard
         }
 
         // Windows 目录——真正的 Temp / 下载缓存除外
-        var low = p.ToLowerInvariant();
+        var low = p.ToLowerInvariant().Replace(Path.DirectorySeparatorChar, '\\');
         var win = F(Environment.SpecialFolder.Windows);
         if (IsSameOrInside(p, win))
         {

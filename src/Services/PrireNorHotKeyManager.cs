@@ -1858,7 +1858,7 @@ namespace VelteRix.Prototype.Services
             return false;
         }
 
-        public static void SetSlotTarget(int position, string path, string name, QuickKeyTargetType type, string args = "", string keyLabel = "", uint modifiers = Native.Win32.MOD_ALT, uint virtualKey = 0)
+        public static void SetSlotTarget(int position, string path, string name, QuickKeyTargetType type = QuickKeyTargetType.Application, string args = "", string keyLabel = "", uint modifiers = Native.Win32.MOD_ALT, uint virtualKey = 0)
         {
             if (type == QuickKeyTargetType.Application || type == QuickKeyTargetType.BrowserWebsite)
             {
@@ -2009,6 +2009,34 @@ namespace VelteRix.Prototype.Services
 
             SaveConfig();
             RegisterAllHotKeys();
+        }
+
+        // ═══════════════════════════════════════════════════════════
+        //  快捷卡片槽位（设置中心 1~9 卡片 / 拖放）— 槽位号 = -Position
+        // ═══════════════════════════════════════════════════════════
+
+        /// <summary>按卡片槽位号（-Position）绑定目标；目标串可带 folder:// 前缀，网址按网址、已有文件夹按文件夹，其余按应用。</summary>
+        public static void SetQuickSlot(int quickSlot, string target, string? name = null)
+        {
+            var (path, type) = ParseQuickTarget(target);
+            SetSlotTarget(-quickSlot, path, name ?? "", type);
+        }
+
+        /// <summary>两张卡片互换（槽位号同上）。</summary>
+        public static void SwapQuickSlots(int quickSlotA, int quickSlotB) => SwapSlots(-quickSlotA, -quickSlotB);
+
+        /// <summary>解除卡片绑定（槽位号同上）：固定位清空保留 Alt+N，游离位删除。</summary>
+        public static void RemoveQuickSlot(int quickSlot) => ClearSlot(-quickSlot);
+
+        /// <summary>卡片拖放 / 选择得到的目标串 → (路径, 类型)。</summary>
+        internal static (string Path, QuickKeyTargetType Type) ParseQuickTarget(string target)
+        {
+            target = (target ?? "").Trim();
+            if (target.StartsWith("folder://", StringComparison.OrdinalIgnoreCase))
+                return (target.Substring("folder://".Length), QuickKeyTargetType.Folder);
+            if (target.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || target.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                return (target, QuickKeyTargetType.Url);
+            return (target, Directory.Exists(target) ? QuickKeyTargetType.Folder : QuickKeyTargetType.Application);
         }
 
         /// <summary>直接更新快捷槽位的快捷键，供列表输入框级的捕获按键使用</summary>

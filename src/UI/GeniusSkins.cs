@@ -266,6 +266,24 @@ internal static class GeniusSkins
         };
     }
 
+    /// <summary>换皮肤并写进配置（强调色沿用配置里的）。</summary>
+    public static void ApplyAndSave(string skinKey)
+    {
+        var cfg = VelteRix.Prototype.Storage.ConfigurationService.CurrentConfig;
+        cfg.GlassSkin = skinKey;
+        Set(skinKey, cfg.AccentHex);
+        VelteRix.Prototype.Storage.ConfigurationService.Save(cfg);
+    }
+
+    /// <summary>换强调色并写进配置（皮肤不变）。</summary>
+    public static void SetAccentAndSave(string accentHex)
+    {
+        var cfg = VelteRix.Prototype.Storage.ConfigurationService.CurrentConfig;
+        cfg.AccentHex = accentHex ?? "";
+        Set(Current.Key, cfg.AccentHex);
+        VelteRix.Prototype.Storage.ConfigurationService.Save(cfg);
+    }
+
     public static void Set(string? skinKey, string? accentHex)
     {
         var next = Find(skinKey);

@@ -389,7 +389,7 @@ public partial class NovaDiskWindow : Form
         }
     }
 
-    private static (long Size, bool IsLink) FastScanDir(string path, int maxItems)
+    private static (long size, bool isLinked) FastScanDir(string path, int maxItems)
     {
         var size = NovaSizer.Measure(path);
         return (size.Bytes, size.IsLink);
@@ -404,7 +404,7 @@ public partial class NovaDiskWindow : Form
     /// 铁闸：把 NovaGuard 的否决结果贴到条目上——风险提到 CRITICAL，
     /// 建议动作清零（界面据此显示「只能查看」）。
     /// </summary>
-    private static void ApplyGuard(NovaDiskItem it)
+    internal static void ApplyGuard(NovaDiskItem it)
     {
         // Items that were already relocated, or have no path, are left as they are.
         if (it.IsRelocated || string.IsNullOrEmpty(it.Path))
@@ -440,7 +440,7 @@ public partial class NovaDiskWindow : Form
         it.Consequence = reason + "。";
     }
 
-    private static string FindCoreScript(string relativePath)
+    internal static string FindCoreScript(string relativePath)
     {
         var baseDir = AppDomain.CurrentDomain.BaseDirectory;
         var directPath = Path.Combine(baseDir, relativePath);

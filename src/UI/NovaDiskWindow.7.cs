@@ -539,7 +539,7 @@ namespace VelteRix.Prototype.UI
             AppendLog("[文件移动] " + file.Path + " → " + target);
             try
             {
-                var result = await NovaDiskFileMover.MoveAsync(file.Path, picker.SelectedPath);
+                (bool ok, string summary, string target) result = await NovaDiskFileMover.MoveAsync(file.Path, picker.SelectedPath);
                 AppendLog(result.ok ? "✅ " + result.summary + " " + result.target : "❌ " + result.summary);
                 if (result.ok)
                 {

@@ -37,7 +37,7 @@ public partial class NovaDiskWindow : Form
     private string _currentMode = "CAPSULE"; // "CAPSULE", "NOVADISK", "WECHATCAT"
     private string _centerViewType = "TREE"; // "TREE" or "TREEMAP"
 
-    private readonly List<NovaDiskItem> _items = new();
+    private List<NovaDiskItem> _items = new();
     private string _currentFilter = "all";
     private NovaDiskItem? _selectedItem = null;
 

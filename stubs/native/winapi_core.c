@@ -376,3 +376,6 @@ uint32_t GetCurrentThreadId(void) { return (uint32_t)getpid(); }
 uint32_t GetCurrentProcessId(void) { return (uint32_t)getpid(); }
 uint32_t GetTickCount(void) { return now_ms(); }
 uint64_t GetTickCount64(void) { return now_ms(); }
+
+/* DwmFlush waits for the next composition frame: here, one 60 Hz frame. */
+int32_t DwmFlush(void) { usleep(16667); return 0; }

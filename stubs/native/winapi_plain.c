@@ -6,6 +6,7 @@
 intptr_t AccessibleObjectFromEvent(void) { return 0; }
 intptr_t AddFontResourceExW(void) { return 0; }
 intptr_t AllowSetForegroundWindow(void) { return 0; }
+intptr_t AttachConsole(void) { return 0; }
 intptr_t AttachThreadInput(void) { return 0; }
 intptr_t BitBlt(void) { return 0; }
 intptr_t BringWindowToTop(void) { return 0; }
@@ -18,6 +19,7 @@ intptr_t CombineRgn(void) { return 0; }
 intptr_t CreateCompatibleBitmap(void) { return 0; }
 intptr_t CreateCompatibleDC(void) { return 0; }
 intptr_t CreateDIBSection(void) { return 0; }
+intptr_t CreateFile(void) { return 0; }
 intptr_t CreateFileW(void) { return 0; }
 intptr_t CreatePopupMenu(void) { return 0; }
 intptr_t CreateRectRgn(void) { return 0; }
@@ -33,9 +35,9 @@ intptr_t DeleteDC(void) { return 0; }
 intptr_t DeleteObject(void) { return 0; }
 intptr_t DestroyIcon(void) { return 0; }
 intptr_t DestroyMenu(void) { return 0; }
+intptr_t DeviceIoControl(void) { return 0; }
 intptr_t DragAcceptFiles(void) { return 0; }
 intptr_t DwmEnableBlurBehindWindow(void) { return 0; }
-intptr_t DwmFlush(void) { return 0; }
 intptr_t DwmGetWindowAttribute(void) { return 0; }
 intptr_t DwmSetWindowAttribute(void) { return 0; }
 intptr_t EnumWindows(void) { return 0; }
@@ -74,6 +76,7 @@ intptr_t GetWindowLongW(void) { return 0; }
 intptr_t GetWindowRect(void) { return 0; }
 intptr_t GetWindowText(void) { return 0; }
 intptr_t GetWindowTextLength(void) { return 0; }
+intptr_t GetWindowTextW(void) { return 0; }
 intptr_t GlobalMemoryStatusEx(void) { return 0; }
 intptr_t ImageList_Draw(void) { return 0; }
 intptr_t ImageList_DrawEx(void) { return 0; }
@@ -114,6 +117,8 @@ intptr_t SHGetImageList(void) { return 0; }
 intptr_t SHGetKnownFolderPath(void) { return 0; }
 intptr_t SHObjectProperties(void) { return 0; }
 intptr_t SHParseDisplayName(void) { return 0; }
+intptr_t SHQueryRecycleBin(void) { return 0; }
+intptr_t SHQueryUserNotificationState(void) { return 0; }
 intptr_t ScreenToClient(void) { return 0; }
 intptr_t SelectObject(void) { return 0; }
 intptr_t SendInput(void) { return 0; }
@@ -130,6 +135,7 @@ intptr_t SetWindowLongPtrW(void) { return 0; }
 intptr_t SetWindowLongW(void) { return 0; }
 intptr_t SetWindowPos(void) { return 0; }
 intptr_t SetWindowRgn(void) { return 0; }
+intptr_t SetWindowTheme(void) { return 0; }
 intptr_t SetWindowsHookEx(void) { return 0; }
 intptr_t Shell_NotifyIcon(void) { return 0; }
 intptr_t ShowWindow(void) { return 0; }

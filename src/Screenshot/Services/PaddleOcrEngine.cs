@@ -33,9 +33,11 @@ public static class PaddleOcrEngine
     /// <summary>识别结果中显示的引擎名。</summary>
     public const string EngineDisplayName = "飞桨 PP-OCRv6（本机）";
 
-    private const string DetFile = "PP-OCRv6_det_small.onnx";
-    private const string RecFile = "PP-OCRv6_rec_small.onnx";
-    private const string KeysFile = "ppocrv6_small_dict.txt";
+    // Assets/Ocr 里没有 v6 模型时，改用 RapidOcrNet 包随附、构建时复制到输出 models/v5 的 PP-OCRv5 模型。
+    private static readonly bool UseV5 = !File.Exists(Path.Combine(AppContext.BaseDirectory, "Assets", "Ocr", "PP-OCRv6_det_small.onnx"));
+    private static readonly string DetFile = UseV5 ? "ch_PP-OCRv5_mobile_det.onnx" : "PP-OCRv6_det_small.onnx";
+    private static readonly string RecFile = UseV5 ? "latin_PP-OCRv5_rec_mobile_infer.onnx" : "PP-OCRv6_rec_small.onnx";
+    private static readonly string KeysFile = UseV5 ? "ppocrv5_latin_dict.txt" : "ppocrv6_small_dict.txt";
     private const string ClsFile = "ch_PP-LCNet_x0_25_textline_ori_cls_mobile.onnx";
 
     /// <summary>
@@ -53,7 +55,7 @@ public static class PaddleOcrEngine
     private static Timer? _idleTimer;
     private static string? _loadError;
 
-    private static string ModelDir => Path.Combine(AppContext.BaseDirectory, "Assets", "Ocr");
+    private static string ModelDir => UseV5 ? Path.Combine(AppContext.BaseDirectory, "models", "v5") : Path.Combine(AppContext.BaseDirectory, "Assets", "Ocr");
 
     /// <summary>模型文件是否齐全;不齐时给出缺失清单。</summary>
     public static bool ModelsPresent(out string missing)

@@ -278,6 +278,8 @@ internal static partial class AgentUia
         // This is the CUIAutomation class id. The instance is cast to the vtable layout declared
         // above.
         var t = Type.GetTypeFromCLSID(new Guid("ff48dba4-60ef-4201-aa87-54103eef594e"))!;
+        // Mono 没有 COM 服务器，CreateInstance 会直接终止进程：按“类未注册”抛出。
+        if (Type.GetType("Mono.Runtime") != null) throw new COMException("Class not registered", unchecked((int)0x80040154));
         return (IUIAutomation)Activator.CreateInstance(t)!;
     }
 

@@ -188,7 +188,7 @@ internal static class AgentWatch
         return new HookStatus(ok > 0, port, _lastHook ?? AgentSettings.LastHook, AgentHookServer.Port, AgentHookServer.Error, ClaudeCodeHooks.HasGitBash());
     }
 
-    public static (bool ok, string msg) InstallClaudeCode()
+    public static (bool ok, string Message) InstallClaudeCode()
     {
         if (_dbgHook is not null) return (true, "（调试：假状态，没有改任何文件）");
         // Port 0 means the listener failed to bind; installing hooks then would point them at
@@ -197,7 +197,7 @@ internal static class AgentWatch
         return ClaudeCodeHooks.Install(AgentHookServer.Port);
     }
 
-    public static (bool ok, string msg) UninstallClaudeCode()
+    public static (bool ok, string Message) UninstallClaudeCode()
     {
         if (_dbgHook is not null) return (true, "（调试：假状态，没有改任何文件）");
         return ClaudeCodeHooks.Uninstall();

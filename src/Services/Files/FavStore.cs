@@ -22,8 +22,8 @@ public static class FavStore
 
     public static bool IsFavorite(string path) => _list.IsFavorite(path);
 
-    public static FavItem Add(string path, string? label = null, string? color = null, string group = "常用")
-        => _list.Add(path, label, color, group);
+    public static FavItem Add(string path, string? name = null, string? color = null, string group = "常用")
+        => _list.Add(path, name, color, group);
 
     public static bool Remove(string idOrPath) => _list.Remove(idOrPath);
 

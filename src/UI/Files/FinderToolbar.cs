@@ -1081,8 +1081,8 @@ internal sealed class FinderToolbar : Control
         {
             // The tip window is transparent to hit testing and never activates, so hovering or
             // clicking through it leaves focus and input on the toolbar.
-            if (m.Msg == WM_NCHITTEST) { m.Result = HTTRANSPARENT; return; }
-            if (m.Msg == WM_MOUSEACTIVATE) { m.Result = MA_NOACTIVATE; return; }
+            if (m.Msg == WM_NCHITTEST) { m.Result = (IntPtr)HTTRANSPARENT; return; }
+            if (m.Msg == WM_MOUSEACTIVATE) { m.Result = (IntPtr)MA_NOACTIVATE; return; }
             base.WndProc(ref m);
         }
 

@@ -1572,7 +1572,7 @@ namespace VelteRix.Prototype.UI.Files
         private string SelText(int max = 20) =>
             string.Join("、", _sel.OrderBy(x => x).Take(max).Select(i => i + ":" + (i < _list.AllItems.Count ? _list.AllItems[i].Name : "?"))) + (_sel.Count > max ? $"…共{_sel.Count}" : "");
 
-        internal string DebugClick(Point p, string kind, string mods)
+        internal string DebugClick(Point p, string kind, string mods = "")
         {
             EnsureLayout();
             // Debug hooks replay real handlers with simulated modifier keys through Mods. The

@@ -105,11 +105,6 @@ internal sealed class NestChrome : IDisposable
     private void Push()
     {
         if (_work == null || _host.IsDisposed || !_host.Visible || _rim.IsDisposed) return;
-        if (!_rim.Visible)
-        {
-            _rim.Bounds = _host.Bounds;
-            _rim.Show(_host);
-        }
         if (_memDc == 0) _memDc = CreateCompatibleDC(0);
         nint screen = GetDC(0);
         nint hbmp = 0, old = 0;
@@ -121,7 +116,10 @@ internal sealed class NestChrome : IDisposable
             var size = new SIZE { cx = _work.Width, cy = _work.Height };
             var src = new POINT { x = 0, y = 0 };
             var bf = new BLENDFUNCTION { BlendOp = 0, BlendFlags = 0, SourceConstantAlpha = (byte)Math.Round(_alpha * 255), AlphaFormat = 1 };
-            UpdateLayeredWindow(_rim.Handle, screen, ref dst, ref size, _memDc, ref src, 0, ref bf, 2);
+            // The content goes up first and the shell is shown only once the layered update took,
+            // so the window never appears with nothing in it.
+            if (UpdateLayeredWindow(_rim.Handle, screen, ref dst, ref size, _memDc, ref src, 0, ref bf, 2) && !_rim.Visible)
+                _rim.Show(_host);
         }
         catch { /* 外壳只是装饰：这一帧推不上去，下一帧再推 */ }
         finally

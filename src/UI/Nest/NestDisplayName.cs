@@ -15,7 +15,8 @@ internal static class NestDisplayName
         string p = (path ?? "").TrimEnd('\\', '/');
         // Both separators count, so Windows paths split the same way on any host.
         string name = p.Substring(p.LastIndexOfAny(new[] { '\\', '/' }) + 1);
-        if (name.Length == 0) name = path ?? "";
+        // A drive root ("C:\") keeps its whole path as the name.
+        if (name.Length == 0 || name.EndsWith(":", StringComparison.Ordinal)) name = path ?? "";
         if (!string.IsNullOrWhiteSpace(label) && !string.Equals(label!.Trim(), name, StringComparison.OrdinalIgnoreCase))
             return label.Trim();
         name = Strip(name, LinkExt);

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Drawing.Drawing2D;
 using System.Threading;
 using VelteRix.Prototype.UI.Files;
-using VelteRix.Prototype.UI.Files;
 
 namespace VelteRix.Prototype.UI.Nest;
 

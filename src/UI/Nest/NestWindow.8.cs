@@ -219,8 +219,7 @@ namespace VelteRix.Prototype.UI.Nest
             Fav,
             Boxes,
             Todo,
-            Recent,
-            Allmin
+            Recent
         }
 
         private struct DbgRect

@@ -61,6 +61,27 @@ public sealed partial class NestWindow : Form
         Dispose();
     }
 
+    /// <summary>皮肤配色自测：刷新一帧后在面板几处（左内缘 / 正中 / 顶栏 / 列表区）读屏幕取色，连同深浅判断写进固定日志。</summary>
+    private static void DebugProbe(NestWindow inst, string tag)
+    {
+        if (inst.IsDisposed || !inst.IsHandleCreated || !inst.Visible) { PinLog($"[{tag}] 取色：猫窝没开"); return; }
+        inst.Refresh();
+        try
+        {
+            var b = inst.Bounds;
+            using var bmp = new Bitmap(b.Width, b.Height);
+            using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(b.Location, Point.Empty, b.Size);
+            string At(string name, int x, int y)
+            {
+                var c = bmp.GetPixel(Math.Max(0, Math.Min(b.Width - 1, x)), Math.Max(0, Math.Min(b.Height - 1, y)));
+                return $"{name}=RGB({c.R},{c.G},{c.B})";
+            }
+            PinLog($"[{tag}] 取色 {At("左内缘", 5, b.Height / 2)} {At("正中", b.Width / 2, b.Height / 2)} {At("顶栏", b.Width / 2, inst.S(13))} "
+                + $"{At("列表", b.Width / 2, inst._listY + inst.S(8))} 猫窝深色={NestTokens.Dark} 皮肤={GeniusSkins.Current.Key} 强调色={GeniusSkins.AccentHex}");
+        }
+        catch (Exception ex) { PinLog($"[{tag}] 取色失败：" + ex.Message); }
+    }
+
     /// <summary>2.42b 边缘自测：固定状态下按住标题栏依次拖到顶边、左边、右边，各截一张，最后恢复原位。</summary>
     public static void DebugEdgeTest(Action<string, Bitmap> shot)
     {
@@ -102,7 +123,7 @@ public sealed partial class NestWindow : Form
             startAppearance = cfg.NestAppearance ?? "home",
             startKey = GeniusSkins.Current.Key,
             snapPinned = cfg.NestPinned,
-            snapScreen = cfg.NestPinScreen ?? "",
+            snapScreen = cfg.NestPinScreen!,
             snapPinX = cfg.NestPinXDip,
             snapPinY = cfg.NestPinYDip,
             snapPinW = cfg.NestPinWidthDip,

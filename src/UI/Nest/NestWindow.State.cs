@@ -255,7 +255,7 @@ public sealed partial class NestWindow : Form
     /// <summary>dip → 像素（调试/宣传缩放优先于窗口 DPI）。</summary>
     internal int S(double v) => (int)Math.Round(v * (DebugUiScale() ?? DeviceDpi / 96.0));
 
-    /// <summary>强制缩放：宣传截图时的倍率，或 %LocalAppData%\ZenithWorkspace\nest_ui_scale.txt（0.5~4，进程内只读一次）。</summary>
+    /// <summary>强制缩放：宣传截图时的倍率，或与盒子共用的 %LocalAppData%\ZenithWorkspace\ui_scale.txt（0.5~4，进程内只读一次）。</summary>
     internal static double? DebugUiScale()
     {
         if (_promoScale.HasValue) return _promoScale;
@@ -263,7 +263,7 @@ public sealed partial class NestWindow : Form
         _forcedScaleLoaded = true;
         try
         {
-            string f = Path.Combine(FeelDir, "nest_ui_scale.txt");
+            string f = Path.Combine(FeelDir, "ui_scale.txt");
             if (File.Exists(f)
                 && double.TryParse(File.ReadAllText(f).Trim(), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out double v)

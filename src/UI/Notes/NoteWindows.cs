@@ -105,8 +105,9 @@ internal static class NoteWindows
     public static string DebugStats() =>
         "待办详情：预热窗=" + (_warm != null && _warm.IsAlive ? "有" : "无") + "，查看窗共 " + NoteViewerWindow.Registry.Count + " 个";
 
-    public static void OpenView(TileCustomItem item, TileWindow? tile, Rectangle? row, bool quiet = false, Rectangle? panel = null, Rectangle? morphFrom = null)
+    public static void OpenView(TileCustomItem item, TileWindow? tile, Rectangle? row, bool quiet = false, Rectangle? panel = null, Rectangle? morphFrom = null, bool persistRect = false, Rectangle? panelOverride = null)
     {
+        panel = panelOverride ?? panel;
         var now = Environment.TickCount64;
         var existing = ViewerNow;
         bool viewerAlive = existing != null && existing.IsAlive;
@@ -148,7 +149,7 @@ internal static class NoteWindows
         }
         // 否则关掉所有未固定的详情窗并新建
         KillAllViewers();
-        v = new NoteViewerWindow(item, tile ?? NoteStore.TileOf(item), row, quiet, panel, morphFrom);
+        v = new NoteViewerWindow(item, tile ?? NoteStore.TileOf(item), row, quiet, panel, morphFrom, persistRect);
         ViewerNow = v;
         if (DebugOffscreen) v.Location = new Point(-6000, -6000);
         v.Show();
@@ -162,7 +163,9 @@ internal static class NoteWindows
             if (!v.Pinned) v.ForceClose();
     }
     internal static void KillViewer(NoteViewerWindow v) => v.ForceClose();
-    public static void OpenEditor(TileCustomItem item, TileWindow? tile, bool isNew, Rectangle? source, bool quiet = false, Rectangle? anchor = null, bool returnToView = true, bool morph = false, Action? onClosed = null, Rectangle? viewRow = null, Rectangle? viewPanel = null)
+    public static void OpenEditor(TileCustomItem item, TileWindow? tile, bool isNew, Rectangle? source, bool persistRect, Rectangle? anchor, bool returnToView)
+        => OpenEditor(item, tile, isNew, source, false, anchor, returnToView, persistRect: persistRect);
+    public static void OpenEditor(TileCustomItem item, TileWindow? tile, bool isNew = false, Rectangle? source = null, bool quiet = false, Rectangle? anchor = null, bool returnToView = true, bool morph = false, Action? onClosed = null, Rectangle? viewRow = null, Rectangle? viewPanel = null, bool persistRect = false)
     {
         // morph：详情窗先留着，编辑器就绪后再淡出关闭
         NoteViewerWindow? fadeLater = null;
@@ -172,11 +175,11 @@ internal static class NoteWindows
         else CloseView();
         CloseEditor();
         EditorNow = new NoteEditorWindow(item, tile ?? NoteStore.TileOf(item), isNew, source, quiet, anchor, returnToView,
-            morph ? anchor : null, onClosed, viewRow, viewPanel) { ReadyToShow = fadeLater == null ? null
+            morph ? anchor : null, onClosed, viewRow, viewPanel, persistRect) { ReadyToShow = fadeLater == null ? null
             : (Action)(() => { if (!fadeLater.IsDisposed) fadeLater.FadeOutAndClose(); }) };
         EditorNow.Show();
     }
-    public static void OpenNew(Rectangle? source) => OpenEditor(new TileCustomItem { Id = Guid.NewGuid().ToString("N"), Title = "", CreatedAt = DateTime.UtcNow, Tag = "今日要事", PriorityColor = "#00DCA0" }, NoteStore.HomeTile(), true, source);
+    public static void OpenNew(Rectangle? source = null) => OpenEditor(new TileCustomItem { Id = Guid.NewGuid().ToString("N"), Title = "", CreatedAt = DateTime.UtcNow, Tag = "今日要事", PriorityColor = "#00DCA0" }, NoteStore.HomeTile(), true, source);
 
     public static void CloseView() => KillAllViewers();
     public static void CloseEditor()

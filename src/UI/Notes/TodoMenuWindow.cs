@@ -126,7 +126,7 @@ internal sealed class TodoMenuWindow : Form
                 continue;
             }
             bool hot = i == _hover && it.Enabled && !it.HasSegments;
-            if (hot || ReferenceEquals(_child?._items, null) == false && i == _hover)
+            if (hot || (_child != null && i == _hover))
                 using (var b = new SolidBrush(_ink.FillHov))
                 using (var hp = TodoCenterWindow.RR(r, S(8))) g.FillPath(b, hp);
             var fg = !it.Enabled ? _ink.Ter : it.Danger ? _ink.Overdue : _ink.Text;
@@ -223,10 +223,10 @@ internal sealed class TodoMenuWindow : Form
             if (sr.Contains(e.Location)) { Fire(seg.OnClick); return; }
         int i = RowAt(e.Location);
         if (i < 0) return;
-        Activate(i);
+        Choose(i);
     }
 
-    private void Activate(int i)
+    private void Choose(int i)
     {
         var it = _items[i];
         if (!it.Enabled || it.HasSegments) return;
@@ -288,7 +288,7 @@ internal sealed class TodoMenuWindow : Form
             }
             case Keys.Right:
             case Keys.Enter:
-                if (_hover >= 0) Activate(_hover);
+                if (_hover >= 0) Choose(_hover);
                 break;
             default: return;
         }
