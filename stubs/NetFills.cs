@@ -426,6 +426,7 @@ internal static class NetFills
         public bool EndsWith(char value) => s.Length > 0 && s[s.Length - 1] == value;
         public string[] Split(char separator, StringSplitOptions options = StringSplitOptions.None) => s.SplitCore(new[] { separator.ToString() }, options);
         public string[] Split(string separator, StringSplitOptions options = StringSplitOptions.None) => s.SplitCore(new[] { separator }, options);
+        public string[] Split(char separator, int count, StringSplitOptions options = StringSplitOptions.None) => s.Split(new[] { separator }, count, options);
 
         private string[] SplitCore(string[] separators, StringSplitOptions options)
         {

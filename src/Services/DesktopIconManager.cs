@@ -78,7 +78,7 @@ public static class DesktopIconManager
         return true;
     }
 
-    /// <summary>摘掉桌面项的隐藏属性；确有改动时返回 true。</summary>
+    /// <summary>摘掉桌面项的隐藏属性；项还在桌面上、现在看得见时返回 true。</summary>
     public static bool UnhideDesktopItem(string path)
     {
         try
@@ -86,9 +86,11 @@ public static class DesktopIconManager
             string full = Path.GetFullPath(path);
             if (!File.Exists(full) && !Directory.Exists(full)) return false;
             FileAttributes attr = File.GetAttributes(full);
-            if ((attr & FileAttributes.Hidden) == 0) return false;
-            File.SetAttributes(full, attr & ~FileAttributes.Hidden);
-            ItemChanged(full);
+            if ((attr & FileAttributes.Hidden) != 0)
+            {
+                File.SetAttributes(full, attr & ~FileAttributes.Hidden);
+                ItemChanged(full);
+            }
             return true;
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException)

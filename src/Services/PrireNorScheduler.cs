@@ -57,7 +57,7 @@ namespace VelteRix.Prototype.Services
                         // 检查倒数日或纪念日
                         if (item.ItemType == TodoItemType.Countdown || item.ItemType == TodoItemType.Anniversary)
                         {
-                            var countdownInfo = item.GetCountdownInfo(now.Date);
+                            (int daysLeft, string text, bool isToday, bool isOverdue) countdownInfo = item.GetCountdownInfo(now.Date);
                             int daysLeft = countdownInfo.daysLeft;
                             bool isOverdueEvent = countdownInfo.isOverdue;
 

@@ -51,7 +51,8 @@ namespace VelteRix.Prototype.Storage
         public string? RepeatRule { get; set; }            // 预留：none/yearly
 
         public bool IsEvent() => ItemType == TodoItemType.Holiday
-                              || ItemType == TodoItemType.Anniversary;
+                              || ItemType == TodoItemType.Anniversary
+                              || ItemType == TodoItemType.Countdown;
         public bool IsExpanded { get; set; }
         /// <summary>
         /// Anniversaries, and items marked as repeating yearly, count down to the next occurrence,

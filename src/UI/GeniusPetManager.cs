@@ -366,6 +366,9 @@ namespace VelteRix.Prototype.UI
             else ShowPet();
         }
 
+        /// <summary>设置页「桌面宠物」开关：同托盘的叫出 / 收起。</summary>
+        public static void TogglePet() => TogglePetVisible();
+
         /// <summary>托盘「收起」：关掉桌宠，不销毁主页。
         /// 必须持久化，否则下次启动 Apply 读回的仍是 pet，「收起」等于没点。
         /// </summary>
@@ -407,6 +410,19 @@ namespace VelteRix.Prototype.UI
                 // or a negative number, falls back to 25 minutes.
                 return m is 15 or 25 or 45 or 60 ? m : 25;
             }
+            set
+            {
+                Settings.FocusMinutes = value;
+                Save();
+            }
+        }
+
+        /// <summary>换专注时钟的数字样式并保存，开着的时钟立即换上。</summary>
+        public static void SetClockStyle(string style)
+        {
+            Settings.FocusClockStyle = style;
+            Save();
+            FocusClockWindow.ApplySettings();
         }
 
         /// <summary>开始/结束专注——开始时按设置弹全屏时钟。</summary>

@@ -119,6 +119,7 @@ internal static class GeniusSkins
 
     /// <summary>强调色深一档（按/悬停用）。</summary>
     public static Color AccentStrongColor => GeniusDraw.Mix(AccentColor, Color.Black, 0.22f);
+    public static Color AccentStrong => AccentStrongColor;
 
     /// <summary>
     /// The match ignores case. A null, empty or unknown key matches nothing and yields All[0], so

@@ -401,7 +401,7 @@ internal sealed class GeniusWidgetManager : IDisposable
         NoteStore.Log("todo2 row open view " + id + " detail=" + NoteStore.HasDetail(item));
     }
 
-    internal static List<GeniusMenuItem> PostponeItems(TileCustomItem item, Action? after)
+    internal static List<GeniusMenuItem> PostponeItems(TileCustomItem item, Action? after = null)
     {
         return new()
         {
@@ -638,6 +638,22 @@ internal sealed class GeniusWidgetManager : IDisposable
         manager?.Dispose();
     }
 
+    // ---------- 各种类的说明（设置页分组用）----------
+
+    public static List<(GeniusWidgetKind Kind, string Name, string Desc, string Group)> Knowledge()
+        => Enum.GetValues(typeof(GeniusWidgetKind)).Cast<GeniusWidgetKind>()
+            .Select(k => { var (n, d, g) = KindKnowledge(k); return (k, n, d, g); }).ToList();
+
+    public static (string Name, string Desc, string Group) KindKnowledge(GeniusWidgetKind kind) => kind switch
+    {
+        GeniusWidgetKind.ClockWeather => ("天气时钟", "时间、农历、今明两天天气和空气质量", "流体"),
+        GeniusWidgetKind.Todo => ("今日待办", "和主页同一份待办，点圆圈就勾掉", "时间"),
+        GeniusWidgetKind.SystemInfo => ("电脑状态", "CPU、内存、网速、磁盘、电池", "数据"),
+        GeniusWidgetKind.Pomodoro => ("番茄钟", "专注倒计时，和桌宠的专注是同一个", "时间"),
+        GeniusWidgetKind.Countdown => ("倒数日", "离重要日子还有几天", "时间"),
+        _ => ("纪念日", "生日、纪念日、重要日子倒数", "信息"),
+    };
+
     // ---------- 启停 ----------
 
     private void Start()
@@ -668,6 +684,8 @@ internal sealed class GeniusWidgetManager : IDisposable
         GeniusWidgetKind.ClockWeather => Settings.ClockWeatherVisible,
         GeniusWidgetKind.Todo => Settings.TodoVisible,
         GeniusWidgetKind.SystemInfo => Settings.SystemInfoVisible,
+        // 番茄钟 / 倒数日没有存盘的开关：开着就算显示，只在本次运行内有效
+        GeniusWidgetKind.Pomodoro or GeniusWidgetKind.Countdown => _widgets.ContainsKey(kind),
         _ => Settings.AnniversaryVisible
     };
 
@@ -678,6 +696,7 @@ internal sealed class GeniusWidgetManager : IDisposable
             case GeniusWidgetKind.ClockWeather: Settings.ClockWeatherVisible = visible; break;
             case GeniusWidgetKind.Todo: Settings.TodoVisible = visible; break;
             case GeniusWidgetKind.SystemInfo: Settings.SystemInfoVisible = visible; break;
+            case GeniusWidgetKind.Pomodoro or GeniusWidgetKind.Countdown: break;
             default: Settings.AnniversaryVisible = visible; break;
         }
     }
@@ -703,7 +722,7 @@ internal sealed class GeniusWidgetManager : IDisposable
         _wm.SaveState();
     }
 
-    private void ShowWidget(GeniusWidgetKind kind)
+    public void ShowWidget(GeniusWidgetKind kind)
     {
         if (_widgets.TryGetValue(kind, out var existing) && !existing.IsDisposed)
         {
@@ -718,7 +737,7 @@ internal sealed class GeniusWidgetManager : IDisposable
         widget.Show();
     }
 
-    private void HideWidget(GeniusWidgetKind kind)
+    public void HideWidget(GeniusWidgetKind kind)
     {
         // Hiding the system monitor also hides its taskbar form, because either one may be the
         // form currently showing.
@@ -743,6 +762,7 @@ internal sealed class GeniusWidgetManager : IDisposable
             GeniusWidgetKind.ClockWeather => (Settings.ClockWeatherX, Settings.ClockWeatherY),
             GeniusWidgetKind.Todo => (Settings.TodoX, Settings.TodoY),
             GeniusWidgetKind.SystemInfo => (Settings.SystemInfoX, Settings.SystemInfoY),
+            GeniusWidgetKind.Pomodoro or GeniusWidgetKind.Countdown => (-1, -1),
             _ => (Settings.AnniversaryX, Settings.AnniversaryY)
         };
 
@@ -790,6 +810,12 @@ internal sealed class GeniusWidgetManager : IDisposable
             y += GeniusDesktopWidget.PreferredHeight(GeniusWidgetKind.ClockWeather) + gap
                + GeniusDesktopWidget.PreferredHeight(GeniusWidgetKind.Todo) + gap
                + GeniusDesktopWidget.PreferredHeight(GeniusWidgetKind.Anniversary) + gap;
+        else if (kind is GeniusWidgetKind.Pomodoro or GeniusWidgetKind.Countdown)
+        {
+            // 第二列：排在主列左边，番茄钟在上
+            x -= size.Width + gap;
+            if (kind == GeniusWidgetKind.Countdown) y += GeniusDesktopWidget.PreferredHeight(GeniusWidgetKind.Pomodoro) + gap;
+        }
 
         return new Point(x, y);
     }
@@ -814,6 +840,9 @@ internal sealed class GeniusWidgetManager : IDisposable
         }
         _wm.SaveState();
     }
+
+    /// <summary>一键排整齐：回到屏幕右上角，从上往下排成一列（同 ResetPositions）。</summary>
+    public void ArrangeWidgets() => ResetPositions();
 
     public void SavePosition(GeniusDesktopWidget widget)
     {
@@ -840,6 +869,8 @@ internal sealed class GeniusWidgetManager : IDisposable
                 Settings.SystemInfoX = widget.Left;
                 Settings.SystemInfoY = widget.Top;
                 break;
+            case GeniusWidgetKind.Pomodoro or GeniusWidgetKind.Countdown:
+                return;
             default:
                 Settings.AnniversaryX = widget.Left;
                 Settings.AnniversaryY = widget.Top;
@@ -960,6 +991,7 @@ internal sealed class GeniusWidgetManager : IDisposable
 
             RenderKind(GeniusWidgetKind.ClockWeather);
             RenderKind(GeniusWidgetKind.Anniversary);
+            RenderKind(GeniusWidgetKind.Pomodoro);
             // The signatures are cleared once a minute, which forces a re-render even when the
             // data is unchanged. Time-relative labels such as overdue status then stay current.
             if (now.Minute != _lastMinute)
@@ -1249,6 +1281,15 @@ internal sealed class GeniusWidgetManager : IDisposable
         GeniusWeatherService.RefreshInBackground(Settings, markDirty: () => _settingsDirty = true);
     }
 
+    /// <summary>设置页「立即刷新」：天气重取，待办 / 纪念日签名清空，全部重画。</summary>
+    public void RefreshActiveData()
+    {
+        RefreshWeather();
+        _lastTodoSignature = "";
+        _lastEventSignature = "";
+        RenderAll();
+    }
+
     private void OnWeatherUpdated()
     {
         if (_disposed) return;
@@ -1323,6 +1364,7 @@ internal sealed class GeniusWidgetManager : IDisposable
                 return;
             }
             if (action == "sysinfo_dock") { DockSystemInfoToTaskbar(); return; }
+            if (action == "pomodoro") { GeniusPetManager.ToggleFocus(); widget.RenderWidget(); return; }
             if (action == "sysinfo_menu")
             {
                 ShowWidgetMenu(widget, widget.PointToScreen(new Point(widget.Width - 36, 36)));

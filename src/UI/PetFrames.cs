@@ -145,6 +145,9 @@ internal static class PetFrames
         return frames;
     }
 
+    /// <summary>某动作的槽位数(最大序号 + 1);无材料时为 0。</summary>
+    public static int Count(string action) => Load(action).Length;
+
     /// <summary>离 index 最近的非空槽位;全空时返回 -1。</summary>
     private static int Nearest(byte[][] frames, int index)
     {

@@ -33,10 +33,10 @@ namespace VelteRix.Prototype.UI
         public static readonly Rectangle Snooze5ButtonRect = new Rectangle(152, 162, 130, 42);
         public static readonly Rectangle Snooze30ButtonRect = new Rectangle(292, 162, 120, 42);
 
-        public PrireNorReminderCard(Storage.TileCustomItem item, Action onCompleted, Action<int> onSnooze)
+        public PrireNorReminderCard(Storage.TileCustomItem item, Action onComplete, Action<int> onSnooze)
         {
             _item = item;
-            _onCompleted = onCompleted;
+            _onCompleted = onComplete;
             _onSnooze = onSnooze;
             _catLogo = Assets.PrireNorIconBuilder.BuildCatBitmap(40);
 
@@ -191,7 +191,7 @@ namespace VelteRix.Prototype.UI
             g.DrawImage(catLogo, 16, 14, 40, 40);
 
             bool isEvent = item.IsEvent();
-            var countdown = item.GetCountdownInfo();
+            (int Days, string Badge, bool IsDueToday, bool IsPast) countdown = item.GetCountdownInfo();
             string badgeText = countdown.Badge;
             bool isDueToday = countdown.IsDueToday;
 

@@ -102,7 +102,7 @@ public sealed class QuickActionsWindow : Form
             var btn = new Button
             {
                 Text = text,
-                Size = new Size(TextRenderer.MeasureText(text, ZenithFontManager.Create(8.5f)).Width + 24, 28),
+                Height = 28,
                 FlatStyle = FlatStyle.Flat,
                 BackColor = ZenithUiPalette.GlassCardBg,
                 ForeColor = Color.FromArgb(215, 230, 255),
@@ -110,6 +110,7 @@ public sealed class QuickActionsWindow : Form
                 Cursor = Cursors.Hand,
                 Anchor = AnchorStyles.Top | AnchorStyles.Right
             };
+            btn.Width = TextRenderer.MeasureText(text, btn.Font).Width + 24;
             btn.FlatAppearance.BorderSize = 1;
             btn.FlatAppearance.BorderColor = ZenithUiPalette.GlassBorder;
             btn.MouseEnter += (s, e) => { btn.BackColor = ZenithUiPalette.GlassCardHover; btn.FlatAppearance.BorderColor = ZenithUiPalette.GlassBorderHover; };

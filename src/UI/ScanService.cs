@@ -52,7 +52,7 @@ internal sealed class ScanService
             var rules = JsonSerializer.Deserialize<List<Rule>>(arr.GetRawText(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new();
             foreach (var rule in rules)
             {
-                var path = rule.Patterns.Select(Environment.ExpandEnvironmentVariables)
+                var path = rule.Patterns.Select(p => Environment.ExpandEnvironmentVariables(p).Replace('\\', Path.DirectorySeparatorChar))
                     .FirstOrDefault(p => Path.IsPathRooted(p) && NovaGuard.IsSameOrInside(p, root) && (Directory.Exists(p) || File.Exists(p)));
                 if (path == null) continue;
                 var m = NovaSizer.Measure(path);

@@ -554,6 +554,51 @@ public partial class SettingsCenterWindow : Form
             Dimmed = true
         };
 
+        // 一组行放进一张卡片，卡片从 curY 往下叠
+        void Group(string title, Control[] rows)
+        {
+            var card = new SettingsCardGroup(title) { Location = new Point(0, curY), Width = cardWidth };
+            int y = 28;
+            foreach (var row in rows)
+            {
+                row.Location = new Point(4, y);
+                row.Width = cardWidth - 8;
+                card.Controls.Add(row);
+                y += row.Height;
+            }
+            card.Height = y + 8;
+            canvas.Controls.Add(card);
+            curY += card.Height + 12;
+        }
+
+        // 按飞书连接状态刷新状态牌、按钮和说明；状态牌、主按钮、断开按钮在盒子里从左往右排
+        void Render()
+        {
+            if (panel.IsDisposed) return;
+            switch (VelteRix.Prototype.Services.ExternalTodo.ExternalTodoHub.State)
+            {
+                case VelteRix.Prototype.Services.ExternalTodo.FeishuState.Connected:
+                    chip.Set(green, "已连接", textCol); btnMain.Visible = false; btnDisc.Visible = true;
+                    break;
+                case VelteRix.Prototype.Services.ExternalTodo.FeishuState.NeedReauth:
+                    chip.Set(red, "需要重新授权", textCol); btnMain.Text = "重新授权…"; btnMain.Visible = true; btnDisc.Visible = true;
+                    break;
+                default:
+                    chip.Set(greyDot, "未连接", textCol); btnMain.Text = "连接飞书…"; btnMain.Visible = true; btnDisc.Visible = false;
+                    break;
+            }
+            chip.Location = new Point(0, (box.Height - chip.Height) / 2);
+            int x = chip.Right + 8;
+            foreach (var b in new[] { btnMain, btnDisc })
+            {
+                if (!b.Visible) continue;
+                b.Location = new Point(x, 0);
+                x = b.Right + 8;
+            }
+            box.Width = x - 8;
+            rowFeishu.Subtitle = VelteRix.Prototype.Services.ExternalTodo.ExternalTodoHub.StatusLine();
+        }
+
         Group("待办来源", new Control[] { rowFeishu, rowDingTalk });
         Group("同步规则", new Control[]
         {

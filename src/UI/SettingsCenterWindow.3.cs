@@ -139,7 +139,7 @@ public partial class SettingsCenterWindow : Form
 
         // promo 演示或 NestEdge 为 top 时开关为开
         var topOn = Services.Promo.PromoDemo.InScope || cfg.NestEdge == "top";
-        var top = Sw(topOn, on => { cfg.NestEdge = on ? "top" : NestEdge.None; cfg.Save(); WindowCenter.Apply(cfg); SyncEdge(); });
+        var top = Sw(topOn, on => { cfg.NestEdge = on ? "top" : NestEdge.None; Storage.ConfigurationService.Save(cfg); WindowCenter.Apply(cfg); SyncEdge(); });
         var fsw = Sw(UI.Nest.IslandSettings.HideInFullscreen, on => { UI.Nest.IslandSettings.HideInFullscreen = on; UI.Nest.IslandSettings.Save(); });
         var idle = Sw(UI.Nest.IslandSettings.HideWhenIdle, on => { UI.Nest.IslandSettings.HideWhenIdle = on; UI.Nest.IslandSettings.Save(); });
         SettingToggleRow("基本", new Control[]
@@ -330,12 +330,12 @@ public partial class SettingsCenterWindow : Form
 
         // —— AI 订阅额度（Claude Code / ChatGPT / DeepSeek）——
         var aiRows = new List<SettingsRowControl>();
+        var btnClaudeLogin = CreateStyledButton(Services.ClaudeWeb.HasLogin ? "退出" : "登录", Color.FromArgb(255, 46, 53, 70), Color.White, Point.Empty, 64, 28, null);
         var aiMain = new SettingsRowControl("在灵动岛上显示 AI 额度", "快用完、用完、回满时才出现；平时不占地方",
             Sw(Services.AiQuotaSettings.Enabled, on => { Services.AiQuotaSettings.Enabled = on; Services.AiQuotaSettings.Save(); UpdateAiRows(); }), sep: true);
 
         // Claude 行：登录/退出 + 「测试」按钮 + 开关
         var btnTestClaude = CreateStyledButton("测试", Color.FromArgb(255, 46, 53, 70), Color.White, Point.Empty, 64, 28, null);
-        var btnClaudeLogin = CreateStyledButton(Services.ClaudeWeb.HasLogin ? "退出" : "登录", Color.FromArgb(255, 46, 53, 70), Color.White, Point.Empty, 64, 28, null);
         btnClaudeLogin.Click += (_, _) => { if (Services.ClaudeWeb.HasLogin) Services.ClaudeWeb.Logout(); else Services.ClaudeWeb.ShowLogin(); };
         var rowClaude = new SettingsRowControl("Claude", "读取 Claude Code 的登录；只用桌面版 / 网页版的话，点「登录」在天才猫里登录一次",
             column(new Control[] { btnClaudeLogin, btnTestClaude, Sw(Services.AiQuotaSettings.Claude, on => { Services.AiQuotaSettings.Claude = on; Services.AiQuotaSettings.Save(); }) }), sep: true);
@@ -386,6 +386,20 @@ public partial class SettingsCenterWindow : Form
         var rowKey = new SettingsRowControl("API Key", hasKey ? "已保存 API Key" : "填上后显示余额；Key 只存在这台电脑的凭据管理器里",
             column(new Control[] { keyBox, btnSaveKey, btnTestDs }), sep: true);
         btnSaveKey.Click += (_, _) => SaveDsKey();
+        // Key 写进 Windows 凭据管理器；结果写在这一行的说明里，存好后清空输入框
+        void SaveDsKey()
+        {
+            var k = tbKey.Text.Trim();
+            if (k.Length == 0) { rowKey.Subtitle = "先填上 API Key"; return; }
+            try
+            {
+                if (!CredentialStore.Write("PrireNor.AiQuota.DeepSeek", "deepseek", k)) { rowKey.Subtitle = "保存失败，请再试一次"; return; }
+                Services.AiQuotaSettings.Save();
+                tbKey.Clear();
+                rowKey.Subtitle = "已保存 API Key";
+            }
+            catch (Exception ex) { rowKey.Subtitle = "保存失败：" + ex.Message; }
+        }
         btnTestDs.Click += (_, _) => TestSource("DeepSeek", Services.AiQuotaSource.DeepSeek);
 
         void UpdateAiRows()

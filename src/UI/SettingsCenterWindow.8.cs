@@ -104,7 +104,7 @@ public partial class SettingsCenterWindow : Form
                     g.DrawString("⚡", font, Brushes.Cyan, box, fmt);
                 }
             },
-            [("打开直达中心", "bolt", Color.FromArgb(59, 130, 246), Color.White, () => { using var dlg = new QuickPanelCenterWindow(); dlg.ShowDialog(this); })],
+            [("打开直达中心", "bolt", Color.FromArgb(59, 130, 246), Color.White, () => OpenQuickActionsWindow())],
             new Point(0, 4));
         panel.Controls.Add(quickCard);
 
@@ -155,7 +155,7 @@ public partial class SettingsCenterWindow : Form
                 g.FillEllipse(star, cx + 4, cy + 6, 2.5f, 2.5f);
             },
             [
-                ("规则设置", "gear", Color.FromArgb(46, 53, 70), Color.White, () => { using var r = new AutoOrganizerWindow(); r.ShowDialog(this); }),
+                ("规则设置", "gear", Color.FromArgb(46, 53, 70), Color.White, () => SwitchTab(1)),
                 ("一键整理", "sparkle", Color.FromArgb(42, 36, 62), Color.FromArgb(215, 185, 255), () => StartDesktopOrganize())
             ],
             new Point(0, 4 + cardH + gap));

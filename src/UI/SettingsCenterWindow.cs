@@ -191,7 +191,7 @@ public partial class SettingsCenterWindow : Form
             double allMs = Clock(3, () => { using var g = Graphics.FromImage(bmpAll); g.Clear(_contentColor); DrawUi(g); });
             // One scroll call is made and the result divided by 10, so the logged figure is a
             // tenth of the time for one scroll step.
-            double rowMs = Clock(1, () => canvas.Scroll(0, +1)) / 10;
+            double rowMs = Clock(1, CreateRenderProbes(page, canvas, null!, bmpAll, null!).Scroll) / 10;
             double hoverMs = 0;
             var rowCtl = FindFirst<SettingsRowControl>(page);
             // Bitmap sizes are clamped to at least 1 because a zero-sized row would make the
@@ -286,7 +286,7 @@ public partial class SettingsCenterWindow : Form
         var group1 = new SettingsCardGroup("壁纸") { Location = new Point(0, 0), Width = cardWidth };
 
         var swOn = new ZenithToggleSwitch { Checked = ws.Enabled };
-        var rowOn = new SettingsRowControl("使用天才猫壁纸", Svgs().Get("photoset"), swOn, true) { Location = new Point(4, 28), Width = cardWidth - 8 };
+        var rowOn = new SettingsRowControl("使用天才猫壁纸", "", swOn, true) { Location = new Point(4, 28), Width = cardWidth - 8 };
         group1.Controls.Add(rowOn);
 
         var gallery = new WallpaperGalleryControl { Location = new Point(4, 80), Width = cardWidth - 8 };
@@ -360,6 +360,47 @@ public partial class SettingsCenterWindow : Form
             int delta = me.Delta is > 0 ? -28 : 28;
             ApplyScroll(scrollY + delta);
         };
+        void ApplyScroll(int y)
+        {
+            scrollY = Math.Clamp(y, 0, Math.Max(0, canvas.Height - panel.ClientSize.Height));
+            canvas.Top = -scrollY;
+        }
+        // 运行状况写在「使用天才猫壁纸」那一行的说明里
+        void UpdateStatusRow()
+        {
+            rowOn.Subtitle = !ws.Enabled
+                ? "点下面任意一张就会换上；动态壁纸放在桌面图标下面播放，全屏游戏、视频时自动暂停"
+                : $"正在用：{LiveWallpaperService.Current()?.Name}（{LiveWallpaperService.Status}）。关掉后还原原来的系统壁纸";
+        }
+        // 画廊量高、只显示当前壁纸用得上的选项行，再定画布高度
+        void RefreshGalleryState()
+        {
+            if (swOn.Checked != ws.Enabled) swOn.Checked = ws.Enabled;
+            gallery.Height = gallery.MeasureHeight(gallery.Width);
+            group1.Height = gallery.Bottom + 10;
+            var current = LiveWallpaperService.Current();
+            string[] options = current?.Options ?? Array.Empty<string>();
+            bool hasOptions = current != null && current.Kind != "image";
+            int y = 28;
+            SettingsRowControl? last = null;
+            foreach (var (kind, row) in optionRows)
+            {
+                bool visible = hasOptions && (kind == "*" || Array.IndexOf(options, kind) >= 0);
+                row.Visible = visible;
+                if (!visible) continue;
+                row.Location = new Point(4, y);
+                row.ShowDivider = true;
+                last = row;
+                y += 48;
+            }
+            if (last != null) last.ShowDivider = false;
+            group2.Visible = hasOptions;
+            group2.Location = new Point(0, group1.Bottom + 8);
+            group2.Height = y + 4;
+            canvas.Height = (hasOptions ? group2.Bottom : group1.Bottom) + 8;
+            ApplyScroll(scrollY);
+            UpdateStatusRow();
+        }
         // The wheel handler is attached to every descendant that exists now, because wheel events
         // go to the control under the cursor; controls added later are not hooked.
         void HookWheel(Control c) { c.MouseWheel += onWheel; foreach (Control x in c.Controls) HookWheel(x); }

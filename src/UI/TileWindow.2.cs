@@ -410,7 +410,7 @@ public partial class TileWindow : IDisposable
 	private int _portalLastClickedIndex = -1;
 	private readonly List<(Rectangle Rect, string Path)> _portalBreadcrumbRects = new();
 	private readonly List<(Rectangle Rect, string Tag)> _todoNavRects = new();
-	private readonly List<(Rectangle Rect, string Action)> _todoHomeActionRects = new();
+	private readonly List<(Rectangle Bounds, string Action)> _todoHomeActionRects = new();
 	/// <summary>自定义画面底部两联 tab 的当前选中（程序 / 实体文件夹）</summary>
 	private string _bottomActiveTab = "程序";
 	private readonly List<(Rectangle Rect, string PinboardId)> _workspaceBoxCardRects = new();
@@ -473,14 +473,14 @@ public partial class TileWindow : IDisposable
 	private readonly Dictionary<string, long> _recentPortalDrops = new(StringComparer.OrdinalIgnoreCase);
 
 	#region Constructor
-	public TileWindow(TileConfig config, Func<IEnumerable<Rectangle>> getSiblingBounds, Action onStateChanged, Action onNewTileRequested, Action<TileWindow> onDeleteRequested, nint workerWHwnd)
+	public TileWindow(TileConfig config, Func<IEnumerable<Rectangle>> getEdgePositions, Action saveCurrentConfig, Action refreshExtSites, Action<TileWindow> setInteractive, nint workerWHwnd)
 	{
 		_promoUi = PromoCtor; PromoCtor = false;
 		Config = config;
-		_getSiblingBounds = getSiblingBounds;
-		_onStateChanged = onStateChanged;
-		_onNewTileRequested = onNewTileRequested;
-		_onDeleteRequested = onDeleteRequested;
+		_getSiblingBounds = getEdgePositions;
+		_onStateChanged = saveCurrentConfig;
+		_onNewTileRequested = refreshExtSites;
+		_onDeleteRequested = setInteractive;
 
 		if (Config.Type == TileType.FolderPortal)
 		{

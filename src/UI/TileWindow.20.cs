@@ -232,7 +232,7 @@ namespace VelteRix.Prototype.UI
                     System.Drawing.Color.FromArgb(189, 248, 248, 250));
         }
 
-        private static System.Drawing.Font PixelFont(float px, System.Drawing.FontStyle style, bool numeric)
+        private static System.Drawing.Font PixelFont(float px, System.Drawing.FontStyle style, bool numeric = false)
         {
             // The 12pt source font is used only to get the family name. It is disposed here, and
             // the caller owns the returned pixel-sized font.

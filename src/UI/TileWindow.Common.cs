@@ -39,7 +39,7 @@ namespace VelteRix.Prototype.UI
             _ => "星期日"
         };
 
-        private static void DrawDashboardIcon(Graphics g, Rectangle rect, string key, Color accent, bool hovered, bool selected = false)
+        private static void DrawDashboardIcon(Graphics g, Rectangle rect, string key, Color accent, bool hovered = false, bool selected = false)
         {
             // Rects of 2 px or less are skipped because the rounded path and the unit size u would
             // collapse to nothing useful.

@@ -395,7 +395,7 @@ namespace VelteRix.Prototype.UI
             _compactBg = null;
             Bitmap? wall = null;
             try { wall = WallpaperGlass.Render(new Rectangle(Config.X + P(1), Config.Y + P(1), P(width - 2),
-                P(CompactPillHeight)), cursor: false); } catch { }
+                P(CompactPillHeight)), fast: false); } catch { }
             if (wall != null)
             {
                 // Luma is sampled from the unsaturated capture, so ink choice follows the real

@@ -15,7 +15,7 @@ namespace VelteRix.Prototype.UI;
 internal static class TodoQuickTime
 {
     const string Num = "[零一二两三四五六七八九十]{1,3}|\\d{1,2}";
-    static readonly Regex Rel = new(@"(?<n>\d+|半|" + Num + @")\s*(?<u>分钟|分|个小时|小时|钟头|天)\s*后", RegexOptions.Compiled);
+    static readonly Regex Rel = new(@"(?<n>\d+(?:\.\d+)?|半|" + Num + @")\s*(?<u>分钟|分|个小时|小时|钟头|天)\s*后", RegexOptions.Compiled);
     static readonly Regex Day = new(@"大后天|后天|今天|今早|今晚|明天|明早|明晚|(?<next>下)?(?:周|星期|礼拜)(?<wd>[一二三四五六日天1-7])|(?:(?<mo>\d{1,2})月)?(?<d>\d{1,2})[日号]", RegexOptions.Compiled);
     static readonly Regex Per = new(@"早上|早晨|上午|中午|下午|傍晚|晚上|夜里|凌晨", RegexOptions.Compiled);
     static readonly Regex Clock = new(@"(?<h>" + Num + @")\s*(?:点钟|点|:|：)\s*(?<m>\d{1,2}|半|一刻|三刻)?\s*分?", RegexOptions.Compiled);
@@ -30,11 +30,11 @@ internal static class TodoQuickTime
         var rel = Rel.Match(stripped);
         if (rel.Success)
         {
-            int n = rel.Groups["n"].Value == "半" ? -1 : ToInt(rel.Groups["n"].Value);
+            string nv = rel.Groups["n"].Value;
+            double n = nv == "半" ? 0.5 : double.TryParse(nv, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : ToInt(nv);
+            if (n <= 0) return false;
             string u = rel.Groups["u"].Value;
-            if (u == "天") when = now.AddDays(Math.Max(1, n));
-            else if (u is "分钟" or "分") { if (n <= 0) return false; when = now.AddMinutes(n); }
-            else when = n < 0 ? now.AddMinutes(30) : now.AddHours(n);
+            when = u == "天" ? now.AddDays(Math.Max(1, Math.Round(n))) : u is "分钟" or "分" ? now.AddMinutes(n) : now.AddHours(n);
             stripped = Cut(stripped, new List<Match> { rel });
             return true;
         }

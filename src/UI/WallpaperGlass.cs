@@ -44,8 +44,9 @@ internal static class WallpaperGlass
     static extern int GetSysColor(int index);
 
     /// <summary>Blurred wallpaper reflection for the part of the screen that
-    /// <paramref name="screenRect"/> covers.</summary>
-    public static Bitmap? Render(Rectangle screenRect, bool fast = false)
+    /// <paramref name="screenRect"/> covers. The reflection is read from the wallpaper, never from
+    /// the screen, so it never holds the <paramref name="cursor"/>.</summary>
+    public static Bitmap? Render(Rectangle screenRect, bool fast = false, bool cursor = false)
     {
         // An empty or negative rectangle cannot back a bitmap, so it yields null.
         if (screenRect.Width <= 0 || screenRect.Height <= 0) return null;

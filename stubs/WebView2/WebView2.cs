@@ -87,6 +87,7 @@ namespace Microsoft.Web.WebView2.Core
         public void PostWebMessageAsJson(string webMessageAsJson) => throw new WebView2RuntimeNotFoundException();
         public Task CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat imageFormat, Stream imageStream) => throw new WebView2RuntimeNotFoundException();
         public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) => throw new WebView2RuntimeNotFoundException();
+        public void ClearVirtualHostNameToFolderMapping(string hostName) => throw new WebView2RuntimeNotFoundException();
         public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext resourceContext) => throw new WebView2RuntimeNotFoundException();
     }
 

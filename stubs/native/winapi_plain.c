@@ -37,6 +37,8 @@ intptr_t DestroyIcon(void) { return 0; }
 intptr_t DestroyMenu(void) { return 0; }
 intptr_t DeviceIoControl(void) { return 0; }
 intptr_t DragAcceptFiles(void) { return 0; }
+intptr_t DragFinish(void) { return 0; }
+intptr_t DragQueryFile(void) { return 0; }
 intptr_t DwmEnableBlurBehindWindow(void) { return 0; }
 intptr_t DwmGetWindowAttribute(void) { return 0; }
 intptr_t DwmSetWindowAttribute(void) { return 0; }
@@ -102,6 +104,7 @@ intptr_t RegisterDragDrop(void) { return 0; }
 intptr_t RegisterHotKey(void) { return 0; }
 intptr_t ReleaseCapture(void) { return 0; }
 intptr_t ReleaseDC(void) { return 0; }
+intptr_t ReleaseStgMedium(void) { return 0; }
 intptr_t RevokeDragDrop(void) { return 0; }
 intptr_t RmEndSession(void) { return 0; }
 intptr_t RmGetList(void) { return 0; }
@@ -143,6 +146,7 @@ intptr_t ShowWindowAsync(void) { return 0; }
 intptr_t StrCmpLogicalW(void) { return 0; }
 intptr_t SwitchToThisWindow(void) { return 0; }
 intptr_t SystemParametersInfo(void) { return 0; }
+intptr_t TrackMouseEvent(void) { return 0; }
 intptr_t TrackPopupMenuEx(void) { return 0; }
 intptr_t UnhookWinEvent(void) { return 0; }
 intptr_t UnhookWindowsHookEx(void) { return 0; }

@@ -27,7 +27,7 @@ public sealed class RectElement : AnnotationElement
         {
             if (CornerRadius > 0)
             {
-                using var path = UI.GeniusIcons.RoundPath(Bounds, CornerRadius);
+                using var path = Prototype.UI.GeniusIcons.RoundPath(Bounds, CornerRadius);
                 g.DrawPath(pen, path);
             }
             else

@@ -37,7 +37,7 @@ public static class OcrService
     }
 
     private static OcrResultModel Unavailable(string engineName) =>
-        OcrResultModel.Fail($"{engineName}在本机不可用", TimeSpan.Zero, engineName);
+        OcrResultModel.Fail($"{engineName} 在本机不可用", TimeSpan.Zero, engineName);
 
     /// <summary>
     /// 后台预热一次：用一张空白小图跑一遍飞桨，把模型会话提前加载好，首次截图识字不用等加载。

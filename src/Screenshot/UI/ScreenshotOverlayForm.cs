@@ -194,8 +194,8 @@ internal sealed partial class ScreenshotOverlayForm : Form
         Cursor = Cursors.Default;
         if (_mode == CaptureMode.SaveToClipboardAndPin)
         {
-            using (var copy = RenderResult()) Clipboard.SetImage(copy);
-            Pin();
+            Clipboard.SetImage(RenderResult());
+            PinResult();
             return;
         }
         LayoutToolbar();
@@ -475,7 +475,7 @@ internal sealed partial class ScreenshotOverlayForm : Form
             case Tool.Translate: RunOcr(translate: true); break;
             case Tool.LongShot: StartLongScreenshot(); break;
             case Tool.Gif: StartGifRecording(); break;
-            case Tool.Pin: Pin(); break;
+            case Tool.Pin: PinResult(); break;
             case Tool.Save: Save(); break;
             case Tool.Cancel: Close(); break;
             case Tool.Finish: Finish(); break;
@@ -510,14 +510,14 @@ internal sealed partial class ScreenshotOverlayForm : Form
         CommitText();
         // 剪贴板持有这张位图，不在这里释放
         Clipboard.SetImage(RenderResult());
-        UI.GeniusNoticeToast.Show("check", "截图已复制到剪贴板", $"{_sel.Width} × {_sel.Height}", duration: 2500);
+        Prototype.UI.GeniusNoticeToast.Show("check", "截图已复制到剪贴板", $"{_sel.Width} × {_sel.Height}", duration: 2500);
         Close();
     }
 
-    private void Pin()
+    private void PinResult()
     {
         CommitText();
-        var pinned = new Pin.PinnedWindowForm(RenderResult(), ToScreen(_sel).Location);
+        var pinned = new Screenshot.Pin.PinnedWindowForm(RenderResult(), ToScreen(_sel).Location);
         Close();
         pinned.Show();
     }
@@ -536,7 +536,7 @@ internal sealed partial class ScreenshotOverlayForm : Form
         // 取消保存时留在截图界面
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         using (var result = RenderResult()) result.Save(dialog.FileName, ImageFormat.Png);
-        UI.GeniusNoticeToast.Show("check", "截图已保存", Path.GetFileName(dialog.FileName), duration: 2500);
+        Prototype.UI.GeniusNoticeToast.Show("check", "截图已保存", Path.GetFileName(dialog.FileName), duration: 2500);
         Close();
     }
 

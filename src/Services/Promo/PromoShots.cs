@@ -228,7 +228,7 @@ internal static class PromoShots
             // Waits up to 8 s (80 × 100 ms) for at least 14 items; it continues with whatever has
             // loaded, even if fewer.
             for (int i = 0; i < 80 && lv.AllItems.Count < 14; i++) await Task.Delay(100);
-            PromoDemo.Log($"files {n}: items={lv.AllItems.Count} window={fm.Width}x{fm.Height} dpi={fm.DeviceDpi}");
+            PromoDemo.Log($"files {n}: items={lv.AllItems.Count} window={fm.Width}x{fm.Height} dpi={MonoDpi.Of(fm)}");
             if (n.StartsWith("files_tabs", StringComparison.Ordinal))
                 await VelteRix.Prototype.UI.Files.FileTabsPromo.Setup(fm, n);
             string picPath = System.IO.Path.Combine(PromoDemo.DemoFiles, "海边日落.jpg");

@@ -10,7 +10,7 @@ internal sealed partial class BoardView : Control, IFilesView
     // ===================== 尺度 =====================
 
     /// <summary>点到像素的倍率（96 DPI = 1）。</summary>
-    internal float K => (float)FinderTheme.Ui(DeviceDpi);
+    internal float K => (float)FinderTheme.Ui(MonoDpi.Of(this));
 
     /// <summary>DIP → 像素，四舍五入。</summary>
     internal int P(double dip) => (int)Math.Round(dip * K);

@@ -896,7 +896,7 @@ internal sealed class ColumnView : Control, IFilesView
         base.OnMouseMove(e);
         if (_resizeCol >= 0 && _resizeCol < _cols.Count)
         {
-            double dpr = FinderTheme.Ui(DeviceDpi);
+            double dpr = FinderTheme.Ui(MonoDpi.Of(this));
             // The mouse travel in pixels is converted to DIPs, so the stored width does not depend
             // on the monitor DPI.
             int w = _resizeStartW + (int)Math.Round((e.X - _resizeStartX) / dpr);
@@ -1047,7 +1047,7 @@ internal sealed class ColumnView : Control, IFilesView
         if (ci < 0 || ci >= _cols.Count) return;
         var c = _cols[ci];
         int max = 0; bool anyDir = false;
-        double dpr = FinderTheme.Ui(DeviceDpi);
+        double dpr = FinderTheme.Ui(MonoDpi.Of(this));
         // Only the first 3000 names are measured, which bounds the cost of a double click in very
         // large folders.
         int n = Math.Min(c.Items.Count, 3000);
@@ -1721,7 +1721,7 @@ internal sealed class ColumnView : Control, IFilesView
     // ===================================================================
     // 基础量
     // ===================================================================
-    private int S(int dip) => (int)Math.Round(dip * FinderTheme.Ui(DeviceDpi));
+    private int S(int dip) => (int)Math.Round(dip * FinderTheme.Ui(MonoDpi.Of(this)));
     private int RowH => Math.Max(1, S(RowDip));
     private int TopPad => S(TopPadDip);
     private int ColW(Col c) => S(c.WidthDip);
@@ -1932,7 +1932,7 @@ internal sealed class ColumnView : Control, IFilesView
 
         // 竖线（跨列顶天）
         bool reduced = ReducedMotion();
-        double uiScale = FinderTheme.Ui(DeviceDpi);
+        double uiScale = FinderTheme.Ui(MonoDpi.Of(this));
         for (int i = 0; i < _cols.Count; i++)
         {
             int x = ColX(i) + ColW(_cols[i]) - 1;
@@ -2391,7 +2391,7 @@ internal sealed class ColumnView : Control, IFilesView
                 var wv = web.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().FirstOrDefault();
                 // The zoom divides out the monitor scale relative to 96 DPI. For example,
                 // PromoScale 1.0 at 144 DPI gives a zoom of about 0.667.
-                if (wv != null) wv.ZoomFactor = FinderTheme.PromoScale / (DeviceDpi / 96.0);
+                if (wv != null) wv.ZoomFactor = FinderTheme.PromoScale / (MonoDpi.Of(this) / 96.0);
             }
         }
         catch { }

@@ -108,7 +108,7 @@ namespace VelteRix.Prototype.UI.Files
             OpenInitialTabs();
         }
 
-        private int S(int dip) => (int)Math.Round(dip * FinderTheme.Ui(DeviceDpi));
+        private int S(int dip) => (int)Math.Round(dip * FinderTheme.Ui(MonoDpi.Of(this)));
 
         // ===================== 给调用方和自检的入口 =====================
 

@@ -434,7 +434,7 @@ internal static class FilesContextMenu
         /// Scales design pixels by the control's DPI factor. For example, if Ui returns 1.5, S(13)
         /// gives 19.5, which rounds to 20.
         /// </summary>
-        private int S(int v) => (int)Math.Round(v * FinderTheme.Ui(DeviceDpi));
+        private int S(int v) => (int)Math.Round(v * FinderTheme.Ui(MonoDpi.Of(this)));
         private Rectangle Slot(int i)
         {
             int d = S(13), gap = S(13);

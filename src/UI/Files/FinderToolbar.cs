@@ -190,8 +190,8 @@ internal sealed class FinderToolbar : Control
     private static readonly object _fontLock = new();
     private static readonly Dictionary<(int Size100, FontStyle St, int Mode), Font> _fonts = new();
     // 演示倍率下按像素出字；平时把设计 px 折成 pt，交给系统按 DPI 缩放。
-    private float K => (float)FinderTheme.Ui(DeviceDpi);
-    private int S(int v) => (int)Math.Round(v * FinderTheme.Ui(DeviceDpi));
+    private float K => (float)FinderTheme.Ui(MonoDpi.Of(this));
+    private int S(int v) => (int)Math.Round(v * FinderTheme.Ui(MonoDpi.Of(this)));
 
     private static Font UiFont(float px, FontStyle st)
     {

@@ -296,7 +296,7 @@ internal static class OpenZoomAnimator {
             (win, path, selectFile, src);
 
         public void Begin() {
-            _scale = _win.DeviceDpi / 96f;
+            _scale = MonoDpi.Of(_win) / 96f;
             _glyph = FolderGlyphColor(_path);
             _screenDc = Win32.GetDC(IntPtr.Zero);
             if (_win.Visible && _win.WindowState != FormWindowState.Minimized) BeginVisible();

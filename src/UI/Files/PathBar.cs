@@ -52,7 +52,7 @@ internal sealed class PathBar : Control
     }
 
     // 按显示器 DPI 缩放
-    private int S(int v) => (int)Math.Round(v * FinderTheme.Ui(DeviceDpi));
+    private int S(int v) => (int)Math.Round(v * FinderTheme.Ui(MonoDpi.Of(this)));
 
     /// <summary>
     /// A null path is kept as empty, so painting never sees null.

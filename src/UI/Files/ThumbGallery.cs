@@ -129,7 +129,7 @@ namespace VelteRix.Prototype.UI.Files
         }
 
         private Keys Mods => _dbgRun ? _dbgMods : ModifierKeys;
-        private int S(int v) => (int)Math.Round(v * FinderTheme.Ui(DeviceDpi));
+        private int S(int v) => (int)Math.Round(v * FinderTheme.Ui(MonoDpi.Of(this)));
         private int MaxScroll() => Math.Max(0, _contentH - ClientSize.Height);
 
         private void OnThemeChanged()

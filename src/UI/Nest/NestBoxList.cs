@@ -99,7 +99,7 @@ internal sealed class NestBoxList : Control
         _lift.Tick += (_, _) => LiftTick();
     }
 
-    private int S(int v) => (int)Math.Round(v * (NestWindow.DebugUiScale() ?? DeviceDpi / 96.0));
+    private int S(int v) => (int)Math.Round(v * (NestWindow.DebugUiScale() ?? MonoDpi.Of(this) / 96.0));
 
     private Font NF(int px, bool bold) => NestTokens.NestFont(px, bold, NestTokens.FontK(this));
 

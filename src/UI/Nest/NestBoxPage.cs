@@ -67,7 +67,7 @@ internal sealed class NestBoxPage : Control
     /// A debug scale, when set, replaces the DPI factor. At 144 DPI the factor is 1.5, so S(44) =
     /// 66.
     /// </summary>
-    private int S(int v) => (int)Math.Round(v * (NestWindow.DebugUiScale() ?? DeviceDpi / 96.0));
+    private int S(int v) => (int)Math.Round(v * (NestWindow.DebugUiScale() ?? MonoDpi.Of(this) / 96.0));
     private Font NF(int px, bool bold) => NestTokens.NestFont(px, bold, NestTokens.FontK(this));
 
     public TileWindow? Box => _box;

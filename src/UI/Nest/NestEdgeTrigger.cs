@@ -170,7 +170,7 @@ internal static class NestEdgeTrigger
             }
         }
 
-        private int S(double v) => (int)Math.Round(v * (NestWindow.DebugUiScale() ?? DeviceDpi / 96.0));
+        private int S(double v) => (int)Math.Round(v * (NestWindow.DebugUiScale() ?? MonoDpi.Of(this) / 96.0));
 
         private string Edge => NestEdgeTrigger.Edge == "left" ? "left" : "right";
 

@@ -67,7 +67,7 @@ internal sealed class NestFolder : Control
         _anim.Tick += (_, _) => AnimTick();
     }
 
-    private int S(double v) => (int)Math.Round(v * (NestWindow.DebugUiScale() ?? DeviceDpi / 96.0));
+    private int S(double v) => (int)Math.Round(v * (NestWindow.DebugUiScale() ?? MonoDpi.Of(this) / 96.0));
     private Font NF(int px, bool bold) => NestTokens.NestFont(px, bold, NestTokens.FontK(this));
 
     public TileWindow? Tile => _tile;

@@ -606,7 +606,7 @@ internal sealed class NestPageSlide : WinForms.Control
         // Cubic ease-out: at half time the slide is 87.5% done.
         double ease = 1 - Math.Pow(1 - p, 3);
         // 21 px at 96 DPI, scaled by the control's DPI; at 144 DPI it is 31.5 px.
-        float travel = (float)(21 * DeviceDpi / 96.0);    // 滑动距离
+        float travel = (float)(21 * MonoDpi.Of(this) / 96.0);    // 滑动距离
         g.InterpolationMode = InterpolationMode.Bilinear;
         // The new page drawn at full opacity underneath keeps the opaque control from showing gaps
         // while the sliding layers are offset or faded.

@@ -96,7 +96,7 @@ internal sealed class NestTodoPage : Control
 
     // ---------------------------------------------------------------- scale
 
-    private double K => NestWindow.DebugUiScale() ?? DeviceDpi / 96d;
+    private double K => NestWindow.DebugUiScale() ?? MonoDpi.Of(this) / 96d;
 
     private int Px(double dip) => (int)Math.Round(dip * K);
 

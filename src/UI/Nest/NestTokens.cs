@@ -154,7 +154,7 @@ internal static class NestTokens {
     }
 
     public static double FontK(System.Windows.Forms.Control c) {
-        double b = c.DeviceDpi / 96.0;
+        double b = MonoDpi.Of(c) / 96.0;
         // The ratio of the debug scale to the device scale. At 144 dpi b = 1.5, and with no debug
         // scale the result is 1, so fonts are not scaled twice.
         return (NestWindow.DebugUiScale() ?? b) / b;

@@ -26,7 +26,7 @@ internal sealed class NestTrayStrip : Control
             | ControlStyles.ResizeRedraw, true);
     }
 
-    private int S(double v) => (int)Math.Round(v * (NestWindow.DebugUiScale() ?? DeviceDpi / 96.0));
+    private int S(double v) => (int)Math.Round(v * (NestWindow.DebugUiScale() ?? MonoDpi.Of(this) / 96.0));
     private Font NF(int px, bool bold) => NestTokens.NestFont(px, bold, NestTokens.FontK(this));
 
     /// <summary>一行放得下的卡片数（最后一格留给「+N」）。</summary>

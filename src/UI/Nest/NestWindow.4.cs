@@ -316,7 +316,7 @@ public sealed partial class NestWindow : Form
         var wa = Screen.FromPoint(Cursor.Position).WorkingArea;
         // Config.Width is in 96-DPI units; at 144 DPI a width of 200 becomes 300 physical pixels
         // for clamping.
-        int w = (int)Math.Round(tile.Config.Width * DeviceDpi / 96.0);
+        int w = (int)Math.Round(tile.Config.Width * MonoDpi.Of(this) / 96.0);
         int x = Math.Clamp(topLeft.X, wa.Left, Math.Max(wa.Left, wa.Right - w));
         // Keeps at least 80 pixels of the box above the working-area bottom; Math.Max guards
         // against areas smaller than the box.
@@ -359,7 +359,7 @@ public sealed partial class NestWindow : Form
     private Point DefaultDesktopPoint(TileWindow tile)
     {
         var wa = Screen.FromControl(this).WorkingArea;
-        int w = (int)Math.Round(tile.Config.Width * DeviceDpi / 96.0);
+        int w = (int)Math.Round(tile.Config.Width * MonoDpi.Of(this) / 96.0);
         // Horizontally centred, one fifth of the way down. With a 1920x1040 area and w = 300:
         // (810, 208) relative to the area's origin.
         return new Point(wa.Left + (wa.Width - w) / 2, wa.Top + wa.Height / 5);

@@ -253,7 +253,7 @@ public sealed partial class NestWindow : Form
     // ---------- 缩放 ----------
 
     /// <summary>dip → 像素（调试/宣传缩放优先于窗口 DPI）。</summary>
-    internal int S(double v) => (int)Math.Round(v * (DebugUiScale() ?? DeviceDpi / 96.0));
+    internal int S(double v) => (int)Math.Round(v * (DebugUiScale() ?? MonoDpi.Of(this) / 96.0));
 
     /// <summary>强制缩放：宣传截图时的倍率，或与盒子共用的 %LocalAppData%\ZenithWorkspace\ui_scale.txt（0.5~4，进程内只读一次）。</summary>
     internal static double? DebugUiScale()

@@ -496,7 +496,7 @@ public sealed partial class NestWindow : Form
                 return dx / 96.0;
         }
         catch { }
-        return DeviceDpi / 96.0;
+        return MonoDpi.Of(this) / 96.0;
     }
 
     private void OnDisplayChanged()

@@ -63,7 +63,6 @@ internal sealed class NoteViewerWindow : NoteWindowBase
     public void PromoteWarm(TileCustomItem item, Rectangle? row, Rectangle? panel, TileWindow? tile)
     {
         _quiet = false;
-        ShowInTaskbar = true;
         _item = item;
         _tile = tile;
         Text = string.IsNullOrEmpty(item.Title) ? "待办详情" : item.Title;

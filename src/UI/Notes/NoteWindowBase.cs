@@ -48,7 +48,8 @@ internal abstract class NoteWindowBase : Form
         bool dark = NoteStore.Skin() == "dark";
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.Manual;
-        ShowInTaskbar = !quiet;
+        // 编辑窗进任务栏；详情窗是贴在列表旁的浮窗，不进
+        ShowInTaskbar = editor && !quiet;
         KeyPreview = true;
         BackColor = dark ? Color.FromArgb(30, 31, 34) : Color.FromArgb(247, 247, 249);
         Text = string.IsNullOrEmpty(item.Title) ? "待办详情" : item.Title;

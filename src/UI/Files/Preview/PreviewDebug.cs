@@ -93,11 +93,11 @@ static class PreviewDebug
                 await Task.Delay(50);
                 // List items are read on the UI thread; the path comparison ignores case to match
                 // Windows file names.
-                hasItem = win.Invoke(() => win.ListView.AllItems.Any(x => string.Equals(x.FullPath, file, StringComparison.OrdinalIgnoreCase)));
+                hasItem = (bool)win.Invoke(() => win.ListView.AllItems.Any(x => string.Equals(x.FullPath, file, StringComparison.OrdinalIgnoreCase)));
             }
             if (!hasItem) { Log(dir, "列表里没有找到目标文件"); return; }
 
-            bool opened = win.Invoke(() => win.OpenPreviewFor(file));
+            bool opened = (bool)win.Invoke(() => win.OpenPreviewFor(file));
             // Fixed one-second wait for the preview to load before its state is read and captured;
             // slow decodes may still be in progress.
             await Task.Delay(1000);
@@ -164,11 +164,11 @@ static class PreviewDebug
                         // as is.
                         case "move": { var p = arg.Split(','); int idx = int.Parse(p[0]); double x = double.Parse(p[1], System.Globalization.CultureInfo.InvariantCulture); double y = double.Parse(p[2], System.Globalization.CultureInfo.InvariantCulture); win.Invoke(() => preview.DebugMoveTo(idx, x, y)); Log(dir, $"move 第{idx}屏 ({x},{y}) dip"); } break;
                         case "shot": CaptureWindow(preview, Path.Combine(dir, "snapshot_" + arg + ".png")); Log(dir, "shot snapshot_" + arg + ".png"); break;
-                        case "state": Log(dir, win.Invoke(() => $"状态 可见={preview.Visible} 索引={preview.CurrentIndex + 1}/{preview.Count} 文件={Path.GetFileName(preview.CurrentPath ?? "")} 窗口={preview.Bounds} 信息={preview.InfoOpen} 全屏={preview.IsFullscreen} 缩放={preview.DebugScale:0.00} 屏={preview.DebugScreen}")); break;
+                        case "state": Log(dir, (string)win.Invoke(() => $"状态 可见={preview.Visible} 索引={preview.CurrentIndex + 1}/{preview.Count} 文件={Path.GetFileName(preview.CurrentPath ?? "")} 窗口={preview.Bounds} 信息={preview.InfoOpen} 全屏={preview.IsFullscreen} 缩放={preview.DebugScale:0.00} 屏={preview.DebugScreen}")); break;
                         case "nav": win.Invoke(() => win.NavigateTo(arg, true)); Log(dir, "nav 进入 " + arg); break;
                         // The async call is started on the UI thread and its task is awaited here,
                         // off the Invoke call.
-                        case "media": { string s = await win.Invoke(() => preview.DebugMediaStateAsync()); Log(dir, "媒体 " + s); } break;
+                        case "media": { string s = await (Task<string>)win.Invoke(() => preview.DebugMediaStateAsync()); Log(dir, "媒体 " + s); } break;
                         case "chrome": win.Invoke(() => preview.ImageView.ShowChrome()); Log(dir, "chrome 显示顶栏和按钮（模拟鼠标在窗口里，1.5 秒后淡出）"); break;
                         case "tool": win.Invoke(() => preview.DebugTool(arg)); Log(dir, "tool " + arg); break;
                         case "strip": win.Invoke(() => preview.ImageView.DebugShowStrip()); Log(dir, "strip 显示胶片条（模拟鼠标在底部，调试截图用）"); break;
@@ -203,7 +203,7 @@ static class PreviewDebug
     private static bool PlayingOn(FileManagerWindow win)
     {
         var p = win.PreviewLayer;
-        return win.Invoke(() => p.DebugWebPlaying());
+        return (bool)win.Invoke(() => p.DebugWebPlaying());
     }
 
     /// <summary>右键双击网页关闭预览，之后分几次看网页是否还在出声。</summary>
@@ -275,7 +275,7 @@ static class PreviewDebug
             var win = FileManager.Window;
             if (win == null || win.IsDisposed || !win.Visible) { Log(dir, "qldrag：天才猫文件窗口不存在或不可见"); return; }
             var preview = win.PreviewLayer;
-            string s = win.Invoke(() => preview.ImageView.DebugDragProbe());
+            string s = (string)win.Invoke(() => preview.ImageView.DebugDragProbe());
             Log(dir, "qldrag " + s);
         }
         catch (Exception ex) { Log(dir, "!! qldrag 异常: " + ex.Message); }
