@@ -360,6 +360,8 @@ internal static class NetFills
             }
         }
 
+        public void Write(ReadOnlySpan<byte> buffer) => stream.Write(buffer.ToArray(), 0, buffer.Length);
+
         public Task WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) =>
             MemoryMarshal.TryGetArray(buffer, out var seg)
                 ? stream.WriteAsync(seg.Array!, seg.Offset, seg.Count, cancellationToken)
@@ -408,6 +410,11 @@ internal static class NetFills
     {
         public static int Parse(ReadOnlySpan<char> s) => int.Parse(s.ToString());
         public static bool TryParse(ReadOnlySpan<char> s, out int result) => int.TryParse(s.ToString(), out result);
+    }
+
+    extension(FileAttributes)
+    {
+        public static FileAttributes None => 0;
     }
 
     extension(StringSplitOptions)
@@ -479,6 +486,12 @@ internal static class NetFills
         {
             var seen = new HashSet<TKey>(comparer);
             return source.Where(x => seen.Add(keySelector(x)));
+        }
+
+        public TSource FirstOrDefault(Func<TSource, bool> predicate, TSource defaultValue)
+        {
+            foreach (var x in source) if (predicate(x)) return x;
+            return defaultValue;
         }
     }
 }

@@ -31,18 +31,18 @@ public static class NovaDiskFileMover
             // The random suffix keeps concurrent or leftover partial files from colliding, and
             // CreateNew fails rather than overwrite an existing file.
             staging = destination + ".novadisk-" + Guid.NewGuid().ToString("N") + ".partial";
-            await using (var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, FileOptions.SequentialScan))
-            await using (var output = new FileStream(staging, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20, FileOptions.SequentialScan))
+            using (var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, FileOptions.SequentialScan))
+            using (var output = new FileStream(staging, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20, FileOptions.SequentialScan))
                 await input.CopyToAsync(output);
 
             if (new FileInfo(staging).Length != sourceInfo.Length)
                 return (false, "复制后的文件大小不一致，源文件已保留。", destination);
 
             byte[] sourceHash;
-            await using (var sourceStream = File.OpenRead(source))
+            using (var sourceStream = File.OpenRead(source))
                 sourceHash = await SHA256.HashDataAsync(sourceStream);
             byte[] targetHash;
-            await using (var targetStream = File.OpenRead(staging))
+            using (var targetStream = File.OpenRead(staging))
                 targetHash = await SHA256.HashDataAsync(targetStream);
             // Size alone cannot catch corrupted content, so both files are hashed; any mismatch
             // returns early and the finally block removes the staging copy.

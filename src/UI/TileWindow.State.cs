@@ -74,7 +74,7 @@ public partial class TileWindow : IDisposable
 
 	// ── 「收进猫窝」按钮：悬停在桌面上的盒子时出现在标题栏右侧 ──
 
-	private bool ShowsStowButton => IsNestStowMode && CanLiveInNest && IsBoxHeaderType
+	private bool ShowsStowButton => IsNestStowMode && Config.Type != TileType.TodoBox
 		&& !Config.InNest && !Config.IsCollapsed && !Config.EdgeHidden;
 
 	public Rectangle StowButtonRect()

@@ -48,6 +48,15 @@ public sealed partial class TopPeekDock
         [DllImport("user32.dll")]
         public static extern uint GetWindowThreadProcessId(nint hWnd, out uint lpdwProcessId);
 
+        [DllImport("user32.dll")]
+        public static extern bool IsZoomed(nint hWnd);
+
+        [DllImport("user32.dll", EntryPoint = "GetClassLongPtrW")]
+        public static extern nint GetClassLongPtr(nint hWnd, int nIndex);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        public static extern nint SendMessageTimeout(nint hWnd, uint msg, nint wParam, nint lParam, uint flags, uint timeout, out nint result);
+
         [DllImport("dwmapi.dll")]
         public static extern int DwmGetWindowAttribute(nint hwnd, int dwAttribute, out int pvAttribute, int cbAttribute);
     }

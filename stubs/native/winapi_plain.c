@@ -4,6 +4,7 @@
 #include <stdint.h>
 
 intptr_t AccessibleObjectFromEvent(void) { return 0; }
+intptr_t AddClipboardFormatListener(void) { return 0; }
 intptr_t AddFontResourceExW(void) { return 0; }
 intptr_t AllowSetForegroundWindow(void) { return 0; }
 intptr_t AttachConsole(void) { return 0; }
@@ -46,9 +47,11 @@ intptr_t EnumWindows(void) { return 0; }
 intptr_t GdiFlush(void) { return 0; }
 intptr_t GetAncestor(void) { return 0; }
 intptr_t GetAsyncKeyState(void) { return 0; }
+intptr_t GetClassLongPtrW(void) { return 0; }
 intptr_t GetClassName(void) { return 0; }
 intptr_t GetClassNameW(void) { return 0; }
 intptr_t GetClientRect(void) { return 0; }
+intptr_t GetClipboardOwner(void) { return 0; }
 intptr_t GetCursorPos(void) { return 0; }
 intptr_t GetDC(void) { return 0; }
 intptr_t GetDIBits(void) { return 0; }
@@ -105,6 +108,7 @@ intptr_t RegisterHotKey(void) { return 0; }
 intptr_t ReleaseCapture(void) { return 0; }
 intptr_t ReleaseDC(void) { return 0; }
 intptr_t ReleaseStgMedium(void) { return 0; }
+intptr_t RemoveClipboardFormatListener(void) { return 0; }
 intptr_t RevokeDragDrop(void) { return 0; }
 intptr_t RmEndSession(void) { return 0; }
 intptr_t RmGetList(void) { return 0; }

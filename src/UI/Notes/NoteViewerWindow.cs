@@ -94,7 +94,7 @@ internal sealed class NoteViewerWindow : NoteWindowBase
     {
         if (cssHeight <= 0 || IsDisposed) return;
         var wa = Screen.FromRectangle(Bounds).WorkingArea;
-        int h = Math.Max(S(MinHeightDip), Math.Min((int)(wa.Height * 0.85), (int)Math.Round(cssHeight * WebView.ZoomFactor * DeviceDpi / 96.0)));
+        int h = Math.Max(S(MinHeightDip), Math.Min((int)(wa.Height * 0.85), (int)Math.Round(cssHeight * WebView.ZoomFactor * MonoDpi.Of(this) / 96.0)));
         if (h == Height) return;
         int top = Math.Min(Top, wa.Bottom - h);
         Bounds = new Rectangle(Left, Math.Max(wa.Top, top), Width, h);

@@ -62,7 +62,7 @@ internal abstract class NoteWindowBase : Form
         _readyT.Tick += (_, _) => { _readyT.Stop(); Reveal(); };
     }
 
-    protected int S(double dip) => (int)Math.Round(dip * DeviceDpi / 96.0);
+    protected int S(double dip) => (int)Math.Round(dip * MonoDpi.Of(this) / 96.0);
 
     protected override bool ShowWithoutActivation => _quiet;
 

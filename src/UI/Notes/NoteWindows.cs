@@ -240,6 +240,6 @@ internal sealed class NoteUndoToast : Form
     /// <summary>
     /// Converts DIPs to pixels at the window's DPI; for example, at 144 DPI, 176 becomes 264.
     /// </summary>
-    private int Scale(double dip) => (int)Math.Round(dip * DeviceDpi / 96.0);
+    private int Scale(double dip) => (int)Math.Round(dip * MonoDpi.Of(this) / 96.0);
     protected override void OnFormClosed(FormClosedEventArgs e) { base.OnFormClosed(e); _life.Dispose(); }
 }

@@ -58,7 +58,7 @@ internal sealed class TodoMenuWindow : Form
         }
     }
 
-    private int S(double dip) => (int)Math.Round(dip * DeviceDpi / 96.0);
+    private int S(double dip) => (int)Math.Round(dip * MonoDpi.Of(this) / 96.0);
 
     private void ShowNear(Point at, Rectangle? besideRow)
     {

@@ -81,7 +81,7 @@ internal sealed class TodoTimePicker : Form
         Reparse();
     }
 
-    private int S(double dip) => (int)Math.Round(dip * DeviceDpi / 96.0);
+    private int S(double dip) => (int)Math.Round(dip * MonoDpi.Of(this) / 96.0);
 
     protected override CreateParams CreateParams
     {
@@ -112,7 +112,7 @@ internal sealed class TodoTimePicker : Form
     {
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-        g.ScaleTransform(DeviceDpi / 96f, DeviceDpi / 96f);
+        g.ScaleTransform(MonoDpi.Of(this) / 96f, MonoDpi.Of(this) / 96f);
         _hits.Clear();
         using (var bg = new SolidBrush(BackColor)) g.FillRectangle(bg, 0, 0, W, H);
         using (var border = new Pen(_ink.Line, 1f))
@@ -151,7 +151,7 @@ internal sealed class TodoTimePicker : Form
 
     private string? HitAt(Point p)
     {
-        var d = new PointF(p.X * 96f / DeviceDpi, p.Y * 96f / DeviceDpi);
+        var d = new PointF(p.X * 96f / MonoDpi.Of(this), p.Y * 96f / MonoDpi.Of(this));
         foreach (var (r, a) in _hits) if (r.Contains(d)) return a;
         return null;
     }
