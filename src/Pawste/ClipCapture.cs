@@ -163,9 +163,10 @@ public static class ClipCapture
 
         if (data.GetDataPresent(DataFormats.FileDrop))
         {
-            if (!s.RecordFiles || data.GetData(DataFormats.FileDrop) is not string[] files || files.Length == 0) return null;
+            var files = Clipboard.GetFileDropList().Cast<string>().ToList();
+            if (!s.RecordFiles || files.Count == 0) return null;
             var joined = string.Join("\n", files);
-            return new ClipItem { Kind = ClipKind.Files, Files = files.ToList(), Text = joined, Hash = Hash("F:" + joined) };
+            return new ClipItem { Kind = ClipKind.Files, Files = files, Text = joined, Hash = Hash("F:" + joined) };
         }
 
         if (data.GetDataPresent(DataFormats.UnicodeText))

@@ -88,6 +88,8 @@ namespace VelteRix.Prototype.Pawste
                     // before Open.
                     var dbCreated = File.Exists(DbPath);
 
+                    // 程序里唯一打开 SQLite 的地方：第一次连接前装好 e_sqlite3 原生库。
+                    SQLitePCL.Batteries_V2.Init();
                     _conn = new SqliteConnection(new SqliteConnectionStringBuilder
                     {
                         DataSource = DbPath,

@@ -293,7 +293,7 @@ internal static class ClaudeWeb
         {
             Text = "登录 Claude — 天才猫";
             StartPosition = FormStartPosition.CenterScreen;
-            var dpi = DeviceDpi / 96f;
+            var dpi = MonoDpi.Of(this) / 96f;
             ClientSize = new Size((int)(480 * dpi), (int)(720 * dpi));
             MinimumSize = new Size((int)(380 * dpi), (int)(520 * dpi));
             BackColor = Color.FromArgb(250, 249, 245);

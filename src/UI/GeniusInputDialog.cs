@@ -32,6 +32,7 @@ internal sealed class GeniusInputDialog : Form
     private Rectangle _cancelRect;
     private int _hintHeight;
     private bool _confirmed;
+    private readonly bool _autoConfirm;
     private Point _hover = new(-1, -1);
 
     /// <summary>
@@ -39,8 +40,13 @@ internal sealed class GeniusInputDialog : Form
     /// </summary>
     public GeniusInputDialog(string title, string? hint, string initialText, Action<string> onConfirmed,
         IEnumerable<string>? suggestions = null, bool boxPreview = false, string confirmText = "确定",
-        string? placeholder = null)
+        string? placeholder = null, IEnumerable<string>? quickTags = null, IEnumerable<string>? quickPick = null,
+        string? okText = null, bool autoConfirm = false)
     {
+        // quickTags / quickPick are the chips under the names callers use; okText is the confirm button's text.
+        suggestions ??= quickTags ?? quickPick;
+        confirmText = okText ?? confirmText;
+        _autoConfirm = autoConfirm;
         // A blank title falls back to a default prompt so the header is never empty.
         _title = string.IsNullOrWhiteSpace(title) ? "请输入" : title;
         _hint = string.IsNullOrWhiteSpace(hint) ? null : hint;
@@ -427,6 +433,7 @@ internal sealed class GeniusInputDialog : Form
         if (chip.Label is not null)
         {
             _input.Text = chip.Label;
+            if (_autoConfirm) { Confirm(); return; }
             _input.Focus();
             _input.SelectionStart = _input.Text.Length;
             Invalidate();

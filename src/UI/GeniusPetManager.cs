@@ -34,6 +34,14 @@ namespace VelteRix.Prototype.UI
                 // and changes made to it are never saved.
                 return wm.Config.Pet ??= new GeniusPetSettings();
             }
+            set
+            {
+                // 整份写回配置并落盘；没有工作区时无处可存
+                var wm = _wm ?? WorkspaceManager.Current;
+                if (wm is null) return;
+                wm.Config.Pet = value;
+                wm.SaveState();
+            }
         }
 
         /// <summary>默认桌宠模式；旧用户如果之前存成 panel 就保持原样。</summary>

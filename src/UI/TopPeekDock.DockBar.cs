@@ -6,6 +6,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using VelteRix.Prototype.Services;
 using VelteRix.Prototype.Services.Files;
 
 namespace VelteRix.Prototype.UI;

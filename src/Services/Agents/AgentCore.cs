@@ -699,7 +699,7 @@ internal sealed class AgentCore
               d.Get("antigravity") is { State: AgentState.NeedsYou, Ask: "想让你看一下", Sub: null });
 
         // And Idle when you've moved there.
-        fgNow = 7701;   // same app (pid 77), different window: still counts as you're on it
+        fgNow = (nint)7701;   // same app (pid 77), different window: still counts as you're on it
         d.Tick();
         check("tick: 桌面软件按进程算，切到它的任意窗口 → Idle", d.Get("antigravity")?.State == AgentState.Idle);
 

@@ -131,6 +131,12 @@ internal static partial class AgentUia
         [PreserveSig] int get_CurrentName([MarshalAs(UnmanagedType.BStr)] out string name);
     }
 
+    /// <summary>条件对象只在各个 Create*Condition / Find* 之间传递，自身没有要调的方法。</summary>
+    [ComImport, Guid("352ffba8-0973-437c-a61f-f64cafd81df9"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    private interface IUIAutomationCondition
+    {
+    }
+
     [ComImport, Guid("14314595-b4bc-4055-95f2-58f2e42c9855"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IUIAutomationElementArray
     {

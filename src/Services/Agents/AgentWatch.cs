@@ -146,6 +146,7 @@ internal static class AgentWatch
     public static void Mute(string app) { AgentSettings.SetMuted(app, true); AgentSettings.Save(); Post(() => _core.RemoveApp(app)); }
     public static void Unmute(string app) { AgentSettings.SetMuted(app, false); AgentSettings.Save(); }
     public static bool Enabled { get => AgentSettings.Enabled; set { AgentSettings.Enabled = value; AgentSettings.Save(); } }
+    public static void Save() => AgentSettings.Save();
     public static void SetUia(string app, bool on) { AgentSettings.SetUia(app, on); AgentSettings.Save(); AgentPoller.Ensure(); Log("uia " + app + " " + (on ? "on" : "off")); }
 
     public static Bitmap? IconFor(string exePath)
@@ -201,6 +202,13 @@ internal static class AgentWatch
     {
         if (_dbgHook is not null) return (true, "（调试：假状态，没有改任何文件）");
         return ClaudeCodeHooks.Uninstall();
+    }
+
+    /// <summary>刚接入成功：岛上闪一句，告诉用户从哪一刻起生效。</summary>
+    public static void FlashHook()
+    {
+        Log("hook flash port=" + AgentHookServer.Port);
+        VelteRix.Prototype.UI.Nest.NestTopHandle.ExtToast("Claude Code 已接入 · 新开的会话会在岛上显示状态");
     }
 
     internal static void DebugSetHook(bool? installed, DateTime? last) => _dbgHook = installed is { } v ? (v, last) : null;

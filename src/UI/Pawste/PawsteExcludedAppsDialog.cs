@@ -257,7 +257,7 @@ namespace VelteRix.Prototype.UI.Pawste
         /// <summary>
         /// Scales a 96-DPI pixel value to the form's DPI, e.g. 460 at 144 DPI gives 690.
         /// </summary>
-        private int S(int v) => (int)Math.Round(v * DeviceDpi / 96.0);
+        private int S(int v) => (int)Math.Round(v * MonoDpi.Of(this) / 96.0);
 
         private void OnTitleMouseDown(object? sender, MouseEventArgs e)
         {
