@@ -1,5 +1,6 @@
 // Stand-in for Windows itself, managed half (README "Stand-ins"): off Windows it hands the native stand-in in
-// stubs/native a callback, so that its GetMessage loop keeps Mono's Windows Forms windows and timers pumped.
+// stubs/native a callback, so that its GetMessage loop keeps Mono's Windows Forms windows and timers pumped, and, while a
+// window listens for clipboard changes, it watches Mono's clipboard and has WM_CLIPBOARDUPDATE posted on a change.
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -14,12 +15,39 @@ static class WinApiStandIn
     [DllImport("libwinapi.so")]
     static extern void winapi_standin_set_pump(Pump pump);
 
+    [DllImport("libwinapi.so")]
+    static extern int winapi_standin_clipboard_listeners();
+
+    [DllImport("libwinapi.so")]
+    static extern void winapi_standin_clipboard_changed();
+
+    static long _nextClipboardLook;
+    static string? _clipboardSeen;
+
     [ModuleInitializer]
     internal static void Init()
     {
         if (Environment.OSVersion.Platform != PlatformID.Unix) return;
-        _pump = Application.DoEvents;
+        _pump = PumpOnce;
         try { winapi_standin_set_pump(_pump); }
         catch (DllNotFoundException) { }
+    }
+
+    static void PumpOnce()
+    {
+        Application.DoEvents();
+        long now = Environment.TickCount;
+        if (now < _nextClipboardLook || winapi_standin_clipboard_listeners() == 0) return;
+        _nextClipboardLook = now + 500;
+        string seen;
+        try
+        {
+            var data = Clipboard.GetDataObject();
+            seen = data == null ? "" : string.Join("\u0001", data.GetFormats()) + "\u0002" + (data.GetData(DataFormats.UnicodeText) as string
+                ?? string.Join("\n", (data.GetData(DataFormats.FileDrop) as string[]) ?? Array.Empty<string>()));
+        }
+        catch (ExternalException) { return; }
+        if (_clipboardSeen != null && seen != _clipboardSeen) winapi_standin_clipboard_changed();
+        _clipboardSeen = seen;
     }
 }

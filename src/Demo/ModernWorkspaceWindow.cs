@@ -190,17 +190,5 @@ namespace VelteRix.Prototype.Demo
                 catch (Exception ex) { Console.WriteLine($"打不开 {hit.Item.FilePath}：{ex.Message}"); }
             }
         }
-
-        protected override void OnKeyDown(KeyEventArgs e)
-        {
-            base.OnKeyDown(e);
-            if (e.KeyCode == Keys.Escape) Close();
-        }
-
-        protected override void OnFormClosed(FormClosedEventArgs e)
-        {
-            base.OnFormClosed(e);
-            Application.ExitThread();
-        }
     }
 }

@@ -77,8 +77,10 @@ namespace VelteRix.Prototype.Services
             Log($"已启动：{Items.Count} 条历史");
         }
 
+        /// <summary>退出时收尾：设置页直接改过的设置在这里落盘，注销监听，关掉 OCR 线程与数据库。</summary>
         public static void Stop()
         {
+            SaveSettings();
             _cleanTimer?.Dispose();
             _cleanTimer = null;
             if (_hwnd != 0)

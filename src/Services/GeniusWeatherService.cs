@@ -42,6 +42,14 @@ public static class GeniusWeatherService
     }
 
     /// <summary>
+    /// 所有接口地址都经这里：默认原样访问真实主机；设了环境变量 ZENITH_WEATHER_URL（如 http://127.0.0.1:8765）
+    /// 就改投到那里的本地替身（stubs/WeatherStandIn），真实主机名成为路径首段：…/api.open-meteo.com/v1/forecast?…
+    /// </summary>
+    private static string Api(string url) =>
+        Environment.GetEnvironmentVariable("ZENITH_WEATHER_URL") is { Length: > 0 } local
+            ? local.TrimEnd('/') + url.Substring(url.IndexOf("://", StringComparison.Ordinal) + 2) : url;
+
+    /// <summary>
     /// 触发后台刷新（节流：已有刷新在跑就直接返回）。
     /// WeatherCity 留空时自动定位；城市有缓存坐标就一次请求拿回全量。
     /// </summary>
@@ -154,7 +162,7 @@ public static class GeniusWeatherService
                   + "&daily=temperature_2m_max,temperature_2m_min,weather_code"
                   + "&forecast_days=2&timezone=auto";
 
-        var json = await Http.GetStringAsync(url).ConfigureAwait(false);
+        var json = await Http.GetStringAsync(Api(url)).ConfigureAwait(false);
         using var weatherDoc = JsonDocument.Parse(json);
         var root = weatherDoc.RootElement;
 
@@ -231,7 +239,7 @@ public static class GeniusWeatherService
             // Reuses the same formatted coordinates as the forecast request, so both readings
             // describe the same point.
             var aqiUrl = $"https://air-quality-api.open-meteo.com/v1/air-quality?latitude={latText}&longitude={lonText}&current=us_aqi";
-            var aqiJson = await Http.GetStringAsync(aqiUrl).ConfigureAwait(false);
+            var aqiJson = await Http.GetStringAsync(Api(aqiUrl)).ConfigureAwait(false);
             using var aqiDoc = JsonDocument.Parse(aqiJson);
             if (aqiDoc.RootElement.TryGetProperty("current", out var ac)
                 && ac.TryGetProperty("us_aqi", out var ai) && ai.ValueKind == JsonValueKind.Number)
@@ -263,7 +271,7 @@ public static class GeniusWeatherService
         {
             var url = "https://geocoding-api.open-meteo.com/v1/search?name="
                       + Uri.EscapeDataString(city) + "&count=1&language=zh&format=json";
-            var json = await Http.GetStringAsync(url).ConfigureAwait(false);
+            var json = await Http.GetStringAsync(Api(url)).ConfigureAwait(false);
             using var doc = JsonDocument.Parse(json);
             if (doc.RootElement.TryGetProperty("results", out var results)
                 && results.ValueKind == JsonValueKind.Array && results.GetArrayLength() > 0)
@@ -291,7 +299,7 @@ public static class GeniusWeatherService
         {
             // Only a "success" status is accepted; any other status or a parse failure falls
             // through to the second source.
-            var json = await Http.GetStringAsync("http://ip-api.com/json/?lang=zh-CN&fields=status,city,lat,lon,timezone")
+            var json = await Http.GetStringAsync(Api("http://ip-api.com/json/?lang=zh-CN&fields=status,city,lat,lon,timezone"))
                                  .ConfigureAwait(false);
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
@@ -308,7 +316,7 @@ public static class GeniusWeatherService
         // 备源 ipapi.co：字段含 timezone，同样能做可信判定
         try
         {
-            var json = await Http.GetStringAsync("https://ipapi.co/json/").ConfigureAwait(false);
+            var json = await Http.GetStringAsync(Api("https://ipapi.co/json/")).ConfigureAwait(false);
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
             // This source has no status field, so numeric latitude and longitude are what mark a

@@ -29,5 +29,15 @@ namespace VelteRix.Prototype.Services
         public string? PrevStyle { get; set; }
 
         public string? PrevTile { get; set; }
+
+        // 设置页的另一套叫法：画质 = 渲染比例，仅主屏动 = 多屏 "primary"，全屏时暂停 = 被挡住时暂停
+        [System.Text.Json.Serialization.JsonIgnore]
+        public double Quality { get => RenderScale; set => RenderScale = value; }
+
+        [System.Text.Json.Serialization.JsonIgnore]
+        public bool MirrorStatic { get => MultiMonitor == "primary"; set => MultiMonitor = value ? "primary" : "all"; }
+
+        [System.Text.Json.Serialization.JsonIgnore]
+        public bool PauseWhenFullscreen { get => PauseWhenCovered; set => PauseWhenCovered = value; }
     }
 }

@@ -171,6 +171,7 @@ public static partial class ZenithFunctionalSelfTest
             Test_PrireNorQuickKey_And_SettingsAppearance();
             Test_PrireNorCountdown_And_MultiSteps();
             Test_TodoBoxResizeGrip_And_DetailedCountdownPage();
+            Assert(Pawste.PawsteSelfTest.RunAll(out var pawsteLines), "猫抓板 Pawste 自检", string.Join("; ", pawsteLines.Where(l => l.StartsWith("FAIL"))));
 
             LogLine("------------------------------------------------------------------");
             LogLine($"  测试总结: 共执行 {_passedCount + _failedCount} 项测试 | 通过: {_passedCount} | 失败: {_failedCount}");

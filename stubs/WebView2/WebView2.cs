@@ -116,6 +116,7 @@ namespace Microsoft.Web.WebView2.Core
     public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
         public bool IsSuccess { get; }
+        public int HttpStatusCode { get; }
     }
 
     public sealed class CoreWebView2SourceChangedEventArgs : EventArgs

@@ -379,3 +379,29 @@ uint64_t GetTickCount64(void) { return now_ms(); }
 
 /* DwmFlush waits for the next composition frame: here, one 60 Hz frame. */
 int32_t DwmFlush(void) { usleep(16667); return 0; }
+
+/* ---- clipboard listeners: the managed half watches Mono's clipboard and reports a change here ---- */
+static intptr_t clip_listeners[16];
+static int nclip;
+
+int AddClipboardFormatListener(intptr_t hwnd)
+{
+    for (int i = 0; i < nclip; i++) if (clip_listeners[i] == hwnd) return 1;
+    if (nclip >= 16) return 0;
+    clip_listeners[nclip++] = hwnd;
+    return 1;
+}
+
+int RemoveClipboardFormatListener(intptr_t hwnd)
+{
+    for (int i = 0; i < nclip; i++) if (clip_listeners[i] == hwnd) { clip_listeners[i] = clip_listeners[--nclip]; return 1; }
+    return 0;
+}
+
+int winapi_standin_clipboard_listeners(void) { return nclip; }
+
+/* WM_CLIPBOARDUPDATE to every listener, as Windows posts it after the clipboard changed. */
+void winapi_standin_clipboard_changed(void)
+{
+    for (int i = 0; i < nclip; i++) PostMessageW(clip_listeners[i], 0x031D, 0, 0);
+}

@@ -4,7 +4,6 @@
 #include <stdint.h>
 
 intptr_t AccessibleObjectFromEvent(void) { return 0; }
-intptr_t AddClipboardFormatListener(void) { return 0; }
 intptr_t AddFontResourceExW(void) { return 0; }
 intptr_t AllowSetForegroundWindow(void) { return 0; }
 intptr_t AttachConsole(void) { return 0; }
@@ -73,6 +72,7 @@ intptr_t GetObject(void) { return 0; }
 intptr_t GetParent(void) { return 0; }
 intptr_t GetPixel(void) { return 0; }
 intptr_t GetSysColor(void) { return 0; }
+intptr_t GetSystemPowerStatus(void) { return 0; }
 intptr_t GetSystemTimes(void) { return 0; }
 intptr_t GetWindow(void) { return 0; }
 intptr_t GetWindowLong(void) { return 0; }
@@ -108,7 +108,6 @@ intptr_t RegisterHotKey(void) { return 0; }
 intptr_t ReleaseCapture(void) { return 0; }
 intptr_t ReleaseDC(void) { return 0; }
 intptr_t ReleaseStgMedium(void) { return 0; }
-intptr_t RemoveClipboardFormatListener(void) { return 0; }
 intptr_t RevokeDragDrop(void) { return 0; }
 intptr_t RmEndSession(void) { return 0; }
 intptr_t RmGetList(void) { return 0; }
@@ -134,6 +133,7 @@ intptr_t SetCursor(void) { return 0; }
 intptr_t SetCursorPos(void) { return 0; }
 intptr_t SetForegroundWindow(void) { return 0; }
 intptr_t SetLayeredWindowAttributes(void) { return 0; }
+intptr_t SetParent(void) { return 0; }
 intptr_t SetProcessDpiAwarenessContext(void) { return 0; }
 intptr_t SetWinEventHook(void) { return 0; }
 intptr_t SetWindowCompositionAttribute(void) { return 0; }
@@ -150,6 +150,7 @@ intptr_t ShowWindowAsync(void) { return 0; }
 intptr_t StrCmpLogicalW(void) { return 0; }
 intptr_t SwitchToThisWindow(void) { return 0; }
 intptr_t SystemParametersInfo(void) { return 0; }
+intptr_t SystemParametersInfoW(void) { return 0; }
 intptr_t TrackMouseEvent(void) { return 0; }
 intptr_t TrackPopupMenuEx(void) { return 0; }
 intptr_t UnhookWinEvent(void) { return 0; }

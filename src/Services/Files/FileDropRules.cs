@@ -37,7 +37,8 @@ public static class FileDropRules
     {
         // An invalid path gives an empty root, and two invalid or relative paths compare as the
         // same drive.
-        try { return Path.GetPathRoot(p) ?? ""; } catch { return ""; }
+        // 不在 Windows 上时 GetPathRoot 不认盘符（"C:\a" 得空串），盘符自己就是根。
+        try { var root = Path.GetPathRoot(p) ?? ""; return root.Length == 0 && p is { Length: >= 2 } && p[1] == ':' ? p.Substring(0, 2) : root; } catch { return ""; }
     }
 
     /// <summary>从拖拽载荷取文件列表（null = 不是实体文件拖拽，如邮件附件）。</summary>
