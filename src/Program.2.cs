@@ -255,7 +255,11 @@ public static partial class Program
     // 退出一律走 RequestExit —— 那是退出前还原桌面图标的入口。
     internal static void RequestExitFromMenu() => RequestExit();
     internal static void ToggleTopPeekDockFromMenu() => _topPeekDock?.ToggleEnabled();
-    internal static bool IsTopPeekDockEnabled => _topPeekDock?.Enabled == true;
+    internal static bool IsTopPeekDockEnabled
+    {
+        get => _topPeekDock?.Enabled == true;
+        set { if (value != IsTopPeekDockEnabled) ToggleTopPeekDockFromMenu(); }
+    }
 
     static void ShowTrayMenu()
     {

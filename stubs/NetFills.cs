@@ -508,6 +508,14 @@ internal static class NetFillsTwins
     {
         public static byte[] HashData(byte[] source) { using var h = SHA1.Create(); return h.ComputeHash(source); }
     }
+
+    // Called with an explicit type argument (span.Contains<string>(x, comparer)), so a classic extension method.
+    public static bool Contains<T>(this ReadOnlySpan<T> span, T value, IEqualityComparer<T>? comparer)
+    {
+        comparer ??= EqualityComparer<T>.Default;
+        foreach (var item in span) if (comparer.Equals(item, value)) return true;
+        return false;
+    }
 }
 
 namespace System

@@ -38,7 +38,7 @@ namespace VelteRix.Prototype.Services
         /// Each entry pairs a skipped file's path with the reason it was not moved; the list is
         /// never replaced, only filled.
         /// </summary>
-        public List<(string Path, string Reason)> Skipped { get; } = new();
+        public List<(string Path, string reason)> Skipped { get; } = new();
 
         /// <summary>
         /// 本次清理会话在历史记录数据库中的唯一流水号

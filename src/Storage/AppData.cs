@@ -56,10 +56,10 @@ namespace VelteRix.Prototype.Storage
         public bool IsExpanded { get; set; }
         /// <summary>
         /// Anniversaries, and items marked as repeating yearly, count down to the next occurrence,
-        /// so isPast is never true for them; other items count whole days to or from the target
+        /// so isOverdue is never true for them; other items count whole days to or from the target
         /// date.
         /// </summary>
-        public (int daysRemaining, string label, bool isToday, bool isPast) GetCountdownInfo(DateTime? relativeToday = null)
+        public (int days, string text, bool isToday, bool isOverdue) GetCountdownInfo(DateTime? relativeToday = null)
         {
             if (!TargetDate.HasValue) return (0, "", false, false);
             DateTime today = (relativeToday ?? DateTime.Today).Date;
@@ -102,14 +102,14 @@ namespace VelteRix.Prototype.Storage
 
                 if (days > 0) return (days, $"还有 {days} 天", false, false);
                 if (days == 0) return (0, "★ 就是今天！", true, false);
-                // A date in the past returns a positive day count, with isPast telling the caller
+                // A date in the past returns a positive day count, with isOverdue telling the caller
                 // which way the count runs.
                 return (-days, $"已过 {-days} 天", false, true);
             }
         }
 
         // 精确到秒的倒数拆解
-        public (int days, int hours, int minutes, int seconds, string label, bool isToday, bool isPast) GetDetailedCountdownInfo(DateTime? nowTime = null)
+        public (int days, int hours, int minutes, int seconds, string text, bool isToday, bool isOverdue) GetDetailedCountdownInfo(DateTime? nowTime = null)
         {
             if (!TargetDate.HasValue) return (0, 0, 0, 0, "", false, false);
             DateTime now = nowTime ?? DateTime.Now;

@@ -296,7 +296,7 @@ public sealed partial class TopPeekDock : IDisposable
             }
 
             var pin = PinHitRect(i);
-            bool showPin = !pin.IsEmpty && (p.OnTop || i == _hoverIndex || HitTabClient(_mouse) == i);
+            bool showPin = !pin.IsEmpty && (i == _hoverIndex || HitTabClient(_mouse) == i);
             if (a.W > 44)
             {
                 bool flash = i == _flashIndex && _flashText != null && Environment.TickCount64 < _flashUntil;

@@ -79,12 +79,12 @@ public static class WeatherStandIn
                         // No match: no "results" key at all, as Open-Meteo answers.
                         var found = Places().Where(p => string.Equals(p.Name, Q("name").Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
                         if (found.Count == 0) break;
-                        double lat = found[0].Data.GetProperty("latitude").GetDouble(), lon = found[0].Data.GetProperty("longitude").GetDouble();
+                        var (lat, lon) = (found[0].Data.GetProperty("latitude"), found[0].Data.GetProperty("longitude"));
                         w.WriteStartArray("results");
                         w.WriteStartObject();
                         w.WriteString("name", found[0].Name);
-                        w.WriteNumber("latitude", lat);
-                        w.WriteNumber("longitude", lon);
+                        w.WritePropertyName("latitude"); lat.WriteTo(w);
+                        w.WritePropertyName("longitude"); lon.WriteTo(w);
                         w.WriteEndObject();
                         w.WriteEndArray();
                         break;
@@ -100,13 +100,10 @@ public static class WeatherStandIn
                             break;
                         }
                         var ip = Read(ipFile);
-                        var (city, ipLat, ipLon, tz) = (ip.GetProperty("city").GetString(), ip.GetProperty("lat").GetDouble(),
-                                                        ip.GetProperty("lon").GetDouble(), ip.GetProperty("timezone").GetString());
+                        var fields = new[] { ("city", "city"), ("lat", ipApi ? "lat" : "latitude"), ("lon", ipApi ? "lon" : "longitude"), ("timezone", "timezone") }
+                                     .Select(f => (Value: ip.GetProperty(f.Item1), Name: f.Item2)).ToList();
                         if (ipApi) w.WriteString("status", "success");
-                        w.WriteString("city", city);
-                        w.WriteNumber(ipApi ? "lat" : "latitude", ipLat);
-                        w.WriteNumber(ipApi ? "lon" : "longitude", ipLon);
-                        w.WriteString("timezone", tz);
+                        foreach (var f in fields) { w.WritePropertyName(f.Name); f.Value.WriteTo(w); }
                         break;
                     default:
                         ctx.Response.StatusCode = 404;

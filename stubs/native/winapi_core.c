@@ -405,3 +405,73 @@ void winapi_standin_clipboard_changed(void)
 {
     for (int i = 0; i < nclip; i++) PostMessageW(clip_listeners[i], 0x031D, 0, 0);
 }
+
+/* ---- SHFileOperation FO_DELETE: with FOF_ALLOWUNDO into the freedesktop.org trash (the recycle bin here), else removed ---- */
+#include <errno.h>
+#include <ftw.h>
+#include <libgen.h>
+
+typedef struct { intptr_t hwnd; uint32_t wFunc; const void *pFrom; const void *pTo; uint16_t fFlags; int32_t fAnyOperationsAborted;
+                 intptr_t hNameMappings; const void *lpszProgressTitle; } SHFILEOPSTRUCT;
+
+static int rm_entry(const char *p, const struct stat *sb, int flag, struct FTW *ftw) { (void)sb; (void)flag; (void)ftw; return remove(p); }
+
+static int trash_path(const char *path)
+{
+    char base[512], files[600], info[600], dest[1200], inf[1200], full[4096];
+    const char *xdg = getenv("XDG_DATA_HOME"), *home = getenv("HOME");
+    if (xdg && *xdg) snprintf(base, sizeof base, "%s/Trash", xdg); else snprintf(base, sizeof base, "%s/.local/share/Trash", home ? home : "/tmp");
+    snprintf(files, sizeof files, "%s/files", base); snprintf(info, sizeof info, "%s/info", base);
+    mkdir(base, 0700); mkdir(files, 0700); mkdir(info, 0700);
+    if (!realpath(path, full)) return errno ? errno : 2;
+    char tmp[4096]; snprintf(tmp, sizeof tmp, "%s", full);
+    const char *name = basename(tmp);
+    snprintf(dest, sizeof dest, "%s/%s", files, name);
+    snprintf(inf, sizeof inf, "%s/%s.trashinfo", info, name);
+    for (int n = 2; access(dest, F_OK) == 0 || access(inf, F_OK) == 0; n++) {
+        snprintf(dest, sizeof dest, "%s/%s.%d", files, name, n);
+        snprintf(inf, sizeof inf, "%s/%s.%d.trashinfo", info, name, n);
+    }
+    FILE *f = fopen(inf, "w");
+    if (!f) return errno;
+    time_t t = time(0); struct tm tm; localtime_r(&t, &tm);
+    fprintf(f, "[Trash Info]\nPath=");
+    for (const unsigned char *c = (const unsigned char *)full; *c; c++)
+        if ((*c >= 'a' && *c <= 'z') || (*c >= 'A' && *c <= 'Z') || (*c >= '0' && *c <= '9') || strchr("/-_.~", *c)) fputc(*c, f);
+        else fprintf(f, "%%%02X", *c);
+    fprintf(f, "\nDeletionDate=%04d-%02d-%02dT%02d:%02d:%02d\n", tm.tm_year + 1900, tm.tm_mon + 1, tm.tm_mday, tm.tm_hour, tm.tm_min, tm.tm_sec);
+    fclose(f);
+    if (rename(full, dest) != 0) { int e = errno; unlink(inf); return e; }
+    return 0;
+}
+
+static int delete_list(const char **paths, int n, uint16_t flags)
+{
+    for (int i = 0; i < n; i++) {
+        int r;
+        if (flags & 0x0040 /* FOF_ALLOWUNDO */) r = trash_path(paths[i]);
+        else r = nftw(paths[i], rm_entry, 16, FTW_DEPTH | FTW_PHYS) == 0 ? 0 : (errno ? errno : 2);
+        if (r) return r;
+    }
+    return 0;
+}
+
+static int file_operation(SHFILEOPSTRUCT *op, int wide)
+{
+    const char *paths[64]; char buf[64][1024]; int n = 0;
+    if (!op || op->wFunc != 3 /* FO_DELETE */ || !op->pFrom) return 0x78; /* ERROR_CALL_NOT_IMPLEMENTED */
+    if (wide) {
+        for (const uint16_t *s = op->pFrom; *s && n < 64; n++) {
+            utf16_to_utf8(s, buf[n], sizeof buf[n]); paths[n] = buf[n];
+            while (*s) s++;
+            s++;
+        }
+    } else {
+        for (const char *s = op->pFrom; *s && n < 64; n++) { paths[n] = s; s += strlen(s) + 1; }
+    }
+    op->fAnyOperationsAborted = 0;
+    return delete_list(paths, n, op->fFlags);
+}
+
+int SHFileOperationW(SHFILEOPSTRUCT *op) { return file_operation(op, 1); }
+int SHFileOperationA(SHFILEOPSTRUCT *op) { return file_operation(op, 0); }

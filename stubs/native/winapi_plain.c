@@ -117,7 +117,6 @@ intptr_t SHAppBarMessage(void) { return 0; }
 intptr_t SHBindToObject(void) { return 0; }
 intptr_t SHChangeNotify(void) { return 0; }
 intptr_t SHCreateItemFromParsingName(void) { return 0; }
-intptr_t SHFileOperation(void) { return 0; }
 intptr_t SHGetFileInfo(void) { return 0; }
 intptr_t SHGetImageList(void) { return 0; }
 intptr_t SHGetKnownFolderPath(void) { return 0; }

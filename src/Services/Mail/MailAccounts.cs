@@ -10,6 +10,8 @@ internal sealed class MailAccount
     public string Address { get; set; } = "";
     public string Host { get; set; } = "";
     public int Port { get; set; } = 993;
+    /// false = 明文 IMAP、不加 TLS（只给本机的替身服务器 stubs/MailStandIn 用）；旧文件无此键即按 true
+    public bool Ssl { get; set; } = true;
     public bool Enabled { get; set; } = true;
     /// 认证方式：password=普通 IMAP 密码（默认，旧文件无此键即按此）；oauth-ms=微软 OAuth 登录
     public string Auth { get; set; } = "password";

@@ -332,7 +332,7 @@ internal static class MailCodeWatcher
                 lock (_gate) _client = client;
                 try
                 {
-                    await client.ConnectAsync(_acc.Host, _acc.Port, SecureSocketOptions.SslOnConnect, _ct);
+                    await client.ConnectAsync(_acc.Host, _acc.Port, _acc.Ssl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.None, _ct);
                     if (ms)
                     {
                         // Passing attempt > 0 asks for a fresh token on the single retry.

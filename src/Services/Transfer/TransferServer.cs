@@ -168,7 +168,7 @@ public class TransferServer : IDisposable
 
             if (method == "GET" && route == "ping")
             {
-                var response = JsonSerializer.Serialize(new { host = Environment.MachineName });
+                var response = JsonSerializer.Serialize(new { pc = Environment.MachineName });
                 context.Response.ContentType = "application/json; charset=utf-8";
                 await context.SendStringAsync(response, "application/json", Encoding.UTF8);
                 return;
