@@ -33,6 +33,14 @@ internal static class AiQuotaService
 
     public static event Action? Changed;
 
+    /// <summary>
+    /// 两家用量接口的地址都经这里：默认原样访问真实主机；设了环境变量 ZENITH_AI_USAGE_URL（如 http://127.0.0.1:8767）
+    /// 就改投到那里的本地替身（stubs/AiUsageStandIn），真实主机名成为路径首段：…/api.anthropic.com/api/oauth/usage
+    /// </summary>
+    private static string Api(string url) =>
+        Environment.GetEnvironmentVariable("ZENITH_AI_USAGE_URL") is { Length: > 0 } local
+            ? local.TrimEnd('/') + url.Substring(url.IndexOf("://", StringComparison.Ordinal) + 2) : url;
+
     public static IReadOnlyList<AiQuota> Items { get { lock (_lk) return _items; } }
 
     /// <summary>Claude 这一项只能靠登录：本机没有 Claude Code 的登录，claude.ai 也没登录（或登录过期）。</summary>
@@ -95,7 +103,7 @@ internal static class AiQuotaService
         {
             try
             {
-                using var req = new HttpRequestMessage(HttpMethod.Get, "https://api.anthropic.com/api/oauth/usage");
+                using var req = new HttpRequestMessage(HttpMethod.Get, Api("https://api.anthropic.com/api/oauth/usage"));
                 req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 req.Headers.TryAddWithoutValidation("anthropic-beta", "oauth-2025-04-20");
                 using var resp = Http.SendAsync(req).GetAwaiter().GetResult();
@@ -222,7 +230,7 @@ internal static class AiQuotaService
         if (string.IsNullOrEmpty(key)) return null;
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Get, "https://api.deepseek.com/user/balance");
+            using var req = new HttpRequestMessage(HttpMethod.Get, Api("https://api.deepseek.com/user/balance"));
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
             req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             using var resp = Http.SendAsync(req).GetAwaiter().GetResult();

@@ -56,7 +56,8 @@ public static class FeishuStandIn
             var t = (JsonObject)task.DeepClone();
             var guid = Guid.NewGuid().ToString();
             t["guid"] = guid;
-            t["created_at"] = t["updated_at"] = Now();
+            t["created_at"] = Now();
+            t["updated_at"] = Now();
             t["completed_at"] ??= "0";
             _tasks.Add(t);
             return guid;
@@ -108,10 +109,8 @@ public static class FeishuStandIn
             if (path == "/authen/v2/oauth/token" && _token == null)
             {
                 // OAuth's error shape: code, error, error_description.
-                reply = Error(400, 20037, "");
-                reply.Remove("msg");
-                reply["error"] = "invalid_grant";
-                reply["error_description"] = "The refresh token has expired.";
+                status = 400;
+                reply = new JsonObject { ["code"] = 20037, ["error"] = "invalid_grant", ["error_description"] = "The refresh token has expired." };
             }
             else if (path == "/authen/v2/oauth/token")
                 reply = new JsonObject

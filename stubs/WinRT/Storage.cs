@@ -11,6 +11,13 @@ namespace Windows.Foundation
         public Task<TResult> Task => task;
     }
 
+    public interface IAsyncAction { }
+
+    internal sealed class TaskAction(Task task) : IAsyncAction
+    {
+        public Task Task => task;
+    }
+
     public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
 }
 
@@ -52,6 +59,7 @@ namespace System
     public static class WindowsRuntimeSystemExtensions
     {
         public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source) => ((TaskOperation<TResult>)source).Task;
+        public static Task AsTask(this IAsyncAction source) => ((TaskAction)source).Task;
     }
 }
 

@@ -36,6 +36,9 @@ internal sealed class FeishuProvider : IExternalTodoProvider
     private readonly Dictionary<string, (ExtTask T, DateTime At)> _doneCache = new();
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    // 开放平台的地址：默认飞书；设了环境变量 ZENITH_FEISHU_URL（如 http://127.0.0.1:8766）就改投本地替身（stubs/FeishuStandIn）
+    private static string ApiBase => Environment.GetEnvironmentVariable("ZENITH_FEISHU_URL") is { Length: > 0 } local
+        ? local.TrimEnd('/') : "https://open.feishu.cn/open-apis";
 
     private static string AppFile =>
         Path.Combine(ConfigurationService.ConfigDir, "ext_feishu_app.json");
@@ -151,7 +154,7 @@ internal sealed class FeishuProvider : IExternalTodoProvider
     private static async Task<string> PostTokenAsync(string json, CancellationToken ct)
     {
         using var req = new HttpRequestMessage(HttpMethod.Post,
-            "https://open.feishu.cn/open-apis/authen/v2/oauth/token");
+            ApiBase + "/authen/v2/oauth/token");
         req.Content = new StringContent(json, Encoding.UTF8, "application/json");
         using var resp = await Http.SendAsync(req, ct).ConfigureAwait(false);
         return await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
@@ -186,7 +189,7 @@ internal sealed class FeishuProvider : IExternalTodoProvider
             // The request is rebuilt on every pass because a sent HttpRequestMessage cannot be
             // sent again.
             using var req = new HttpRequestMessage(method,
-                "https://open.feishu.cn/open-apis" + pathAndQuery);
+                ApiBase + pathAndQuery);
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             if (json != null) req.Content = new StringContent(json, Encoding.UTF8, "application/json");
             using var resp = await Http.SendAsync(req, ct).ConfigureAwait(false);
