@@ -16,6 +16,9 @@ static class WinApiStandIn
     static extern void winapi_standin_set_pump(Pump pump);
 
     [DllImport("libwinapi.so")]
+    static extern void winapi_standin_shutdown();
+
+    [DllImport("libwinapi.so")]
     static extern int winapi_standin_clipboard_listeners();
 
     [DllImport("libwinapi.so")]
@@ -30,7 +33,8 @@ static class WinApiStandIn
         if (Environment.OSVersion.Platform != PlatformID.Unix) return;
         _pump = PumpOnce;
         try { winapi_standin_set_pump(_pump); }
-        catch (DllNotFoundException) { }
+        catch (DllNotFoundException) { return; }
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => winapi_standin_shutdown();
     }
 
     static void PumpOnce()

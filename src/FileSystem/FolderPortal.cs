@@ -584,7 +584,7 @@ namespace VelteRix.Prototype.FileSystem
             // Comparing with a trailing separator keeps a sibling such as D:\Work2 from passing as
             // inside root D:\Work.
             return full.Equals(r, StringComparison.OrdinalIgnoreCase)
-                || full.StartsWith(r + "\\", StringComparison.OrdinalIgnoreCase);
+                || full.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         private static bool SamePath(string? a, string? b)

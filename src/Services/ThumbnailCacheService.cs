@@ -59,7 +59,7 @@ public static class ThumbnailCacheService
     /// <summary>开始新一轮请求（换目录 / 大幅滚动）：更早轮次排队中的请求作废。</summary>
     public static long NewRound() => Interlocked.Increment(ref _round);
 
-    public static bool IsImageFile(string? path) => !string.IsNullOrEmpty(path) && PreviewFormats.IsPreviewable(path!);
+    public static bool IsImageFile(string? path) => !string.IsNullOrEmpty(path) && path!.IndexOfAny(Path.GetInvalidPathChars()) < 0 && PreviewFormats.IsPreviewable(path!);
 
     public static bool IsVideoFile(string? path) => !string.IsNullOrEmpty(path) && VideoExt.Contains(Path.GetExtension(path));
 

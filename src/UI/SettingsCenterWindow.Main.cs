@@ -61,7 +61,7 @@ public partial class SettingsCenterWindow
         _manager = manager;
         _janitorConfig = AutoJanitorEngine.LoadConfig();
 
-        Text = "天才猫 · 设置中心";
+        Text = "设置中心 - 天才猫桌面";
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(FormW, FormH);

@@ -168,7 +168,7 @@ public unsafe partial class TileWindow : IDisposable {
         var visible = GetVisibleItemIndices();
         if (visible.Count == 0) return 0;
         const int pad = 8;
-        if (Config.ViewMode == TileViewMode.Icon) {
+        if (Config.ViewMode == TileViewMode.Grid) {
             int tW = 80; int rH = IconGridRowHeight;
             int avail = Math.Max(1, Config.Width - pad * 2);
             int cols = Math.Max(1, avail / tW);
@@ -342,7 +342,7 @@ public unsafe partial class TileWindow : IDisposable {
         int contentTop = GetContentTop();
         const int pad = 12;
 
-        if (Config.ViewMode == TileViewMode.Icon) {
+        if (Config.ViewMode == TileViewMode.Grid) {
             int tW = 80; int rH = IconGridRowHeight;
             // Width-16 equals pad*2 in the hit-test and height methods, so all three compute the
             // same column count. The constant pad of 12 applies only to list rows.
@@ -477,7 +477,7 @@ public unsafe partial class TileWindow : IDisposable {
         var visible = GetVisibleItemIndices();
         if (visible.Count == 0) return -1;
 
-        if (Config.ViewMode == TileViewMode.Icon) {
+        if (Config.ViewMode == TileViewMode.Grid) {
             int tW = 80; int rH = IconGridRowHeight;
             int avail = Math.Max(1, Config.Width - pad * 2);
             int cols = Math.Max(1, avail / tW);

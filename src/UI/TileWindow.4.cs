@@ -265,7 +265,7 @@ namespace VelteRix.Prototype.UI
             {
                 if (Config.Type == VelteRix.Prototype.Storage.TileType.FolderPortal) RenderFolderPortal(graphics);
                 else if (Config.Type == VelteRix.Prototype.Storage.TileType.TodoBox) RenderTodoBox(graphics);
-                else if (Config.ViewMode == VelteRix.Prototype.Storage.TileViewMode.DesktopGrid) RenderDesktopGrid(graphics);
+                else if (Config.ViewMode == VelteRix.Prototype.Storage.TileViewMode.Grid) RenderDesktopGrid(graphics);
                 else RenderCompactList(graphics);
 
                 if (!Config.IsLocked)

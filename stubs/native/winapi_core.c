@@ -18,6 +18,8 @@
 #include <sys/stat.h>
 #include <poll.h>
 #include <signal.h>
+#include <pthread.h>
+#include <sys/syscall.h>
 
 typedef intptr_t (*WNDPROC)(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp);
 typedef void (*PUMP)(void);
@@ -34,13 +36,21 @@ typedef struct { uint32_t cbSize, style; WNDPROC lpfnWndProc; int32_t cbClsExtra
 #define MAXQ 1024
 static struct { char name[128]; WNDPROC proc; } classes[MAXCLS];
 static int nclasses;
-static struct { intptr_t hwnd; WNDPROC proc; char cls[128]; char title[128]; } windows[MAXWND];
+static struct { intptr_t hwnd; WNDPROC proc; long tid; char cls[128]; char title[128]; } windows[MAXWND];
 static int nwindows;
+/* One queue for the process; each entry names the thread whose GetMessage takes it (a window's messages go to the
+ * thread that made the window, as on Windows). Only the thread that handed over the pump serves the socket and the pump. */
 static MSG queue[MAXQ];
+static long qtid[MAXQ];
 static int qhead, qtail;
+static pthread_mutex_t qlock = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
 static volatile int quit_posted;
+static long quit_tid;
 static int quit_code;
 static PUMP pump;
+static long pump_tid;
+
+static long tid_now(void) { return (long)syscall(SYS_gettid); }
 static int sock = -1;
 static char dir[256];
 static int next_id = 1;
@@ -102,14 +112,23 @@ static int find_local(intptr_t hwnd)
     return -1;
 }
 
-static int enqueue(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp)
+static int enqueue_for(long tid, intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp)
 {
+    pthread_mutex_lock(&qlock);
     int next = (qtail + 1) % MAXQ;
-    if (next == qhead) return 0;
+    if (next == qhead) { pthread_mutex_unlock(&qlock); return 0; }
     queue[qtail].hwnd = hwnd; queue[qtail].message = msg; queue[qtail].wParam = wp; queue[qtail].lParam = lp;
     queue[qtail].time = now_ms(); queue[qtail].x = queue[qtail].y = 0;
+    qtid[qtail] = tid;
     qtail = next;
+    pthread_mutex_unlock(&qlock);
     return 1;
+}
+
+static int enqueue(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp)
+{
+    int i = find_local(hwnd);
+    return enqueue_for(i >= 0 ? windows[i].tid : (pump_tid ? pump_tid : tid_now()), hwnd, msg, wp, lp);
 }
 
 /* Wire format between processes: kind (0 post, 1 send, 2 reply), hwnd, msg, wParam, lParam, reply-to pid, payload. */
@@ -183,7 +202,11 @@ static intptr_t send_remote(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t l
 }
 
 /* ---- managed side hands its pump over at start (stubs/WinApiStandIn.cs) ---- */
-void winapi_standin_set_pump(PUMP p) { pump = p; }
+void winapi_standin_set_pump(PUMP p) { pump = p; pump_tid = tid_now(); }
+
+/* The process is ending: every thread's GetMessage answers WM_QUIT, as the threads of an ending process stop on Windows. */
+static volatile int shutting_down;
+void winapi_standin_shutdown(void) { shutting_down = 1; }
 
 /* ---- window classes and windows ---- */
 static uint16_t register_class(const char *name, WNDPROC proc)
@@ -208,7 +231,7 @@ static intptr_t create_window(const char *cls, const char *title)
     for (int i = 0; i < nclasses; i++) if (!strcmp(classes[i].name, cls)) proc = classes[i].proc;
     if (nwindows >= MAXWND) return 0;
     intptr_t h = ((intptr_t)getpid() << 12) | next_id++;
-    windows[nwindows].hwnd = h; windows[nwindows].proc = proc;
+    windows[nwindows].hwnd = h; windows[nwindows].proc = proc; windows[nwindows].tid = tid_now();
     snprintf(windows[nwindows].cls, sizeof windows[nwindows].cls, "%s", cls);
     snprintf(windows[nwindows].title, sizeof windows[nwindows].title, "%s", title);
     nwindows++;
@@ -295,7 +318,7 @@ int PostMessageW(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp)
 }
 int PostMessage(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { return PostMessageW(hwnd, msg, wp, lp); }
 int PostMessageA(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { return PostMessageW(hwnd, msg, wp, lp); }
-int PostThreadMessageW(uint32_t tid, uint32_t msg, intptr_t wp, intptr_t lp) { (void)tid; return enqueue(0, msg, wp, lp); }
+int PostThreadMessageW(uint32_t tid, uint32_t msg, intptr_t wp, intptr_t lp) { return enqueue_for((long)tid, 0, msg, wp, lp); }
 int PostThreadMessage(uint32_t tid, uint32_t msg, intptr_t wp, intptr_t lp) { return PostThreadMessageW(tid, msg, wp, lp); }
 
 intptr_t SendMessageW(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp)
@@ -316,32 +339,40 @@ intptr_t SendMessageTimeoutW(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t 
 intptr_t SendMessageTimeout(intptr_t hwnd, uint32_t msg, intptr_t wp, intptr_t lp, uint32_t flags, uint32_t timeout, intptr_t *result)
 { return SendMessageTimeoutW(hwnd, msg, wp, lp, flags, timeout, result); }
 
-void PostQuitMessage(int code) { quit_code = code; quit_posted = 1; }
+void PostQuitMessage(int code) { quit_code = code; quit_tid = tid_now(); quit_posted = 1; }
 
 static int take(MSG *m, intptr_t hwnd, int remove)
 {
+    long me = tid_now();
+    pthread_mutex_lock(&qlock);
     for (int i = qhead; i != qtail; i = (i + 1) % MAXQ) {
-        if (hwnd && queue[i].hwnd != hwnd) continue;
+        if (qtid[i] != me || (hwnd && queue[i].hwnd != hwnd)) continue;
         *m = queue[i];
         if (remove) {
-            for (int j = i; j != qhead; j = (j - 1 + MAXQ) % MAXQ) queue[j] = queue[(j - 1 + MAXQ) % MAXQ];
+            for (int j = i; j != qhead; j = (j - 1 + MAXQ) % MAXQ) { int k = (j - 1 + MAXQ) % MAXQ; queue[j] = queue[k]; qtid[j] = qtid[k]; }
             qhead = (qhead + 1) % MAXQ;
         }
+        pthread_mutex_unlock(&qlock);
         return 1;
     }
+    pthread_mutex_unlock(&qlock);
     return 0;
 }
+
+static int quit_for_me(void) { return shutting_down || (quit_posted && quit_tid == tid_now()); }
 
 /* GetMessage: waits like an empty queue while Mono's Windows Forms keep running; 0 after PostQuitMessage. */
 int GetMessageW(MSG *m, intptr_t hwnd, uint32_t fmin, uint32_t fmax)
 {
     (void)fmin; (void)fmax;
+    int serving = tid_now() == pump_tid;
     for (;;) {
         if (take(m, hwnd, 1)) return 1;
-        if (quit_posted) { memset(m, 0, sizeof *m); m->message = 0x0012; m->wParam = quit_code; quit_posted = 0; return 0; }
-        if (pump) pump();
-        if (qhead != qtail || quit_posted) continue;
-        poll_socket(10);
+        if (quit_for_me()) { memset(m, 0, sizeof *m); m->message = 0x0012; m->wParam = quit_code; quit_posted = 0; return 0; }
+        if (serving) {
+            if (pump) pump();
+            poll_socket(10);
+        } else usleep(10000);
     }
 }
 int GetMessage(MSG *m, intptr_t hwnd, uint32_t fmin, uint32_t fmax) { return GetMessageW(m, hwnd, fmin, fmax); }
@@ -350,9 +381,10 @@ int GetMessageA(MSG *m, intptr_t hwnd, uint32_t fmin, uint32_t fmax) { return Ge
 int PeekMessageW(MSG *m, intptr_t hwnd, uint32_t fmin, uint32_t fmax, uint32_t flags)
 {
     (void)fmin; (void)fmax;
-    poll_socket(0);
-    if (quit_posted && qhead == qtail) { memset(m, 0, sizeof *m); m->message = 0x0012; if (flags & 1) quit_posted = 0; return 1; }
-    return take(m, hwnd, flags & 1);
+    if (tid_now() == pump_tid) poll_socket(0);
+    if (take(m, hwnd, flags & 1)) return 1;
+    if (quit_for_me()) { memset(m, 0, sizeof *m); m->message = 0x0012; if (flags & 1) quit_posted = 0; return 1; }
+    return 0;
 }
 int PeekMessage(MSG *m, intptr_t hwnd, uint32_t fmin, uint32_t fmax, uint32_t flags) { return PeekMessageW(m, hwnd, fmin, fmax, flags); }
 
@@ -372,7 +404,7 @@ uint32_t GetWindowThreadProcessId(intptr_t hwnd, uint32_t *pid)
 
 intptr_t GetModuleHandleW(const uint16_t *name) { (void)name; return 0x400000; }
 intptr_t GetModuleHandleA(const char *name) { (void)name; return 0x400000; }
-uint32_t GetCurrentThreadId(void) { return (uint32_t)getpid(); }
+uint32_t GetCurrentThreadId(void) { return (uint32_t)tid_now(); }
 uint32_t GetCurrentProcessId(void) { return (uint32_t)getpid(); }
 uint32_t GetTickCount(void) { return now_ms(); }
 uint64_t GetTickCount64(void) { return now_ms(); }

@@ -16,6 +16,7 @@ sealed class ProgramRun : IDisposable
     {
         Directory.CreateDirectory(DataDir);
         Directory.CreateDirectory(Desktop);
+        Directory.CreateDirectory(Path.Combine(Home, "run"));
     }
 
     public (int ExitCode, string Output) Run(int timeoutMs, params string[] args) => Wait(Start(args), timeoutMs);
@@ -34,6 +35,8 @@ sealed class ProgramRun : IDisposable
         psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
         psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
         psi.EnvironmentVariables["XDG_DESKTOP_DIR"] = Desktop;
+        // The stand-in for Windows finds the program's other processes through this folder: one per test, like a session.
+        psi.EnvironmentVariables["XDG_RUNTIME_DIR"] = Path.Combine(Home, "run");
         psi.EnvironmentVariables["ZENITH_DATA_DIR"] = DataDir;
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         foreach (var kv in Environment) psi.EnvironmentVariables[kv.Key] = kv.Value;
