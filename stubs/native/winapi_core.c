@@ -31,8 +31,8 @@ typedef struct { uintptr_t dwData; uint32_t cbData; void *lpData; } COPYDATASTRU
 typedef struct { uint32_t cbSize, style; WNDPROC lpfnWndProc; int32_t cbClsExtra, cbWndExtra; intptr_t hInstance, hIcon, hCursor, hbrBackground;
                  const uint16_t *lpszMenuName; const uint16_t *lpszClassName; intptr_t hIconSm; } WNDCLASSEXW;
 
-#define MAXCLS 64
-#define MAXWND 256
+#define MAXCLS 1024
+#define MAXWND 1024
 #define MAXQ 1024
 static struct { char name[128]; WNDPROC proc; } classes[MAXCLS];
 static int nclasses;
@@ -212,6 +212,8 @@ void winapi_standin_shutdown(void) { shutting_down = 1; }
 static uint16_t register_class(const char *name, WNDPROC proc)
 {
     for (int i = 0; i < nclasses; i++) if (!strcmp(classes[i].name, name)) { classes[i].proc = proc; return (uint16_t)(0xC000 + i); }
+    for (int i = 0; i < nclasses; i++)
+        if (!classes[i].name[0]) { snprintf(classes[i].name, sizeof classes[i].name, "%s", name); classes[i].proc = proc; return (uint16_t)(0xC000 + i); }
     if (nclasses >= MAXCLS) return 0;
     snprintf(classes[nclasses].name, sizeof classes[nclasses].name, "%s", name);
     classes[nclasses].proc = proc;
@@ -222,8 +224,14 @@ uint16_t RegisterClassExW(const WNDCLASSEXW *wc) { char n[128]; utf16_to_utf8(wc
 uint16_t RegisterClassExA(const WNDCLASSEXW *wc)
 { char n[128]; if ((uintptr_t)wc->lpszClassName < 0x10000) snprintf(n, sizeof n, "#%u", (unsigned)(uintptr_t)wc->lpszClassName); else snprintf(n, sizeof n, "%s", (const char *)wc->lpszClassName); return register_class(n, wc->lpfnWndProc); }
 uint16_t RegisterClassW(const void *wc) { (void)wc; return 0; }
-int UnregisterClassW(const uint16_t *n, intptr_t h) { (void)n; (void)h; return 1; }
-int UnregisterClassA(const char *n, intptr_t h) { (void)n; (void)h; return 1; }
+static int unregister_class(const char *name)
+{
+    for (int i = 0; i < nclasses; i++)
+        if (!strcmp(classes[i].name, name)) { classes[i].name[0] = 0; classes[i].proc = 0; return 1; }
+    return 0;
+}
+int UnregisterClassW(const uint16_t *n, intptr_t h) { char c[128]; (void)h; utf16_to_utf8(n, c, sizeof c); return unregister_class(c); }
+int UnregisterClassA(const char *n, intptr_t h) { (void)h; return unregister_class(n); }
 
 static intptr_t create_window(const char *cls, const char *title)
 {
