@@ -728,7 +728,7 @@ public static class FileOps
                     return;
                 }
 
-                if (data.GetData(DataFormats.FileDrop) is not string[] files || files.Length == 0)
+                if ((data.GetData(DataFormats.FileDrop) as string[] ?? (data.GetData(DataFormats.FileDrop) as StringCollection)?.Cast<string>().ToArray()) is not string[] files || files.Length == 0)
                 {
                     onDone?.Invoke();
                     return;

@@ -86,6 +86,8 @@ internal static class PreviewSelfTest
         catch (Exception ex) { fail++; sb.AppendLine("FAIL 异常：" + ex); }
         finally { try { Directory.Delete(dir, true); } catch { } }
         sb.AppendLine($"结果：{pass} 项通过，{fail} 项失败 → {(fail == 0 ? "全部 PASS" : "有 FAIL")}");
+        // 结果写在调试目录里（selftest=preview 的调用方不看返回值）
+        File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZenithWorkspace", "selftest_preview.txt"), sb.ToString());
         return sb.ToString();
     }
 }
