@@ -509,6 +509,7 @@ public sealed partial class NestWindow
             // Rows outside the list viewport are skipped; the header sits above the row and is
             // drawn only for visible rows.
             if (!rr.IntersectsWith(_listRect)) continue;
+            if (_rowLogOn) FrameLog($"行 {i} {row.Kind} {row.Title} {rr}");   // 取证截图那一帧：记下每个可见行
 
             if (_rowHeader[i] != null)
                 TextRenderer.DrawText(lg, _rowHeader[i]!, hdrFont,
