@@ -507,3 +507,37 @@ static int file_operation(SHFILEOPSTRUCT *op, int wide)
 
 int SHFileOperationW(SHFILEOPSTRUCT *op) { return file_operation(op, 1); }
 int SHFileOperationA(SHFILEOPSTRUCT *op) { return file_operation(op, 0); }
+
+/* CPU and memory figures (SystemStatsService) from /proc: GetSystemTimes in 100 ns FILETIME units, kernel time counting
+ * idle as on Windows; GlobalMemoryStatusEx fills MEMORYSTATUSEX (dwLength, dwMemoryLoad, then ullTotalPhys, ullAvailPhys). */
+int GetSystemTimes(uint64_t *idle, uint64_t *kernel, uint64_t *user)
+{
+    unsigned long long v[8] = {0};
+    FILE *f = fopen("/proc/stat", "r");
+    if (!f) return 0;
+    int n = fscanf(f, "cpu %llu %llu %llu %llu %llu %llu %llu %llu", &v[0], &v[1], &v[2], &v[3], &v[4], &v[5], &v[6], &v[7]);
+    fclose(f);
+    if (n < 4) return 0;
+    uint64_t tick = 10000000ULL / (uint64_t)sysconf(_SC_CLK_TCK);
+    if (idle) *idle = (v[3] + v[4]) * tick;
+    if (kernel) *kernel = (v[2] + v[3] + v[4] + v[5] + v[6]) * tick;
+    if (user) *user = (v[0] + v[1] + v[7]) * tick;
+    return 1;
+}
+
+typedef struct { uint32_t dwLength, dwMemoryLoad; uint64_t ullTotalPhys, ullAvailPhys, rest[5]; } MEMORYSTATUSEX;
+int GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
+{
+    char key[64]; unsigned long long kb, total = 0, avail = 0;
+    FILE *f = fopen("/proc/meminfo", "r");
+    if (!f || !m) { if (f) fclose(f); return 0; }
+    while (fscanf(f, "%63s %llu kB", key, &kb) == 2) {
+        if (!strcmp(key, "MemTotal:")) total = kb * 1024;
+        else if (!strcmp(key, "MemAvailable:")) avail = kb * 1024;
+    }
+    fclose(f);
+    if (!total) return 0;
+    m->ullTotalPhys = total; m->ullAvailPhys = avail;
+    m->dwMemoryLoad = (uint32_t)((total - avail) * 100 / total);
+    return 1;
+}
