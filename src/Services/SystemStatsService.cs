@@ -188,11 +188,11 @@ namespace VelteRix.Prototype.Services
         public static void Sample()
         {
             DateTime now = DateTime.Now;
-            SampleCpu();
-            SampleMemory();
+            try { SampleCpu(); } catch { }
+            try { SampleMemory(); } catch { }
             SampleNetwork(now);
             SampleDisk(now);
-            SampleBattery();
+            try { SampleBattery(); } catch { }
             _cpuHistory.Add(Cpu);
             // One entry per sample, at most 60, with the oldest dropped first.
             if (_cpuHistory.Count > 60) _cpuHistory.RemoveAt(0);
