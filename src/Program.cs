@@ -810,9 +810,9 @@ public static partial class Program
         // 🐋 NovaDisk 独立服务常驻服务器
         if (args.Length > 0 && args[0].Equals("--novadisk-server", StringComparison.OrdinalIgnoreCase))
         {
-            // The server listens on port 39281. Application.Run() with no form keeps a message
+            // The server listens on the port given after the switch, else 39281. Application.Run() with no form keeps a message
             // loop going until the process is told to exit.
-            NovaDiskServer.Instance.Start(39281);
+            NovaDiskServer.Instance.Start(args.Length > 1 && int.TryParse(args[1], out int novaPort) ? novaPort : 39281);
             Application.Run();
             return;
         }
