@@ -1093,6 +1093,8 @@ public static partial class Program
         // Owning the named mutex marks this process as the primary instance. It is kept in a
         // static field so it stays alive for the whole process.
         _singleInstanceMutex = new System.Threading.Mutex(true, MUTEX_NAME, out bool createdNew);
+        // Mono 的命名互斥量只在本进程内有效：已有别的实例的消息宿主窗口时，同样算作第二个实例。
+        if (createdNew && Win32.FindMessageHost() != 0) createdNew = false;
         LogBoot($"Boot started: createdNew={createdNew}, exe={Environment.ProcessPath}, args={string.Join(" ", args)}");
 
         // A second instance sends --open, --nest or --files to the running host as WM_COPYDATA
