@@ -27,7 +27,10 @@ public static class WeatherStandIn
         var folder = Environment.GetEnvironmentVariable("ZENITH_WEATHER_DATA");
         if (!string.IsNullOrEmpty(folder)
             && Uri.TryCreate(Environment.GetEnvironmentVariable("ZENITH_WEATHER_URL"), UriKind.Absolute, out var url) && url.IsLoopback)
-            Start(folder!, url.Port);
+        {
+            // A second start of the program (e.g. --action exit) finds the port held by the first one, which answers for both.
+            try { Start(folder!, url.Port); } catch (System.ComponentModel.Win32Exception) { }
+        }
     }
 
     public static void Start(string folder, int port)
