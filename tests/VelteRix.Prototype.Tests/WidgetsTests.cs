@@ -41,8 +41,6 @@ public class WidgetsTests
         File.WriteAllText(Path.Combine(dir, "snapshot.request"), request + "\n");
         for (int i = 0; i < 80 && !files.All(f => File.Exists(Path.Combine(dir, f))); i++) Thread.Sleep(250);
         string[] found = files.Where(f => File.Exists(Path.Combine(dir, f))).ToArray();
-        // The second start goes without the weather stand-in's variables: the first start holds its port.
-        run.Environment.Clear();
         run.Run(30000, "--action", "exit");
         run.Wait(resident, 30000);
         return found;
