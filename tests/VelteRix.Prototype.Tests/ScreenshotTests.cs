@@ -182,6 +182,53 @@ public class ScreenshotTests
         Assert.Equal(page.GetPixel(30, 310).ToArgb(), engine.CurrentResult!.GetPixel(30, 310).ToArgb());
     }
 
+    [Fact]
+    public void GifRecordingOfAnAnimatedWindowIsWrittenAndPreviewed()
+    {
+        OnStaThread(() =>
+        {
+            using var anim = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(40, 40, 160, 120), BackColor = Color.Red };
+            var tick = new System.Windows.Forms.Timer { Interval = 120 };
+            tick.Tick += (_, _) => anim.BackColor = anim.BackColor == Color.Red ? Color.Blue : Color.Red;
+            anim.Show();
+            tick.Start();
+            var overlay = StartOverlay();
+            Mouse(overlay, "OnMouseDown", 60, 60);
+            Mouse(overlay, "OnMouseMove", 180, 140);
+            Mouse(overlay, "OnMouseUp", 180, 140);
+            Invoke(overlay, "OnToolbarItem", Enum.Parse(Field(overlay, "_toolbar").GetType().GetNestedType("Item")!, "Gif"));
+            // Mono's X11 forms ignore Region and TransparencyKey: the border ring would cover the viewport with magenta.
+            ((Form)Field(overlay, "_frameBorder")).Hide();
+            Pump(1500);
+            Invoke(overlay, "FinishGifRecording");
+            for (int i = 0; i < 100 && !Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "GifPreviewForm"); i++) Pump(100);
+            tick.Stop();
+            var preview = Application.OpenForms.Cast<Form>().Single(f => f.GetType().Name == "GifPreviewForm");
+            string gifPath = (string)Field(preview, "_gifPath");
+            using (var gif = Image.FromFile(gifPath))
+            {
+                Assert.Equal(new Size(120, 80), gif.Size);
+                int n = gif.GetFrameCount(FrameDimension.Time);
+                var colours = new HashSet<int>();
+                for (int i = 0; i < n; i++) { gif.SelectActiveFrame(FrameDimension.Time, i); using var b = new Bitmap(gif); colours.Add(b.GetPixel(60, 40).ToArgb()); }
+                Assert.True(n >= 5, "frames: " + n);
+                Assert.Superset(new HashSet<int> { Color.Red.ToArgb(), Color.Blue.ToArgb() }, colours);
+                Assert.Equal(2, colours.Count);
+            }
+            preview.Close();
+            File.Delete(gifPath);
+        });
+    }
+
+    static void Invoke(object o, string method, params object[] args) =>
+        o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, args);
+
+    static void Pump(int ms)
+    {
+        var end = DateTime.Now.AddMilliseconds(ms);
+        while (DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(10); }
+    }
+
     // ---- helpers: the overlay lives on an STA thread with a message loop, as in the program ----
 
     static Form StartOverlay()
