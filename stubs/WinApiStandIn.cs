@@ -35,6 +35,15 @@ static class WinApiStandIn
         try { winapi_standin_set_pump(_pump); }
         catch (DllNotFoundException) { return; }
         AppDomain.CurrentDomain.ProcessExit += (_, _) => winapi_standin_shutdown();
+        Application.AddMessageFilter(new KeyPreprocess());
+    }
+
+    // Mono's Application.DoEvents dispatches key messages without PreProcessMessage (its Application.Run does it), so
+    // ProcessCmdKey / ProcessDialogKey never ran under the program's own GetMessage loop; run it here as Run does.
+    sealed class KeyPreprocess : IMessageFilter
+    {
+        public bool PreFilterMessage(ref Message m) =>
+            (m.Msg == 0x0100 || m.Msg == 0x0104) && Control.FromChildHandle(m.HWnd) is { } c && c.PreProcessMessage(ref m);
     }
 
     static void PumpOnce()
