@@ -187,6 +187,7 @@ public sealed class PrireNorEventEditorWindow : Form
     {
         _time = when;
         _lead = leadDays;
+        _remind.Checked = true; // 选了时间就到点提醒，同 TodoTimePicker
         RefreshTime();
     }
 
