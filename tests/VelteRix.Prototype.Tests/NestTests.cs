@@ -15,13 +15,15 @@ public class NestTests
 
     static Process StartResident(ProgramRun run)
     {
+        int before = Count(run.ReadBootLog(), "Entering message pump");
         var p = run.Start();
-        for (int i = 0; i < 120 && !run.ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
-        Assert.Contains("Entering message pump", run.ReadBootLog());
+        for (int i = 0; i < 120 && Count(run.ReadBootLog(), "Entering message pump") == before; i++) Thread.Sleep(250);
+        Assert.Equal(before + 1, Count(run.ReadBootLog(), "Entering message pump"));
         return p;
     }
 
-    /// <summary>Writes snapshot.request (the resident polls its mtime every 2 s) and waits until file holds text.</summary>
+    /// <summary>Writes snapshot.request (the resident polls its mtime every 2 s) and waits until file (in its folder, or a
+    /// full path) holds text.</summary>
     static string Request(ProgramRun run, string request, string file, string text, int timeoutMs = 15000)
     {
         string req = Path.Combine(ZenithDir(run), "snapshot.request");
@@ -133,6 +135,35 @@ public class NestTests
         foreach (var mode in new[] { "compact", "glance", "card" })
             Assert.True(new FileInfo(Path.Combine(ZenithDir(run), "snapshot_island_" + mode + ".png")).Length > 0, mode);
         Exit(run, resident);
+    }
+
+    [Fact]
+    public void IslandComesOnWithTheTopEdgeInTheConfigAndAnImMessageShowsItsMoment()
+    {
+        using var run = new ProgramRun();
+        Exit(run, StartResident(run));
+        string state = Path.Combine(run.DataDir, "zenith_state.json");
+        File.WriteAllText(state, Regex.Replace(File.ReadAllText(state), "\"NestEdge\": *\"[a-z]*\"", "\"NestEdge\": \"top\""));
+        var resident = StartResident(run);
+        string notes = Path.Combine(run.DataDir, "notes.log");
+        for (int i = 0; i < 40 && !Read(notes).Contains("nest top handle on"); i++) Thread.Sleep(200);
+        Assert.Contains("nest top handle on", Read(notes));
+        File.WriteAllText(Path.Combine(ZenithDir(run), "notes_debug.on"), "");
+        Assert.Contains("nest im arrived 微信", Request(run, "imarrive=微信", notes, "im arrived"));
+        Exit(run, resident);
+    }
+
+    [Fact]
+    public void IslandFillHotkeyTextNeedsAModifierAndOneLetterOrDigit()
+    {
+        Assert.True(NestTopHandle.ParseHotkey("Ctrl+Alt+V", out uint mods, out uint vk));
+        Assert.Equal((0x0003u, (uint)'V'), (mods, vk));
+        Assert.True(NestTopHandle.ParseHotkey(" win + shift + 7 ", out mods, out vk));
+        Assert.Equal((0x000Cu, (uint)'7'), (mods, vk));
+        Assert.False(NestTopHandle.ParseHotkey("V", out _, out _));
+        Assert.False(NestTopHandle.ParseHotkey("Ctrl+Alt", out _, out _));
+        Assert.False(NestTopHandle.ParseHotkey("Ctrl+F5", out _, out _));
+        Assert.False(NestTopHandle.ParseHotkey(null!, out _, out _));
     }
 
     [Fact]
