@@ -168,7 +168,7 @@ internal sealed class NestTodoPage : Control
                     _next = active.Where(i => i.ReminderTime is { } t && t >= nowT.AddMinutes(-1) && t.Date == today)
                                   .OrderBy(i => i.ReminderTime).FirstOrDefault();
                     _groups.Add(("已过期", Sorted(active.Where(i => DayOf(i) is { } d && d < today))));
-                    _groups.Add(("今天", Sorted(active.Where(i => DayOf(i) == today && i != _next))));
+                    _groups.Add(("今天", Sorted(active.Where(i => (DayOf(i) ?? today) == today && i != _next))));   // 没日期的算今天，与上面的计数一致
                     _groups.Add(("常驻", all.Where(i => i.IsPinned).OrderBy(i => i.SortOrder ?? int.MaxValue).ThenBy(i => i.CreatedAt).ToList()));
                     _groups.Add(("今天完成", Sorted(live.Where(DoneToday))));
                     break;
