@@ -153,7 +153,23 @@ public class FilesTests
         {
             FileOps.ClearUndo();
             Directory.Delete(dir, true);
+            ReleaseClipboard();
         }
+    }
+
+    // Under Mono this test process now owns the X clipboard but pumps no X events: a program started later on the
+    // same display would wait on it. Hand the selection back to nobody.
+    [System.Runtime.InteropServices.DllImport("libX11")] static extern IntPtr XOpenDisplay(IntPtr name);
+    [System.Runtime.InteropServices.DllImport("libX11")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+    [System.Runtime.InteropServices.DllImport("libX11")] static extern int XSetSelectionOwner(IntPtr display, IntPtr selection, IntPtr owner, IntPtr time);
+    [System.Runtime.InteropServices.DllImport("libX11")] static extern int XCloseDisplay(IntPtr display);
+
+    static void ReleaseClipboard()
+    {
+        IntPtr display = XOpenDisplay(IntPtr.Zero);
+        if (display == IntPtr.Zero) return;
+        XSetSelectionOwner(display, XInternAtom(display, "CLIPBOARD", false), IntPtr.Zero, IntPtr.Zero);
+        XCloseDisplay(display);
     }
 
     [Fact]

@@ -66,6 +66,7 @@ public class PeekDockTests
 
         Assert.Equal(0, run.Run(30000, "--action", "peek_dock").ExitCode);
         for (int i = 0; i < 40 && !File.Exists(state); i++) Thread.Sleep(250);
+        Assert.True(File.Exists(state), run.ReadBootLog());
         bool first = File.ReadAllText(state).Contains("\"Enabled\": true");
         Assert.Equal(0, run.Run(30000, "--action", "peek_dock").ExitCode);
         for (int i = 0; i < 40 && File.ReadAllText(state).Contains("\"Enabled\": true") == first; i++) Thread.Sleep(250);
