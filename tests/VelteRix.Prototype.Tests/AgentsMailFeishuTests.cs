@@ -42,6 +42,15 @@ public class AgentsMailFeishuTests
         foreach (var f in Directory.GetFiles(keys)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), true);
     }
 
+    static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
     static void Exit(ProgramRun run, System.Diagnostics.Process resident)
     {
         run.Run(30000, "--action", "exit");
@@ -146,7 +155,8 @@ public class AgentsMailFeishuTests
     public void FeishuSyncPullsTasksIntoLocalTodosAtBoot()
     {
         using var run = new ProgramRun();
-        FeishuStandIn.Start(18766);
+        int port = FreePort();
+        FeishuStandIn.Start(port);
         try
         {
             FeishuStandIn.AcceptToken("tok-1", "ou_me");
@@ -154,7 +164,7 @@ public class AgentsMailFeishuTests
             WriteSecret(run, "zenith-feishu-secret", "feishu", "sec");
             WriteSecret(run, "zenith-feishu-refresh", "feishu", "ref-0");
             File.WriteAllText(Path.Combine(run.DataDir, "ext_feishu_app.json"), "{\"AppId\":\"cli_a1b2c3d4e5f6a7b8\",\"OpenId\":\"ou_me\"}");
-            run.Environment["ZENITH_FEISHU_URL"] = "http://127.0.0.1:18766";
+            run.Environment["ZENITH_FEISHU_URL"] = "http://127.0.0.1:" + port;
             var resident = run.Start();
             string notes() => ReadShared(Path.Combine(run.DataDir, "notes.log"));
             Assert.Contains("ext todo hub started state=Connected", WaitFor(notes, "ext todo hub started"));
@@ -170,8 +180,9 @@ public class AgentsMailFeishuTests
     {
         string dir = Path.Combine(Path.GetTempPath(), "vrx-feishu-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         Directory.CreateDirectory(dir);
-        FeishuStandIn.Start(18768);
-        Environment.SetEnvironmentVariable("ZENITH_FEISHU_URL", "http://127.0.0.1:18768");
+        int port = FreePort();
+        FeishuStandIn.Start(port);
+        Environment.SetEnvironmentVariable("ZENITH_FEISHU_URL", "http://127.0.0.1:" + port);
         SetConfigDir(dir);
         try
         {
@@ -251,8 +262,9 @@ public class AgentsMailFeishuTests
         string dir = Path.Combine(Path.GetTempPath(), "vrx-ai-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         string claude = Path.Combine(dir, "claude");
         Directory.CreateDirectory(claude);
-        AiUsageStandIn.Start(18767);
-        Environment.SetEnvironmentVariable("ZENITH_AI_USAGE_URL", "http://127.0.0.1:18767");
+        int port = FreePort();
+        AiUsageStandIn.Start(port);
+        Environment.SetEnvironmentVariable("ZENITH_AI_USAGE_URL", "http://127.0.0.1:" + port);
         Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", claude);
         Environment.SetEnvironmentVariable("CODEX_HOME", Path.Combine(dir, "codex"));
         SetConfigDir(dir);
