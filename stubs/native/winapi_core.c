@@ -507,3 +507,42 @@ static int file_operation(SHFILEOPSTRUCT *op, int wide)
 
 int SHFileOperationW(SHFILEOPSTRUCT *op) { return file_operation(op, 1); }
 int SHFileOperationA(SHFILEOPSTRUCT *op) { return file_operation(op, 0); }
+
+/* ---- system figures (SystemStatsService): memory from /proc/meminfo, CPU times from /proc/stat ---- */
+
+typedef struct { uint32_t dwLength, dwMemoryLoad; uint64_t ullTotalPhys, ullAvailPhys, ullTotalPageFile, ullAvailPageFile,
+    ullTotalVirtual, ullAvailVirtual, ullAvailExtendedVirtual; } MEMORYSTATUSEX;
+
+int GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
+{
+    FILE *f = fopen("/proc/meminfo", "r"); char line[256]; unsigned long long kb, total = 0, avail = 0, swt = 0, swf = 0;
+    if (!f || !m) { if (f) fclose(f); return 0; }
+    while (fgets(line, sizeof line, f)) {
+        if (sscanf(line, "MemTotal: %llu", &kb) == 1) total = kb;
+        else if (sscanf(line, "MemAvailable: %llu", &kb) == 1) avail = kb;
+        else if (sscanf(line, "SwapTotal: %llu", &kb) == 1) swt = kb;
+        else if (sscanf(line, "SwapFree: %llu", &kb) == 1) swf = kb;
+    }
+    fclose(f);
+    if (!total) return 0;
+    m->ullTotalPhys = total * 1024; m->ullAvailPhys = avail * 1024;
+    m->ullTotalPageFile = (total + swt) * 1024; m->ullAvailPageFile = (avail + swf) * 1024;
+    m->ullTotalVirtual = m->ullAvailVirtual = m->ullAvailExtendedVirtual = 0;
+    m->dwMemoryLoad = (uint32_t)((total - avail) * 100 / total);
+    return 1;
+}
+
+/* Windows counts idle time inside kernel time; clock ticks become 100 ns units. */
+int GetSystemTimes(uint64_t *idle, uint64_t *kernel, uint64_t *user)
+{
+    unsigned long long u, n, s, i, w, q, sq; FILE *f = fopen("/proc/stat", "r");
+    if (!f) return 0;
+    int ok = fscanf(f, "cpu %llu %llu %llu %llu %llu %llu %llu", &u, &n, &s, &i, &w, &q, &sq) == 7;
+    fclose(f);
+    if (!ok) return 0;
+    unsigned long long k = 10000000ULL / (unsigned long long)sysconf(_SC_CLK_TCK);
+    if (idle) *idle = (i + w) * k;
+    if (kernel) *kernel = (s + q + sq + i + w) * k;
+    if (user) *user = (u + n) * k;
+    return 1;
+}

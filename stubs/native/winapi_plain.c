@@ -73,7 +73,6 @@ intptr_t GetParent(void) { return 0; }
 intptr_t GetPixel(void) { return 0; }
 intptr_t GetSysColor(void) { return 0; }
 intptr_t GetSystemPowerStatus(void) { return 0; }
-intptr_t GetSystemTimes(void) { return 0; }
 intptr_t GetWindow(void) { return 0; }
 intptr_t GetWindowLong(void) { return 0; }
 intptr_t GetWindowLongPtrW(void) { return 0; }
@@ -82,7 +81,6 @@ intptr_t GetWindowRect(void) { return 0; }
 intptr_t GetWindowText(void) { return 0; }
 intptr_t GetWindowTextLength(void) { return 0; }
 intptr_t GetWindowTextW(void) { return 0; }
-intptr_t GlobalMemoryStatusEx(void) { return 0; }
 intptr_t ImageList_Draw(void) { return 0; }
 intptr_t ImageList_DrawEx(void) { return 0; }
 intptr_t ImageList_GetIcon(void) { return 0; }
