@@ -195,6 +195,23 @@ public class ResidentServicesTests
     }
 
     [Fact]
+    public void MemReportAndSystemStatsRecordTheirFiguresOnRequest()
+    {
+        using var run = new ProgramRun();
+        var resident = Boot(run);
+        string dir = Path.GetDirectoryName(run.BootLog)!;
+        File.WriteAllText(Path.Combine(dir, "snapshot.request"), "memreport sysinfo");
+        string mem = Path.Combine(dir, "memreport.log"), sys = Path.Combine(dir, "sysinfo.log");
+        for (int i = 0; i < 60 && !(File.Exists(mem) && File.Exists(sys)); i++) Thread.Sleep(250);
+        Assert.Matches(@"托管堆：在用 \d+ MB", ReadShared(mem));
+        Assert.Contains("窗口：", ReadShared(mem));
+        Assert.Contains("CPU:", ReadShared(sys));
+        Assert.Matches(@"内存: [\d.]+% \([\d.]+ GB / [1-9][\d.]* GB\)", ReadShared(sys));
+        run.Run(30000, "--action", "exit");
+        run.Wait(resident, 30000);
+    }
+
+    [Fact]
     public void DemoSwitchOpensTheDemoWindowAndStaysUp()
     {
         using var run = new ProgramRun();
