@@ -103,7 +103,8 @@ public sealed class CustomTimePickerDialog : Form
         dlg.ShowDialog();
     }
 
-    private static Button MakeButton(string text, bool accent, int width, int height)
+    /// <summary>对话框里的玻璃按钮（accent 为强调色）；事件编辑窗与时间对话框共用。</summary>
+    internal static Button MakeButton(string text, bool accent, int width, int height)
     {
         var b = new Button
         {
@@ -119,7 +120,7 @@ public sealed class CustomTimePickerDialog : Form
         return b;
     }
 
-    private static void Style(Button b, bool on)
+    internal static void Style(Button b, bool on)
     {
         b.Tag = on ? "on" : null;
         b.BackColor = on ? ZenithUiPalette.Accent : ZenithUiPalette.GlassCardBg;

@@ -4,6 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using VelteRix.Prototype.Services;
 using VelteRix.Prototype.Storage;
+using static VelteRix.Prototype.UI.CustomTimePickerDialog;
 
 namespace VelteRix.Prototype.UI;
 
@@ -101,30 +102,6 @@ public sealed class ModernEventTimeDialog : Form
 
     private void AddLabel(string text, int y) =>
         Controls.Add(new Label { Text = text, AutoSize = true, ForeColor = ZenithUiPalette.TextSecondary, BackColor = Color.Transparent, Location = new Point(20, y + 4) });
-
-    private static Button MakeButton(string text, bool accent, int width, int height)
-    {
-        var b = new Button
-        {
-            Text = text,
-            Size = new Size(width, height),
-            FlatStyle = FlatStyle.Flat,
-            Cursor = Cursors.Hand,
-            Font = ZenithFontManager.Create(9f, accent ? FontStyle.Bold : FontStyle.Regular),
-        };
-        Style(b, accent);
-        b.MouseEnter += (_, _) => { if (b.Tag as string != "on") b.BackColor = ZenithUiPalette.GlassCardHover; };
-        b.MouseLeave += (_, _) => Style(b, b.Tag as string == "on");
-        return b;
-    }
-
-    private static void Style(Button b, bool on)
-    {
-        b.Tag = on ? "on" : null;
-        b.BackColor = on ? ZenithUiPalette.Accent : ZenithUiPalette.GlassCardBg;
-        b.ForeColor = on ? ZenithUiPalette.Window : ZenithUiPalette.TextPrimary;
-        b.FlatAppearance.BorderColor = on ? ZenithUiPalette.Accent : ZenithUiPalette.GlassBorder;
-    }
 
     private void RefreshLead()
     {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using VelteRix.Prototype.Services;
 using VelteRix.Prototype.Storage;
+using static VelteRix.Prototype.UI.CustomTimePickerDialog;
 
 namespace VelteRix.Prototype.UI;
 
@@ -266,30 +267,6 @@ public sealed class PrireNorEventEditorWindow : Form
     }
 
     private static bool IsEventType(TodoItemType t) => t is TodoItemType.Countdown or TodoItemType.Anniversary or TodoItemType.Holiday;
-
-    private static Button MakeButton(string text, bool accent, int width, int height)
-    {
-        var b = new Button
-        {
-            Text = text,
-            Size = new Size(width, height),
-            FlatStyle = FlatStyle.Flat,
-            Cursor = Cursors.Hand,
-            Font = ZenithFontManager.Create(9f, accent ? FontStyle.Bold : FontStyle.Regular),
-        };
-        Style(b, accent);
-        b.MouseEnter += (_, _) => { if (b.Tag as string != "on") b.BackColor = ZenithUiPalette.GlassCardHover; };
-        b.MouseLeave += (_, _) => Style(b, b.Tag as string == "on");
-        return b;
-    }
-
-    private static void Style(Button b, bool on)
-    {
-        b.Tag = on ? "on" : null;
-        b.BackColor = on ? ZenithUiPalette.Accent : ZenithUiPalette.GlassCardBg;
-        b.ForeColor = on ? ZenithUiPalette.Window : ZenithUiPalette.TextPrimary;
-        b.FlatAppearance.BorderColor = on ? ZenithUiPalette.Accent : ZenithUiPalette.GlassBorder;
-    }
 
     protected override void OnKeyDown(KeyEventArgs e)
     {
