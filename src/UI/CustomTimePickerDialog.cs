@@ -146,16 +146,18 @@ public sealed class CustomTimePickerDialog : Form
         if (e.KeyCode == Keys.Escape) Close();
     }
 
-    protected override void OnPaint(PaintEventArgs e)
+    protected override void OnPaint(PaintEventArgs e) => PaintFrame(this, e.Graphics);
+
+    /// <summary>对话框的深色玻璃底、描边和标题；事件编辑窗与时间对话框共用。</summary>
+    internal static void PaintFrame(Form f, Graphics g)
     {
-        var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        using (var bg = new LinearGradientBrush(ClientRectangle, ZenithUiPalette.WindowTop, ZenithUiPalette.Window, LinearGradientMode.Vertical))
-            g.FillRectangle(bg, ClientRectangle);
+        using (var bg = new LinearGradientBrush(f.ClientRectangle, ZenithUiPalette.WindowTop, ZenithUiPalette.Window, LinearGradientMode.Vertical))
+            g.FillRectangle(bg, f.ClientRectangle);
         using (var border = new Pen(ZenithUiPalette.GlassBorder, 1f))
-            g.DrawRectangle(border, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
+            g.DrawRectangle(border, 0, 0, f.ClientSize.Width - 1, f.ClientSize.Height - 1);
         using var titleFont = ZenithFontManager.Create(11.5f, FontStyle.Bold);
         using var tb = new SolidBrush(ZenithUiPalette.TextPrimary);
-        g.DrawString(Text, titleFont, tb, new RectangleF(20, 16, ClientSize.Width - 40, 26));
+        g.DrawString(f.Text, titleFont, tb, new RectangleF(20, 16, f.ClientSize.Width - 40, 26));
     }
 }

@@ -111,14 +111,7 @@ public sealed class ModernEventTimeDialog : Form
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
-        g.SmoothingMode = SmoothingMode.AntiAlias;
-        using (var bg = new LinearGradientBrush(ClientRectangle, ZenithUiPalette.WindowTop, ZenithUiPalette.Window, LinearGradientMode.Vertical))
-            g.FillRectangle(bg, ClientRectangle);
-        using (var border = new Pen(ZenithUiPalette.GlassBorder, 1f))
-            g.DrawRectangle(border, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
-        using var titleFont = ZenithFontManager.Create(11.5f, FontStyle.Bold);
-        using var tb = new SolidBrush(ZenithUiPalette.TextPrimary);
-        g.DrawString(Text, titleFont, tb, new RectangleF(20, 16, ClientSize.Width - 40, 26));
+        PaintFrame(this, g);
         if (_type == TodoItemType.Anniversary)
         {
             using var hint = ZenithFontManager.Create(8.5f);

@@ -278,14 +278,7 @@ public sealed class PrireNorEventEditorWindow : Form
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
-        g.SmoothingMode = SmoothingMode.AntiAlias;
-        using (var bg = new LinearGradientBrush(ClientRectangle, ZenithUiPalette.WindowTop, ZenithUiPalette.Window, LinearGradientMode.Vertical))
-            g.FillRectangle(bg, ClientRectangle);
-        using (var border = new Pen(ZenithUiPalette.GlassBorder, 1f))
-            g.DrawRectangle(border, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
-        using var titleFont = ZenithFontManager.Create(11.5f, FontStyle.Bold);
-        using var tb = new SolidBrush(ZenithUiPalette.TextPrimary);
-        g.DrawString(Text, titleFont, tb, new RectangleF(20, 16, ClientSize.Width - 40, 26));
+        PaintFrame(this, g);
         using var hint = ZenithFontManager.Create(8.5f);
         using var hb = new SolidBrush(ZenithUiPalette.TextMuted);
         g.DrawString("Ctrl+Enter 保存 · Esc 关闭", hint, hb, new RectangleF(20, ClientSize.Height - 40, 200, 20));
