@@ -549,3 +549,26 @@ int GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
     m->dwMemoryLoad = (uint32_t)((total - avail) * 100 / total);
     return 1;
 }
+
+/* ---- StrCmpLogicalW (shlwapi): Explorer's name order, case-insensitive, runs of digits by value ("file2" before "file10") ---- */
+#include <wctype.h>
+
+int StrCmpLogicalW(const uint16_t *a, const uint16_t *b)
+{
+    while (*a && *b) {
+        if (*a >= '0' && *a <= '9' && *b >= '0' && *b <= '9') {
+            while (*a == '0') a++;
+            while (*b == '0') b++;
+            const uint16_t *x = a, *y = b;
+            while (*x >= '0' && *x <= '9') x++;
+            while (*y >= '0' && *y <= '9') y++;
+            if (x - a != y - b) return x - a < y - b ? -1 : 1;
+            for (; a < x; a++, b++) if (*a != *b) return *a < *b ? -1 : 1;
+            continue;
+        }
+        wint_t p = towlower(*a), q = towlower(*b);
+        if (p != q) return p < q ? -1 : 1;
+        a++, b++;
+    }
+    return *a ? 1 : *b ? -1 : 0;
+}

@@ -205,4 +205,13 @@ public class FilesTests
             try { Directory.Delete(data, true); } catch { }
         }
     }
+
+    [Fact]
+    public void AFolderIsListedByNameInNaturalOrderIgnoringCase()
+    {
+        var names = new[] { "file10.txt", "file2.txt", "File1.txt", "b.txt" };
+        var listed = VelteRix.Prototype.UI.Files.DirectoryLoader.Sorted(
+            names.Select(n => new FileEntry("/x/" + n, n, 0, DateTime.Now, false, FileAttributes.Normal)).ToList());
+        Assert.Equal(new[] { "b.txt", "File1.txt", "file2.txt", "file10.txt" }, listed.Select(e => e.Name));
+    }
 }
