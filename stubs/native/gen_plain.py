@@ -10,8 +10,8 @@ core = open(os.path.join(here, 'winapi_core.c')).read()
 served = set(re.findall(r'^[\w\s\*]*?\b(\w+)\s*\([^;{]*\)\s*\{', core, re.M))
 ours = {'user32', 'kernel32', 'gdi32', 'dwmapi', 'wintrust', 'shell32', 'rstrtmgr', 'comctl32', 'shlwapi', 'shcore', 'oleacc',
         'imm32', 'ole32', 'oleaut32', 'uxtheme', 'winmm', 'advapi32', 'psapi', 'ntdll', 'msimg32', 'propsys', 'version',
-        'wtsapi32', 'powrprof'}
-decl = re.compile(r'\[DllImport\(\s*"([^"]+)"([^\]]*)\]\s*(?:\[[^\]]*\]\s*)*((?:\w+\s+)*?)extern\s+([\w.<>\[\]?]+)\s+(\w+)\s*\(', re.S)
+        'wtsapi32', 'powrprof', 'comdlg32'}
+decl = re.compile(r'\[(?:System\.Runtime\.InteropServices\.)?DllImport\(\s*"([^"]+)"([^\]]*)\]\s*(?:\[[^\]]*\]\s*)*((?:\w+\s+)*?)extern\s+([\w.<>\[\]?]+)\s+(\w+)\s*\(', re.S)
 names = {}
 for f in sorted(glob.glob(os.path.join(root, 'src/**/*.cs'), recursive=True) + glob.glob(os.path.join(root, 'stubs/**/*.cs'), recursive=True)):
     for m in decl.finditer(open(f, encoding='utf-8-sig', errors='replace').read()):

@@ -69,6 +69,7 @@ intptr_t GetMenuItemCount(void) { return 0; }
 intptr_t GetMenuState(void) { return 0; }
 intptr_t GetMenuString(void) { return 0; }
 intptr_t GetObject(void) { return 0; }
+intptr_t GetOpenFileName(void) { return 0; }
 intptr_t GetParent(void) { return 0; }
 intptr_t GetPixel(void) { return 0; }
 intptr_t GetSysColor(void) { return 0; }
@@ -103,6 +104,8 @@ intptr_t QueryFullProcessImageName(void) { return 0; }
 intptr_t ReadProcessMemory(void) { return 0; }
 intptr_t RegisterDragDrop(void) { return 0; }
 intptr_t RegisterHotKey(void) { return 0; }
+intptr_t RegisterShellHookWindow(void) { return 0; }
+intptr_t RegisterWindowMessage(void) { return 0; }
 intptr_t ReleaseCapture(void) { return 0; }
 intptr_t ReleaseDC(void) { return 0; }
 intptr_t ReleaseStgMedium(void) { return 0; }
@@ -144,7 +147,6 @@ intptr_t SetWindowsHookEx(void) { return 0; }
 intptr_t Shell_NotifyIcon(void) { return 0; }
 intptr_t ShowWindow(void) { return 0; }
 intptr_t ShowWindowAsync(void) { return 0; }
-intptr_t StrCmpLogicalW(void) { return 0; }
 intptr_t SwitchToThisWindow(void) { return 0; }
 intptr_t SystemParametersInfo(void) { return 0; }
 intptr_t SystemParametersInfoW(void) { return 0; }
