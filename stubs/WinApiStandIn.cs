@@ -59,7 +59,7 @@ static class WinApiStandIn
             seen = data == null ? "" : string.Join("\u0001", data.GetFormats()) + "\u0002" + (data.GetData(DataFormats.UnicodeText) as string
                 ?? string.Join("\n", (data.GetData(DataFormats.FileDrop) as string[]) ?? Array.Empty<string>()));
         }
-        catch (ExternalException) { return; }
+        catch (Exception e) when (e is ExternalException or System.Runtime.Serialization.SerializationException) { return; }
         if (_clipboardSeen != null && seen != _clipboardSeen) winapi_standin_clipboard_changed();
         _clipboardSeen = seen;
     }
