@@ -1,6 +1,7 @@
 // Stand-in for Windows itself, managed half (README "Stand-ins"): off Windows it hands the native stand-in in
 // stubs/native a callback, so that its GetMessage loop keeps Mono's Windows Forms windows and timers pumped, and, while a
 // window listens for clipboard changes, it watches Mono's clipboard and has WM_CLIPBOARDUPDATE posted on a change.
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -59,7 +60,18 @@ static class WinApiStandIn
             seen = data == null ? "" : string.Join("\u0001", data.GetFormats()) + "\u0002" + (data.GetData(DataFormats.UnicodeText) as string
                 ?? string.Join("\n", (data.GetData(DataFormats.FileDrop) as string[]) ?? Array.Empty<string>()));
         }
-        catch (Exception e) when (e is ExternalException or System.Runtime.Serialization.SerializationException) { return; }
+        catch (ExternalException) { return; }
+        catch (System.Runtime.Serialization.SerializationException)
+        {
+            // Mono marks the formats of what the program put on the clipboard (its paste-back: "System.String") as
+            // serializable and then reads another owner's answer for them through BinaryFormatter; xclip answers every
+            // format with its text, so this read, and every later one, failed. Unmark them: the next look reads the text.
+            var format = typeof(DataFormats.Format);
+            const BindingFlags Any = BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic;
+            for (object? f = format.GetField("formats", Any)?.GetValue(null); f != null; f = format.GetField("next", Any)!.GetValue(f))
+                format.GetField("is_serializable", Any)!.SetValue(f, false);
+            return;
+        }
         if (_clipboardSeen != null && seen != _clipboardSeen) winapi_standin_clipboard_changed();
         _clipboardSeen = seen;
     }
