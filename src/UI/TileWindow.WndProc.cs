@@ -46,7 +46,7 @@ public partial class TileWindow : IDisposable
 	/// <summary>收纳盒窗口过程：猫窝 / 贴边把手先过滤，其余是桌面上的常态交互。</summary>
 	private nint CustomWndProc(nint hWnd, uint msg, nint wParam, nint lParam)
 	{
-		if (GuardNestMessage(hWnd, msg, wParam, lParam, out var guarded)) return guarded;
+		if (NestGuardActive && GuardNestMessage(hWnd, msg, wParam, lParam, out var guarded)) return guarded;
 		if (HandleEdgeHandleMessage(msg)) return IntPtr.Zero;
 
 		switch (msg)
