@@ -176,6 +176,17 @@ public class StartTests
         Assert.Contains("Cleanup finished.", run.ReadBootLog());
     }
 
+    [Fact]
+    public void ADoubleClickOnADesktopBoxHeaderReachesTheBoxAndCollapsesIt()
+    {
+        using var run = new ProgramRun();
+        var resident = StartResident(run);
+        PostToHost(run, 0x0203, 1, 20 << 16 | 100, "\n办公文件\n"); // WM_LBUTTONDBLCLK 在盒子标题栏上
+        Assert.True(WaitFor(() => Tiles(run).Single(t => t.GetProperty("Title").GetString() == "办公文件").GetProperty("IsCollapsed").GetBoolean()));
+        Assert.Equal(0, run.Run(30000, "--action", "exit").ExitCode);
+        run.Wait(resident, 30000);
+    }
+
     const uint WM_COMMAND = 0x0111;
 
     static System.Diagnostics.Process StartResident(ProgramRun run, params string[] args)
@@ -212,16 +223,16 @@ public class StartTests
         return m.Success ? m.Groups[1].Value : null;
     }
 
-    // 像 Windows 外壳那样给正在运行的程序的消息宿主投递一条消息：经 Windows 替身的数据报套接字（stubs/native/winapi_core.c 的线格式）。
+    // 像 Windows 外壳那样给正在运行的程序的消息宿主（或 .wnd 里含 window 的窗口）投递一条消息：经 Windows 替身的数据报套接字（stubs/native/winapi_core.c 的线格式）。
     [DllImport("libc")] static extern int socket(int domain, int type, int protocol);
     [DllImport("libc")] static extern long sendto(int fd, byte[] buf, UIntPtr len, int flags, byte[] addr, int addrlen);
     [DllImport("libc")] static extern int close(int fd);
 
-    static void PostToHost(ProgramRun run, uint msg, long wParam, long lParam)
+    static void PostToHost(ProgramRun run, uint msg, long wParam, long lParam, string window = "ZenithMsgHostClass\nZenithMsgHost\n")
     {
         string dir = Directory.GetDirectories(Path.Combine(run.Home, "run"), "winapi-standin-*").Single();
         long hwnd = Directory.GetFiles(dir, "*.wnd")
-            .Where(f => File.ReadAllText(f).StartsWith("ZenithMsgHostClass\nZenithMsgHost\n"))
+            .Where(f => File.ReadAllText(f).Contains(window))
             .Select(f => long.Parse(Path.GetFileNameWithoutExtension(f))).Single();
         var wire = new byte[56];
         BitConverter.GetBytes(System.Diagnostics.Process.GetCurrentProcess().Id).CopyTo(wire, 4);
