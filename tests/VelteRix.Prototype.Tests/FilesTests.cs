@@ -157,6 +157,27 @@ public class FilesTests
         }
     }
 
+    [Fact]
+    public void AFolderGivenAColourTagIsListedUnderThatTagAsItIsSpeltOnDisk()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "vrx-tag-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        string folder = Path.Combine(data, "Proj");
+        Directory.CreateDirectory(folder);
+        string? previous = Environment.GetEnvironmentVariable("ZENITH_DATA_DIR");
+        Environment.SetEnvironmentVariable("ZENITH_DATA_DIR", data);
+        try
+        {
+            FolderColors.ToggleTag(new[] { folder }, "#FF453A");         // colors.json keeps the path lower-cased
+            Assert.Contains("#FF453A", TagStore.GetUsedTagHexes());
+            Assert.Equal(new[] { folder }, TagStore.GetPathsForTag("#FF453A"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ZENITH_DATA_DIR", previous);
+            try { Directory.Delete(data, true); } catch { }
+        }
+    }
+
     // Under Mono this test process now owns the X clipboard but pumps no X events: a program started later on the
     // same display would wait on it. Hand the selection back to nobody.
     [System.Runtime.InteropServices.DllImport("libX11")] static extern IntPtr XOpenDisplay(IntPtr name);

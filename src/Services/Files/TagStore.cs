@@ -208,11 +208,11 @@ public static class TagStore
             var p = Path.GetFullPath(path);
             // Only non-root paths are trimmed, so "C:\" keeps the backslash that GetPathRoot
             // needs.
-            if (p.Length > 3) p = p.TrimEnd('\\');
+            if (p.Length > 3) p = p.TrimEnd('\\', '/');
             var root = Path.GetPathRoot(p) ?? "";
             if (root.Length == 0) return null;
             var cur = char.ToUpperInvariant(root[0]) + root[1..];
-            foreach (var seg in p[root.Length..].Split('\\', StringSplitOptions.RemoveEmptyEntries))
+            foreach (var seg in p[root.Length..].Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string? hit = null;
                 // Each segment is enumerated so the on-disk casing is returned; a lookup costs one
