@@ -145,6 +145,12 @@ namespace VelteRix.Prototype.UI
         /// </summary>
         static bool DoneToday(TileCustomItem i)
             => i.IsCompleted && i.CompletedAt.HasValue && i.CompletedAt.Value.ToLocalTime().Date == DateTime.Today;
+        // 计划视图里某天只归一组（按顺序取第一个）；周日本周已到头，明天之后都归「以后」
+        static string PlanGroup(DateTime day, DateTime today)
+        {
+            var weekEnd = today.AddDays((7 - (int)today.DayOfWeek) % 7);
+            return day < today ? "已过期" : day == today ? "今天" : day == today.AddDays(1) ? "明天" : day <= weekEnd ? "本周" : "以后";
+        }
         // 星期几的单字
         static string Wd(DateTime d) => "日一二三四五六"[(int)d.DayOfWeek].ToString();
         // 分类固定顺序:今日要事→工作→日程提醒→灵感便签→其余

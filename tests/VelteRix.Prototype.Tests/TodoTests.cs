@@ -57,6 +57,16 @@ public class TodoTests
     }
 
     [Fact]
+    public void PlanViewPutsEachDayInOneGroup()
+    {
+        var group = typeof(TileCustomItem).Assembly.GetType("VelteRix.Prototype.UI.TodoCenterWindow", true)!.GetMethod("PlanGroup", BindingFlags.Static | BindingFlags.NonPublic)!;
+        string[] Groups(DateTime today, params int[] days) => days.Select(d => (string)group.Invoke(null, new object[] { today.AddDays(d), today })!).ToArray();
+        // 周日：明天是下周一，之后都归「以后」；周三：周五到周日归「本周」
+        Assert.Equal(new[] { "已过期", "今天", "明天", "以后", "以后" }, Groups(new DateTime(2026, 11, 8), -1, 0, 1, 2, 7));
+        Assert.Equal(new[] { "明天", "本周", "本周", "以后" }, Groups(new DateTime(2026, 11, 4), 1, 2, 4, 5));
+    }
+
+    [Fact]
     public void RepeatAndCountdownRules()
     {
         var repeat = typeof(TileCustomItem).Assembly.GetType("VelteRix.Prototype.Services.TodoRepeat", true)!;
