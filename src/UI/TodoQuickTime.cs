@@ -66,7 +66,7 @@ internal static class TodoQuickTime
             h = per switch { "早上" or "早晨" => 8, "上午" => 9, "中午" => 12, "下午" => 15, "傍晚" => 18, "晚上" or "夜里" => 20, "凌晨" => 6, _ => 9 };
         else if (per is "下午" or "傍晚" or "晚上" or "夜里" && h < 12) h += 12;
         else if (per == "中午" && h < 11) h += 12;
-        else if (per.Length == 0 && date == null && h >= 1 && h < 12 && now.Date.AddHours(h).AddMinutes(m) <= now && h + 12 > now.Hour)
+        else if (per.Length == 0 && date == null && h >= 1 && h < 12 && now.Date.AddHours(h).AddMinutes(m) <= now && now.Date.AddHours(h + 12).AddMinutes(m) > now)
             h += 12;   // 上午已过、下午未到：「3 点」当下午 3 点
         if (h > 23 || m > 59) return false;
 

@@ -48,6 +48,7 @@ public class TodoTests
         Assert.Equal(("取快递", new DateTime(2026, 11, 4, 15, 0, 0)), QuickTime("3 点 取快递", now));
         Assert.Equal(("call bank", new DateTime(2026, 11, 4, 20, 30, 0)), QuickTime("call bank 8:30", now));
         Assert.Equal(("call bank", new DateTime(2026, 11, 5, 8, 30, 0)), QuickTime("call bank 8:30", now.AddHours(12)));
+        Assert.Equal(("call bank", new DateTime(2026, 11, 4, 20, 30, 0)), QuickTime("call bank 8:30", new DateTime(2026, 11, 4, 20, 11, 0)));
         Assert.Equal(("周会", new DateTime(2026, 11, 6, 10, 30, 0)), QuickTime("周五 10:30 周会", now));
         Assert.Equal(("健身", new DateTime(2026, 11, 4, 10, 30, 0)), QuickTime("十点半 健身", now));
         // 没有时间词、钟点越界、日子不存在：不给时间
