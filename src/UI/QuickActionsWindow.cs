@@ -95,8 +95,8 @@ public sealed class QuickActionsWindow : Form
         btnClose.Click += (s, e) => Close();
         header.Controls.Add(lblTitle);
 
-        // 按钮从关闭键左边起往左排
-        int x = Width - btnClose.Width - 10;
+        // 按钮从关闭键左边起往左排；按顶栏的实际宽度排，顶栏停靠撑宽后再排一次
+        var actions = new List<Button>();
         void AddAction(string text, Action onClick)
         {
             var btn = new Button
@@ -116,15 +116,25 @@ public sealed class QuickActionsWindow : Form
             btn.MouseEnter += (s, e) => { btn.BackColor = ZenithUiPalette.GlassCardHover; btn.FlatAppearance.BorderColor = ZenithUiPalette.GlassBorderHover; };
             btn.MouseLeave += (s, e) => { btn.BackColor = ZenithUiPalette.GlassCardBg; btn.FlatAppearance.BorderColor = ZenithUiPalette.GlassBorder; };
             btn.Click += (s, e) => onClick();
-            x -= btn.Width;
-            btn.Location = new Point(x, 9);
-            x -= 8;
+            actions.Add(btn);
             header.Controls.Add(btn);
+        }
+        void LayoutActions()
+        {
+            int x = header.ClientSize.Width - btnClose.Width - 10;
+            foreach (var btn in actions)
+            {
+                x -= btn.Width;
+                btn.Location = new Point(x, 9);
+                x -= 8;
+            }
         }
         AddAction("命令模板", openTemplates);
         AddAction("自定义启动", openCustomLaunch);
         if (startQuickKeyCapture != null) AddAction("＋ 录入快捷键", startQuickKeyCapture);
         header.Controls.Add(btnClose);
+        LayoutActions();
+        header.Resize += (s, e) => LayoutActions();
 
         // 工作区：深色渐变底，卡片多了可以滚
         _body = new DoubleBufferedPanel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ZenithUiPalette.Window };
