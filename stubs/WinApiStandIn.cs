@@ -38,12 +38,14 @@ static class WinApiStandIn
         Application.AddMessageFilter(new KeyPreprocess());
     }
 
-    // Mono's Application.DoEvents dispatches key messages without PreProcessMessage (its Application.Run does it), so
-    // ProcessCmdKey / ProcessDialogKey never ran under the program's own GetMessage loop; run it here as Run does.
+    // Mono's Application.DoEvents dispatches key messages without PreProcessControlMessage (its Application.Run does it),
+    // so PreviewKeyDown, ProcessCmdKey and ProcessDialogKey never ran under the program's own GetMessage loop; run it here
+    // as Run does.
     sealed class KeyPreprocess : IMessageFilter
     {
         public bool PreFilterMessage(ref Message m) =>
-            (m.Msg == 0x0100 || m.Msg == 0x0104) && Control.FromChildHandle(m.HWnd) is { } c && c.PreProcessMessage(ref m);
+            (m.Msg == 0x0100 || m.Msg == 0x0104) && Control.FromChildHandle(m.HWnd) is { } c
+            && c.PreProcessControlMessage(ref m) == PreProcessControlState.MessageProcessed;
     }
 
     static void PumpOnce()

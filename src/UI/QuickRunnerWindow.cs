@@ -187,6 +187,8 @@ public class QuickRunnerWindow : Form
             _currentQueryText = _txtSearch.Text.Trim();
             ScheduleSearch();
         };
+        // Tab / Shift+Tab 是输入键，才能到 KeyDown 里切换分类
+        _txtSearch.PreviewKeyDown += (s, e) => { if (e.KeyCode == Keys.Tab) e.IsInputKey = true; };
         _txtSearch.KeyDown += TxtSearch_KeyDown;
         _pnlHeader.Controls.Add(_txtSearch);
 
