@@ -48,12 +48,23 @@ public class TodoTests
         Assert.Equal(("取快递", new DateTime(2026, 11, 4, 15, 0, 0)), QuickTime("3 点 取快递", now));
         Assert.Equal(("call bank", new DateTime(2026, 11, 4, 20, 30, 0)), QuickTime("call bank 8:30", now));
         Assert.Equal(("call bank", new DateTime(2026, 11, 5, 8, 30, 0)), QuickTime("call bank 8:30", now.AddHours(12)));
+        Assert.Equal(("call bank", new DateTime(2026, 11, 4, 20, 30, 0)), QuickTime("call bank 8:30", new DateTime(2026, 11, 4, 20, 11, 0)));
         Assert.Equal(("周会", new DateTime(2026, 11, 6, 10, 30, 0)), QuickTime("周五 10:30 周会", now));
         Assert.Equal(("健身", new DateTime(2026, 11, 4, 10, 30, 0)), QuickTime("十点半 健身", now));
         // 没有时间词、钟点越界、日子不存在：不给时间
         Assert.Null(QuickTime("买牛奶", now));
         Assert.Null(QuickTime("25:00 加班", now));
         Assert.Null(QuickTime("2月30日 聚会", now));
+    }
+
+    [Fact]
+    public void PlanViewPutsEachDayInOneGroup()
+    {
+        var group = typeof(TileCustomItem).Assembly.GetType("VelteRix.Prototype.UI.TodoCenterWindow", true)!.GetMethod("PlanGroup", BindingFlags.Static | BindingFlags.NonPublic)!;
+        string[] Groups(DateTime today, params int[] days) => days.Select(d => (string)group.Invoke(null, new object[] { today.AddDays(d), today })!).ToArray();
+        // 周日：明天是下周一，之后都归「以后」；周三：周五到周日归「本周」
+        Assert.Equal(new[] { "已过期", "今天", "明天", "以后", "以后" }, Groups(new DateTime(2026, 11, 8), -1, 0, 1, 2, 7));
+        Assert.Equal(new[] { "明天", "本周", "本周", "以后" }, Groups(new DateTime(2026, 11, 4), 1, 2, 4, 5));
     }
 
     [Fact]
