@@ -4,7 +4,7 @@ using VelteRix.Prototype.Services;
 
 namespace VelteRix.Prototype.Tests;
 
-public class ClipboardTests
+public class ClipboardTests : IDisposable
 {
     // ClipStore keeps its folder under LocalApplicationData: point this process's at a folder of the test's own.
     static void UseDataHome(string dataHome)
@@ -12,6 +12,11 @@ public class ClipboardTests
         ClipStore.Close();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
     }
+
+    // After each test the process gets its own data home back: the test's folder is gone, and later tests of this
+    // process (the recycle bin of the alchemy undo) live under it.
+    static readonly string? DataHomeBefore = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    public void Dispose() => UseDataHome(DataHomeBefore!);
 
     static void WaitForPump(ProgramRun run)
     {
