@@ -23,11 +23,7 @@ public static class AiUsageStandIn
     public static void Start(int port)
     {
         lock (_lk) (_claude, _deepSeek) = (null, null);
-        var listener = _listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        // Ends when Stop closes the listener (GetContextAsync then throws).
-        _ = Task.Run(async () => { while (true) Answer(await listener.GetContextAsync().ConfigureAwait(false)); });
+        _listener = LoopbackJsonServer.Start(port, Answer);
     }
 
     public static void Stop()
@@ -70,11 +66,6 @@ public static class AiUsageStandIn
                   : new JsonObject { ["error"] = new JsonObject { ["type"] = status == 401 ? "authentication_error" : "not_found_error",
                                                                   ["message"] = status == 401 ? "Invalid bearer token" : "Not found" } };
         }
-        var bytes = Encoding.UTF8.GetBytes(reply.ToJsonString());
-        ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = "application/json";
-        ctx.Response.ContentLength64 = bytes.Length;
-        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        ctx.Response.Close();
+        LoopbackJsonServer.Reply(ctx, status, Encoding.UTF8.GetBytes(reply.ToJsonString()));
     }
 }

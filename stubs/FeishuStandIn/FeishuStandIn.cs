@@ -29,11 +29,7 @@ public static class FeishuStandIn
     public static void Start(int port)
     {
         lock (_lk) { _tasks.Clear(); _byClientToken.Clear(); _token = null; _openId = ""; }
-        var listener = _listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        // Ends when Stop closes the listener (GetContextAsync then throws).
-        _ = Task.Run(async () => { while (true) Answer(await listener.GetContextAsync().ConfigureAwait(false)); });
+        _listener = LoopbackJsonServer.Start(port, Answer);
     }
 
     public static void Stop()
@@ -164,11 +160,6 @@ public static class FeishuStandIn
             }
             else reply = Error(404, 404, "not found");
         }
-        var bytes = Encoding.UTF8.GetBytes(reply.ToJsonString());
-        ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = "application/json; charset=utf-8";
-        ctx.Response.ContentLength64 = bytes.Length;
-        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        ctx.Response.Close();
+        LoopbackJsonServer.Reply(ctx, status, Encoding.UTF8.GetBytes(reply.ToJsonString()));
     }
 }

@@ -36,11 +36,7 @@ public static class WeatherStandIn
     public static void Start(string folder, int port)
     {
         _folder = folder;
-        var listener = _listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        // Ends when Stop closes the listener (GetContextAsync then throws).
-        _ = Task.Run(async () => { while (true) Answer(await listener.GetContextAsync().ConfigureAwait(false)); });
+        _listener = LoopbackJsonServer.Start(port, Answer);
     }
 
     public static void Stop()
@@ -122,10 +118,7 @@ public static class WeatherStandIn
             }
             w.WriteEndObject();
         }
-        ctx.Response.ContentType = "application/json; charset=utf-8";
-        ctx.Response.ContentLength64 = body.Length;
-        ctx.Response.OutputStream.Write(body.ToArray(), 0, (int)body.Length);
-        ctx.Response.Close();
+        LoopbackJsonServer.Reply(ctx, ctx.Response.StatusCode, body.ToArray());
     }
 
     static JsonElement Read(string file) => JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(file, Encoding.UTF8));
