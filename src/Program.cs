@@ -503,21 +503,7 @@ public static partial class Program
                 () => { },
                 _ => { },
                 IntPtr.Zero);
-            var homeTile = new Storage.TileConfig
-            {
-                Title = "天才猫桌面",
-                Type = Storage.TileType.TodoBox,
-                Width = 360,
-                Height = 430,
-                IsCollapsed = true,
-                SkinStyle = "modern",
-                ThemeColorHex = "#3498DB",
-                OpacityPercent = 50,
-                ActiveTodoTag = "主页",
-                HasDesktopAssistantHome = true,
-                X = -10_000,
-                Y = -10_000
-            };
+            var homeTile = Services.ZenithPreviewGenerator.CreateCompactClockPreviewConfig();
             using var home = new TileWindow(
                 homeTile,
                 () => Array.Empty<System.Drawing.Rectangle>(),
