@@ -255,16 +255,6 @@ public partial class SettingsCenterWindow : Form
         var optionRows = new List<(string Key, SettingsRowControl Row)>();
         int scrollY = 0;
 
-        string StatusText()
-        {
-            if (!ws.Enabled)
-            {
-                return "点下面任意一张就会换上；动态壁纸放在桌面图标下面播放，全屏游戏、视频时自动暂停";
-            }
-            var current = LiveWallpaperService.Current();
-            return $"正在用：{current?.Name}（{LiveWallpaperService.Status}）。关掉后还原原来的系统壁纸";
-        }
-
         SettingsRowControl AddRow(string key, string title, string desc, Control ctl)
         {
             // Rows are 8 px narrower than the card, and Relayout places them at x = 4, which
@@ -332,47 +322,8 @@ public partial class SettingsCenterWindow : Form
 
         void Relayout()
         {
-            gallery.Height = gallery.MeasureHeight(gallery.Width);
-            group1.Height = gallery.Bottom + 10;
-            var current = LiveWallpaperService.Current();
-            string[] options = current?.Options ?? Array.Empty<string>();
-            bool hasOptions = current != null && current.Kind != "image";
-            int y = 28;
-            SettingsRowControl? last = null;
-            foreach (var (key, row) in optionRows)
-            {
-                // A row keyed "*" shows for every wallpaper that has options. Other rows show only
-                // when their key is listed in the current wallpaper's Options. Image wallpapers
-                // never show option rows.
-                bool visible = hasOptions && (key == "*" || Array.IndexOf(options, key) >= 0);
-                row.Visible = visible;
-                if (visible)
-                {
-                    row.Location = new Point(4, y);
-                    row.ShowDivider = true;
-                    last = row;
-                    // Each visible row takes 48 px, starting at y = 28. With three rows visible, y
-                    // ends at 172 and group2 becomes 176 px tall.
-                    y += 48;
-                }
-            }
-            // Only the last visible row drops its divider. Every visible row was first set to show
-            // one, so rows that were hidden before do not keep a stale state.
-            if (last != null)
-            {
-                last.ShowDivider = false;
-            }
-            group2.Visible = hasOptions;
-            group2.Location = new Point(0, group1.Bottom + 8);
-            group2.Height = y + 4;
-            canvas.Height = (hasOptions ? group2.Bottom : group1.Bottom) + 8;
-            // When the content is shorter than the viewport, maxScroll is 0. For example, a 900 px
-            // canvas in a 600 px panel allows a scroll of 0–300. The clamp keeps the old offset
-            // valid after the content shrinks.
-            int maxScroll = Math.Max(0, canvas.Height - panel.ClientSize.Height);
-            scrollY = Math.Clamp(scrollY, 0, maxScroll);
-            canvas.Top = -scrollY;
-            rowOn.Subtitle = StatusText();
+            scrollY = LayoutWallpaperPage(panel, canvas, group1, group2, gallery, optionRows, scrollY);
+            rowOn.Subtitle = WallpaperStatusText(ws);
         }
 
         // Relayout must run after SetEnabled, because both the status text and the option rows
@@ -392,7 +343,7 @@ public partial class SettingsCenterWindow : Form
             if (rowOn.IsDisposed) return;
             try
             {
-                rowOn.BeginInvoke(new Action(() => rowOn.Subtitle = StatusText()));
+                rowOn.BeginInvoke(new Action(() => rowOn.Subtitle = WallpaperStatusText(ws)));
             }
             catch
             {
@@ -454,6 +405,64 @@ public partial class SettingsCenterWindow : Form
             }
             Relayout();
         };
+    }
+
+    // 「使用天才猫壁纸」那一行的说明：没开时教怎么用，开着时写正在用的壁纸和运行状况
+    private static string WallpaperStatusText(LiveWallpaperSettings ws)
+    {
+        if (!ws.Enabled)
+        {
+            return "点下面任意一张就会换上；动态壁纸放在桌面图标下面播放，全屏游戏、视频时自动暂停";
+        }
+        var current = LiveWallpaperService.Current();
+        return $"正在用：{current?.Name}（{LiveWallpaperService.Status}）。关掉后还原原来的系统壁纸";
+    }
+
+    // 画廊量高、只显示当前壁纸用得上的选项行，再定画布高度；返回夹到新范围里的滚动位置
+    private static int LayoutWallpaperPage(Panel panel, Panel canvas, SettingsCardGroup group1, SettingsCardGroup group2,
+        WallpaperGalleryControl gallery, List<(string Key, SettingsRowControl Row)> optionRows, int scrollY)
+    {
+        gallery.Height = gallery.MeasureHeight(gallery.Width);
+        group1.Height = gallery.Bottom + 10;
+        var current = LiveWallpaperService.Current();
+        string[] options = current?.Options ?? Array.Empty<string>();
+        bool hasOptions = current != null && current.Kind != "image";
+        int y = 28;
+        SettingsRowControl? last = null;
+        foreach (var (key, row) in optionRows)
+        {
+            // A row keyed "*" shows for every wallpaper that has options. Other rows show only
+            // when their key is listed in the current wallpaper's Options. Image wallpapers
+            // never show option rows.
+            bool visible = hasOptions && (key == "*" || Array.IndexOf(options, key) >= 0);
+            row.Visible = visible;
+            if (visible)
+            {
+                row.Location = new Point(4, y);
+                row.ShowDivider = true;
+                last = row;
+                // Each visible row takes 48 px, starting at y = 28. With three rows visible, y
+                // ends at 172 and group2 becomes 176 px tall.
+                y += 48;
+            }
+        }
+        // Only the last visible row drops its divider. Every visible row was first set to show
+        // one, so rows that were hidden before do not keep a stale state.
+        if (last != null)
+        {
+            last.ShowDivider = false;
+        }
+        group2.Visible = hasOptions;
+        group2.Location = new Point(0, group1.Bottom + 8);
+        group2.Height = y + 4;
+        canvas.Height = (hasOptions ? group2.Bottom : group1.Bottom) + 8;
+        // When the content is shorter than the viewport, maxScroll is 0. For example, a 900 px
+        // canvas in a 600 px panel allows a scroll of 0–300. The clamp keeps the old offset
+        // valid after the content shrinks.
+        int maxScroll = Math.Max(0, canvas.Height - panel.ClientSize.Height);
+        scrollY = Math.Clamp(scrollY, 0, maxScroll);
+        canvas.Top = -scrollY;
+        return scrollY;
     }
 
     private static void WireClipboardHandlers(

@@ -366,39 +366,11 @@ public partial class SettingsCenterWindow : Form
             canvas.Top = -scrollY;
         }
         // 运行状况写在「使用天才猫壁纸」那一行的说明里
-        void UpdateStatusRow()
-        {
-            rowOn.Subtitle = !ws.Enabled
-                ? "点下面任意一张就会换上；动态壁纸放在桌面图标下面播放，全屏游戏、视频时自动暂停"
-                : $"正在用：{LiveWallpaperService.Current()?.Name}（{LiveWallpaperService.Status}）。关掉后还原原来的系统壁纸";
-        }
-        // 画廊量高、只显示当前壁纸用得上的选项行，再定画布高度
+        void UpdateStatusRow() => rowOn.Subtitle = WallpaperStatusText(ws);
         void RefreshGalleryState()
         {
             if (swOn.Checked != ws.Enabled) swOn.Checked = ws.Enabled;
-            gallery.Height = gallery.MeasureHeight(gallery.Width);
-            group1.Height = gallery.Bottom + 10;
-            var current = LiveWallpaperService.Current();
-            string[] options = current?.Options ?? Array.Empty<string>();
-            bool hasOptions = current != null && current.Kind != "image";
-            int y = 28;
-            SettingsRowControl? last = null;
-            foreach (var (kind, row) in optionRows)
-            {
-                bool visible = hasOptions && (kind == "*" || Array.IndexOf(options, kind) >= 0);
-                row.Visible = visible;
-                if (!visible) continue;
-                row.Location = new Point(4, y);
-                row.ShowDivider = true;
-                last = row;
-                y += 48;
-            }
-            if (last != null) last.ShowDivider = false;
-            group2.Visible = hasOptions;
-            group2.Location = new Point(0, group1.Bottom + 8);
-            group2.Height = y + 4;
-            canvas.Height = (hasOptions ? group2.Bottom : group1.Bottom) + 8;
-            ApplyScroll(scrollY);
+            scrollY = LayoutWallpaperPage(panel, canvas, group1, group2, gallery, optionRows, scrollY);
             UpdateStatusRow();
         }
         // The wheel handler is attached to every descendant that exists now, because wheel events
