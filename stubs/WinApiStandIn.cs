@@ -63,6 +63,9 @@ static class WinApiStandIn
                 ?? string.Join("\n", (data.GetData(DataFormats.FileDrop) as string[]) ?? Array.Empty<string>()));
         }
         catch (ExternalException) { return; }
+        // Another program's image: Mono reads every format the owner answers, the image's bytes too, as text, and fails;
+        // it has no image format for another owner's clipboard, so the image is not read and the change is not posted.
+        catch (ExecutionEngineException) { return; }
         catch (System.Runtime.Serialization.SerializationException)
         {
             // Mono marks the formats of what the program put on the clipboard (its paste-back: "System.String") as
