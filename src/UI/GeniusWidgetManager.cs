@@ -217,10 +217,11 @@ internal sealed class GeniusWidgetManager : IDisposable
         string body = title;
         DateTime? when = null;
         // The reminder applies only when parsing succeeds and also yields a time; otherwise the
-        // full first line stays as the title.
+        // full first line stays as the title. The title is the text without the time, unless
+        // nothing would be left.
         if (!noTime && TodoQuickTime.Parse(title, DateTime.Now, out var stripped, out var t) && t is not null)
         {
-            body = stripped;
+            if (!string.IsNullOrWhiteSpace(stripped)) body = stripped;
             when = t;
         }
         var home = NoteStore.HomeTile();

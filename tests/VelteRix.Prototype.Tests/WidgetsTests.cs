@@ -73,6 +73,23 @@ public class WidgetsTests
     }
 
     [Fact]
+    public void TheTodayWidgetsQuickAddKeepsABareTimeAsTheTitle()
+    {
+        using var run = new ProgramRun();
+        var resident = run.Start();
+        for (int i = 0; i < 120 && !run.ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
+        string dir = Path.GetDirectoryName(run.BootLog)!, notes = Path.Combine(run.DataDir, "notes.log");
+        File.WriteAllText(Path.Combine(dir, "notes_debug.on"), "");
+        // The debug row commits only text that holds [测试]; the widget takes the first line, so the mark is on a second.
+        File.WriteAllText(Path.Combine(dir, "snapshot.request"), "newrowtest=open;text:8:30\r[测试];key:enter\n");
+        string log() => File.Exists(notes) ? File.ReadAllText(notes) : "";
+        for (int i = 0; i < 80 && !log().Contains("newrow commit"); i++) Thread.Sleep(250);
+        run.Run(30000, "--action", "exit");
+        run.Wait(resident, 30000);
+        Assert.Matches(@"newrow commit title=8:30 when=\d{4}-\d\d-\d\d 08:30", log());
+    }
+
+    [Fact]
     public void FocusClockOpensCountsAndCloses()
     {
         using var run = new ProgramRun();
