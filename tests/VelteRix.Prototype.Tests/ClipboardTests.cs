@@ -20,7 +20,7 @@ public class ClipboardTests : IDisposable
 
     static void WaitForPump(ProgramRun run)
     {
-        for (int i = 0; i < 120 && !run.ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
+        run.WaitForPump();
         Assert.Contains("Entering message pump", run.ReadBootLog());
     }
 

@@ -8,7 +8,7 @@ public class FilesTests
 
     static void WaitForPump(ProgramRun run)
     {
-        for (int i = 0; i < 160 && !run.ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
+        run.WaitForPump(160);
         Assert.Contains("Entering message pump", run.ReadBootLog());
     }
 

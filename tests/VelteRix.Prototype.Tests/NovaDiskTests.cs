@@ -150,7 +150,7 @@ public class NovaDiskTests
         Sparse(Path.Combine(run.Home, ".local", "share", "BigApp", "model.bin"), 600L << 20);
         var resident = run.Start();
         string ws = Path.Combine(run.Home, ".local", "share", "ZenithWorkspace");
-        for (int i = 0; i < 120 && !run.ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
+        run.WaitForPump();
         File.WriteAllText(Path.Combine(ws, "snapshot.request"), "space");
         string shot = Path.Combine(ws, "snapshot_space.png");
         for (int i = 0; i < 120 && !File.Exists(shot); i++) Thread.Sleep(250);

@@ -61,7 +61,7 @@ public class PeekDockTests
     {
         using var run = new ProgramRun();
         var resident = run.Start();
-        for (int i = 0; i < 160 && !run.ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
+        run.WaitForPump(160);
         string state = Path.Combine(run.DataDir, "top_peek_dock.json");
 
         Assert.Equal(0, run.Run(30000, "--action", "peek_dock").ExitCode);

@@ -67,6 +67,12 @@ sealed class ProgramRun : IDisposable
 
     public string ReadBootLog() => File.Exists(BootLog) ? File.ReadAllText(BootLog) : "";
 
+    /// <summary>Waits up to tries × 250 ms until a started resident program's boot log reaches its message pump.</summary>
+    public void WaitForPump(int tries = 120)
+    {
+        for (int i = 0; i < tries && !ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(Home, true); } catch { }

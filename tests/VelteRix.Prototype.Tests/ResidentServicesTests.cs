@@ -26,7 +26,7 @@ public class ResidentServicesTests
     static System.Diagnostics.Process Boot(ProgramRun run)
     {
         var resident = run.Start();
-        for (int i = 0; i < 120 && !run.ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
+        run.WaitForPump();
         Assert.Contains("Entering message pump", run.ReadBootLog());
         return resident;
     }

@@ -133,7 +133,7 @@ public class SelfTestSwitchTests
         var resident = run.Start();
         try
         {
-            for (int i = 0; i < 120 && !run.ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
+            run.WaitForPump();
             string dir = Path.GetDirectoryName(run.BootLog)!;
             File.WriteAllText(Path.Combine(dir, "notes_debug.on"), "");
             File.WriteAllText(Path.Combine(dir, "snapshot.request"), "sysinfo\nselftest=island\n");

@@ -41,7 +41,7 @@ public class SettingsTests
     {
         using var run = new ProgramRun();
         var resident = run.Start();
-        for (int i = 0; i < 120 && !run.ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
+        run.WaitForPump();
         Assert.Contains("Entering message pump", run.ReadBootLog());
         Assert.Equal(0, run.Run(30000, "--action", "settings").ExitCode);
         Assert.Equal(0, run.Run(30000, "--action", "quick").ExitCode);

@@ -10,7 +10,7 @@ public class StartTests
     {
         using var run = new ProgramRun();
         var resident = run.Start();
-        for (int i = 0; i < 120 && !run.ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
+        run.WaitForPump();
         Assert.Contains("Entering message pump", run.ReadBootLog());
 
         var second = run.Run(30000, "--action", "exit");

@@ -36,7 +36,7 @@ public class WidgetsTests
     static string[] ResidentSnapshot(ProgramRun run, string request, params string[] files)
     {
         var resident = run.Start();
-        for (int i = 0; i < 120 && !run.ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
+        run.WaitForPump();
         string dir = Path.GetDirectoryName(run.BootLog)!;
         File.WriteAllText(Path.Combine(dir, "snapshot.request"), request + "\n");
         for (int i = 0; i < 80 && !files.All(f => File.Exists(Path.Combine(dir, f))); i++) Thread.Sleep(250);
@@ -77,7 +77,7 @@ public class WidgetsTests
     {
         using var run = new ProgramRun();
         var resident = run.Start();
-        for (int i = 0; i < 120 && !run.ReadBootLog().Contains("Entering message pump"); i++) Thread.Sleep(250);
+        run.WaitForPump();
         string dir = Path.GetDirectoryName(run.BootLog)!, notes = Path.Combine(run.DataDir, "notes.log");
         File.WriteAllText(Path.Combine(dir, "notes_debug.on"), "");
         // The debug row commits only text that holds [测试]; the widget takes the first line, so the mark is on a second.
