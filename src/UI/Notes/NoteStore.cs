@@ -21,7 +21,7 @@ internal static class NoteStore
     private static readonly object _logLk = new();
     private static readonly Regex CheckBox = new(@"^(\s*(?:[-*+]|\d+[.)])\s+\[)([ xX])(\])", RegexOptions.Compiled);
     private static readonly Regex VideoRef = new(@"!\[video:[^\]]*\]\(((?:\([^()\s]*\)|[^)\s])+)\)", RegexOptions.Compiled);
-    private static readonly Regex MdLink = new(@"!?\[([^\]]*)\]\([^)]*\)", RegexOptions.Compiled);
+    private static readonly Regex MdLink = new(@"!?\[([^\]]*)\]\((?:\([^()]*\)|[^)])*\)", RegexOptions.Compiled);
 
     public static string Root => Path.Combine(ConfigurationService.ConfigDir, "Notes");
 
