@@ -56,7 +56,7 @@ internal sealed class NoteBridge
     public void SendLoad(bool swap = false)
     {
         var md = NoteStore.ReadMarkdown(_item);
-        var meta = new { pinned = _item.IsPinned, tag = _item.Tag ?? "", time = NoteStore.TimeText(_item), color = _item.ItemColor ?? "" };
+        var meta = new { pinned = _item.IsPinned, tag = _item.Tag ?? "", time = NoteStore.TimeText(_item), color = _item.ItemColor ?? "", done = _item.IsCompleted };
         var title = _item.Title ?? "";
         if (_editor)
         {
