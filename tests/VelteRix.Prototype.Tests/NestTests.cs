@@ -129,9 +129,9 @@ public class NestTests
         File.WriteAllText(Path.Combine(ZenithDir(run), "notes_debug.on"), "");
         string result = Request(run, "selftest=island\nislandtest=compact\nislandtest=glance\nislandtest=card", "selftest_island.txt", "合计");
         Assert.Contains("FAIL=0", result);
-        // The shots follow the self-test in the same request, one after another.
-        string card = Path.Combine(ZenithDir(run), "snapshot_island_card.png");
-        for (int i = 0; i < 50 && !File.Exists(card); i++) Thread.Sleep(200);
+        // The shots follow the self-test in the same request, one after another; the last one is written once it has bytes.
+        var card = new FileInfo(Path.Combine(ZenithDir(run), "snapshot_island_card.png"));
+        for (int i = 0; i < 50 && !(card.Exists && card.Length > 0); i++) { Thread.Sleep(200); card.Refresh(); }
         foreach (var mode in new[] { "compact", "glance", "card" })
             Assert.True(new FileInfo(Path.Combine(ZenithDir(run), "snapshot_island_" + mode + ".png")).Length > 0, mode);
         Exit(run, resident);
