@@ -285,6 +285,7 @@ namespace VelteRix.Prototype.FileSystem
                 // the real list arrives through OnContentChanged.
                 return _cache ?? new List<PortalItem>();
             }
+            System.Threading.Interlocked.Increment(ref _loadGeneration);
             _dirty = false;
             var result = Enumerate(path, sort, out bool avail2, out bool denied2);
             // A local folder that vanished falls back to the root and wipes history, so the view
