@@ -116,9 +116,17 @@ public static class PasswordFocusWatcher
     {
         lock (Gate)
         {
-            // Repeated focus events with the same result are ignored, so the poll timer and
-            // CoverEyes fire only on real changes.
-            if (pw == _inPassword) return;
+            // Repeated focus events with the same result only move the initiating window to a
+            // password field's new root, so the poll timer and CoverEyes fire only on real changes.
+            if (pw == _inPassword)
+            {
+                if (pw && root != _pwRoot)
+                {
+                    _pwRoot = root;
+                    _fgAtStart = GetForegroundWindow();
+                }
+                return;
+            }
             _inPassword = pw;
             _pwRoot = root;
             _fgAtStart = pw ? GetForegroundWindow() : nint.Zero;
