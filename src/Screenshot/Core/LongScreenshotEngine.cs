@@ -138,8 +138,8 @@ public sealed class LongScreenshotEngine : IDisposable
         // Near the limit only part of the shift is kept. With the canvas at 19,900 and a shift of
         // 300, only 100 rows are appended.
         int uniqueHeight = Math.Min(overlapHeight, remainingHeight);
-        // The new rows are the bottom uniqueHeight rows of the new frame.
-        int sourceDynamicStart = newFrame.Height - uniqueHeight;
+        // The new rows are the uniqueHeight rows of the new frame just above its static bottom band.
+        int sourceDynamicStart = newFrame.Height - staticBottom - uniqueHeight;
         if (sourceDynamicStart < 0)
         {
             sourceDynamicStart = 0;
@@ -160,10 +160,12 @@ public sealed class LongScreenshotEngine : IDisposable
             using (var graphics = Graphics.FromImage(mosaic))
             {
                 graphics.DrawImageUnscaled(_cumulativeCanvas, 0, 0);
+                // The new rows go above the canvas's static bottom band, which the new frame's band
+                // then replaces, so a fixed footer stays once at the bottom.
                 graphics.DrawImage(
                     newFrame,
-                    new Rectangle(0, _cumulativeCanvas.Height, newFrame.Width, uniqueHeight),
-                    new Rectangle(0, sourceDynamicStart, newFrame.Width, uniqueHeight),
+                    new Rectangle(0, _cumulativeCanvas.Height - staticBottom, newFrame.Width, uniqueHeight + staticBottom),
+                    new Rectangle(0, sourceDynamicStart, newFrame.Width, uniqueHeight + staticBottom),
                     GraphicsUnit.Pixel);
             }
         }
