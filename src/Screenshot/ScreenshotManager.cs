@@ -83,7 +83,9 @@ public static class ScreenshotManager
             }
             catch (Exception ex)
             {
-                // On failure _activeOverlay may already point at the overlay that failed to show.
+                // On failure release whatever overlay the slot holds and clear it.
+                _activeOverlay?.Dispose();
+                _activeOverlay = null;
                 MessageBox.Show("截图启动失败：" + ex.Message, "截图", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
