@@ -28,6 +28,7 @@ internal static class AgentPoller
                 // The thread is only replaced once it has exited; _stop is cleared before Start so
                 // that an earlier stop request does not end the new loop.
                 if (_th == null || !_th.IsAlive) { _stop = false; _th = new System.Threading.Thread(Loop) { IsBackground = true, Name = "AgentPoller" }; _th.SetApartmentState(System.Threading.ApartmentState.MTA); _th.Start(); }
+                else _stop = false;// 还活着的线程收回停止位，继续采
             }
             else if (_th != null)
                 // 没有要采的 app 却还活着 = 该让路了；只发停止位，自己退出。
