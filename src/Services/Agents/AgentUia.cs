@@ -315,7 +315,7 @@ internal static partial class AgentUia
         IUIAutomationCondition? or = null;
         foreach (var w in names)
         {
-            Marshal.ThrowExceptionForHR(a.CreatePropertyConditionEx(PropName, w, 3 /*PropertyConditionFlags.IgnoreCase*/, out var c));
+            Marshal.ThrowExceptionForHR(a.CreatePropertyConditionEx(PropName, w, 1 /*PropertyConditionFlags.IgnoreCase*/, out var c));
             if (or == null)
                 or = c;
             else
