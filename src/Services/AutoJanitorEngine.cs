@@ -63,7 +63,11 @@ namespace VelteRix.Prototype.Services
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                // 读取或解析失败时使用默认规则，但不覆盖已有文件。
+                return JanitorConfig.CreateDefault();
+            }
 
             var defaultConfig = JanitorConfig.CreateDefault();
             SaveConfig(defaultConfig);
