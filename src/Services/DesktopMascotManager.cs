@@ -23,6 +23,7 @@ public static class DesktopMascotManager
     private static PrireNorMascotWindow? _window;
     private static MascotConfig _config = new();
     private static readonly string _configFilePath;
+    private static bool _isShuttingDown;
 
     public static bool IsOpen => _window != null && !_window.IsDisposed && _window.Visible;
     public static MascotConfig Config => _config;
@@ -102,12 +103,12 @@ public static class DesktopMascotManager
         if (_window == null || _window.IsDisposed)
         {
             _window = new PrireNorMascotWindow(_config);
-            // Closing the window by any route clears the reference before saving, so IsOpen reads
-            // false and the saved IsEnabled is false.
+            // Closing the window by any route other than Shutdown clears the reference before saving,
+            // so IsOpen reads false and the saved IsEnabled is false.
             _window.FormClosed += (s, e) =>
             {
                 _window = null;
-                SaveConfig();
+                if (!_isShuttingDown) SaveConfig();
                 OnStateChanged?.Invoke();
             };
         }
@@ -181,13 +182,17 @@ public static class DesktopMascotManager
     public static void Shutdown()
     {
         // Saving happens first, while the window still exists, so its position and scale are
-        // captured; closing then runs the FormClosed handler, which saves again.
-        SaveConfig();
-        if (_window != null && !_window.IsDisposed)
+        // captured; closing then runs the FormClosed handler, which skips its own save. A second
+        // Shutdown (RequestExit, then Cleanup) finds no window and saves nothing.
+        if (_window != null) SaveConfig();
+        _isShuttingDown = true;
+        var window = _window;
+        if (window != null && !window.IsDisposed)
         {
-            _window.Close();
-            _window.Dispose();
+            window.Close();
+            window.Dispose();
             _window = null;
         }
+        _isShuttingDown = false;
     }
 }
