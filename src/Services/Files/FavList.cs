@@ -22,6 +22,11 @@ public sealed class FavList
     /// Null until the first load; every read and write after EnsureLoaded goes through _lock.
     /// </summary>
     private List<FavItem>? _items;
+    /// <summary>
+    /// Set when the file could not be read; the next save first copies it aside, and while no copy
+    /// can be made the file on disk is left untouched.
+    /// </summary>
+    private bool _keepFile;
     public event Action? Changed;
     private readonly object _lock = new();
 
@@ -69,9 +74,10 @@ public sealed class FavList
                 }
                 catch
                 {
-                    // A corrupt or unreadable file gives an empty list and is not rewritten here,
-                    // but the next save overwrites it with that list.
+                    // A corrupt or unreadable file gives an empty list and is not rewritten here;
+                    // the first save keeps a copy beside it before overwriting it.
                     _items = new List<FavItem>();
+                    _keepFile = true;
                 }
             }
             else
@@ -353,6 +359,8 @@ public sealed class FavList
         try
         {
             var path = GetFilePath();
+            // A failed copy skips this save, and the next save tries again.
+            if (_keepFile) { File.Copy(path, path + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak"); _keepFile = false; }
             var json = JsonSerializer.Serialize(_items, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(path, json);
         }
