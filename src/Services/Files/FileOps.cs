@@ -297,7 +297,7 @@ public static class FileOps
 
         try
         {
-            sourcePath = Path.GetFullPath(sourcePath);
+            sourcePath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(sourcePath));
             targetDirectory = Path.GetFullPath(targetDirectory);
             var name = Path.GetFileName(sourcePath);
             var target = Path.Combine(targetDirectory, name);
@@ -362,7 +362,7 @@ public static class FileOps
 
         try
         {
-            sourcePath = Path.GetFullPath(sourcePath);
+            sourcePath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(sourcePath));
             targetDirectory = Path.GetFullPath(targetDirectory);
             var name = Path.GetFileName(sourcePath);
             var target = Path.Combine(targetDirectory, name);
