@@ -61,10 +61,10 @@ public static class FileSessionStore
         }
         catch (Exception) { }
 
-        // 默认回退到根目录
+        // 默认回退到「打开:」设定的位置
         return new FileSessionModel
         {
-            TabPaths = new List<string> { @"E:\AI\桌面\ProjectZenith" },
+            TabPaths = new List<string> { NestOpenPlaces.Resolve(ConfigurationService.CurrentConfig) },
             ActiveTabIndex = 0
         };
     }
