@@ -85,6 +85,7 @@ public static class RecentChanges
 
             // The scan runs on the thread pool so the caller's context is not blocked by file I/O.
             var result = await Task.Run(() => ScanRecentFiles(now - TimeSpan.FromDays(3), 300, ct), ct).ConfigureAwait(false);
+            ct.ThrowIfCancellationRequested();
 
             _cachedList = result;
             _lastScanTime = DateTime.Now;
