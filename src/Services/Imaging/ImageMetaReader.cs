@@ -515,7 +515,7 @@ internal static class ImageMetaReader
             if (e.cnt < 8) return "";
             var enc = Encoding.Latin1.GetString(_d, e.pos, 8);
             int start = e.pos + 8, len = e.cnt - 8;
-            var txt = enc.StartsWith("UNICODE", StringComparison.Ordinal) ? Encoding.Unicode.GetString(_d, start, len) : Encoding.UTF8.GetString(_d, start, len);
+            var txt = enc.StartsWith("UNICODE", StringComparison.Ordinal) ? (_le ? Encoding.Unicode : Encoding.BigEndianUnicode).GetString(_d, start, len) : Encoding.UTF8.GetString(_d, start, len);
             return txt.TrimEnd('\0');
         }
     }
