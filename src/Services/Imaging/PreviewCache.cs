@@ -31,6 +31,7 @@ internal static class PreviewCache
         public string Path = "";
         public PreviewImage? Result;
         public Task<PreviewImage>? Task;
+        public bool IsPrefetch;
         public long Bytes;
         public long Stamp;
     }
@@ -86,10 +87,11 @@ internal static class PreviewCache
             if (Map.TryGetValue(key, out var e))
             {
                 if (e.Result is not null) { e.Stamp = Interlocked.Increment(ref _stamp); return Task.FromResult(e.Result); }
-                // Concurrent callers for the same key share one in-flight task.
-                if (e.Task is not null) return e.Task;
+                // Concurrent callers for the same key share one in-flight task, except that a
+                // foreground caller replaces a prefetch still waiting for its turn with its own decode.
+                if (e.Task is not null && (prefetch || !e.IsPrefetch)) return e.Task;
             }
-            var entry = new Entry { Key = key, Path = path, Stamp = Interlocked.Increment(ref _stamp) };
+            var entry = new Entry { Key = key, Path = path, IsPrefetch = prefetch, Stamp = Interlocked.Increment(ref _stamp) };
             entry.Task = Task.Run(() => DecodeOne(entry, w, h, full, maxScale, prefetch, gen));
             Map[key] = entry;
             return entry.Task;
@@ -111,7 +113,7 @@ internal static class PreviewCache
         gate.Wait();
         try
         {
-            if (prefetch && Interlocked.Read(ref _prefetchGen) != gen)
+            if (prefetch && (Interlocked.Read(ref _prefetchGen) != gen || !StartIfCurrent(entry)))
             {
                 RemoveEntry(entry);
                 throw new OperationCanceledException("预读已作废");
@@ -136,6 +138,17 @@ internal static class PreviewCache
         finally
         {
             gate.Release();
+        }
+    }
+
+    // 预读轮到自己时仍在表里才解码；从此前台调用方共用它，不再另起一份
+    private static bool StartIfCurrent(Entry entry)
+    {
+        lock (Gate)
+        {
+            if (!Map.TryGetValue(entry.Key, out var cur) || !ReferenceEquals(cur, entry)) return false;
+            entry.IsPrefetch = false;
+            return true;
         }
     }
 
