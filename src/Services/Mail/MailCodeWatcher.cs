@@ -465,7 +465,7 @@ internal static class MailCodeWatcher
         {
             // The special-use lookup can fail or return nothing on servers without that extension.
             // In that case the folders are matched by name.
-            try { return client.GetFolder(SpecialFolder.Junk); }
+            try { var special = client.GetFolder(SpecialFolder.Junk); if (special is not null) return special; }
             catch (OperationCanceledException) { throw; }
             catch { }
             try
@@ -526,6 +526,12 @@ internal static class MailCodeWatcher
                 Post(() => CodeArrived?.Invoke(code, address));
             }
             catch (OperationCanceledException) { throw; }
+            catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException
+                or ImapProtocolException or ServiceNotConnectedException)
+            {
+                // The connection is gone: this message is fetched again on the next session.
+                return item.UniqueId.Id - 1;
+            }
             catch { }
         }
         return lastUid;
