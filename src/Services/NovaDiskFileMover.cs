@@ -24,8 +24,9 @@ public static class NovaDiskFileMover
                 return (false, "目标目录已有同名文件，请先选择其他目录或处理重名文件。", destination);
 
             var sourceInfo = new FileInfo(source);
-            var drive = new DriveInfo(Path.GetPathRoot(destination)!);
-            if (!drive.IsReady || drive.AvailableFreeSpace < sourceInfo.Length)
+            var root = Path.GetPathRoot(destination)!;
+            DriveInfo? drive = root.StartsWith(@"\\") ? null : new DriveInfo(root);
+            if (drive != null && (!drive.IsReady || drive.AvailableFreeSpace < sourceInfo.Length))
                 return (false, "目标盘未就绪或剩余空间不足。", destination);
 
             // The random suffix keeps concurrent or leftover partial files from colliding, and
