@@ -1494,8 +1494,8 @@ namespace VelteRix.Prototype.Services
                 {
                     string json = File.ReadAllText(filePath, System.Text.Encoding.UTF8);
                     var loaded = JsonSerializer.Deserialize<List<QuickKeyItem>>(json);
-                    // An empty or unreadable list leaves _items empty. The fixed slots added below
-                    // then give nine blank Alt+N entries.
+                    // An empty list, or an unreadable one with no readable .bak, leaves _items
+                    // empty. The fixed slots added below then give nine blank Alt+N entries.
                     if (loaded != null && loaded.Count > 0)
                     {
                         _items.AddRange(loaded);
@@ -1530,6 +1530,24 @@ namespace VelteRix.Prototype.Services
                             SaveConfig();
                         }
                     }
+                }
+                catch (JsonException)
+                {
+                    // 主配置无法解析：先移到旁边保留，避免下次保存时覆盖 .bak，再尝试从 .bak 读取
+                    try
+                    {
+                        File.Move(filePath, filePath + ".corrupt", true);
+                        if (File.Exists(bakPath))
+                        {
+                            var bakItems = JsonSerializer.Deserialize<List<QuickKeyItem>>(File.ReadAllText(bakPath, System.Text.Encoding.UTF8));
+                            if (bakItems != null && bakItems.Count > 0)
+                            {
+                                _items.Clear();
+                                _items.AddRange(bakItems);
+                            }
+                        }
+                    }
+                    catch { }
                 }
                 catch
                 {
@@ -1915,10 +1933,11 @@ namespace VelteRix.Prototype.Services
         public static void SetWebsiteTarget(int position, string browserPath, string name, string profile, string url, bool ignoreMissingProfile, bool enableCdp = false, int cdpPort = 9222, string cdpUserDataDir = "")
         {
             string args = BuildBrowserWebsiteArguments(profile, url, ignoreMissingProfile, enableCdp, cdpPort, cdpUserDataDir);
+            bool existed = _items.Any(x => x.Position == position);
             SetSlotTarget(position, browserPath, name, QuickKeyTargetType.BrowserWebsite, args);
 
-            // 写入浏览器专属字段
-            var item = _items.First(x => x.Position == position);
+            // 写入浏览器专属字段（新建的项追加在列表末尾）
+            var item = existed ? _items.First(x => x.Position == position) : _items[^1];
             item.BrowserProfile = profile;
             item.WebsiteUrl = url;
             item.IgnoreMissingProfile = ignoreMissingProfile;
