@@ -40,10 +40,11 @@ namespace VelteRix.Prototype.Services
         {
             if (_manager == null) return;
 
+            var dueItems = new List<(TileCustomItem item, TileWindow tile)>();
+            int started = 0;
             try
             {
                 var now = DateTime.Now;
-                var dueItems = new List<(TileCustomItem item, TileWindow tile)>();
 
                 foreach (var tile in _manager.Tiles)
                 {
@@ -144,12 +145,18 @@ namespace VelteRix.Prototype.Services
                     foreach (var (item, tile) in dueItems)
                     {
                         TriggerReminderCard(item, tile);
+                        started++;
                     }
                 }
             }
             catch
             {
-                // ignore
+                // Ids that were marked but never got a card are released for a later tick.
+                lock (_lock)
+                {
+                    for (int i = started; i < dueItems.Count; i++)
+                        _activeNotifiedItemIds.Remove(dueItems[i].item.Id);
+                }
             }
         }
 
@@ -366,8 +373,9 @@ namespace VelteRix.Prototype.Services
                     hour += 12;
                 }
 
-                // An hour or minute outside the clock range, such as "25点", makes this constructor
-                // throw; nothing in this method catches it.
+                // An hour or minute outside the clock range, such as "25点", is not a valid time.
+                if (hour > 23 || minute > 59)
+                    return false;
                 var finalDateTime = new DateTime(targetDate.Year, targetDate.Month, targetDate.Day, hour, minute, 0);
 
                 // 如果没说日期（今天），且此时推算的时间已经过去了，说明用户说的是明天
