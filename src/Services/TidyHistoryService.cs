@@ -135,6 +135,7 @@ namespace VelteRix.Prototype.Services
 
                 var desktopDir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                 int restoredCount = 0;
+                int failedCount = 0;
 
                 foreach (var item in session.Items)
                 {
@@ -221,13 +222,16 @@ namespace VelteRix.Prototype.Services
                             }
                         }
                     }
-                    catch (Exception) { }
+                    catch (Exception) { failedCount++; }
                 }
 
                 // Setting this flag, which is checked at the start of RevertSession, makes a
                 // second revert of the same session return failure instead of moving files again.
-                session.IsReverted = true;
-                session.RevertedAt = DateTime.Now;
+                if (failedCount == 0)
+                {
+                    session.IsReverted = true;
+                    session.RevertedAt = DateTime.Now;
+                }
 
                 SaveSessionsInternal(sessions);
                 manager.SaveState();
@@ -235,6 +239,10 @@ namespace VelteRix.Prototype.Services
                 DesktopIconManager.NotifyDesktopChanged(null);
 
                 try { OnHistoryChanged?.Invoke(); } catch { }
+                if (failedCount > 0)
+                {
+                    return (false, restoredCount, $"有 {failedCount} 个文件还原失败，已还原 {restoredCount} 个，可稍后再次撤销。");
+                }
                 return (true, restoredCount, $"成功将 {restoredCount} 个文件原路撤销还原至 Windows 桌面！");
             }
         }
