@@ -144,7 +144,7 @@ public static class UsageTracker
 
     /// <summary>找到「旧物」盒子（角色 attic）。</summary>
     public static TileWindow? FindAttic(WorkspaceManager wm)
-        => wm.Tiles.FirstOrDefault(t => t.Config.Type == TileType.FileFocus && t.Config.Role == "attic");
+        => wm.Tiles.FirstOrDefault(t => (t.Config.Type == TileType.FileFocus || t.Config.Type == TileType.IconBox) && t.Config.Role == "attic");
 
     /// <summary>没有就新建一个「旧物」盒子。</summary>
     private static TileWindow? EnsureAttic(WorkspaceManager wm)
