@@ -575,7 +575,8 @@ public static partial class ZenithFunctionalSelfTest
         var task = EverythingSearchEngine.SearchAsync("test", SearchCategory.All, 5, default);
         // Wait at most 3000 ms. A search that is still running, or that faulted, counts as a
         // failure.
-        bool waited = task.Wait(3000);
+        bool waited = false;
+        try { waited = task.Wait(3000); } catch (AggregateException) { }
         bool safeCompletion = waited && task.IsCompletedSuccessfully;
         // Result is read only when the wait finished, so building the detail never blocks.
         Assert(safeCompletion, "Everything 搜索异步调度在限时内平稳完成 (无死锁/无挂起)", $"结果数: {(waited ? task.Result?.Count ?? 0 : 0)}");
