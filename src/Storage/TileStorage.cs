@@ -40,15 +40,16 @@ public class TileConfig
     public bool Use360NativeSkin
     {
         get => _use360NativeSkin;
-        // The two properties keep each other consistent. Turning the flag on forces the canonical
-        // "classic360"; turning it off only resets the style if it was one of the native aliases,
-        // so other styles are preserved.
+        // The two properties keep each other consistent. Turning the flag on sets the canonical
+        // "classic360" unless the style is already one of the native aliases; turning it off only
+        // resets the style if it was one of the native aliases, so other styles are preserved.
         set
         {
             _use360NativeSkin = value;
             if (value)
             {
-                _skinStyle = "classic360";
+                if (!(_skinStyle == "classic360" || _skinStyle == "classic_glow" || _skinStyle == "360"))
+                    _skinStyle = "classic360";
             }
             else if (_skinStyle == "classic360" || _skinStyle == "classic_glow" || _skinStyle == "360")
             {
