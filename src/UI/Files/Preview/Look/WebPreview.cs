@@ -333,10 +333,11 @@ namespace VelteRix.Prototype.UI.Files.Preview.Look
 
                 // The file host maps one folder at a time and is remapped only when the parent
                 // folder changes. If the folder does not exist, the mapping stays cleared and
-                // _currentParentDir is left as it was, so the next load tries again.
+                // _currentParentDir is reset, so the next load tries again.
                 if (!string.Equals(_currentParentDir, parentDir, StringComparison.OrdinalIgnoreCase))
                 {
                     try { core.ClearVirtualHostNameToFolderMapping(FileHost); } catch { }
+                    _currentParentDir = null;
                     if (Directory.Exists(parentDir))
                     {
                         core.SetVirtualHostNameToFolderMapping(
