@@ -138,7 +138,7 @@ internal static class RenameSelfTest
         string log = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "ZenithWorkspace", "selftest_rename.txt");
-        string dir = @"E:\AI\桌面\ProjectZenith\_to_delete\2.48d\test\" + "rename_selftest_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
+        string dir = Path.Combine(TestGuard.TestRoot, "rename_selftest_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
         int undoBefore = FileOps.UndoStackCount;
         FileManagerWindow? win = null;
         try
