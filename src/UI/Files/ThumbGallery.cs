@@ -241,8 +241,8 @@ namespace VelteRix.Prototype.UI.Files
             int count = _list.AllItems.Count;
             int dip = _list.ThumbDip;
             // The cache key holds every input that changes the geometry. It includes the probe
-            // tick count seen at the last layout, so newly probed aspect ratios force a relayout.
-            string key = dir + "|" + count + "|" + _list.ItemsVersionNow + "|" + dip + "|" + width + "|" + Math.Round(_list.FolderAspectNow, 3) + "|" + _layoutProbe + "|" + (_list.SearchModeNow ? 1 : 0);
+            // tick count as it is now, so newly probed aspect ratios force a relayout.
+            string key = dir + "|" + count + "|" + _list.ItemsVersionNow + "|" + dip + "|" + width + "|" + Math.Round(_list.FolderAspectNow, 3) + "|" + Volatile.Read(ref _probeTicks) + "|" + (_list.SearchModeNow ? 1 : 0);
             // When the key is unchanged, the existing rects, rows and scroll stay as they are. It
             // is cheap to call this before every hit test.
             if (key == _layoutKey) return;
