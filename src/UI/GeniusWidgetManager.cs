@@ -537,7 +537,7 @@ internal sealed class GeniusWidgetManager : IDisposable
         snap ??= widget.TodoTakeUndo();
         var home = HomeTile;
         if (item.IsCompleted) home?.GeniusToggleTodo(item.Id);
-        if (snap is not null)
+        if (snap is not null && snap.Id == item.Id)
         {
             item.ReminderEnabled = snap.ReminderEnabled;
             foreach (var (step, done, at) in snap.Steps)
