@@ -52,7 +52,8 @@ public sealed partial class NestWindow : Form
             bool isDir = Directory.Exists(f.Path);
             _rows.Add(isDir ? NestRow.ForFolder(f.Path, f.LastOpened ?? f.Added) : NestRow.ForFile(f.Path, f.LastOpened ?? f.Added));
         }
-        // Recent folders are all added regardless of the query, and are not filtered by q.
+        // Recent folders come already filtered by q (ReloadData keeps those whose name or path
+        // contains it).
         foreach (var rf in _recentFolders)
         {
             if (!seen.Add(rf.Path)) continue;
