@@ -274,7 +274,7 @@ public sealed partial class NestWindow
 
     private void EnsureGridRowVisible(int row)
     {
-        int yTop = row * _grid!.CellHeight;
+        int yTop = _gridY + row * _grid!.CellHeight - _pageTop;
         int yBot = yTop + _grid.CellHeight;
         // Viewport height is clamped to at least 1, so a window shorter than _pageTop still gives
         // a sane range.
