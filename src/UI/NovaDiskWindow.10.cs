@@ -37,6 +37,8 @@ public partial class NovaDiskWindow : Form
             Size = new Size(170, 26)
         };
         ThinScrollBar.Attach(picker);
+        Controls.Add(picker);
+        picker.BringToFront();
         picker.Paint += new System.Windows.Forms.PaintEventHandler((object sender, PaintEventArgs e) =>
         {
             var btn = (AppleGlassButton)sender;
@@ -76,6 +78,8 @@ public partial class NovaDiskWindow : Form
         // the right panel.
         _cboTargetDrive.SelectedIndexChanged += new EventHandler((object? a, EventArgs b) =>
         {
+            picker.Text = _cboTargetDrive.SelectedItem?.ToString() ?? "";
+            picker.Invalidate();
             UpdateCustomTargetDirPreview();
             UpdateRightPanelLayout();
         });
