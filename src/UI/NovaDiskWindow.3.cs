@@ -331,6 +331,8 @@ public partial class NovaDiskWindow : Form
             var found = await ZenithBigFileScanner.ScanDriveBigFilesAsync(targetDrive, 52428800L);
             if (scanSeq != _scanSequenceId || !targetDrive.Equals(_currentSourceDrive, StringComparison.OrdinalIgnoreCase))
             {
+                _isWhaleScanning = false;
+                Invalidate();
                 return;
             }
             
