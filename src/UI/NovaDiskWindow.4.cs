@@ -89,11 +89,11 @@ public partial class NovaDiskWindow : Form
 
         // 1. Nav Filter
         if (_currentNav == "WECHAT")
-            filtered = _items.Where(i => i.Id.Contains("wechat") || i.Id.Contains("qq") || i.Children.Any(c => c.Id.Contains("wechat") || c.Id.Contains("qq")));
+            filtered = filtered.Where(i => i.Id.Contains("wechat") || i.Id.Contains("qq") || i.Children.Any(c => c.Id.Contains("wechat") || c.Id.Contains("qq")));
         else if (_currentNav == "USERDATA")
-            filtered = _items.Where(i => i.Id.Contains("users") || i.Children.Any(c => c.Path.Contains("AppData")));
+            filtered = filtered.Where(i => i.Id.Contains("users") || i.Children.Any(c => c.Path.Contains("AppData")));
         else if (_currentNav == "DEVENV")
-            filtered = _items.Where(i => i.Id.Contains("conda") || i.Id.Contains("docker") || i.Id.Contains("pip") || i.Id.Contains("npm") || i.Id.Contains("huggingface"));
+            filtered = filtered.Where(i => i.Id.Contains("conda") || i.Id.Contains("docker") || i.Id.Contains("pip") || i.Id.Contains("npm") || i.Id.Contains("huggingface"));
 
         // 2. Safety Filter
         if (_currentFilter == "safe")
