@@ -115,7 +115,7 @@ public partial class NovaDiskWindow : Form
         // The same checked-item query is used by StartReclaimCountdown, so the count and size
         // shown here match what Execute will process. Only two levels are scanned: deeper
         // descendants are not counted.
-        var items = _items.Where(i => i.IsChecked)
+        var items = _items.Where(i => i.IsChecked && !i.Children.Any(c => c.IsChecked))
             .Concat(_items.SelectMany(i => i.Children).Where(c => c.IsChecked))
             .Distinct().ToList();
 
@@ -445,9 +445,10 @@ public partial class NovaDiskWindow : Form
 
     private void StartReclaimCountdown()
     {
-        // Same selection as DrawReclaimBucket: top-level and first-level child items that are
-        // checked. Distinct keeps an item counted once even if it could appear in both sequences.
-        var checkedItems = _items.Where(i => i.IsChecked).Concat(_items.SelectMany(i => i.Children).Where(c => c.IsChecked)).Distinct().ToList();
+        // Same selection as DrawReclaimBucket: checked first-level child items, plus checked
+        // top-level items none of whose children is checked. Distinct keeps an item counted once
+        // even if it could appear in both sequences.
+        var checkedItems = _items.Where(i => i.IsChecked && !i.Children.Any(c => c.IsChecked)).Concat(_items.SelectMany(i => i.Children).Where(c => c.IsChecked)).Distinct().ToList();
         if (checkedItems.Count == 0) { ZenithDarkModal.ShowWarning(this, "暂存箱为空", "请在左侧目录列表中至少勾选一项待释放目录或垃圾缓存。", "我知道了"); return; }
 
         // The countdown is the only state that makes the bucket show the undo button; OnMouseDown
