@@ -574,7 +574,7 @@ namespace VelteRix.Prototype.UI
                 {
                     // The low 16 bits of LParam hold the screen X and the high 16 bits hold the Y;
                     // Point(int) splits them that way.
-                    Point pt = this.PointToClient(new Point(m.LParam.ToInt32()));
+                    Point pt = this.PointToClient(new Point(unchecked((int)m.LParam.ToInt64())));
                     // The 58-pixel limit matches the header height set in DrawCapsuleHeader; any
                     // interactive rectangle inside it is left as client so clicks still reach it.
                     if (pt.Y <= 58 && 
