@@ -499,7 +499,8 @@ public partial class NovaDiskWindow : Form
                 _txtCustomTargetDir.Text = dialog.SelectedPath;
                 // After browsing, the combo switches to the "别" entry only when that entry exists,
                 // so the browsed path is used as the target. Setting SelectedIndex fires
-                // SelectedIndexChanged, which writes the default path over the one just chosen.
+                // SelectedIndexChanged, which writes the default path, so the chosen path is set
+                // again afterwards.
                 if (_cboTargetDrive.Items.Cast<object>()
                     .OfType<ComboBoxItemInfo>()
                     .Any(i => i.Letter == "别"))
@@ -510,6 +511,7 @@ public partial class NovaDiskWindow : Form
                     _cboTargetDrive.SelectedIndex = _cboTargetDrive.Items.IndexOf(
                         _cboTargetDrive.Items.Cast<ComboBoxItemInfo>().First(i => i.Letter == "别"));
                 }
+                _txtCustomTargetDir.Text = dialog.SelectedPath;
             }
         };
 
