@@ -50,9 +50,24 @@ namespace VelteRix.Prototype.UI.Pawste
         public void UpdateItem(ClipItem item)
         {
             _item = item;
+            var old = new Control[Controls.Count];
+            Controls.CopyTo(old, 0);
             Controls.Clear();
+            foreach (var c in old) DisposeTree(c);
             InitLayout();
             Invalidate();
+        }
+
+        private static void DisposeTree(Control c)
+        {
+            var children = new Control[c.Controls.Count];
+            c.Controls.CopyTo(children, 0);
+            foreach (var child in children) DisposeTree(child);
+            var font = c is TextBoxBase || c is Label || c is ButtonBase || c is ListView ? c.Font : null;
+            var image = (c as PictureBox)?.Image;
+            c.Dispose();
+            font?.Dispose();
+            image?.Dispose();
         }
 
         /// <summary>
@@ -195,11 +210,12 @@ namespace VelteRix.Prototype.UI.Pawste
                 };
                 try
                 {
-                    // The bitmap is built from a stream closed right after; if the file fails to
-                    // decode, the picture box stays empty.
+                    // The bitmap is copied from one read from a stream closed right after; if the
+                    // file fails to decode, the picture box stays empty.
                     using (var fs = File.OpenRead(fullPath))
+                    using (var tmp = new Bitmap(fs))
                     {
-                        pb.Image = new Bitmap(fs);
+                        pb.Image = new Bitmap(tmp);
                     }
                 }
                 catch { }
