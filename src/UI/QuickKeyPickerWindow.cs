@@ -286,6 +286,9 @@ public class QuickKeyPickerWindow : Form
         _gridContainer.MouseDown += GridContainer_MouseDown;
         _gridContainer.MouseMove += GridContainer_MouseMove;
         _gridContainer.MouseUp += GridContainer_MouseUp;
+        _gridCanvas.MouseDown += (s, e) => GridContainer_MouseDown(s, ToContainerArgs(e));
+        _gridCanvas.MouseMove += (s, e) => GridContainer_MouseMove(s, ToContainerArgs(e));
+        _gridCanvas.MouseUp += (s, e) => GridContainer_MouseUp(s, ToContainerArgs(e));
 
         _scrollTimer.Tick += ScrollTimer_Tick;
 
@@ -668,6 +671,12 @@ public class QuickKeyPickerWindow : Form
         // 沿用系统拖拽或鼠标悬停时变亮的霓虹青色
         using var brush = new SolidBrush((_isDraggingThumb || _thumbHovered) ? Color.FromArgb(220, 0, 230, 255) : Color.FromArgb(140, 0, 212, 255));
         g.FillPath(brush, path);
+    }
+
+    // 将画布坐标换算为容器坐标
+    private MouseEventArgs ToContainerArgs(MouseEventArgs e)
+    {
+        return new MouseEventArgs(e.Button, e.Clicks, e.X + _gridCanvas.Left, e.Y + _gridCanvas.Top, e.Delta);
     }
 
     // 卷轴条鼠标交互
