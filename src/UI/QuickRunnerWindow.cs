@@ -788,6 +788,7 @@ public class QuickRunnerWindow : Form
                     // the old index, so _selectedIndex always points inside _results or at 0.
                     if (_selectedIndex >= _results.Count) _selectedIndex = 0;
                 }
+                _lstResults.EnsureVisible(_selectedIndex);
                 _lstResults.Invalidate();
             });
             return;
@@ -869,6 +870,7 @@ public class QuickRunnerWindow : Form
                     _results.AddRange(combined);
                     if (_selectedIndex >= _results.Count) _selectedIndex = 0;
                 }
+                _lstResults.EnsureVisible(_selectedIndex);
                 _lstResults.Invalidate();
             });
         }, token);
