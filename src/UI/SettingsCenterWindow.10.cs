@@ -465,7 +465,7 @@ namespace VelteRix.Prototype.UI
             {
                 if (e.Data != null && (e.Data.GetDataPresent(DataFormats.FileDrop) || e.Data.GetDataPresent(typeof(string))))
                 {
-                    e.Effect = DragDropEffects.Copy;
+                    e.Effect = (e.AllowedEffect & DragDropEffects.Copy) != 0 ? DragDropEffects.Copy : DragDropEffects.Move;
                     isDragTarget = true;
                     card.Invalidate();
                 }
