@@ -276,7 +276,7 @@ public partial class SettingsCenterWindow
         var imSw = WhiteSwitch(IslandSettings.ImNotify, on => { IslandSettings.ImNotify = on; IslandSettings.Save(); ApplyIm(); });
         imRow.Body.Controls.Add(imSw);
         var imSoundRow = SoundRow("im", IslandSettings.ImSound, IslandSettings.ImCustomSound);
-        var imCrossRow = Sub("手机上发来的也包括", "URL scheme、剪贴板链接、二维码都在范围内", IslandSettings.ImCrossDevice, v => IslandSettings.ImCrossDevice = v);
+        var imCrossRow = Sub("手机上发来的也包括", "URL scheme、剪贴板链接、二维码都在范围内", IslandSettings.ImCrossDevice, v => { IslandSettings.ImCrossDevice = v; IslandSettings.Save(); });
         imRows.Add(imSoundRow);
         imRows.Add(imCrossRow);
         // Run once at build time so the dependent rows match the saved setting before the user
@@ -365,6 +365,7 @@ public partial class SettingsCenterWindow
         // Placed from the row's width at creation and anchored right, so it follows the row's
         // right edge when the row is resized.
         btnTestDs.Location = new Point(rowKey.Width - 14 - btnTestDs.Width, (44 - btnTestDs.Height) / 2);
+        keyBox.Location = new Point(btnTestDs.Left - 10 - keyBox.Width, (44 - keyBox.Height) / 2);
         btnTestDs.Anchor = AnchorStyles.Right | AnchorStyles.Top;
         rowKey.Controls.Add(btnTestDs);
         btnSave.Click += (_, _) =>
