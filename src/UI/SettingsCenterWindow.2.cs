@@ -278,15 +278,15 @@ public partial class SettingsCenterWindow : Form
         btnEdge.Click += (_, _) =>
         {
             using var d = new ZenithChoiceDialog("屏幕边缘悬停唤出",
-                new[] { "顶部（推荐）", "左边", "右边" }, EdgeIndex(cfg.NestEdge));
+                new[] { "顶部（推荐）", "左边", "右边", "关闭" }, EdgeIndex(cfg.NestEdge));
             if (d.ShowDialog(this) != DialogResult.OK) return;
-            // Any index other than 1 or 2 maps to "top", matching the first, recommended option.
-            cfg.NestEdge = d.Selected switch { 1 => "left", 2 => "right", _ => "top" };
+            // Any index other than 1, 2 or 3 maps to "top", matching the first, recommended option.
+            cfg.NestEdge = d.Selected switch { 1 => "left", 2 => "right", 3 => "off", _ => "top" };
             ConfigurationService.Save(cfg);
             VelteRix.Prototype.UI.Files.ScreenEdgeNest.Current?.ApplyEdge();
             // The screen, length, dwell, auto-hide and reset rows are hidden only when NestEdge is
             // "off".
-            foreach (var r in edgeSubRows) r.Visible = cfg.NestEdge != "off";
+            ApplyEdgeSubRows();
             btnEdge.Text = EdgeLabel(cfg.NestEdge);
         };
         var rowEdge = new SettingsRowControl("屏幕边缘悬停唤出", "把手位置：顶部（推荐）/ 左边 / 右边 / 关闭。鼠标碰一下或点一下就弹出猫窝", btnEdge) { Location = new Point(4, r2), Width = navCardWidth - 8 };
@@ -323,9 +323,10 @@ public partial class SettingsCenterWindow : Form
             VelteRix.Prototype.UI.Files.ScreenEdgeNest.Current?.Reposition();
             btnScreen.Text = ScreenLabel();
         };
-        var rowScreen = new SettingsRowControl("把手所在屏幕", "把手在哪块显示器的边上；选了立即移到那块屏", btnScreen) { Width = navCardWidth - 8 };
+        var rowScreen = new SettingsRowControl("把手所在屏幕", "把手在哪块显示器的边上；选了立即移到那块屏", btnScreen) { Location = new Point(4, r2), Width = navCardWidth - 8 };
         group2.Controls.Add(rowScreen);
         edgeSubRows.Add(rowScreen);
+        r2 += 48;
 
         var btnLen = CreateStyledButton(LenLabel(cfg.NestEdgeHandleLenDip), Color.FromArgb(46, 53, 70), Color.White, Point.Empty, 110, 28);
         btnLen.Click += (_, _) =>
@@ -340,9 +341,10 @@ public partial class SettingsCenterWindow : Form
             VelteRix.Prototype.UI.Files.ScreenEdgeNest.Current?.ApplyEdge();
             btnLen.Text = LenLabel(cfg.NestEdgeHandleLenDip);
         };
-        var rowLen = new SettingsRowControl("把手长度", "短 ｜ 中 ｜ 长：碰到边缘的那一段有多长", btnLen) { Width = navCardWidth - 8 };
+        var rowLen = new SettingsRowControl("把手长度", "短 ｜ 中 ｜ 长：碰到边缘的那一段有多长", btnLen) { Location = new Point(4, r2), Width = navCardWidth - 8 };
         group2.Controls.Add(rowLen);
         edgeSubRows.Add(rowLen);
+        r2 += 48;
 
         var btnDwell = CreateStyledButton(DwellLabel(cfg.NestEdgeDwellMs), Color.FromArgb(46, 53, 70), Color.White, Point.Empty, 130, 28);
         btnDwell.Click += (_, _) =>
@@ -359,29 +361,41 @@ public partial class SettingsCenterWindow : Form
             ConfigurationService.Save(cfg);
             btnDwell.Text = DwellLabel(cfg.NestEdgeDwellMs);
         };
-        var rowDwell = new SettingsRowControl("弹出前停留", "鼠标碰到屏幕边停多久才弹出猫窝", btnDwell) { Width = navCardWidth - 8 };
+        var rowDwell = new SettingsRowControl("弹出前停留", "鼠标碰到屏幕边停多久才弹出猫窝", btnDwell) { Location = new Point(4, r2), Width = navCardWidth - 8 };
         group2.Controls.Add(rowDwell);
         edgeSubRows.Add(rowDwell);
+        r2 += 48;
 
         var swAutoHideHandle = new ZenithToggleSwitch { Checked = cfg.NestEdgeAutoHide };
         swAutoHideHandle.CheckedChanged += (_, _) => { cfg.NestEdgeAutoHide = swAutoHideHandle.Checked; ConfigurationService.Save(cfg); VelteRix.Prototype.UI.Files.ScreenEdgeNest.Current?.Reposition(); };
-        var rowAutoHide = new SettingsRowControl("平时隐藏把手", "开启后把手平时不显示，鼠标靠近屏幕边才出现", swAutoHideHandle) { Width = navCardWidth - 8 };
+        var rowAutoHide = new SettingsRowControl("平时隐藏把手", "开启后把手平时不显示，鼠标靠近屏幕边才出现", swAutoHideHandle) { Location = new Point(4, r2), Width = navCardWidth - 8 };
         group2.Controls.Add(rowAutoHide);
         edgeSubRows.Add(rowAutoHide);
+        r2 += 48;
 
         var btnResetHandlePos = CreateStyledButton("恢复默认位置", Color.FromArgb(46, 53, 70), Color.White, Point.Empty, 120, 28);
         // Resetting sets the offset to -1 and the edge to top. Relayout(true) is then asked to lay
         // the handle out again, and both button labels are refreshed to match.
         btnResetHandlePos.Click += (_, _) => { cfg.NestEdgeHandleOffsetDip = -1; cfg.NestEdge = "top"; ConfigurationService.Save(cfg); VelteRix.Prototype.UI.Files.ScreenEdgeNest.Current?.Relayout(true); btnEdge.Text = EdgeLabel(cfg.NestEdge); btnScreen.Text = ScreenLabel(); };
-        var rowResetPos = new SettingsRowControl("把手位置", "直接拖动屏幕边上的把手就能改位置；拖出屏幕边可以吸附到别的屏幕", btnResetHandlePos) { Width = navCardWidth - 8 };
+        var rowResetPos = new SettingsRowControl("把手位置", "直接拖动屏幕边上的把手就能改位置；拖出屏幕边可以吸附到别的屏幕", btnResetHandlePos) { Location = new Point(4, r2), Width = navCardWidth - 8 };
         group2.Controls.Add(rowResetPos);
         edgeSubRows.Add(rowResetPos);
+        r2 += 48;
 
-        // 按开关显示/隐藏把手设置
+        // 按开关显示/隐藏把手设置；隐藏的行不占位置，卡片和画布跟着变高变矮
         void ApplyEdgeSubRows()
         {
             bool el = cfg.NestEdge != "off";
             foreach (var r in edgeSubRows) r.Visible = el;
+            int y = 28;
+            foreach (Control r in group2.Controls)
+            {
+                if (!el && edgeSubRows.Contains(r)) continue;
+                r.Top = y;
+                y += 48;
+            }
+            group2.Height = y + 8;
+            canvas.Height = group2.Bottom + 20;
         }
         // Sets the initial visibility of the handle sub-rows from the loaded config.
         ApplyEdgeSubRows();
@@ -471,7 +485,8 @@ public partial class SettingsCenterWindow : Form
         group2.Controls.Add(row12);
         r2 += 48;
 
-        // Reapplies sub-row visibility after all rows have been added to the card.
+        // Reapplies sub-row visibility and the row layout after all rows have been added to the
+        // card.
         ApplyEdgeSubRows();
         canvas.Controls.Add(group2);
         // Sets the canvas height from the card's final bottom plus a 20 px margin. The wheel
