@@ -128,10 +128,10 @@ public partial class SettingsCenterWindow : Form
         var sldAll = new SettingsSlider { Value = _manager.Config.GlassDensity };
         var sldWidgets = new SettingsSlider { Value = _manager.Config.WidgetGlassDensity };
 
-        // The slider repaints on every ValueChanged but saves only on Committed. This avoids
-        // writing state for every intermediate value while dragging.
-        sldAll.ValueChanged += (s, e) => { _manager.Config.GlassDensity = sldAll.Value; RenderAllTiles(); };
-        sldWidgets.ValueChanged += (s, e) => { _manager.Config.WidgetGlassDensity = sldWidgets.Value; RenderAllTiles(); };
+        // The slider queues a merged repaint on every ValueChanged but saves only on Committed.
+        // This avoids writing state for every intermediate value while dragging.
+        sldAll.ValueChanged += (s, e) => { _manager.Config.GlassDensity = sldAll.Value; QueueDensityPreview(); };
+        sldWidgets.ValueChanged += (s, e) => { _manager.Config.WidgetGlassDensity = sldWidgets.Value; QueueDensityPreview(); };
 
         sldAll.Committed += (s, e) => _manager.SaveState();
         sldWidgets.Committed += (s, e) => _manager.SaveState();
@@ -379,6 +379,9 @@ public partial class SettingsCenterWindow : Form
                 scrollCanvas(panel, dy);
             }
         };
+
+        panel.MouseWheel += onPageWheel;
+        panel.VisibleChanged += (s, e) => { if (panel.Visible) { panel.MouseWheel -= onPageWheel; panel.MouseWheel += onPageWheel; } };
 
         ApplyTheme(panel);
 
