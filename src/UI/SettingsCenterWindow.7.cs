@@ -280,9 +280,9 @@ public partial class SettingsCenterWindow : Form
                 }
             }
         };
-        // DragOver resets the effect to Copy for every accepted payload, which overrides the Move
-        // chosen in DragEnter for slot drags.
-        card.DragOver += (s, e) => { if (e.Data != null) { if (e.Data.GetDataPresent(System.Windows.Forms.DataFormats.FileDrop) || e.Data.GetDataPresent(typeof(string))) { e.Effect = System.Windows.Forms.DragDropEffects.Copy; } } };
+        // DragOver keeps Move for slot drags, matching DragEnter, and shows Copy for any other
+        // accepted payload.
+        card.DragOver += (s, e) => { if (e.Data != null) { if (e.Data.GetDataPresent(System.Windows.Forms.DataFormats.FileDrop) || e.Data.GetDataPresent(typeof(string))) { string over = e.Data.GetDataPresent(System.Windows.Forms.DataFormats.StringFormat) ? (e.Data.GetData(System.Windows.Forms.DataFormats.StringFormat)?.ToString() ?? "") : ""; e.Effect = over.StartsWith("SlotDrag:") ? System.Windows.Forms.DragDropEffects.Move : System.Windows.Forms.DragDropEffects.Copy; } } };
         card.DragLeave += (s, e) => { isDragTarget = false; card.Invalidate(); };
         card.DragDrop += (s, e) =>
         {
