@@ -52,7 +52,7 @@ public partial class SettingsCenterWindow
         }, out swDblClick);
 
         // ── 桌面 ──
-        int y = SettingsControls.Link(page, 0, "解锁全部 · 双击桌面图标", (s, e) => _manager.ToggleLockAll());
+        int y = SettingsControls.Link(page, ry, "解锁全部 · 双击桌面图标", (s, e) => _manager.ToggleLockAll());
 
         // ── 效果 ──
         SettingsControls.Toggle(page, "桌面萌宠", Program.IsPrireNorEnabled, ref y, (s, e) =>
