@@ -300,7 +300,8 @@ namespace VelteRix.Prototype.UI
         public void RefreshHistoryUI()
         {
             _contentCanvas.SuspendLayout();
-            _contentCanvas.Controls.Clear();
+            while (_contentCanvas.Controls.Count > 0)
+                _contentCanvas.Controls[0].Dispose();
 
             List<TidyHistorySession> sessions = TidyHistoryService.GetSessions();
             int totalFiles = sessions.Sum(s => s.FileCount);
@@ -393,7 +394,8 @@ namespace VelteRix.Prototype.UI
             // Wheel messages go to the control under the cursor, not to its parent. Every rebuild
             // creates new cards, labels and buttons, so they must be hooked again or the wheel
             // stops working over them.
-            HookWheelRecursive(_contentCanvas);
+            foreach (Control child in _contentCanvas.Controls)
+                HookWheelRecursive(child);
             _contentCanvas.ResumeLayout();
             _scrollContainer.Invalidate();
         }
