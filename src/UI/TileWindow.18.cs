@@ -53,7 +53,7 @@ public partial class TileWindow : IDisposable
                     targetBox = workspaceTiles.FirstOrDefault(b => b.Id == "box_desktop_apps");
                 }
             }
-            else if (customCategories.Count > 0)
+            else if (targetBox == null && customCategories.Count > 0)
             {
                 // The page index is clamped because the list of custom categories can shrink while
                 // _customBoxPageIndex still holds an old value.
@@ -244,10 +244,10 @@ public partial class TileWindow : IDisposable
             {
             }
 
-            // The window procedure pointer is cleared before DestroyWindow, so the messages sent
-            // during destruction do not reach a managed delegate that is being torn down.
-            Win32.SetWindowLongPtr64(Hwnd, Win32.GWLP_WNDPROC, IntPtr.Zero);
+            // The window procedure pointer is cleared after DestroyWindow, so the messages sent
+            // during destruction still reach the managed delegate, which is kept alive below.
             Win32.DestroyWindow(Hwnd);
+            Win32.SetWindowLongPtr64(Hwnd, Win32.GWLP_WNDPROC, IntPtr.Zero);
             Hwnd = IntPtr.Zero;
         }
 
