@@ -46,7 +46,7 @@ public unsafe partial class TileWindow : IDisposable {
         // Candidate slots step by height+gap+1 along the edge: first forward from start up to max,
         // then up to 24 slots backward from start. Distinct removes any repeats. With height 32
         // and gap 12 the step is 45, so the slots are start, start+45, start+90 and so on.
-        foreach (int offset in Enumerable.Range(0, Math.Max(1, (max - min) / (height + gap + 1) + 1))
+        foreach (int offset in Enumerable.Range(0, Math.Max(1, (max - start) / (height + gap + 1) + 1))
             .Select(i => start + i * (height + gap + 1))
             .Concat(Enumerable.Range(1, 24).Select(i => start - i * (height + gap + 1)))
             .Distinct()) {
