@@ -231,9 +231,10 @@ public partial class TileWindow : IDisposable
         int pg = GetBoxItemPage(boxConfig.Id);
         const int itemsPerPage = 8;
         // There is always at least one page, so an empty item list still lays out a page and the
-        // clamp below cannot go negative. For example, 9 items give Ceiling(9 / 8.0) = 2 pages,
+        // clamp below cannot go negative. The add cell also needs a slot, so a full last page adds
+        // one more page. For example, 9 items give 9 / 8 + 1 = 2 pages, 8 items give 2 pages,
         // and 0 items give 1 page.
-        int totalPages = Math.Max(1, (int)Math.Ceiling(items.Count / (double)itemsPerPage));
+        int totalPages = Math.Max(1, items.Count / itemsPerPage + 1);
         // A stored page index can outlive the items, for example after items are removed. Clamping
         // it keeps Skip from returning an empty page when earlier pages still hold items.
         if (pg >= totalPages) pg = totalPages - 1;
