@@ -14,6 +14,10 @@ namespace VelteRix.Prototype.UI;
 
 internal sealed partial class TodoCenterWindow : Form
 {
+    // Selection state that the current _base snapshot was rendered with.
+    private object? _baseSel;
+    private bool _baseSelVisible;
+
     private void DrawScene(Graphics g, double ox, double oy, double kx, double ky)
     {
         int sw = _finalScreen.Width;
@@ -135,6 +139,8 @@ internal sealed partial class TodoCenterWindow : Form
         // _base is a snapshot of the full static frame. RepaintRows restores row areas from it, so
         // it must be taken after the whole scene is drawn.
         _base = _work.Clone(new Rectangle(0, 0, _work.Width, _work.Height), PixelFormat.Format32bppPArgb);
+        _baseSel = _sel;
+        _baseSelVisible = _selVisible;
         TodoPerf.Tick("center render", Stopwatch.GetElapsedTime(ts));
     }
 
@@ -186,11 +192,12 @@ internal sealed partial class TodoCenterWindow : Form
 
     /// <summary>
     /// Repaints at most two rows (for example, old and new selection) in place. Without a base
-    /// snapshot, or while animating or not ready, it falls back to a full Redraw.
+    /// snapshot, when the selection differs from the snapshot's, or while animating or not ready,
+    /// it falls back to a full Redraw.
     /// </summary>
     private void RepaintRows(string? a, string? b)
     {
-        if (_base == null || _work == null || _animating || !_ready)
+        if (_base == null || _work == null || _animating || !_ready || !Equals(_baseSel, _sel) || _baseSelVisible != _selVisible)
         {
             Redraw();
             return;
