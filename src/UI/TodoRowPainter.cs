@@ -156,7 +156,7 @@ internal static class TodoRowPainter
         // fade runs out, so the title doesn't jump.
         double guyW = hoverRow || fade > 0 ? 62 : (hasDetail ? 18 : 0); // 右侧按钮/箭头让出的宽
         // The title keeps at least 20 px even in very narrow rows.
-        double headW = System.Math.Max(20, x + w - 8 - 39 - guyW);
+        double headW = System.Math.Max(20, w - 8 - 39 - guyW);
         var titleFont = it.IsCompleted ? GeniusDesktopWidget.TodoFont(14, FontStyle.Strikeout, false) : GeniusDesktopWidget.TodoFont(14, FontStyle.Regular, false);
         var titleColor = it.IsCompleted ? ink.Ter : ink.Text;
         GeniusDesktopWidget.TodoText(g, ZenithGlassRenderer.SanitizeGdiString(it.Title), titleFont, titleColor, x + 39, y + (singleLine ? 12 : 6), headW, 20);
