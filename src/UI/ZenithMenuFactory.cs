@@ -669,6 +669,7 @@ namespace VelteRix.Prototype.UI
                         {
                             item.ReminderTime = parsedTime.Value;
                             item.ReminderEnabled = true;
+                            item.LastRemindedAt = null;
                         }
                         onStateChanged();
                         tile.Render();
