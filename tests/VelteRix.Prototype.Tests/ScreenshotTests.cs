@@ -180,6 +180,29 @@ public class ScreenshotTests
         using (var next = View(120)) Assert.Equal(120, engine.AppendFrame(next));
         Assert.Equal(320, engine.TotalHeight);
         Assert.Equal(page.GetPixel(30, 310).ToArgb(), engine.CurrentResult!.GetPixel(30, 310).ToArgb());
+
+        // A shaded page with a fixed 29-row footer (static bands are found in 4-row steps): the rows scrolled in above the footer
+        // follow on, and the footer stays once at the bottom.
+        using (var g = Graphics.FromImage(page))
+        using (var shade = new LinearGradientBrush(new Rectangle(0, 0, 300, 600), Color.White, Color.Gray, 90f))
+        {
+            g.FillRectangle(shade, 0, 0, 300, 600);
+            using var f = new Font(FontFamily.GenericSansSerif, 12);
+            for (int y = 0; y < 600; y += 20) g.DrawString("line " + y + new string('x', y % 7 * 3), f, Brushes.Black, 10, y);
+        }
+        Bitmap WithFooter(int top)
+        {
+            var frame = View(top);
+            using (var g = Graphics.FromImage(frame)) g.FillRectangle(Brushes.SteelBlue, 0, 171, 300, 29);
+            return frame;
+        }
+        using (var first = WithFooter(0)) engine.Start(first);
+        using (var next = WithFooter(120)) Assert.Equal(120, engine.AppendFrame(next));
+        Assert.Equal(320, engine.TotalHeight);
+        for (int y = 0; y < 291; y++)
+            for (int x = 0; x < 300; x += 3)
+                Assert.Equal(page.GetPixel(x, y).ToArgb(), engine.CurrentResult!.GetPixel(x, y).ToArgb());
+        Assert.Equal(Color.SteelBlue.ToArgb(), engine.CurrentResult!.GetPixel(30, 319).ToArgb());
     }
 
     [Fact]
