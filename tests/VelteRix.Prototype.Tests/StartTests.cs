@@ -19,6 +19,19 @@ public class StartTests
         Assert.Equal(0, first.ExitCode);
         Assert.Contains("Message pump exited.", run.ReadBootLog());
         Assert.Contains("Cleanup finished.", run.ReadBootLog());
+
+        // A desktop mascot shown at start (panel home mode) stays enabled through the exit, so it comes back next time.
+        using var withMascot = new ProgramRun();
+        File.WriteAllText(Path.Combine(withMascot.DataDir, "zenith_state.json"), "{\"Pet\":{\"HomeMode\":\"panel\"},\"Tiles\":[{\"Id\":\"t1\",\"Title\":\"盒子\"}]}");
+        string mascotConfig = Path.Combine(withMascot.Home, ".config", "Zenith", "mascot_config.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(mascotConfig)!);
+        File.WriteAllText(mascotConfig, "{\"IsEnabled\":true}");
+        var mascotResident = StartResident(withMascot);
+        Assert.Equal(0, withMascot.Run(30000, "--action", "exit").ExitCode);
+        Assert.Equal(0, withMascot.Wait(mascotResident, 30000).ExitCode);
+        var saved = JsonDocument.Parse(File.ReadAllText(mascotConfig)).RootElement;
+        Assert.True(saved.GetProperty("LocationX").GetInt32() >= 0, "saved from the shown mascot window");
+        Assert.True(saved.GetProperty("IsEnabled").GetBoolean());
     }
 
     static readonly string[] ActionNames = { "tidy", "new_todo", "new_box", "new_portal", "toggle_icons", "toggle_boxes", "search", "quick", "settings", "history", "peek_dock", "desktop_menu" };
