@@ -12,7 +12,7 @@ namespace VelteRix.Prototype.UI.Files;
 static class TestGuard
 {
     /// <summary>测试目录根。所有可能写盘的操作都受此前缀限制！</summary>
-    internal const string TestRoot = @"E:\AI\桌面\ProjectZenith\_to_delete\2.48d\test\";
+    internal static readonly string TestRoot = Path.Combine(Path.GetTempPath(), "zenith_test") + Path.DirectorySeparatorChar;
 
     /// <summary>判断 c 是否属于测试专用实例——沿父控件链向上找 IsTestWindow！</summary>
     internal static bool IsTest(Control c)
