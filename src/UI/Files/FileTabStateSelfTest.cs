@@ -66,7 +66,7 @@ internal static class FileTabStateSelfTest
         try
         {
             // 测试目录：都在 test 底下带时间戳，不碰任何真实目录。
-            var work = Path.Combine(@"E:\AI\桌面\ProjectZenith\_to_delete\2.48d\test\",
+            var work = Path.Combine(TestGuard.TestRoot,
                 "tabstate_selftest_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
             var dirList = Path.Combine(work, "list");      // 80 个文件
             var dirNeutral = Path.Combine(work, "neutral"); // 过渡标签要落进去的（只放 3 个文件）
