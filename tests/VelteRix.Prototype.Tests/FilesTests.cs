@@ -148,6 +148,10 @@ public class FilesTests
             Assert.True(FileOps.DeleteSync(Path.Combine(dir, "a.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "a.txt")));
             Assert.False(FileOps.DeleteSync(Path.Combine(dir, "a.txt")));
+
+            File.WriteAllText(Path.Combine(sub, "c.txt"), "c");          // a folder named with a trailing separator
+            Assert.True(FileOps.CopySync(sub + Path.DirectorySeparatorChar, Path.Combine(dir, "新建文件夹")));
+            Assert.True(File.Exists(Path.Combine(dir, "新建文件夹", "sub", "c.txt")));
         }
         finally
         {
