@@ -217,6 +217,11 @@ public class FilesTests
             Assert.True(favs.Remove("/x/b"));
             Assert.False(favs.IsFavorite("/x/b"));
 
+            string file = Path.Combine(FavList.DataDir, "test_favs.json"), broken = File.ReadAllText(file) + ",";
+            File.WriteAllText(file, broken);                               // no longer parses: the next save keeps it aside
+            new FavList("test_favs.json", () => new List<FavItem>()).Add("/x/c");
+            Assert.Equal(new[] { broken }, Directory.GetFiles(FavList.DataDir, "test_favs.json.*.bak").Select(File.ReadAllText));
+
             Assert.Equal("#4A9DF8", TagStore.TagHexOf("5ac8fa"));
             Assert.Null(TagStore.TagHexOf("#123456"));
             TagStore.Rename("#FF453A", "  一二三四五六七八九十十一十二  ");
