@@ -83,6 +83,11 @@ public class SettingsTests
             PrireNorHotKeyManager.RemoveQuickSlot(2);
             Assert.DoesNotContain(PrireNorHotKeyManager.Items, x => x.Position == -2 && !string.IsNullOrEmpty(x.TargetPath));
             Assert.Null(PrireNorHotKeyManager.FindConflictingItem(Slot(1).Position, 1, 0x51));
+
+            // 主配置只写了一半：卡片从 .bak 读回，不是九个空位
+            File.WriteAllText(PrireNorHotKeyManager.ConfigFilePath, "[{\"Position\": -1, \"Disp");
+            PrireNorHotKeyManager.LoadConfig();
+            Assert.Equal("B", Slot(1).DisplayName);
         }
         finally
         {
