@@ -493,7 +493,7 @@ internal sealed class NovaSpaceWindow : Form
         // 标题栏空白处可以拖动窗口（WM_NCHITTEST：HTCLIENT → HTCAPTION）
         if (m.Msg == 0x0084 && (int)m.Result == 1)
         {
-            var pt = PointToClient(new Point(m.LParam.ToInt32()));
+            var pt = PointToClient(new Point(unchecked((int)m.LParam.ToInt64())));
             if (pt.Y < HeaderH && HitAt(pt) < 0) m.Result = (IntPtr)2;
         }
     }
