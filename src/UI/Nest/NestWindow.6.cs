@@ -102,7 +102,7 @@ public sealed partial class NestWindow : Form
         int stickyH = _searching ? 0 : S(BandDip);
         // _rowTop is relative to the list; this turns it into the same page coordinates as
         // _pageScroll.
-        int top = _listY - _gridY + _rowTop[i];
+        int top = _listY - _pageTop + _rowTop[i];
         int bottom = top + S(RecentRowH);
         int scroll = _pageScroll.Target;
         // At least 1 so a collapsed window still gives a usable visible height.
