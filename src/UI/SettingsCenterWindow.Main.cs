@@ -308,7 +308,7 @@ public partial class SettingsCenterWindow
 
     private static string EdgeLabel(string? edge) => edge switch { "top" => "顶部（推荐）", "left" => "左边", "right" => "右边", _ => "关闭" };
     private static string EdgeText(string? edge) => EdgeLabel(edge);
-    private static int EdgeIndex(string? edge) => edge switch { "left" => 1, "right" => 2, _ => 0 };
+    private static int EdgeIndex(string? edge) => edge switch { "top" => 0, "left" => 1, "right" => 2, _ => 3 };
 
     private static string ScreenText(Screen screen, int index) =>
         $"{(screen.Primary ? "主屏" : $"副屏 {index + 1}")} · {screen.Bounds.Width}×{screen.Bounds.Height}";
