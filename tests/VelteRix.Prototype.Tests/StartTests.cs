@@ -200,6 +200,22 @@ public class StartTests
         run.Wait(resident, 30000);
     }
 
+    [Fact]
+    public void ACollapsedBoxWhoseDockSlotIsTakenAtTheFarEndOfAnEdgeDocksBesideTheOtherBox()
+    {
+        using var run = new ProgramRun();
+        // 两个收起的盒子都停在顶边最右端：乙的位置被甲占了，要排到甲的左边，不能排到屏幕外或压在甲上
+        File.WriteAllText(Path.Combine(run.DataDir, "zenith_state.json"), "{\"Tiles\":[" +
+            "{\"Id\":\"a\",\"Title\":\"甲\",\"Type\":0,\"X\":1628,\"Y\":12,\"Width\":280,\"IsCollapsed\":true,\"DockEdge\":\"top\"}," +
+            "{\"Id\":\"b\",\"Title\":\"乙\",\"Type\":0,\"X\":1200,\"Y\":500,\"Width\":280,\"IsCollapsed\":true,\"DockEdge\":\"top\",\"CollapsedX\":1628,\"CollapsedY\":12}]}");
+        var resident = StartResident(run);
+        Assert.Equal(0, run.Run(30000, "--action", "exit").ExitCode);
+        run.Wait(resident, 30000);
+        JsonElement Box(string id) => Tiles(run).Single(t => t.GetProperty("Id").GetString() == id);
+        int ax = Box("a").GetProperty("X").GetInt32(), bx = Box("b").GetProperty("X").GetInt32();
+        Assert.True(bx + Box("b").GetProperty("Width").GetInt32() <= ax, $"甲 x={ax}, 乙 x={bx}");
+    }
+
     const uint WM_COMMAND = 0x0111;
 
     static System.Diagnostics.Process StartResident(ProgramRun run, params string[] args)
