@@ -148,6 +148,10 @@ public class FilesTests
             Assert.True(FileOps.DeleteSync(Path.Combine(dir, "a.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "a.txt")));
             Assert.False(FileOps.DeleteSync(Path.Combine(dir, "a.txt")));
+
+            File.WriteAllText(Path.Combine(sub, "c.txt"), "c");          // a folder named with a trailing separator
+            Assert.True(FileOps.CopySync(sub + Path.DirectorySeparatorChar, Path.Combine(dir, "新建文件夹")));
+            Assert.True(File.Exists(Path.Combine(dir, "新建文件夹", "sub", "c.txt")));
         }
         finally
         {
@@ -212,6 +216,11 @@ public class FilesTests
             Assert.Equal(new[] { b.Id, a.Id }, reread.Select(f => f.Id));
             Assert.True(favs.Remove("/x/b"));
             Assert.False(favs.IsFavorite("/x/b"));
+
+            string file = Path.Combine(FavList.DataDir, "test_favs.json"), broken = File.ReadAllText(file) + ",";
+            File.WriteAllText(file, broken);                               // no longer parses: the next save keeps it aside
+            new FavList("test_favs.json", () => new List<FavItem>()).Add("/x/c");
+            Assert.Equal(new[] { broken }, Directory.GetFiles(FavList.DataDir, "test_favs.json.*.bak").Select(File.ReadAllText));
 
             Assert.Equal("#4A9DF8", TagStore.TagHexOf("5ac8fa"));
             Assert.Null(TagStore.TagHexOf("#123456"));

@@ -19,6 +19,19 @@ public class StartTests
         Assert.Equal(0, first.ExitCode);
         Assert.Contains("Message pump exited.", run.ReadBootLog());
         Assert.Contains("Cleanup finished.", run.ReadBootLog());
+
+        // A desktop mascot shown at start (panel home mode) stays enabled through the exit, so it comes back next time.
+        using var withMascot = new ProgramRun();
+        File.WriteAllText(Path.Combine(withMascot.DataDir, "zenith_state.json"), "{\"Pet\":{\"HomeMode\":\"panel\"},\"Tiles\":[{\"Id\":\"t1\",\"Title\":\"盒子\"}]}");
+        string mascotConfig = Path.Combine(withMascot.Home, ".config", "Zenith", "mascot_config.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(mascotConfig)!);
+        File.WriteAllText(mascotConfig, "{\"IsEnabled\":true}");
+        var mascotResident = StartResident(withMascot);
+        Assert.Equal(0, withMascot.Run(30000, "--action", "exit").ExitCode);
+        Assert.Equal(0, withMascot.Wait(mascotResident, 30000).ExitCode);
+        var saved = JsonDocument.Parse(File.ReadAllText(mascotConfig)).RootElement;
+        Assert.True(saved.GetProperty("LocationX").GetInt32() >= 0, "saved from the shown mascot window");
+        Assert.True(saved.GetProperty("IsEnabled").GetBoolean());
     }
 
     static readonly string[] ActionNames = { "tidy", "new_todo", "new_box", "new_portal", "toggle_icons", "toggle_boxes", "search", "quick", "settings", "history", "peek_dock", "desktop_menu" };
@@ -185,6 +198,22 @@ public class StartTests
         Assert.True(WaitFor(() => Tiles(run).Single(t => t.GetProperty("Title").GetString() == "办公文件").GetProperty("IsCollapsed").GetBoolean()));
         Assert.Equal(0, run.Run(30000, "--action", "exit").ExitCode);
         run.Wait(resident, 30000);
+    }
+
+    [Fact]
+    public void ACollapsedBoxWhoseDockSlotIsTakenAtTheFarEndOfAnEdgeDocksBesideTheOtherBox()
+    {
+        using var run = new ProgramRun();
+        // 两个收起的盒子都停在顶边最右端：乙的位置被甲占了，要排到甲的左边，不能排到屏幕外或压在甲上
+        File.WriteAllText(Path.Combine(run.DataDir, "zenith_state.json"), "{\"Tiles\":[" +
+            "{\"Id\":\"a\",\"Title\":\"甲\",\"Type\":0,\"X\":1628,\"Y\":12,\"Width\":280,\"IsCollapsed\":true,\"DockEdge\":\"top\"}," +
+            "{\"Id\":\"b\",\"Title\":\"乙\",\"Type\":0,\"X\":1200,\"Y\":500,\"Width\":280,\"IsCollapsed\":true,\"DockEdge\":\"top\",\"CollapsedX\":1628,\"CollapsedY\":12}]}");
+        var resident = StartResident(run);
+        Assert.Equal(0, run.Run(30000, "--action", "exit").ExitCode);
+        run.Wait(resident, 30000);
+        JsonElement Box(string id) => Tiles(run).Single(t => t.GetProperty("Id").GetString() == id);
+        int ax = Box("a").GetProperty("X").GetInt32(), bx = Box("b").GetProperty("X").GetInt32();
+        Assert.True(bx + Box("b").GetProperty("Width").GetInt32() <= ax, $"甲 x={ax}, 乙 x={bx}");
     }
 
     const uint WM_COMMAND = 0x0111;
