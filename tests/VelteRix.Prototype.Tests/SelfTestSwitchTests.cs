@@ -1,6 +1,6 @@
 namespace VelteRix.Prototype.Tests;
 
-/// <summary>Issue 17: the self-test and render-to-PNG switches of Program.Main, and the resident program's debug
+/// <summary>The self-test and render-to-PNG switches of Program.Main, and the resident program's debug
 /// channels (snapshot.request keywords, notes_debug.on commands).</summary>
 public class SelfTestSwitchTests
 {
