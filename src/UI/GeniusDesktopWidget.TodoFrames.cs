@@ -210,8 +210,8 @@ internal sealed partial class GeniusDesktopWidget : Form
             if (c > 0 && (ra.StartsWith("todo_edit:", StringComparison.Ordinal)
                        || ra.StartsWith("todo_toggle:", StringComparison.Ordinal)
                        || ra.StartsWith("todo_postpone:", StringComparison.Ordinal)
-                       || ra.StartsWith("todo_pencil:", StringComparison.Ordinal))) // task 2: 铅笔进行中才弹
-            { _manager.ShowTodoRowMenu(this, ra[(c + 1)..], Cursor.Position); return; } // task 2: 行内 accent 条在铅笔上收编；其余身份元素交给外壳 chrome 托盘/托盘外右键
+                       || ra.StartsWith("todo_pencil:", StringComparison.Ordinal))) // 铅笔进行中才弹
+            { _manager.ShowTodoRowMenu(this, ra[(c + 1)..], Cursor.Position); return; } // 行内 accent 条在铅笔上收编；其余身份元素交给外壳 chrome 托盘/托盘外右键
             _manager.ShowWidgetMenu(this, Cursor.Position);
             return;
         }
@@ -413,7 +413,7 @@ internal sealed partial class GeniusDesktopWidget : Form
         { _todoTimer?.Stop(); _todoWatch?.Stop(); }
     }
 
-    // v0.5 Bug 5 (design memory C-P3): ease-out frame count read from
+    // Ease-out frame count read from
     // GetTimestamp clock (design's 14-frame model); breath keeps its own 3.2 s sine.
     internal double TodoDoneAnim(string id)
     {

@@ -104,7 +104,7 @@ public partial class TileWindow : IDisposable
 		RefreshCompactTimerInterval();
 	}
 
-	/// <summary>药丸位时钟是 App 自画的图标按钮而非标准标题栏 —— 拖动必须自己做，否则药丸不能移动（#147）。单击 = 展开主页</summary>
+	/// <summary>药丸位时钟是 App 自画的图标按钮而非标准标题栏 —— 拖动必须自己做，否则药丸不能移动。单击 = 展开主页</summary>
 	private void CompactClockMouseDown(Point screen)
 	{
 		// An unfinished width animation is completed first, so the drag starts from the pill's
@@ -157,7 +157,7 @@ public partial class TileWindow : IDisposable
 		if (rim != _compactHoverDrawn) Render();
 	}
 
-	/// <summary>药丸收进主页之后，它原地留下的（小得多的）药丸窗收的那一下 MouseDown/MouseUp 是同一次物理双击的余波（#147）</summary>
+	/// <summary>药丸收进主页之后，它原地留下的（小得多的）药丸窗收的那一下 MouseDown/MouseUp 是同一次物理双击的余波</summary>
 	private bool CompactClockSwallowsDoubleClick()
 	{
 		if (Config.Type != TileType.TodoBox || !Config.HasDesktopAssistantHome) return false;

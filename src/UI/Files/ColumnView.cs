@@ -705,8 +705,8 @@ internal sealed class ColumnView : Control, IFilesView
                 {
                     // The running counter is decremented even for a dead column. This keeps the
                     // bookkeeping balanced, and a dead column pumps nothing further.
-                    c.CountRunning--;       // 列销毁时也放行排队项（v1.8.56 审 #3）
-                    if (c.Dead) return;         // 死列不再 Invalidate（v1.8.56 审 #7）
+                    c.CountRunning--;       // 列销毁时也放行排队项
+                    if (c.Dead) return;         // 死列不再 Invalidate
                     c.Counts[p] = n;
                     InvalidateSoon();
                     PumpCounts(c);

@@ -467,7 +467,7 @@ public sealed partial class NestWindow : Form
         PresentPanel(new Point(x, y), 0, S(13), "快捷键", true);
     }
 
-    // ---------------- 任务栏图标触发（task 065）----------------
+    // ---------------- 任务栏图标触发 ----------------
 
     /// <summary>任务栏图标触发的入口：唤出或收起猫窝。</summary>
     public static void ToggleFromTaskbar(int mouseX, int mouseY)
@@ -476,7 +476,7 @@ public sealed partial class NestWindow : Form
         if (w.IsOpen) { w.HideNestNow(); return; }
         // If the panel was hidden less than 300 ms ago, the click is ignored. This stops the same
         // taskbar click that caused the hide from reopening it.
-        if (Environment.TickCount64 - w._lastHideTick < 300) return;   // 防抖：刚收起不立即再唤出 (task 072)
+        if (Environment.TickCount64 - w._lastHideTick < 300) return;   // 防抖：刚收起不立即再唤出
         w.ShowFromTaskbar(mouseX, mouseY);
     }
 
@@ -497,7 +497,7 @@ public sealed partial class NestWindow : Form
         PresentPanel(new Point(x, y), 0, S(13), "任务栏", true);
     }
 
-    // ---------------- 屏幕顶缘触发（task 067）----------------
+    // ---------------- 屏幕顶缘触发 ----------------
 
     /// <summary>屏幕顶缘触发入口：唤出或收起猫窝。</summary>
     public static void ToggleFromTop(int centerX)
@@ -505,7 +505,7 @@ public sealed partial class NestWindow : Form
         NestWindow w = NestWindow.Instance;
         if (w.IsOpen)
         {
-            // 固定模式：猫窝就是前台窗口 → 收起；否则重新提到前面（task 068）。
+            // 固定模式：猫窝就是前台窗口 → 收起；否则重新提到前面。
             if (w._mode == NestMode.Pinned)
             {
                 if (GetForegroundWindow() == w.Handle)
@@ -515,7 +515,7 @@ public sealed partial class NestWindow : Form
             }
             else w.HideNestNow();
         }
-        // 防抖（task 072）：收起后鼠标仍贴着顶缘，不立即再唤出。
+        // 防抖：收起后鼠标仍贴着顶缘，不立即再唤出。
         else if (Environment.TickCount64 - w._lastHideTick >= 250)
             w.ShowFromTop(centerX, true, false);
     }
@@ -597,7 +597,7 @@ public sealed partial class NestWindow : Form
         var w = NestWindow.Instance;
         if (w.IsOpen)
         {
-            // 固定模式：不收起，只提到前面（task 068）
+            // 固定模式：不收起，只提到前面
             if (w._mode == NestMode.Pinned) { w.BringPinnedToFront(); return; }
             w.HideNestNow();
         }
@@ -607,7 +607,7 @@ public sealed partial class NestWindow : Form
     public void ShowFromEdge(string edge, int mouseY, bool activate = true)
     {
         if (ShowPinnedIfConfigured(activate)) return;
-        EnterMode(NestMode.Popover);                    // 边缘触发 → 浮动模式（task 065）
+        EnterMode(NestMode.Popover);                    // 边缘触发 → 浮动模式
         Screen s = NestEdgeTrigger.TargetScreen();
         Rectangle wa = s.WorkingArea;
         UpdateLayoutAndSize(s);
@@ -618,7 +618,7 @@ public sealed partial class NestWindow : Form
         PresentPanel(new Point(x, y), left ? -S(13) : S(13), 0, "边缘", activate);
     }
 
-    // ---------------- 浮动模式（task 065）：显示面板 ----------------
+    // ---------------- 浮动模式：显示面板 ----------------
 
     private void PresentPanel(Point target, int slideDx, int slideDy, string src = "", bool activate = true)
     {
