@@ -37,10 +37,10 @@ internal sealed partial class TodoCenterWindow : Form
         }
         else if (flat)
         {
-            GraphicsState transform2 = g.Save();
+            GraphicsState transform = g.Save();
             g.ResetTransform();
             DrawShadowAt(g, 0f, 0f);
-            GraphicsPath graphicsPath = RR(new RectangleF(_mpx, _mpx, sw, sh), r);
+            GraphicsPath path = RR(new RectangleF(_mpx, _mpx, sw, sh), r);
             // The texture brush is used only when the base bitmap matches the panel size exactly;
             // otherwise the tile would not line up with the rounded path, so a solid fill is used
             // instead.
@@ -50,31 +50,31 @@ internal sealed partial class TodoCenterWindow : Form
                 // The texture is shifted by the margin so that pixel (0,0) of the base lines up
                 // with the panel's top-left corner rather than the bitmap origin.
                 brush.TranslateTransform(_mpx, _mpx);
-                g.FillPath(brush, graphicsPath);
+                g.FillPath(brush, path);
             }
             else
             {
-                using SolidBrush brush2 = new SolidBrush(SolidBase);
-                g.FillPath(brush2, graphicsPath);
+                using SolidBrush brush = new SolidBrush(SolidBase);
+                g.FillPath(brush, path);
             }
             DrawHairline(g, (double)_mpx, (double)_mpx, sw, sh, r);
-            graphicsPath.Dispose();
-            g.Restore(transform2);
+            path.Dispose();
+            g.Restore(transform);
         }
         else
         {
             // Animated case: the panel is drawn at origin and moved by ox/oy and scaled by kx/ky.
             // The shadow is offset by minus the margin because DrawShadowAt expects
             // margin-relative coordinates.
-            GraphicsState transform3 = g.Save();
+            GraphicsState transform = g.Save();
             g.TranslateTransform((float)ox, (float)oy);
             g.ScaleTransform((float)kx, (float)ky);
             DrawShadowAt(g, -_mpx, -_mpx);
-            using (GraphicsPath graphicsPath2 = RR(new RectangleF(0f, 0f, sw, sh), r))
+            using (GraphicsPath path = RR(new RectangleF(0f, 0f, sw, sh), r))
             {
                 // Clipping to the rounded path keeps the scaled base image inside the rounded
                 // corners; the clip is reset before the hairline so the stroke is not cut off.
-                g.SetClip(graphicsPath2);
+                g.SetClip(path);
                 if (_panelBase != null)
                 {
                     g.DrawImage(_panelBase, 0, 0, sw, sh);
@@ -82,18 +82,18 @@ internal sealed partial class TodoCenterWindow : Form
                 g.ResetClip();
             }
             DrawHairline(g, 0.0, 0.0, sw, sh, r);
-            g.Restore(transform3);
+            g.Restore(transform);
         }
         // Content is drawn in DIPs: the animation transform comes first, then the _s DIP-to-pixel
         // scale. Reversing this order would scale the offsets by _s.
-        GraphicsState transform4 = g.Save();
+        GraphicsState contentState = g.Save();
         g.TranslateTransform((float)ox, (float)oy);
         g.ScaleTransform((float)kx, (float)ky);
         // PaintContent clears and rebuilds the hit lists, so hit rectangles are recorded in DIP
         // panel coordinates.
         g.ScaleTransform((float)_s, (float)_s);
         PaintContent(g, Ink);
-        g.Restore(transform4);
+        g.Restore(contentState);
     }
 
     private void DrawHairline(Graphics g, double x, double y, int W, int H, float r)
@@ -108,8 +108,8 @@ internal sealed partial class TodoCenterWindow : Form
         // The outer hairline is drawn only in light mode, half a pixel outside the panel edge.
         if (!_dark)
         {
-            using Pen pen2 = new Pen(HairOuter, 1f);
-            g.DrawPath(pen2, RR(new RectangleF((float)x - 0.5f, (float)y - 0.5f, W + 1, H + 1), r + 0.5f));
+            using Pen pen = new Pen(HairOuter, 1f);
+            g.DrawPath(pen, RR(new RectangleF((float)x - 0.5f, (float)y - 0.5f, W + 1, H + 1), r + 0.5f));
         }
     }
 
@@ -212,8 +212,8 @@ internal sealed partial class TodoCenterWindow : Form
             Prep(g);
             // Either id may be null. Ids that are missing from _flat, or rows scrolled fully
             // outside the list clip, are skipped.
-            string?[] array = new string?[2] { a, b };
-            foreach (string? id in array)
+            string?[] ids = new string?[2] { a, b };
+            foreach (string? id in ids)
             {
                 if (id == null)
                 {
@@ -266,8 +266,8 @@ internal sealed partial class TodoCenterWindow : Form
         // DIP in from the corner.
         for (int num = 1; num <= 3; num++)
         {
-            var num2 = 4 * num;
-            g.DrawLine(pen, (float)(pW - 9.0), (float)(pH - 9.0 - (double)num2), (float)(pW - 9.0 - (double)num2), (float)(pH - 9.0));
+            var len = 4 * num;
+            g.DrawLine(pen, (float)(pW - 9.0), (float)(pH - 9.0 - (double)len), (float)(pW - 9.0 - (double)len), (float)(pH - 9.0));
         }
     }
 
@@ -318,16 +318,16 @@ internal sealed partial class TodoCenterWindow : Form
                 {
                     for (int j = -1; j <= 1; j++)
                     {
-                        float num = (float)(cy + (double)j * 4.2);
-                        g.DrawLine(pen, (float)(cx - 6.0), num, (float)(cx + 6.0), num);
+                        float y = (float)(cy + (double)j * 4.2);
+                        g.DrawLine(pen, (float)(cx - 6.0), y, (float)(cx + 6.0), y);
                     }
                     break;
                 }
             default:
                 {
-                    using (SolidBrush brush2 = new SolidBrush(c))
+                    using (SolidBrush brush = new SolidBrush(c))
                     {
-                        g.FillEllipse(brush2, (float)(cx - 3.2), (float)(cy - 7.5), 6.4f, 6.4f);
+                        g.FillEllipse(brush, (float)(cx - 3.2), (float)(cy - 7.5), 6.4f, 6.4f);
                     }
                     g.DrawLine(pen, (float)cx, (float)(cy - 1.2), (float)cx, (float)(cy + 7.0));
                     g.DrawLine(pen, (float)(cx - 3.5), (float)(cy - 1.2), (float)(cx + 3.5), (float)(cy - 1.2));
@@ -391,9 +391,9 @@ internal sealed partial class TodoCenterWindow : Form
         if (_smart == Smart.Done)
         {
             using (GraphicsPath hi = RR(new RectangleF(14f, (float)fy, (float)(sideW - 28.0), 34f), 10f))
-            { using (SolidBrush brush2 = new SolidBrush(ink.Fill)) g.FillPath(brush2, hi); }
+            { using (SolidBrush brush = new SolidBrush(ink.Fill)) g.FillPath(brush, hi); }
         }
-        using (var brushd0 = new SolidBrush(ink.Done)) g.FillEllipse(brushd0, 22f, (float)fy + 12f, 10f, 10f);
+        using (var brushd = new SolidBrush(ink.Done)) g.FillEllipse(brushd, 22f, (float)fy + 12f, 10f, 10f);
         GeniusDesktopWidget.TodoText(g, "已完成", GeniusDesktopWidget.TodoFont(13.5f), ink.Text, 40.0, fy, 110.0, 34.0);
         GeniusDesktopWidget.TodoText(g, _cntDone.ToString(), GeniusDesktopWidget.TodoFont(12f), ink.Sec, sideW - 21.0 - 60.0, fy, 60.0, 34.0, StringAlignment.Far);
         _sideHits.Add((new RectangleF(14f, (float)fy, (float)(sideW - 28.0), 34f), "done"));
@@ -418,8 +418,8 @@ internal sealed partial class TodoCenterWindow : Form
             if (_smart == Smart.Category && _cat == cn)
             {
                 using GraphicsPath hi = RR(new RectangleF(14f, (float)py, (float)(sideW - 28.0), 34f), 10f);
-                using SolidBrush brush2 = new SolidBrush(ink.Fill);
-                g.FillPath(brush2, hi);
+                using SolidBrush brush = new SolidBrush(ink.Fill);
+                g.FillPath(brush, hi);
             }
             using (var brushd = new SolidBrush(CatDot(CatIdx(cn, ci)))) g.FillEllipse(brushd, 22f, (float)py + 12f, 10f, 10f);
             GeniusDesktopWidget.TodoText(g, cn, GeniusDesktopWidget.TodoFont(13.5f), ink.Text, 40.0, py, sideW - 100.0, 34.0);
@@ -477,27 +477,27 @@ internal sealed partial class TodoCenterWindow : Form
             }
         }
         _sideHits.Add((new RectangleF((float)lx, 88f, (float)mw, 34f), "search"));
-        double num = ListTop;
-        double num2 = ListBottom;
+        double top = ListTop;
+        double bottom = ListBottom;
         if (_layout.Count == 0)
         {
             // Search takes priority over the per-view empty messages.
-            string text2 = ((_search.Length > 0) ? "没有匹配的待办" : ((_smart == Smart.Today) ? "今天还没有安排" : ((_smart == Smart.Category) ? "这里还没有待办 · 点底部“新建…”写第一条" : "这里还没有待办")));
-            GeniusDesktopWidget.TodoText(g, text2, GeniusDesktopWidget.TodoFont(14f), ink.Sec, lx, num + 60.0, mw, 24.0, StringAlignment.Center);
+            string hint = ((_search.Length > 0) ? "没有匹配的待办" : ((_smart == Smart.Today) ? "今天还没有安排" : ((_smart == Smart.Category) ? "这里还没有待办 · 点底部“新建…”写第一条" : "这里还没有待办")));
+            GeniusDesktopWidget.TodoText(g, hint, GeniusDesktopWidget.TodoFont(14f), ink.Sec, lx, top + 60.0, mw, 24.0, StringAlignment.Center);
         }
         else
         {
             GraphicsState transform = g.Save();
-            g.SetClip(new RectangleF((float)lx, (float)num, (float)mw, (float)(num2 - num)));
-            g.TranslateTransform((float)lx, (float)(num - _scroll));
-            double num3 = _scroll;
-            double num4 = _scroll + (num2 - num);
+            g.SetClip(new RectangleF((float)lx, (float)top, (float)mw, (float)(bottom - top)));
+            g.TranslateTransform((float)lx, (float)(top - _scroll));
+            double viewTop = _scroll;
+            double viewBottom = _scroll + (bottom - top);
             DateTime now = DateTime.Now;
             foreach (LayoutItem lm in _layout)
             {
                 // Items wholly outside the visible scroll window are skipped; the clip keeps
                 // partly visible rows within the list.
-                if (lm.Y + lm.H < num3 || lm.Y > num4)
+                if (lm.Y + lm.H < viewTop || lm.Y > viewBottom)
                 {
                     continue;
                 }
@@ -511,38 +511,38 @@ internal sealed partial class TodoCenterWindow : Form
                 if (item.Id == _sel && _selVisible)
                 {
                     using GraphicsPath hi = RR(new RectangleF(0f, (float)lm.Y, (float)mw, 48f), 10f);
-                    using SolidBrush brush2 = new SolidBrush(ink.Fill);
-                    g.FillPath(brush2, hi);
+                    using SolidBrush brush = new SolidBrush(ink.Fill);
+                    g.FillPath(brush, hi);
                 }
                 TodoRowPainter.DrawCenterRow(g, ink, Host, now, item, 0.0, lm.Y, mw, 48.0);
             }
             g.Restore(transform);
         }
-        double num5 = pH - 68.0;
+        double barY = pH - 68.0;
 
-        using (var nb = RR(new RectangleF((float)lx, (float)num5, (float)mw, 48f), 14f)) using (var nbf = new SolidBrush(ink.Fill)) g.FillPath(nbf, nb);
-        using (var swatch = new SolidBrush(SmartYellow)) g.FillEllipse(swatch, (float)lx + 12f, (float)num5 + 13f, 22f, 22f);
+        using (var nb = RR(new RectangleF((float)lx, (float)barY, (float)mw, 48f), 14f)) using (var nbf = new SolidBrush(ink.Fill)) g.FillPath(nbf, nb);
+        using (var swatch = new SolidBrush(SmartYellow)) g.FillEllipse(swatch, (float)lx + 12f, (float)barY + 13f, 22f, 22f);
         using (var plus = new Pen(Color.FromArgb(29, 29, 31), 1.8f))
         {
             float pcx = (float)lx + 23f;
-            float num6 = (float)num5 + 24f;
-            g.DrawLine(plus, pcx, num6 - 5f, pcx, num6 + 5f);
-            g.DrawLine(plus, pcx - 5f, num6, pcx + 5f, num6);
+            float pcy = (float)barY + 24f;
+            g.DrawLine(plus, pcx, pcy - 5f, pcx, pcy + 5f);
+            g.DrawLine(plus, pcx - 5f, pcy, pcx + 5f, pcy);
         }
         if (!showCatBar)
         {
             if (_newText.Length == 0)
             {
-                GeniusDesktopWidget.TodoText(g, "新建…", GeniusDesktopWidget.TodoFont(15f), ink.Ter, lx + 46.0, num5, 50.0, 48.0);
-                GeniusDesktopWidget.TodoText(g, "可以直接写“明天 9 点 打电话 !”  #分类", GeniusDesktopWidget.TodoFont(14f), ink.Ter, lx + 98.0, num5, mw - 110.0, 48.0);
+                GeniusDesktopWidget.TodoText(g, "新建…", GeniusDesktopWidget.TodoFont(15f), ink.Ter, lx + 46.0, barY, 50.0, 48.0);
+                GeniusDesktopWidget.TodoText(g, "可以直接写“明天 9 点 打电话 !”  #分类", GeniusDesktopWidget.TodoFont(14f), ink.Ter, lx + 98.0, barY, mw - 110.0, 48.0);
             }
             else
             {
-                GeniusDesktopWidget.TodoText(g, _newText, GeniusDesktopWidget.TodoFont(15f), ink.Text, lx + 46.0, num5, mw - 60.0, 48.0);
+                GeniusDesktopWidget.TodoText(g, _newText, GeniusDesktopWidget.TodoFont(15f), ink.Text, lx + 46.0, barY, mw - 60.0, 48.0);
             }
         }
-        _sideHits.Add((new RectangleF((float)lx, (float)num5, (float)mw, 48f), "newbar"));
-        PaintUndoToast(g, ink, lx, mw, num5);
+        _sideHits.Add((new RectangleF((float)lx, (float)barY, (float)mw, 48f), "newbar"));
+        PaintUndoToast(g, ink, lx, mw, barY);
     }
 
     private void PaintUndoToast(Graphics g, TodoInk ink, double x0, double mw, double barY)
