@@ -51,10 +51,10 @@ namespace VelteRix.Prototype.UI.Nest
                 if (!run.ok)
                     return;
                 (int Item1, int Item2) tuple = p.At();
-                int item = tuple.Item1;
-                int item2 = tuple.Item2;
+                int dx = tuple.Item1;
+                int dy = tuple.Item2;
                 // Step offsets are relative to the grab point, not to the screen.
-                run.to = new Point(run.grab.X + item, run.grab.Y + item2);
+                run.to = new Point(run.grab.X + dx, run.grab.Y + dy);
             }
 
             internal void Capture()
@@ -544,8 +544,8 @@ namespace VelteRix.Prototype.UI.Nest
         /// <summary>去重后插最上（已在池中的条目会被顶到最上）。返回是「新加入」的数量。</summary>
         public static int Add(IEnumerable<string> paths, bool owned = false)
         {
-            int num = 0;
-            bool flag = false;
+            int added = 0;
+            bool changed = false;
             lock (_lock)
             {
                 EnsureLoaded();
@@ -558,17 +558,17 @@ namespace VelteRix.Prototype.UI.Nest
                     // The same path already in the tray, or repeated in this batch, is moved to
                     // the top rather than duplicated. It keeps its original AddedAt, and it is not
                     // counted as new.
-                    int num2 = _items.FindIndex(e => string.Equals(e.Path, text, StringComparison.OrdinalIgnoreCase));
-                    if (num2 >= 0)
+                    int index = _items.FindIndex(e => string.Equals(e.Path, text, StringComparison.OrdinalIgnoreCase));
+                    if (index >= 0)
                     {
-                        TrayEntry item2 = _items[num2];
-                        _items.RemoveAt(num2);
-                        item2.MissingSince = null;
+                        TrayEntry entry = _items[index];
+                        _items.RemoveAt(index);
+                        entry.MissingSince = null;
                         // Owned is only ever raised here, never cleared, so a path the tray
                         // generated stays owned if it is re-added as a plain path.
                         if (owned)
-                            item2.Owned = true;
-                        _items.Insert(0, item2);
+                            entry.Owned = true;
+                        _items.Insert(0, entry);
                     }
                     else
                     {
@@ -578,17 +578,17 @@ namespace VelteRix.Prototype.UI.Nest
                             AddedAt = utcNow,
                             Owned = owned
                         });
-                        num++;
+                        added++;
                     }
 
-                    flag = true;
+                    changed = true;
                 }
 
                 // Trimming happens after all inserts, so the oldest entries at the tail are
                 // dropped. With 50 items, adding 3 new paths drops the bottom 3.
                 if (_items.Count > 50)
                     _items.RemoveRange(50, _items.Count - 50);
-                if (flag)
+                if (changed)
                 {
                     _lastTouched = utcNow;
                     SaveLocked();
@@ -597,9 +597,9 @@ namespace VelteRix.Prototype.UI.Nest
 
             // Changed is raised outside the lock, so handlers that read Items or Count do not run
             // while the lock is held.
-            if (flag)
+            if (changed)
                 Changed?.Invoke();
-            return num;
+            return added;
         }
 
         /// <summary>移除指定路径的条目。</summary>
@@ -610,11 +610,11 @@ namespace VelteRix.Prototype.UI.Nest
             {
                 EnsureLoaded();
                 HashSet<string> wanted = new HashSet<string>((paths ?? Enumerable.Empty<string>()).Select(Normalize).Where(p => p != null), StringComparer.OrdinalIgnoreCase);
-                int num = _items.Count;
+                int before = _items.Count;
                 // Paths are matched after Normalize, case-insensitively. Entries added through Add
                 // are stored normalized, so "C:\A\b\" removes "c:\a\b".
                 _items.RemoveAll(e => wanted.Contains(e.Path));
-                if (_items.Count != num)
+                if (_items.Count != before)
                 {
                     changed = true;
                     _lastTouched = DateTime.UtcNow;
@@ -835,13 +835,13 @@ namespace VelteRix.Prototype.UI.Nest
                 // The separator is trimmed so that GetFileName on a folder path yields its name,
                 // not an empty string.
                 string text = e.Path.TrimEnd('\\', '/');
-                bool flag = System.IO.Directory.Exists(text);
-                string text2 = UniqueDest(path, System.IO.Path.GetFileName(text), flag);
-                if (flag)
-                    System.IO.Directory.Move(text, text2);
+                bool isDir = System.IO.Directory.Exists(text);
+                string dest = UniqueDest(path, System.IO.Path.GetFileName(text), isDir);
+                if (isDir)
+                    System.IO.Directory.Move(text, dest);
                 else
-                    System.IO.File.Move(text, text2, overwrite: false);
-                NoteStore.Log("tray expired moved " + text + " -> " + text2);
+                    System.IO.File.Move(text, dest, overwrite: false);
+                NoteStore.Log("tray expired moved " + text + " -> " + dest);
             }
             catch (Exception ex)
             {
@@ -856,11 +856,11 @@ namespace VelteRix.Prototype.UI.Nest
                 return text;
             // Folders keep their whole name, dots included. Files get the counter before the
             // extension, so "a.txt" becomes "a (2).txt", then "a (3).txt", and so on.
-            string text2 = (isDir ? name : System.IO.Path.GetFileNameWithoutExtension(name));
-            string text3 = (isDir ? "" : System.IO.Path.GetExtension(name));
+            string stem = (isDir ? name : System.IO.Path.GetFileNameWithoutExtension(name));
+            string ext = (isDir ? "" : System.IO.Path.GetExtension(name));
             for (int i = 2; i < 10000; i++)
             {
-                text = System.IO.Path.Combine(folder, text2 + " (" + i + ")" + text3);
+                text = System.IO.Path.Combine(folder, stem + " (" + i + ")" + ext);
                 if (!Exists(text))
                     return text;
             }
