@@ -586,8 +586,8 @@ namespace VelteRix.Prototype.UI.Nest
 
                 // Trimming happens after all inserts, so the oldest entries at the tail are
                 // dropped. With 50 items, adding 3 new paths drops the bottom 3.
-                if (_items.Count > 50)
-                    _items.RemoveRange(50, _items.Count - 50);
+                if (_items.Count > MaxItems)
+                    _items.RemoveRange(MaxItems, _items.Count - MaxItems);
                 if (changed)
                 {
                     _lastTouched = utcNow;
@@ -667,8 +667,8 @@ namespace VelteRix.Prototype.UI.Nest
                     }
                 }
 
-                if (_items.Count > 50)
-                    _items.RemoveRange(50, _items.Count - 50);
+                if (_items.Count > MaxItems)
+                    _items.RemoveRange(MaxItems, _items.Count - MaxItems);
                 if (changed)
                 {
                     _lastTouched = DateTime.UtcNow;
@@ -785,7 +785,7 @@ namespace VelteRix.Prototype.UI.Nest
                     {
                         // Null and blank-path entries are dropped, and at most 50 are kept, in
                         // file order.
-                        _items = (trayFile.Items ?? new List<TrayEntry>()).Where(e => e != null && !string.IsNullOrWhiteSpace(e.Path)).Take(50).ToList();
+                        _items = (trayFile.Items ?? new List<TrayEntry>()).Where(e => e != null && !string.IsNullOrWhiteSpace(e.Path)).Take(MaxItems).ToList();
                         // Older files with no LastTouched keep the startup value of UtcNow. Their
                         // items therefore get a fresh 24-hour window from this launch.
                         if (trayFile.LastTouched != default(DateTime))
