@@ -100,7 +100,7 @@ public sealed partial class TopPeekDock : IDisposable
         // Spring-open only once per hover: _oleSprung is cleared only when the hovered tab changes
         // or the drag leaves. The 600 ms is measured from _oleTabSince, so moving to another tab
         // restarts the timer.
-        if (_oleSprung || _oleTab < 0 || _oleTab >= _pins.Count || now - _oleTabSince < 600L)
+        if (_oleSprung || _oleTab < 0 || _oleTab >= _pins.Count || now - _oleTabSince < SpringDelayMs)
         {
             return;
         }
