@@ -467,7 +467,7 @@ internal static partial class AgentUia
                 return (0, 0, stops, names);
             cond = ButtonCond(a);
             // Here failures throw, unlike the poll path, so the caller logs the HRESULT.
-            Marshal.ThrowExceptionForHR(root.FindAll(4 /*descendants*/, cond, out arr));
+            Marshal.ThrowExceptionForHR(root.FindAll(ScopeDescendants, cond, out arr));
             if (arr == null)
                 return (0, 0, stops, names);
             Marshal.ThrowExceptionForHR(arr.get_Length(out total));
@@ -534,7 +534,7 @@ internal static partial class AgentUia
             // for one that is not generating.
             if (a.ElementFromHandle(hwnd, out root) != 0 || root == null)
                 return (false, false, (int)sw.ElapsedMilliseconds);
-            var fh = root.FindFirst(4, stopCond, out res);
+            var fh = root.FindFirst(ScopeDescendants, stopCond, out res);
             // S_OK with a null result means the search worked and found no stop button. That is
             // the normal "not generating" case.
             return fh != 0 ? (false, false, (int)sw.ElapsedMilliseconds) : (true, res != null, (int)sw.ElapsedMilliseconds);
@@ -560,7 +560,7 @@ internal static partial class AgentUia
             if (a.ElementFromHandle(hwnd, out root) != 0 || root == null)
                 return 0;
             cond = ButtonCond(a);
-            if (root.FindAll(4, cond, out arr) != 0 || arr == null)
+            if (root.FindAll(ScopeDescendants, cond, out arr) != 0 || arr == null)
                 return 0;
             // A failed length read counts as 0, which keeps the hwnd out of the ready set.
             return arr.get_Length(out var n) == 0 ? n : 0;
