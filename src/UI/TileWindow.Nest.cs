@@ -314,7 +314,7 @@ namespace VelteRix.Prototype.UI
             fx = Math.Clamp(fx, wa.Left, Math.Max(wa.Left, wa.Right - w));
             fy = Math.Clamp(fy, wa.Top, Math.Max(wa.Top, wa.Bottom - h));
             Point target = new Point(fx, fy);
-            int slide = P(40);
+            int slide = P(NestFlyoutSlideDip);
             Point from = NestOnLeft ? new Point(fx - slide, fy) : new Point(fx + slide, fy);
             // With a 40 px slide, if the start position would fall off the screen edge, the box
             // appears at the target with no animation.
