@@ -114,7 +114,7 @@ internal sealed class FinderToolbar : Control
                       _rSearch, _rKeycap, _rSplit;
     private readonly Rectangle[] _rCells = new Rectangle[4];
     private readonly System.Windows.Forms.Timer _anim = new() { Interval = 15 };       // 约 60Hz
-    private readonly System.Windows.Forms.Timer _tipTimer = new() { Interval = 500 };  // 悬停延迟
+    private readonly System.Windows.Forms.Timer _tipTimer = new() { Interval = TipDelayMs };  // 悬停延迟
     private TipWindow? _tipWin;
     private Part _tipPart;
     private long _tipWarmUntil;                                     // 刚关掉一个 tip 时的预热窗口
