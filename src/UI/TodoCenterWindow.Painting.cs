@@ -25,7 +25,7 @@ internal sealed partial class TodoCenterWindow : Form
         float r = (float)(CornerDip * _s);
         // Flat means no animation transform: unit scale and the panel sitting exactly at the
         // margin offset. Only then can the cached frame or the untransformed path be used.
-        bool flat = kx == 1.0 && ky == 1.0 && (double)_mpx == ox && (double)_mpx == oy;
+        bool flat = kx == 1.0 && ky == 1.0 && _mpx == ox && _mpx == oy;
         // The cached static frame is drawn in device pixels, so the transform is reset and
         // restored around it to keep the caller's transform intact.
         if (flat && _staticFrame != null)
@@ -57,7 +57,7 @@ internal sealed partial class TodoCenterWindow : Form
                 using SolidBrush brush = new SolidBrush(SolidBase);
                 g.FillPath(brush, path);
             }
-            DrawHairline(g, (double)_mpx, (double)_mpx, sw, sh, r);
+            DrawHairline(g, _mpx, _mpx, sw, sh, r);
             path.Dispose();
             g.Restore(transform);
         }
@@ -267,7 +267,7 @@ internal sealed partial class TodoCenterWindow : Form
         for (int num = 1; num <= 3; num++)
         {
             var len = 4 * num;
-            g.DrawLine(pen, (float)(pW - 9.0), (float)(pH - 9.0 - (double)len), (float)(pW - 9.0 - (double)len), (float)(pH - 9.0));
+            g.DrawLine(pen, (float)(pW - 9.0), (float)(pH - 9.0 - len), (float)(pW - 9.0 - len), (float)(pH - 9.0));
         }
     }
 
