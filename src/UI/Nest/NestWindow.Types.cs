@@ -50,9 +50,7 @@ namespace VelteRix.Prototype.UI.Nest
             {
                 if (!run.ok)
                     return;
-                (int Item1, int Item2) tuple = p.At();
-                int dx = tuple.Item1;
-                int dy = tuple.Item2;
+                var (dx, dy) = p.At();
                 // Step offsets are relative to the grab point, not to the screen.
                 run.to = new Point(run.grab.X + dx, run.grab.Y + dy);
             }
