@@ -7,7 +7,7 @@ namespace VelteRix.Prototype.UI.Files;
 /// <summary>韩信风格的文件管理视图：横向分栏 + 预览面板，纯自绘。</summary>
 internal sealed partial class BoardView : Control, IFilesView
 {
-    #region _2_WatchDirectory
+    #region WatchDirectory
 
     /// <summary>给当前目录装监听（只通知增删改重命名）。</summary>
     private void AttachWatcher(string fullPath)
