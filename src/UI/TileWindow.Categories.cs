@@ -43,7 +43,7 @@ public partial class TileWindow : IDisposable
         if (Config.ViewMode == TileViewMode.Grid)
         {
             int cellW = 80, cellH = 88;
-            int cols = Math.Max(1, (Config.Width - CompactDragThresholdSq) / cellW);
+            int cols = Math.Max(1, (Config.Width - 16) / cellW);
             int col = index % cols;
             int row = index / cols;
             // Leftover width is split equally on both sides, so the grid is centered. Scroll
@@ -55,7 +55,7 @@ public partial class TileWindow : IDisposable
         else
         {
             int y = contentTop + 4 + index * 36 - _portalScrollOffset;
-            return new Rectangle(8, y, Config.Width - CompactDragThresholdSq, CategoryBarHeight);
+            return new Rectangle(8, y, Config.Width - 16, CategoryBarHeight);
         }
     }
 
@@ -520,7 +520,7 @@ public partial class TileWindow : IDisposable
         else
         {
             using var barPath = ZenithGlassRenderer.CreateRoundedPath(barRect, 6);
-            using var barBrush = new SolidBrush(Color.FromArgb(EdgeHandleWidth, CompactDragThresholdSq, 24, 36));
+            using var barBrush = new SolidBrush(Color.FromArgb(EdgeHandleWidth, 16, 24, 36));
             using var barPen = new Pen(Color.FromArgb(18, 255, 255, 255), 1f);
             g.FillPath(barBrush, barPath);
             g.DrawPath(barPen, barPath);

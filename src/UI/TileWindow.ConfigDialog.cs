@@ -66,7 +66,7 @@ public partial class TileWindow : IDisposable
             using (var glass = new LinearGradientBrush(
                 new Rectangle(card.X, card.Y - 1, card.Width, card.Height + 2),
                 Color.FromArgb(hover ? 64 : 40, 255, 255, 255),
-                Color.FromArgb(hover ? 36 : CompactDragThresholdSq, 255, 255, 255), 90f))
+                Color.FromArgb(hover ? 36 : 16, 255, 255, 255), 90f))
                 g.FillPath(glass, cp);
             if (pet)
             {
@@ -120,7 +120,7 @@ public partial class TileWindow : IDisposable
         }
         else
         {
-            GeniusDraw.DrawBadge(g, avatar, pet ? GeniusPalette.Accent : Color.FromArgb(148, 163, 184), pet ? GeniusPalette.AccentStrong : Color.FromArgb(71, 85, 105), "heart", CompactDragThresholdSq);
+            GeniusDraw.DrawBadge(g, avatar, pet ? GeniusPalette.Accent : Color.FromArgb(148, 163, 184), pet ? GeniusPalette.AccentStrong : Color.FromArgb(71, 85, 105), "heart", 16);
         }
         using (var acc = new Pen(pet ? Color.FromArgb(230, GeniusDraw.Mix(accent, Color.White, 0.2f)) : Color.FromArgb(90, 255, 255, 255), pet ? 1.6f : 1f))
             g.DrawEllipse(acc, avatar);

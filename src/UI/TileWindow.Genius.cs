@@ -312,7 +312,7 @@ public partial class TileWindow
 		// 日期 / 农历同 x 起点，避免和上方时间错位
 		g.DrawString($"{now:M月d日}  {GetChineseWeekday(now)}", bigF, inkD, new Rectangle(GPad, contentTop + GeniusHeaderBottom, 170, 18), l);
 		string lunar = GetChineseLunarDateString(now);
-		if (!string.IsNullOrEmpty(lunar)) g.DrawString(lunar, titleText, inkG, new Rectangle(GPad, contentTop + 65, 170, CompactDragThresholdSq), l);
+		if (!string.IsNullOrEmpty(lunar)) g.DrawString(lunar, titleText, inkG, new Rectangle(GPad, contentTop + 65, 170, 16), l);
 
 		// 右侧状态卡：宽 89、高 55，贴右边距
 		var petCard = new Rectangle(cardWidth - GPad - 89, contentTop + 17, 89, 55);
@@ -350,7 +350,7 @@ public partial class TileWindow
 			g.DrawString("一键整理桌面", oneKey, ink, new Rectangle(iconOrb.Right + EdgeHandleGap, hero.Y + 9, rightX - 90, 20), l);
 			// 副标题略透明，形成主次层次
 			using var subInk = new SolidBrush(Color.FromArgb(210, 255, 255, 255));
-			g.DrawString("自动归类到收纳盒 · 可撤销", subKey, subInk, new Rectangle(iconOrb.Right + EdgeHandleGap, hero.Y + 29, rightX - 90, CompactDragThresholdSq), l);
+			g.DrawString("自动归类到收纳盒 · 可撤销", subKey, subInk, new Rectangle(iconOrb.Right + EdgeHandleGap, hero.Y + 29, rightX - 90, 16), l);
 		}
 		// 右侧 chevron
 		GeniusIcons.Draw(g, "chevron-right", new RectangleF(hero.Right - 22, hero.Y + 21.5f, 7, 12),

@@ -88,7 +88,7 @@ namespace VelteRix.Prototype.UI
             // Config.Items changes which task is shown.
             var focusTask = Config.Items.FirstOrDefault(item => !item.IsCompleted && item.ItemType == TodoItemType.Normal);
             string focusText = focusTask == null ? "今天没有未完成事项" : ZenithGlassRenderer.SanitizeGdiString(focusTask.Title);
-            g.DrawString(focusTask == null ? "状态很好" : "今日焦点", microTiny, new SolidBrush(textSoft), new Rectangle(focusRect.X + GeniusNavTop, focusRect.Y + 6, w - 84, CompactDragThresholdSq), leftFormat);
+            g.DrawString(focusTask == null ? "状态很好" : "今日焦点", microTiny, new SolidBrush(textSoft), new Rectangle(focusRect.X + GeniusNavTop, focusRect.Y + 6, w - 84, 16), leftFormat);
             g.DrawString(focusText, emphasis, new SolidBrush(textMain), new Rectangle(focusRect.X + GeniusNavTop, focusRect.Y + 23, w - 84, 21), leftFormat);
 
             int toolsY = focusRect.Bottom + 18;
@@ -134,7 +134,7 @@ namespace VelteRix.Prototype.UI
             DrawHomeGlassPanel(g, _todoHomeAddTaskRect, themeColor, hoverTask);
             DrawHomeActionIcon(g, "add", new Rectangle(_todoHomeAddTaskRect.X + 11, _todoHomeAddTaskRect.Y + 8, EdgeHandleWidth, EdgeHandleWidth), themeColor, hoverTask);
             g.DrawString("记录待办", emphasis, new SolidBrush(textMain), new Rectangle(_todoHomeAddTaskRect.X + 54, _todoHomeAddTaskRect.Y + 5, 92, 19), leftFormat);
-            g.DrawString("输入一句话，自动识别提醒时间", microTiny, new SolidBrush(textSoft), new Rectangle(_todoHomeAddTaskRect.X + 54, _todoHomeAddTaskRect.Y + 24, w - 104, CompactDragThresholdSq), leftFormat);
+            g.DrawString("输入一句话，自动识别提醒时间", microTiny, new SolidBrush(textSoft), new Rectangle(_todoHomeAddTaskRect.X + 54, _todoHomeAddTaskRect.Y + 24, w - 104, 16), leftFormat);
             using var todoPrompt = ZenithFontManager.Create(8f, FontStyle.Bold);
             g.DrawString("↵", todoPrompt, new SolidBrush(themeColor), new Rectangle(_todoHomeAddTaskRect.Right - 30, _todoHomeAddTaskRect.Y + 15, 18, 18), topFormat);
 

@@ -177,7 +177,7 @@ public partial class TileWindow : IDisposable
 		{
 			// The timer is created lazily and shared by all three animations. Starting it again
 			// while it is running is a no-op.
-			_compactAnimTimer = new System.Windows.Forms.Timer { Interval = CompactDragThresholdSq };
+			_compactAnimTimer = new System.Windows.Forms.Timer { Interval = 16 };
 			_compactAnimTimer.Tick += (_, _) => CompactAnimStep();
 		}
 		if (!_compactAnimTimer.Enabled) _compactAnimTimer.Start();

@@ -508,7 +508,7 @@ public partial class TileWindow
             int cellHeight = 88;
             // The same column count is computed in drawing, hit testing and height calculation.
             // All three must agree, or clicks would map to the wrong entries.
-            int maxIconsPerRow = Math.Max(1, (Config.Width - CompactDragThresholdSq) / cellWidth);
+            int maxIconsPerRow = Math.Max(1, (Config.Width - 16) / cellWidth);
 
             using Font nameFont = ZenithFontManager.Create(9F);
             using var stringFormat = new StringFormat { Alignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
@@ -687,7 +687,7 @@ public partial class TileWindow
         {
             int cellWidth = 80;
             int cellHeight = 88;
-            int maxIconsPerRow = Math.Max(1, (Config.Width - CompactDragThresholdSq) / cellWidth);
+            int maxIconsPerRow = Math.Max(1, (Config.Width - 16) / cellWidth);
 
             // These are the same offsets used when drawing (6 px in explorer view, 4 px in list
             // view), with the scroll offset added to map the point into content coordinates.
@@ -732,17 +732,17 @@ public partial class TileWindow
         {
             int cellWidth = 80;
             int cellHeight = 88;
-            int maxIconsPerRow = Math.Max(1, (Config.Width - CompactDragThresholdSq) / cellWidth);
+            int maxIconsPerRow = Math.Max(1, (Config.Width - 16) / cellWidth);
             // Ceiling division counts a partly filled last row. Example: 7 items in 3 columns give
             // (7 + 2) / 3 = 3 rows.
             int rows = (totalItems + maxIconsPerRow - 1) / maxIconsPerRow;
-            return rows * cellHeight + CompactDragThresholdSq;
+            return rows * cellHeight + 16;
         }
         else
         {
             // The list-view height uses the 36 px row pitch plus the same extra padding as
             // explorer view.
-            return totalItems * 36 + CompactDragThresholdSq;
+            return totalItems * 36 + 16;
         }
     }
 }

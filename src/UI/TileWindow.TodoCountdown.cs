@@ -208,7 +208,7 @@ namespace VelteRix.Prototype.UI
                         var seg = segments[i];
                         var segRect = new Rectangle(curX, capY + 2, seg.W, capH);
                         using var segPath = ZenithGlassRenderer.CreateRoundedPath(segRect, 6);
-                        using var segBg = new SolidBrush(Color.FromArgb(90, EdgeHandleGap, CompactDragThresholdSq, 26));
+                        using var segBg = new SolidBrush(Color.FromArgb(90, EdgeHandleGap, 16, 26));
                         g.FillPath(segBg, segPath);
                         
                         // A future target less than three days away draws the capsules with a red

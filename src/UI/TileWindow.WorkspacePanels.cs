@@ -12,7 +12,7 @@ public partial class TileWindow : IDisposable
     /// </summary>
     private void DrawModernWorkspaceSidebarMenu(Graphics g, Rectangle rect, Font smallFont, StringFormat left, StringFormat center, Color textDark, Color textSecondary, Color textMuted, Color accent, Point hoverPoint, List<(Rectangle Rect, string Action)> actionRects)
     {
-        using var path = ZenithGlassRenderer.CreateRoundedPath(rect, CompactDragThresholdSq);
+        using var path = ZenithGlassRenderer.CreateRoundedPath(rect, 16);
         using (var bg = new SolidBrush(Color.FromArgb(215, 24, EdgeHandleWidth, 42))) g.FillPath(bg, path);
         using (var pen = new Pen(Color.FromArgb(75, 255, 255, 255), 1f)) g.DrawPath(pen, path);
 
@@ -232,7 +232,7 @@ public partial class TileWindow : IDisposable
             ("项目设计稿.psd", "Ps", Color.FromArgb(240, 0, EdgeHandleWidth, 56), "2分钟前"),
             ("会议记录.docx", "W", Color.FromArgb(240, 24, 115, 204), "12分钟前"),
             ("产品需求文档.pdf", "PDF", Color.FromArgb(240, 234, 67, 53), "1小时前"),
-            ("截图 2026-10-04.png", "IMG", Color.FromArgb(240, CompactDragThresholdSq, 185, 129), "2小时前")
+            ("截图 2026-10-04.png", "IMG", Color.FromArgb(240, 16, 185, 129), "2小时前")
         };
         int recY = box2Rect.Y + 38; // V3: 38
         int recGap = 25;
