@@ -168,7 +168,7 @@ namespace VelteRix.Prototype.UI
             if (_geniusHidden) Show();
             if (Config.IsCollapsed) ToggleCollapse();
             if (key == "home") EnsureGeniusHomeSize();
-            else if (Config.Width < CompactMaxWidth || Config.Height < 520) ResizeGeniusHome(Math.Max(Config.Width, CompactMaxWidth), Math.Max(Config.Height, 520));
+            else if (Config.Width < 360 || Config.Height < 520) ResizeGeniusHome(Math.Max(Config.Width, 360), Math.Max(Config.Height, 520));
             _onStateChanged();
             BringWorkspaceToFront();
             Render();
