@@ -558,7 +558,7 @@ public partial class TileWindow : IDisposable
 		{
 			Config.ExpandedWidth = Config.ExpandedWidth > 0 ? Config.ExpandedWidth : Config.Width;
 			Config.ExpandedHeight = Config.ExpandedHeight > 0 ? Config.ExpandedHeight : Config.Height;
-			Config.Width = Math.Clamp(Config.Width, 190, CompactRollMs);
+			Config.Width = Math.Clamp(Config.Width, 190, 280);
 			DockCollapsedToNearestEdge();
 		}
 		ApplyHomeDockZOrder();
@@ -706,7 +706,7 @@ public partial class TileWindow : IDisposable
 				Config.ExpandedY = Config.Y;
 				Config.ExpandedWidth = Config.Width;
 				Config.ExpandedHeight = Config.Height;
-				Config.Width = Math.Clamp(Config.Width, 190, CompactRollMs);
+				Config.Width = Math.Clamp(Config.Width, 190, 280);
 				Config.IsCollapsed = true;
 				DockCollapsedToNearestEdge();
 			}

@@ -96,7 +96,7 @@ namespace VelteRix.Prototype.UI
             int pathR = _btnPortalSortRect.X - 6;
 
             // 条目数挨着排序按钮（磁贴够宽时才显示）
-            if (_portal.IsAvailable && !_portal.AccessDenied && Config.Width >= CompactRollMs)
+            if (_portal.IsAvailable && !_portal.AccessDenied && Config.Width >= 280)
             {
                 int shown = _portal.GetItems().Count;
                 string countText = _portal.IsLoading && shown == 0 ? "读取中" : $"{shown} 项";
