@@ -162,7 +162,7 @@ public partial class TileWindow : IDisposable
 
         // 2. 调整新盒子的尺寸，并放在落点
         int newWidth = Math.Clamp(Config.Width, 320, 520);
-        int newHeight = Math.Clamp(Config.Height, CompactWidthMs, 480);
+        int newHeight = Math.Clamp(Config.Height, 260, 480);
         int targetX = Math.Max(20, dropScreenX - 100);
         int targetY = Math.Max(20, dropScreenY - EdgeHandleWidth);
         newBox.Config.X = targetX;
