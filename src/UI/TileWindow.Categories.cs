@@ -370,7 +370,7 @@ public partial class TileWindow : IDisposable
             for (int i = 0; i < 4; i++)
                 if (Rectangle.Inflate(GeniusHeaderButton(i), 2, 2).Contains(clientX, clientY))
                     return 1000 + i;          // id 1000-1003 → 新球体标题栏按钮
-            return CompactBreathCycleMs;
+            return 900;
         }
 
         // ── 标题栏按钮堆拦截 (y <= 42) ──
@@ -384,7 +384,7 @@ public partial class TileWindow : IDisposable
                 var rect = new Rectangle(Config.Width - sizes[i], 8, 24, 24);
                 if (rect.Contains(clientX, clientY)) return 1000 + i;
             }
-            return CompactBreathCycleMs;
+            return 900;
         }
 
         // ── TodoBox 任务面板命中检测 ──
