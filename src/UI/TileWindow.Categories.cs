@@ -55,7 +55,7 @@ public partial class TileWindow : IDisposable
         else
         {
             int y = contentTop + 4 + index * 36 - _portalScrollOffset;
-            return new Rectangle(8, y, Config.Width - 16, CategoryBarHeight);
+            return new Rectangle(8, y, Config.Width - 16, 34);
         }
     }
 
@@ -576,7 +576,7 @@ public partial class TileWindow : IDisposable
                 else if (Config.SkinStyle == "cinematic")
                 {
                     using var activePath = ZenithGlassRenderer.CreateRoundedPath(textRect, 5);
-                    using var activeBrush = new SolidBrush(Color.FromArgb(140, 22, 26, CategoryBarHeight));
+                    using var activeBrush = new SolidBrush(Color.FromArgb(140, 22, 26, 34));
                     using var activeBorder = new Pen(Color.FromArgb(120, 85, 95, 110), 1f);
                     g.FillPath(activeBrush, activePath);
                     g.DrawPath(activeBorder, activePath);

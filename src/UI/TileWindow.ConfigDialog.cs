@@ -20,7 +20,7 @@ public partial class TileWindow : IDisposable
         // 彩色落影（不是灰黑色）
         using (GraphicsPath sh = ZenithGlassRenderer.CreateRoundedPath(
             new Rectangle(r.X + 1, r.Y + 4, r.Width - 2, r.Height - 1), radius))
-        using (var sb = new SolidBrush(Color.FromArgb(hover ? GeniusNavTop : CategoryBarHeight, dark)))
+        using (var sb = new SolidBrush(Color.FromArgb(hover ? GeniusNavTop : 34, dark)))
             g.FillPath(sb, sh);
         using (GraphicsPath sh = ZenithGlassRenderer.CreateRoundedPath(
             new Rectangle(r.X + 2, r.Y + 2, r.Width - 4, r.Height), radius))
@@ -315,7 +315,7 @@ public partial class TileWindow : IDisposable
 
         // 预览宫格：文件图标 + 末格省略号入口
         int iconSize = 30, gap = 10;
-        int gridY = card.Y + CategoryBarHeight;
+        int gridY = card.Y + 34;
         // A card shorter than 66 has no room for the icon grid. The whole card just opens the box,
         // and nothing else in it is clickable.
         if (card.Height < 66)

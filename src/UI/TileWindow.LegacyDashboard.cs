@@ -234,7 +234,7 @@ public partial class TileWindow
                 g.DrawString(navItems[i].sub, smallFont, new SolidBrush(active ? Color.FromArgb(202, 207, 218) : hot ? Color.FromArgb(75, 86, 104) : sub), new Rectangle(item.X + 36, item.Y + 17, item.Width - 42, 14), left);
                 _todoHomeActionRects.Add((item, navItems[i].section));
             }
-            Rectangle settingsRect = new(leftRect.X + 9, leftRect.Bottom - 48, leftRect.Width - 18, CategoryBarHeight);
+            Rectangle settingsRect = new(leftRect.X + 9, leftRect.Bottom - 48, leftRect.Width - 18, 34);
             bool hotSettings = settingsRect.Contains(_lastHoverPoint);
             DrawWorkspaceGlassPanel(g, settingsRect, accent, hotSettings);
             DrawDashboardIcon(g, new Rectangle(settingsRect.X + 9, settingsRect.Y + 7, 20, 20), "settings", accent, hotSettings);

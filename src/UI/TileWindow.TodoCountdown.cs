@@ -191,7 +191,7 @@ namespace VelteRix.Prototype.UI
 
                     int capX = cardX + 54;
                     int capY = clockY;
-                    int capH = CategoryBarHeight;
+                    int capH = 34;
 
                     var segments = new (int Val, string Unit, int W, int LabelW)[]
                     {

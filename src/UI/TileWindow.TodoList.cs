@@ -64,9 +64,9 @@ namespace VelteRix.Prototype.UI
                     // string is not caught here, unlike the title colour further down.
                     var prioCol = System.Drawing.ColorTranslator.FromHtml(item.PriorityColor ?? "#00DCA0");
                     using var accentBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(200, prioCol));
-                    // CategoryBarHeight comes from elsewhere in the class. The 4 px accent strip
+                    // The 4 px wide, 34 px tall accent strip
                     // at x = 12 sits inside the card's 10 px left margin.
-                    g.FillRectangle(accentBrush, 12, drawY + 10, 4, CategoryBarHeight);
+                    g.FillRectangle(accentBrush, 12, drawY + 10, 4, 34);
 
                     if (rowHover)
                     {

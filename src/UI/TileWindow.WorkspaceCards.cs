@@ -33,9 +33,9 @@ public partial class TileWindow : IDisposable
             g.DrawString("分类直达", smallFont, new SolidBrush(accent),
                 new Rectangle(rect.Right - 66, rect.Y + 11, 54, 18), center);
             using var pLine = new Pen(Color.FromArgb(60, 215, 217, 223), 1);
-            // The divider is drawn at CategoryBarHeight from the top, independent of the 40 px tab
+            // The divider is drawn 34 px from the top, independent of the 40 px tab
             // offset below.
-            g.DrawLine(pLine, rect.X + 8, rect.Y + CategoryBarHeight, rect.Right - 8, rect.Y + CategoryBarHeight);
+            g.DrawLine(pLine, rect.X + 8, rect.Y + 34, rect.Right - 8, rect.Y + 34);
 
             // 第一行分类栏 (程序 | 文件夹 | 文档)
             var tabPadding = 10;
