@@ -81,10 +81,10 @@ namespace VelteRix.Prototype.UI
             int available = Config.Width - 20;
             int gap = 6;
 
-            // Each pill is at least 48 wide and at most IconGridRowHeight wide. With many tags the
+            // Each pill is at least 48 wide and at most 96 wide. With many tags the
             // 48 minimum can make the row wider than the available width, and then no centering is
             // applied.
-            int itemW = Math.Max(48, Math.Min(IconGridRowHeight, (available - (tags.Count - 1) * gap) / tags.Count));
+            int itemW = Math.Max(48, Math.Min(96, (available - (tags.Count - 1) * gap) / tags.Count));
             int startX = EdgeHandleGap;
             int totalUsed = tags.Count * itemW + (tags.Count - 1) * gap;
             // When the pills fit, the leftover width is split evenly so the row is centered.
