@@ -378,7 +378,7 @@ public partial class TileWindow : IDisposable
         {
             // Buttons are laid out right to left from the window edge, with index 0 being the
             // rightmost. For example, the button at Width-58 is id 1001.
-            int[] sizes = new int[] { PortalToolbarHeight, 58, 84, 110, 136 };
+            int[] sizes = new int[] { 32, 58, 84, 110, 136 };
             for (int i = 0; i < sizes.Length; i++)
             {
                 var rect = new Rectangle(Config.Width - sizes[i], 8, 24, 24);
@@ -611,7 +611,7 @@ public partial class TileWindow : IDisposable
                 else
                 {
                     using var hoverPath = ZenithGlassRenderer.CreateRoundedPath(textRect, 5);
-                    Color hoverColor = Config.SkinStyle == "modern" || Config.SkinStyle == "apple" ? Color.FromArgb(40, 255, 255, 255) : Color.FromArgb(PortalToolbarHeight, 255, 255, 255);
+                    Color hoverColor = Config.SkinStyle == "modern" || Config.SkinStyle == "apple" ? Color.FromArgb(40, 255, 255, 255) : Color.FromArgb(32, 255, 255, 255);
                     Color hoverBorder = Color.FromArgb(NestSinkDip, 255, 255, 255);
                     using var hoverBrush = new SolidBrush(hoverColor);
                     using var hoverBorderPen = new Pen(hoverBorder, 1f);

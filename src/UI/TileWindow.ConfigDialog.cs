@@ -86,7 +86,7 @@ public partial class TileWindow : IDisposable
                 g.DrawPath(pen, cp);
         }
 
-        var avatar = new Rectangle(card.X + EdgeHandleGap, card.Y + (card.Height - PortalToolbarHeight) / 2, PortalToolbarHeight, PortalToolbarHeight);
+        var avatar = new Rectangle(card.X + EdgeHandleGap, card.Y + (card.Height - 32) / 2, 32, 32);
         if (pet)
         {
             using (var glow = new SolidBrush(Color.FromArgb(55, accent)))
@@ -358,7 +358,7 @@ public partial class TileWindow : IDisposable
         {
             bool mh = more.Contains(_lastHoverPoint);
             using (GraphicsPath br = ZenithGlassRenderer.CreateRoundedPath(more, 8))
-            using (var brush = new SolidBrush(Color.FromArgb(mh ? 70 : PortalToolbarHeight, 255, 255, 255)))
+            using (var brush = new SolidBrush(Color.FromArgb(mh ? 70 : 32, 255, 255, 255)))
             using (var pen = new Pen(Color.FromArgb(GeniusNavTop, 255, 255, 255), 1f))
             {
                 g.FillPath(brush, br);

@@ -37,7 +37,7 @@ public partial class TileWindow
 		fmt.FormatFlags |= StringFormatFlags.NoWrap;
 		using var titleText = new SolidBrush(Color.White);
 		g.DrawString(GeniusHomeTitle, titleFont, titleText,
-			new Rectangle(logo.Right, 10, Math.Max(40, leftRight - logo.Right), PortalToolbarHeight), fmt);
+			new Rectangle(logo.Right, 10, Math.Max(40, leftRight - logo.Right), 32), fmt);
 
 		for (int i = 0; i < 4; i++)
 		{

@@ -48,12 +48,12 @@ namespace VelteRix.Prototype.UI
 
             int y = 80;
             int clockH = w < 500 ? 112 : 124;
-            Rectangle clockRect = new(16, y, w - PortalToolbarHeight, clockH);
+            Rectangle clockRect = new(16, y, w - 32, clockH);
             DrawHomeGlassPanel(g, clockRect, themeColor, clockRect.Contains(_lastHoverPoint));
             ZenithGlassRenderer.DrawShadowText(g, now.ToString("HH:mm:ss"), bigTime, new SolidBrush(textMain), new PointF(clockRect.X + 20, clockRect.Y + 16), 26);
             string lunar = GetChineseLunarDateString(now);
             g.DrawString($"{now:yyyy年MM月dd日}  {week[(int)now.DayOfWeek]}{(string.IsNullOrEmpty(lunar) ? "" : "  " + lunar)}",
-                dateFont, new SolidBrush(textMid), new Rectangle(clockRect.X + 22, clockRect.Bottom - PortalToolbarHeight, clockRect.Width - V3TimeBox, 18), leftFormat);
+                dateFont, new SolidBrush(textMid), new Rectangle(clockRect.X + 22, clockRect.Bottom - 32, clockRect.Width - V3TimeBox, 18), leftFormat);
 
             using var accentLine = new Pen(Color.FromArgb(190, themeColor), 2f);
             g.DrawLine(accentLine, clockRect.X + 22, clockRect.Bottom - 12, clockRect.X + 84, clockRect.Bottom - 12);
@@ -107,7 +107,7 @@ namespace VelteRix.Prototype.UI
             int gap = EdgeHandleGap;
             // Cards are never narrower than 130 pixels, so on narrow widths the grid can run past
             // the right edge instead of squeezing the labels.
-            int cardW = Math.Max(130, (w - PortalToolbarHeight - gap * (columns - 1)) / columns);
+            int cardW = Math.Max(130, (w - 32 - gap * (columns - 1)) / columns);
             int cardH = w < 560 ? GeniusNavTop : 56;
             for (int i = 0; i < tools.Length; i++)
             {
@@ -129,7 +129,7 @@ namespace VelteRix.Prototype.UI
             // The row count is rounded up. Six tools in 2 columns give 3 rows, and in 3 columns
             // give 2 rows, so the add-task entry always sits below the last row.
             int taskY = startY + ((tools.Length + columns - 1) / columns) * (cardH + gap) + 14;
-            _todoHomeAddTaskRect = new Rectangle(16, taskY, w - PortalToolbarHeight, 48);
+            _todoHomeAddTaskRect = new Rectangle(16, taskY, w - 32, 48);
             bool hoverTask = _todoHomeAddTaskRect.Contains(_lastHoverPoint);
             DrawHomeGlassPanel(g, _todoHomeAddTaskRect, themeColor, hoverTask);
             DrawHomeActionIcon(g, "add", new Rectangle(_todoHomeAddTaskRect.X + 11, _todoHomeAddTaskRect.Y + 8, EdgeHandleWidth, EdgeHandleWidth), themeColor, hoverTask);

@@ -283,8 +283,8 @@ public partial class TileWindow : IDisposable
             // margin and four 34 px boxes, split over three gaps. A 300 px folder gives (300 − 28
             // − 136) / 3 = 45.
             int thumbW = (folderRect.Width - 28 - thumbBoxSize * 4) / 3;
-            // The thumbnail row is vertically centred in the space below PortalToolbarHeight.
-            int thumbY = folderRect.Y + PortalToolbarHeight + (folderH - PortalToolbarHeight - thumbBoxSize) / 2;
+            // The thumbnail row is vertically centred in the space below the top 32 px.
+            int thumbY = folderRect.Y + 32 + (folderH - 32 - thumbBoxSize) / 2;
 
             List<TileCustomItem> realManualItems = realGroup?.Config.Items ?? new List<TileCustomItem>();
 

@@ -196,9 +196,9 @@ namespace VelteRix.Prototype.UI
                     var segments = new (int Val, string Unit, int W, int LabelW)[]
                     {
                         (days, "天", days >= 100 ? 46 : 36, 14),
-                        (hs,   "小时", PortalToolbarHeight, PortalToolbarHeight),
-                        (mins, "分", PortalToolbarHeight, 14),
-                        (secs, "秒", PortalToolbarHeight, 14)
+                        (hs,   "小时", 32, 32),
+                        (mins, "分", 32, 14),
+                        (secs, "秒", 32, 14)
                     };
 
                     using var numFont = ZenithFontManager.Create(11.5f, FontStyle.Bold);

@@ -21,9 +21,9 @@ namespace VelteRix.Prototype.UI
         /// </summary>
         private void RenderTodoHomeDashboard(System.Drawing.Graphics g, int curH)
         {
-            // Content starts 48 pixels below the portal toolbar; every later block is placed from
+            // Content starts 32 + 48 = 80 pixels down; every later block is placed from
             // this value.
-            int contentTop = PortalToolbarHeight + 48;
+            int contentTop = 32 + 48;
             int drawW = Config.Width;
             System.Drawing.Color panelBack = ColorTranslator.FromHtml(Config.ThemeColorHex);
             DateTime now = DateTime.Now;

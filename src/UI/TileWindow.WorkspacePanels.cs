@@ -65,7 +65,7 @@ public partial class TileWindow : IDisposable
     private void DrawModernWorkspaceDockBar(Graphics g, Rectangle rect, Font smallFont, StringFormat center, Color textDark, Color textSecondary, Color textMuted, Color accent, Point hoverPoint, List<(Rectangle Rect, string Action)> actionRects)
     {
         using var f2 = ZenithGlassRenderer.CreateRoundedPath(rect, 20); // V3: dock bar radius 20
-        using (var bg = new SolidBrush(Color.FromArgb(170, PortalToolbarHeight, 40, 54))) g.FillPath(bg, f2);
+        using (var bg = new SolidBrush(Color.FromArgb(170, 32, 40, 54))) g.FillPath(bg, f2);
         using (var pen = new Pen(Color.FromArgb(80, 255, 255, 255), 1f)) g.DrawPath(pen, f2);
 
         // 1. Left thumbnail
@@ -112,7 +112,7 @@ public partial class TileWindow : IDisposable
             
             // The label box is widened by 3 px on each side beyond the slot so short labels are
             // less likely to clip, and NoWrap keeps longer ones on a single line.
-            var textRect = new Rectangle(r.X - 3, r.Y + PortalToolbarHeight, r.Width + 6, 14); // V3: label y = 32, height 14
+            var textRect = new Rectangle(r.X - 3, r.Y + 32, r.Width + 6, 14); // V3: label y = 32, height 14
             using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap };
             g.DrawString(items[i].Label, small, Brushes.White, textRect, sf);
             // The recorded area is the slot, not the icon, so the label text is clickable too. The
@@ -166,7 +166,7 @@ public partial class TileWindow : IDisposable
         else using (var gp = ZenithGlassRenderer.CreateRoundedPath(box1Icon, 5))
         using (var wb = new SolidBrush(Color.FromArgb(240, 249, 115, 22))) { g.FillPath(wb, gp); g.DrawString("📅", badgeFont, Brushes.White, box1Icon, center); }
         g.DrawString("今日待办", titleFont, Brushes.White, new Rectangle(box1Icon.Right + 8, box1Rect.Y + EdgeHandleGap, 100, 22), left);
-        var addBtn = new Rectangle(box1Rect.Right - PortalToolbarHeight, box1Rect.Y + EdgeHandleGap, 20, 20);
+        var addBtn = new Rectangle(box1Rect.Right - 32, box1Rect.Y + EdgeHandleGap, 20, 20);
         using (var gp = ZenithGlassRenderer.CreateRoundedPath(addBtn, 6)) using (var wb = new SolidBrush(Color.FromArgb(40, 255, 255, 255))) g.FillPath(wb, gp);
         g.DrawString("+", smallFont, Brushes.White, addBtn, center);
         actionRects.Add((addBtn, "work_add_reminder"));
@@ -283,7 +283,7 @@ public partial class TileWindow : IDisposable
         using (var gp = ZenithGlassRenderer.CreateRoundedPath(aiIcon, 4)) using (var wb = new SolidBrush(Color.FromArgb(235, 147, 51, 234))) g.FillPath(wb, gp);
         g.DrawString("AI", badgeFont, Brushes.White, aiIcon, center);
         
-        var more = new Rectangle(geny.Right - PortalToolbarHeight, geny.Y + EdgeHandleGap, 20, 20);
+        var more = new Rectangle(geny.Right - 32, geny.Y + EdgeHandleGap, 20, 20);
         // The menu glyph is painted without a hit area.
         g.DrawString("•••", smallFont, new SolidBrush(Color.FromArgb(180, 255, 255, 255)), more, center);
         
