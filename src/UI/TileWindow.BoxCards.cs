@@ -390,7 +390,7 @@ public partial class TileWindow : IDisposable
                     string timeStr = rem.ReminderTime?.ToString("HH:mm") ?? "今天";
                     var timeRect = new Rectangle(rowRect.X + EdgeHandleGap + 18, rowRect.Y + 6, V3TimeBox, 20);
                     using (var timePath = ZenithGlassRenderer.CreateRoundedPath(timeRect, 5))
-                    using (var timeBrush = new SolidBrush(Color.FromArgb(EdgeHandleWidth, accent)))
+                    using (var timeBrush = new SolidBrush(Color.FromArgb(30, accent)))
                     {
                         g.FillPath(timeBrush, timePath);
                     }
@@ -398,7 +398,7 @@ public partial class TileWindow : IDisposable
 
                     // 事件标题
                     var titleRect = new Rectangle(rowRect.X + 76, rowRect.Y + 1, rowRect.Width - 80, rowRect.Height - 2);
-                    var rowTextCol = rem.IsCompleted ? Color.FromArgb(140, 150, 165) : Color.FromArgb(EdgeHandleWidth, 41, 59);
+                    var rowTextCol = rem.IsCompleted ? Color.FromArgb(140, 150, 165) : Color.FromArgb(30, 41, 59);
                     g.DrawString(ZenithGlassRenderer.SanitizeGdiString(rem.Title), smallFont, new SolidBrush(rowTextCol), titleRect, left);
 
                     // 如果已完成，绘制删除线

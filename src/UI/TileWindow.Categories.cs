@@ -164,7 +164,7 @@ public partial class TileWindow : IDisposable
         int newWidth = Math.Clamp(Config.Width, 320, 520);
         int newHeight = Math.Clamp(Config.Height, 260, 480);
         int targetX = Math.Max(20, dropScreenX - 100);
-        int targetY = Math.Max(20, dropScreenY - EdgeHandleWidth);
+        int targetY = Math.Max(20, dropScreenY - 30);
         newBox.Config.X = targetX;
         // Only the new box gets an explicit position and size here. The drop point is shifted so
         // the pointer lands inside the box rather than at its corner, and clamped to at least 20
@@ -520,7 +520,7 @@ public partial class TileWindow : IDisposable
         else
         {
             using var barPath = ZenithGlassRenderer.CreateRoundedPath(barRect, 6);
-            using var barBrush = new SolidBrush(Color.FromArgb(EdgeHandleWidth, 16, 24, 36));
+            using var barBrush = new SolidBrush(Color.FromArgb(30, 16, 24, 36));
             using var barPen = new Pen(Color.FromArgb(18, 255, 255, 255), 1f);
             g.FillPath(barBrush, barPath);
             g.DrawPath(barPen, barPath);

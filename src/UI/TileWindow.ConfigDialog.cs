@@ -81,7 +81,7 @@ public partial class TileWindow : IDisposable
             using (var edge = new LinearGradientBrush(
                 new Rectangle(card.X, card.Y - 1, card.Width, card.Height + 2),
                 Color.FromArgb(hover ? 200 : 120, 255, 255, 255),
-                Color.FromArgb(pet ? 140 : EdgeHandleWidth, pet ? GeniusDraw.Mix(accent, Color.White, 0.3f) : Color.White), 90f))
+                Color.FromArgb(pet ? 140 : 30, pet ? GeniusDraw.Mix(accent, Color.White, 0.3f) : Color.White), 90f))
             using (var pen = new Pen(edge, 1f))
                 g.DrawPath(pen, cp);
         }

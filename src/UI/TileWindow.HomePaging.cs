@@ -132,7 +132,7 @@ namespace VelteRix.Prototype.UI
             _todoHomeAddTaskRect = new Rectangle(16, taskY, w - 32, 48);
             bool hoverTask = _todoHomeAddTaskRect.Contains(_lastHoverPoint);
             DrawHomeGlassPanel(g, _todoHomeAddTaskRect, themeColor, hoverTask);
-            DrawHomeActionIcon(g, "add", new Rectangle(_todoHomeAddTaskRect.X + 11, _todoHomeAddTaskRect.Y + 8, EdgeHandleWidth, EdgeHandleWidth), themeColor, hoverTask);
+            DrawHomeActionIcon(g, "add", new Rectangle(_todoHomeAddTaskRect.X + 11, _todoHomeAddTaskRect.Y + 8, 30, 30), themeColor, hoverTask);
             g.DrawString("记录待办", emphasis, new SolidBrush(textMain), new Rectangle(_todoHomeAddTaskRect.X + 54, _todoHomeAddTaskRect.Y + 5, 92, 19), leftFormat);
             g.DrawString("输入一句话，自动识别提醒时间", microTiny, new SolidBrush(textSoft), new Rectangle(_todoHomeAddTaskRect.X + 54, _todoHomeAddTaskRect.Y + 24, w - 104, 16), leftFormat);
             using var todoPrompt = ZenithFontManager.Create(8f, FontStyle.Bold);

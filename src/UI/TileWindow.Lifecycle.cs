@@ -63,7 +63,7 @@ public partial class TileWindow : IDisposable
 			// With seconds hidden and nothing animating, the timer sleeps until just past the next
 			// minute boundary. At 12:34:45.300 the base wait is 60000 − 45300 = 14700 ms, so the
 			// next tick lands in the next minute.
-			target = 60 * 1000 - (n.Second * 1000 + n.Millisecond) + EdgeHandleWidth;
+			target = 60 * 1000 - (n.Second * 1000 + n.Millisecond) + 30;
 		}
 		if (_liveCountdownTimer.Interval != target) _liveCountdownTimer.Interval = target;
 	}

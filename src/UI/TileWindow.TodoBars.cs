@@ -149,7 +149,7 @@ namespace VelteRix.Prototype.UI
             // The Y 109 position leaves room for the pill row (78 + 26 height + a few pixels of
             // spacing).
             int addY = IsAnniversarySection ? 78 : 109;
-            int addH = EdgeHandleWidth;
+            int addH = 30;
             int available = Config.Width - 20;
             // The input box takes the full width except for 90 pixels, which holds the 85-wide
             // planning button and its gap. The button is right-aligned 10 pixels from the window

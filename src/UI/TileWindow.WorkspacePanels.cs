@@ -13,7 +13,7 @@ public partial class TileWindow : IDisposable
     private void DrawModernWorkspaceSidebarMenu(Graphics g, Rectangle rect, Font smallFont, StringFormat left, StringFormat center, Color textDark, Color textSecondary, Color textMuted, Color accent, Point hoverPoint, List<(Rectangle Rect, string Action)> actionRects)
     {
         using var path = ZenithGlassRenderer.CreateRoundedPath(rect, 16);
-        using (var bg = new SolidBrush(Color.FromArgb(215, 24, EdgeHandleWidth, 42))) g.FillPath(bg, path);
+        using (var bg = new SolidBrush(Color.FromArgb(215, 24, 30, 42))) g.FillPath(bg, path);
         using (var pen = new Pen(Color.FromArgb(75, 255, 255, 255), 1f)) g.DrawPath(pen, path);
 
         using var title = ZenithFontManager.Create(10.5f, FontStyle.Bold);
@@ -29,10 +29,10 @@ public partial class TileWindow : IDisposable
             ("sidebar_icon_classify.png", "图标分类", "categories", true),
             ("sidebar_settings.png", "桌面设置", "settings", true)
         };
-        // Rows start EdgeHandleWidth below the panel top, under the title and close glyph, and
+        // Rows start 30 px below the panel top, under the title and close glyph, and
         // step by rowH; six rows of 20 need 120 px below that offset or the last ones spill past
         // the rounded background.
-        int startY = rect.Y + EdgeHandleWidth;
+        int startY = rect.Y + 30;
         int rowH = 20;
         for (int i = 0; i < items.Length; i++)
         {
@@ -229,7 +229,7 @@ public partial class TileWindow : IDisposable
         g.DrawString("查看更多 ›", smallFont, new SolidBrush(Color.FromArgb(190, 215, 245)), new Rectangle(box2Rect.Right - 76, box2Rect.Y + 12, 66, 18), right);
         
         var recents = new (string Name, string Ext, Color Bg, string Time)[] {
-            ("项目设计稿.psd", "Ps", Color.FromArgb(240, 0, EdgeHandleWidth, 56), "2分钟前"),
+            ("项目设计稿.psd", "Ps", Color.FromArgb(240, 0, 30, 56), "2分钟前"),
             ("会议记录.docx", "W", Color.FromArgb(240, 24, 115, 204), "12分钟前"),
             ("产品需求文档.pdf", "PDF", Color.FromArgb(240, 234, 67, 53), "1小时前"),
             ("截图 2026-10-04.png", "IMG", Color.FromArgb(240, 16, 185, 129), "2小时前")
