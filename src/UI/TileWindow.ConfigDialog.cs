@@ -20,7 +20,7 @@ public partial class TileWindow : IDisposable
         // 彩色落影（不是灰黑色）
         using (GraphicsPath sh = ZenithGlassRenderer.CreateRoundedPath(
             new Rectangle(r.X + 1, r.Y + 4, r.Width - 2, r.Height - 1), radius))
-        using (var sb = new SolidBrush(Color.FromArgb(hover ? GeniusNavTop : 34, dark)))
+        using (var sb = new SolidBrush(Color.FromArgb(hover ? 50 : 34, dark)))
             g.FillPath(sb, sh);
         using (GraphicsPath sh = ZenithGlassRenderer.CreateRoundedPath(
             new Rectangle(r.X + 2, r.Y + 2, r.Width - 4, r.Height), radius))
@@ -169,7 +169,7 @@ public partial class TileWindow : IDisposable
         // When on, the knob sits at the right end of the capsule, GPad in from its edge. When off,
         // it sits 2 px in from the left.
         var knob = new Rectangle(pet ? togg.Right - GPad : togg.X + 2, togg.Y + 2, 11, 11);
-        using (var kshadow = new SolidBrush(Color.FromArgb(GeniusNavTop, 0, 0, 0)))
+        using (var kshadow = new SolidBrush(Color.FromArgb(50, 0, 0, 0)))
             g.FillEllipse(kshadow, new Rectangle(knob.X, knob.Y + 1, knob.Width, knob.Height));
         using (var knobBrush = new SolidBrush(Color.White))
             g.FillEllipse(knobBrush, knob);
@@ -359,7 +359,7 @@ public partial class TileWindow : IDisposable
             bool mh = more.Contains(_lastHoverPoint);
             using (GraphicsPath br = ZenithGlassRenderer.CreateRoundedPath(more, 8))
             using (var brush = new SolidBrush(Color.FromArgb(mh ? 70 : 32, 255, 255, 255)))
-            using (var pen = new Pen(Color.FromArgb(GeniusNavTop, 255, 255, 255), 1f))
+            using (var pen = new Pen(Color.FromArgb(50, 255, 255, 255), 1f))
             {
                 g.FillPath(brush, br);
                 g.DrawPath(pen, br);

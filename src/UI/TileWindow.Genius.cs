@@ -124,7 +124,7 @@ public partial class TileWindow
 		using var coolEdge = new Pen(Color.FromArgb(hover ? 230 : 150, GeniusDraw.Mix(accent, Color.White, 0.35f)), hover ? 1.6f : 1.2f);
 		g.DrawEllipse(coolEdge, r);
 		// 很淡的内环，给按钮加一点层次
-		using var innerRing = new Pen(Color.FromArgb(GeniusNavTop, 255, 255, 255), 1f);
+		using var innerRing = new Pen(Color.FromArgb(50, 255, 255, 255), 1f);
 		g.DrawEllipse(innerRing, Rectangle.Inflate(r, -3, -3));
 		// 暗文字 drop-shadow + 高对比白「?」
 		using var f = new Font("Georgia", 11.5f, FontStyle.Bold, GraphicsUnit.Point);

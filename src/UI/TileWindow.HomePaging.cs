@@ -88,8 +88,8 @@ namespace VelteRix.Prototype.UI
             // Config.Items changes which task is shown.
             var focusTask = Config.Items.FirstOrDefault(item => !item.IsCompleted && item.ItemType == TodoItemType.Normal);
             string focusText = focusTask == null ? "今天没有未完成事项" : ZenithGlassRenderer.SanitizeGdiString(focusTask.Title);
-            g.DrawString(focusTask == null ? "状态很好" : "今日焦点", microTiny, new SolidBrush(textSoft), new Rectangle(focusRect.X + GeniusNavTop, focusRect.Y + 6, w - 84, 16), leftFormat);
-            g.DrawString(focusText, emphasis, new SolidBrush(textMain), new Rectangle(focusRect.X + GeniusNavTop, focusRect.Y + 23, w - 84, 21), leftFormat);
+            g.DrawString(focusTask == null ? "状态很好" : "今日焦点", microTiny, new SolidBrush(textSoft), new Rectangle(focusRect.X + 50, focusRect.Y + 6, w - 84, 16), leftFormat);
+            g.DrawString(focusText, emphasis, new SolidBrush(textMain), new Rectangle(focusRect.X + 50, focusRect.Y + 23, w - 84, 21), leftFormat);
 
             int toolsY = focusRect.Bottom + 18;
             g.DrawString("常用工具", smallBold, new SolidBrush(textMain), new Rectangle(18, toolsY, 160, 22), leftFormat);
@@ -108,7 +108,7 @@ namespace VelteRix.Prototype.UI
             // Cards are never narrower than 130 pixels, so on narrow widths the grid can run past
             // the right edge instead of squeezing the labels.
             int cardW = Math.Max(130, (w - 32 - gap * (columns - 1)) / columns);
-            int cardH = w < 560 ? GeniusNavTop : 56;
+            int cardH = w < 560 ? 50 : 56;
             for (int i = 0; i < tools.Length; i++)
             {
                 int row = i / columns;

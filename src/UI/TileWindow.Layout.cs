@@ -304,8 +304,8 @@ public unsafe partial class TileWindow : IDisposable {
         // 主题越深越需要阴影托底；浅色主题保留一点质感即可。
         int density = GeniusSkins.BoxDensity;
         // Below the threshold, each step of density adds 2 to the alpha. A density 10 under
-        // GeniusNavTop gives 115, and a stale label halves that to 57.
-        int alpha = density >= GeniusNavTop ? 95 : 95 + (GeniusNavTop - density) * 2;
+        // 50 gives 115, and a stale label halves that to 57.
+        int alpha = density >= 50 ? 95 : 95 + (50 - density) * 2;
         return stale ? alpha / 2 : alpha;
     }
 

@@ -361,7 +361,7 @@ public partial class TileWindow : IDisposable
             bool expHover = expRect.Contains(_lastHoverPoint);
             using (var exp = ZenithGlassRenderer.CreateRoundedPath(expRect, 8))
             using (var exb = new SolidBrush(expHover ? Color.FromArgb(70, 255, 255, 255) : Color.FromArgb(35, 255, 255, 255)))
-            using (var exp2 = new Pen(Color.FromArgb(GeniusNavTop, 255, 255, 255), 1f)) { g.FillPath(exb, exp); g.DrawPath(exp2, exp); }
+            using (var exp2 = new Pen(Color.FromArgb(50, 255, 255, 255), 1f)) { g.FillPath(exb, exp); g.DrawPath(exp2, exp); }
             g.DrawString("···", titleFont, Brushes.White, expRect, boldFmt);
             _todoHomeActionRects.Add((expRect, "group_expand:" + folderActionId));
         }

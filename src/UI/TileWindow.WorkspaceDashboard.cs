@@ -218,7 +218,7 @@ public partial class TileWindow : IDisposable
         if (gearRect.Contains(hoverPoint))
         {
             using System.Drawing.Drawing2D.GraphicsPath hoverPath = ZenithGlassRenderer.CreateRoundedPath(gearRect, 6);
-            using System.Drawing.SolidBrush hoverBrush = new(System.Drawing.Color.FromArgb(GeniusNavTop, 255, 255, 255));
+            using System.Drawing.SolidBrush hoverBrush = new(System.Drawing.Color.FromArgb(50, 255, 255, 255));
             g.FillPath(hoverBrush, hoverPath);
         }
         g.DrawString("•••", smallFont, new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(200, 255, 255, 255)), gearRect, center);
@@ -263,7 +263,7 @@ public partial class TileWindow : IDisposable
                 if (isHover)
                 {
                     using System.Drawing.Drawing2D.GraphicsPath cellPath = ZenithGlassRenderer.CreateRoundedPath(new System.Drawing.Rectangle(cellRect.X + 2, cellRect.Y + 1, cellRect.Width - 4, cellRect.Height - 2), 8);
-                    using System.Drawing.SolidBrush cellBrush = new(System.Drawing.Color.FromArgb(GeniusNavTop, 255, 255, 255));
+                    using System.Drawing.SolidBrush cellBrush = new(System.Drawing.Color.FromArgb(50, 255, 255, 255));
                     g.FillPath(cellBrush, cellPath);
                 }
 
@@ -288,7 +288,7 @@ public partial class TileWindow : IDisposable
                 if (isHover)
                 {
                     using System.Drawing.Drawing2D.GraphicsPath cellPath = ZenithGlassRenderer.CreateRoundedPath(new System.Drawing.Rectangle(cellRect.X + 2, cellRect.Y + 1, cellRect.Width - 4, cellRect.Height - 2), 8);
-                    using System.Drawing.SolidBrush cellBrush = new(System.Drawing.Color.FromArgb(GeniusNavTop, 255, 255, 255));
+                    using System.Drawing.SolidBrush cellBrush = new(System.Drawing.Color.FromArgb(50, 255, 255, 255));
                     g.FillPath(cellBrush, cellPath);
                 }
 

@@ -42,7 +42,7 @@ public partial class TileWindow : IDisposable
             if (row.Contains(hoverPoint))
             {
                 using var hover = ZenithGlassRenderer.CreateRoundedPath(row, 6);
-                using var hb = new SolidBrush(Color.FromArgb(GeniusNavTop, 255, 255, 255));
+                using var hb = new SolidBrush(Color.FromArgb(50, 255, 255, 255));
                 g.FillPath(hb, hover);
             }
             var icon = GetModernAppIconImage(items[i].Icon);
