@@ -310,7 +310,7 @@ public partial class TileWindow
 		using (var sb = new SolidBrush(GeniusDraw.Mix(acc, Color.White, 0.30f)))
 			g.DrawString(now.ToString("ss"), secF, sb, leftPad + timeSize.Width - 8f, timeY + 21f);
 		// 日期 / 农历同 x 起点，避免和上方时间错位
-		g.DrawString($"{now:M月d日}  {GetChineseWeekday(now)}", bigF, inkD, new Rectangle(GPad, contentTop + GeniusHeaderBottom, 170, 18), l);
+		g.DrawString($"{now:M月d日}  {GetChineseWeekday(now)}", bigF, inkD, new Rectangle(GPad, contentTop + 47, 170, 18), l);
 		string lunar = GetChineseLunarDateString(now);
 		if (!string.IsNullOrEmpty(lunar)) g.DrawString(lunar, titleText, inkG, new Rectangle(GPad, contentTop + 65, 170, 16), l);
 
