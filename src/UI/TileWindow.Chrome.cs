@@ -38,7 +38,7 @@ public partial class TileWindow : IDisposable
             // handle that is flat on its left and points right.
             var handleSide = onTop ? "top" : hideRight ? "left" : "right";
             var rr = new Rectangle(0, 0, width - 1, height - 1);
-            using (var path = GeniusDraw.FlatSidePath(rr, GPad, handleSide))
+            using (var path = GeniusDraw.FlatSidePath(rr, 13, handleSide))
             {
                 if (Config.BlurBackground)
                 {
@@ -55,7 +55,7 @@ public partial class TileWindow : IDisposable
                 }
                 // The skin glass is drawn after the wallpaper so it tints it; the hover wash goes
                 // on top of both.
-                GeniusDraw.FillSkinGlass(g, rr, GPad, GeniusSkins.Boxes, handleSide);
+                GeniusDraw.FillSkinGlass(g, rr, 13, GeniusSkins.Boxes, handleSide);
                 if (_edgeHandleHover)
                 {
                     using var hover = new SolidBrush(Color.FromArgb(34, 255, 255, 255));

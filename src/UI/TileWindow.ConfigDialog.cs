@@ -60,7 +60,7 @@ public partial class TileWindow : IDisposable
         Color accent = GeniusPalette.Accent;
 
         // ---- 卡片玻璃底；在线态光晕从底部漫起 ----
-        using (GraphicsPath cp = ZenithGlassRenderer.CreateRoundedPath(card, GPad))
+        using (GraphicsPath cp = ZenithGlassRenderer.CreateRoundedPath(card, 13))
         {
             bool hover = card.Contains(_lastHoverPoint);
             using (var glass = new LinearGradientBrush(
@@ -166,9 +166,9 @@ public partial class TileWindow : IDisposable
                 g.DrawPath(offE, tp);
             }
         }
-        // When on, the knob sits at the right end of the capsule, GPad in from its edge. When off,
+        // When on, the knob sits at the right end of the capsule, 13 in from its edge. When off,
         // it sits 2 px in from the left.
-        var knob = new Rectangle(pet ? togg.Right - GPad : togg.X + 2, togg.Y + 2, 11, 11);
+        var knob = new Rectangle(pet ? togg.Right - 13 : togg.X + 2, togg.Y + 2, 11, 11);
         using (var kshadow = new SolidBrush(Color.FromArgb(50, 0, 0, 0)))
             g.FillEllipse(kshadow, new Rectangle(knob.X, knob.Y + 1, knob.Width, knob.Height));
         using (var knobBrush = new SolidBrush(Color.White))

@@ -321,7 +321,7 @@ public partial class TileWindow
 		// 主 CTA「一键整理桌面」banner：主色渐变、顶部亮面、hover 加深 + 边框点亮
 		var hero = new Rectangle(GPad, contentTop + 89 + 8, rightX, 55);
 		bool heroHover = hero.Contains(_lastHoverPoint);
-		using (var cp = ZenithGlassRenderer.CreateRoundedPath(hero, GPad))
+		using (var cp = ZenithGlassRenderer.CreateRoundedPath(hero, 13))
 		{
 			using var fill = new LinearGradientBrush(new Rectangle(hero.X - 1, hero.Y - 1, hero.Width + 2, hero.Height + 2),
 				Color.FromArgb(heroHover ? 255 : 235, GeniusDraw.Mix(acc, Color.White, 0.12f)), Color.FromArgb(heroHover ? 255 : 235, GeniusPalette.AccentStrong), 15f);
@@ -383,7 +383,7 @@ public partial class TileWindow
 			bool th = tile.Contains(_lastHoverPoint);
 			if (th)
 			{
-				using var hp = ZenithGlassRenderer.CreateRoundedPath(Rectangle.Inflate(tile, -2, 0), GPad);
+				using var hp = ZenithGlassRenderer.CreateRoundedPath(Rectangle.Inflate(tile, -2, 0), 13);
 				using var hfill = new SolidBrush(Color.FromArgb(34, 255, 255, 255));
 				g.FillPath(hfill, hp);
 			}

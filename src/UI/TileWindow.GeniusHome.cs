@@ -384,7 +384,7 @@ namespace VelteRix.Prototype.UI
                 const int tidyTop = dateTop + 18 + 21;
                 var tidyRect = new System.Drawing.Rectangle(21, tidyTop, V3Content, V3TimeBox);
                 bool tidyHover = tidyRect.Contains(hover);
-                using (var path = ZenithGlassRenderer.CreateRoundedPath(tidyRect, GPad))
+                using (var path = ZenithGlassRenderer.CreateRoundedPath(tidyRect, 13))
                 {
                     using (var fill = new System.Drawing.SolidBrush(ink.Accent))
                         g.FillPath(fill, path);
@@ -428,7 +428,7 @@ namespace VelteRix.Prototype.UI
                         var tile = new System.Drawing.Rectangle(toolsLeft + (int)Math.Round(i * tileW), toolsTop, (int)Math.Round(tileW), 66);
                         bool hovered = tile.Contains(hover);
                         var btnR = new System.Drawing.Rectangle(tile.X + (tile.Width - V3TimeBox) / 2, toolsTop, V3TimeBox, V3TimeBox);
-                        using (var path = ZenithGlassRenderer.CreateRoundedPath(btnR, GPad))
+                        using (var path = ZenithGlassRenderer.CreateRoundedPath(btnR, 13))
                         using (var fill = new System.Drawing.SolidBrush(hovered ? ink.FillHover : ink.Fill))
                             g.FillPath(fill, path);
                         VelteRix.Prototype.UI.GeniusIcons.Draw(g, tools[i].Item3,

@@ -37,7 +37,7 @@ public partial class TileWindow : IDisposable
         using var titleBoldFont = ZenithFontManager.Create(13.5f, FontStyle.Bold);
         g.DrawString("桌面整理", titleBoldFont, Brushes.White, new Rectangle(logoRect.Right + 8, 12, 100, 24), centerFmt);
 
-        Rectangle addBtn = new Rectangle(cx - 132, GPad, 56, 22);
+        Rectangle addBtn = new Rectangle(cx - 132, 13, 56, 22);
         bool addHover = addBtn.Contains(_lastHoverPoint);
         using (var ap = ZenithGlassRenderer.CreateRoundedPath(addBtn, 6))
         using (var ab = new SolidBrush(addHover ? Color.FromArgb(75, 255, 255, 255) : Color.FromArgb(35, 255, 255, 255)))
@@ -46,7 +46,7 @@ public partial class TileWindow : IDisposable
         g.DrawString("+ 提醒", boldSmallFont, Brushes.White, addBtn, boldFmt);
         _todoHomeActionRects.Add((addBtn, "add_reminder"));
 
-        Rectangle setBtn = new Rectangle(cx - 70, GPad, 28, 22);
+        Rectangle setBtn = new Rectangle(cx - 70, 13, 28, 22);
         bool setHover = setBtn.Contains(_lastHoverPoint);
         using (var sp = ZenithGlassRenderer.CreateRoundedPath(setBtn, 6))
         using (var sb = new SolidBrush(setHover ? Color.FromArgb(75, 255, 255, 255) : Color.FromArgb(35, 255, 255, 255)))
@@ -56,7 +56,7 @@ public partial class TileWindow : IDisposable
         else { using var setFnt = ZenithFontManager.Create(10f, FontStyle.Regular); g.DrawString("⚙", setFnt, Brushes.White, setBtn, boldFmt); }
         _todoHomeActionRects.Add((setBtn, "workspace_settings"));
 
-        Rectangle sliderBtn = new Rectangle(cx - 36, GPad, 26, 22);
+        Rectangle sliderBtn = new Rectangle(cx - 36, 13, 26, 22);
         bool sliderHover = sliderBtn.Contains(_lastHoverPoint);
         using (var sp = ZenithGlassRenderer.CreateRoundedPath(sliderBtn, 6))
         using (var sb = new SolidBrush(sliderHover ? Color.FromArgb(75, 255, 255, 255) : Color.FromArgb(35, 255, 255, 255)))

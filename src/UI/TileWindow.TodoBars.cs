@@ -110,7 +110,7 @@ namespace VelteRix.Prototype.UI
                 bool isActive = (string.IsNullOrEmpty(Config.ActiveTodoTag) && tag == "全部") || Config.ActiveTodoTag == tag;
                 bool hover = r.Contains(_lastHoverPoint);
 
-                using var pill = ZenithGlassRenderer.CreateRoundedPath(r, GPad);
+                using var pill = ZenithGlassRenderer.CreateRoundedPath(r, 13);
                 if (isActive)
                 {
                     using var brush = new LinearGradientBrush(r,

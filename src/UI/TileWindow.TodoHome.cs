@@ -283,9 +283,9 @@ namespace VelteRix.Prototype.UI
                 }
 
                 int labelX = cardRect.X + iconSize + 8;
-                // Cards with a dropdown chevron reserve GPad on the right; others keep only 4
+                // Cards with a dropdown chevron reserve 13 on the right; others keep only 4
                 // pixels.
-                int chevronX = (action == "new_box" || action == "files") ? cardRect.Right - GPad : cardRect.Right - 4;
+                int chevronX = (action == "new_box" || action == "files") ? cardRect.Right - 13 : cardRect.Right - 4;
                 // At least 20 pixels so the label rectangle never goes zero or negative on narrow
                 // cards.
                 int labelW = Math.Max(20, chevronX - labelX);
@@ -297,7 +297,7 @@ namespace VelteRix.Prototype.UI
                 {
                     using SolidBrush chevronBrush = new(hover ? Color.FromArgb(0, 245, 185) : Color.FromArgb(140, 180, 210));
                     // The chevron box is fixed at 14 pixels from the right edge, independent of
-                    // GPad.
+                    // the 13 reserved for it above.
                     g.DrawString("▾", chevronFont, chevronBrush, new Rectangle(cardRect.Right - 14, cardRect.Y, 12, cardH), center);
                 }
                 // The card is recorded with its key and matches the rectangle drawn this pass.
