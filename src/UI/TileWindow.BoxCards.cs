@@ -289,7 +289,7 @@ public partial class TileWindow : IDisposable
             // 2. 右侧双Tab胶囊 (时间提醒 / 倒计时)
             int tabHeight = 22;
             var tab1Rect = new Rectangle(rect.Right - 146, rect.Y + 8, 68, tabHeight); // 时间提醒
-            var tab2Rect = new Rectangle(rect.Right - 74, rect.Y + 8, V3ClockTop, tabHeight);  // 倒计时
+            var tab2Rect = new Rectangle(rect.Right - 74, rect.Y + 8, 62, tabHeight);  // 倒计时
 
             bool isTab1Active = activePage == 0;
             bool isTab2Active = activePage == 1;
