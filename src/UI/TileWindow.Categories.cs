@@ -365,7 +365,7 @@ public partial class TileWindow : IDisposable
 
     public int GetHoverTarget(int clientX, int clientY)
     {
-        if (IsGeniusHomePanel && !Config.IsCollapsed && clientY < V3TimeBox)
+        if (IsGeniusHomePanel && !Config.IsCollapsed && clientY < 44)
         {
             for (int i = 0; i < 4; i++)
                 if (Rectangle.Inflate(GeniusHeaderButton(i), 2, 2).Contains(clientX, clientY))

@@ -382,7 +382,7 @@ namespace VelteRix.Prototype.UI
 
                 // The tidy bar starts 21 pixels below the 18-pixel date line: 114 + 18 + 21 = 153.
                 const int tidyTop = dateTop + 18 + 21;
-                var tidyRect = new System.Drawing.Rectangle(21, tidyTop, V3Content, V3TimeBox);
+                var tidyRect = new System.Drawing.Rectangle(21, tidyTop, V3Content, 44);
                 bool tidyHover = tidyRect.Contains(hover);
                 using (var path = ZenithGlassRenderer.CreateRoundedPath(tidyRect, 13))
                 {
@@ -402,9 +402,9 @@ namespace VelteRix.Prototype.UI
                 using (var sfr = V3Right())
                 {
                     g.DrawString("一键整理桌面", BreatheFonts.Primary17, accentInk,
-                        new System.Drawing.RectangleF(tidyRect.X + GPad + 17 + 8, tidyRect.Y, 150, V3TimeBox), sf);
+                        new System.Drawing.RectangleF(tidyRect.X + GPad + 17 + 8, tidyRect.Y, 150, 44), sf);
                     g.DrawString("可撤销", BreatheFonts.Caption11, accentMuted,
-                        new System.Drawing.RectangleF(tidyRect.Right - GPad - 90, tidyRect.Y, 90, V3TimeBox), sfr);
+                        new System.Drawing.RectangleF(tidyRect.Right - GPad - 90, tidyRect.Y, 90, 44), sfr);
                 }
                 _todoHomeActionRects.Add((tidyRect, "g_tool:tidy"));
 
@@ -427,7 +427,7 @@ namespace VelteRix.Prototype.UI
                     {
                         var tile = new System.Drawing.Rectangle(toolsLeft + (int)Math.Round(i * tileW), toolsTop, (int)Math.Round(tileW), 66);
                         bool hovered = tile.Contains(hover);
-                        var btnR = new System.Drawing.Rectangle(tile.X + (tile.Width - V3TimeBox) / 2, toolsTop, V3TimeBox, V3TimeBox);
+                        var btnR = new System.Drawing.Rectangle(tile.X + (tile.Width - 44) / 2, toolsTop, 44, 44);
                         using (var path = ZenithGlassRenderer.CreateRoundedPath(btnR, 13))
                         using (var fill = new System.Drawing.SolidBrush(hovered ? ink.FillHover : ink.Fill))
                             g.FillPath(fill, path);

@@ -53,7 +53,7 @@ namespace VelteRix.Prototype.UI
             ZenithGlassRenderer.DrawShadowText(g, now.ToString("HH:mm:ss"), bigTime, new SolidBrush(textMain), new PointF(clockRect.X + 20, clockRect.Y + 16), 26);
             string lunar = GetChineseLunarDateString(now);
             g.DrawString($"{now:yyyy年MM月dd日}  {week[(int)now.DayOfWeek]}{(string.IsNullOrEmpty(lunar) ? "" : "  " + lunar)}",
-                dateFont, new SolidBrush(textMid), new Rectangle(clockRect.X + 22, clockRect.Bottom - 32, clockRect.Width - V3TimeBox, 18), leftFormat);
+                dateFont, new SolidBrush(textMid), new Rectangle(clockRect.X + 22, clockRect.Bottom - 32, clockRect.Width - 44, 18), leftFormat);
 
             using var accentLine = new Pen(Color.FromArgb(190, themeColor), 2f);
             g.DrawLine(accentLine, clockRect.X + 22, clockRect.Bottom - 12, clockRect.X + 84, clockRect.Bottom - 12);

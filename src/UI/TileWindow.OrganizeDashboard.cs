@@ -69,14 +69,14 @@ public partial class TileWindow : IDisposable
         // 2. 今日待办与提醒
         int cardPad = 14;
         int cardW = cx - cardPad * 2;
-        int cardTop = V3TimeBox;
+        int cardTop = 44;
         int cardH = 88;
         Rectangle todoCardRect = new Rectangle(cardPad, cardTop, cardW, cardH);
         _workspaceBoxCardRects.Add((todoCardRect, "todo_card"));
         bool tHover = todoCardRect.Contains(_lastHoverPoint);
 
         using (var tp = ZenithGlassRenderer.CreateRoundedPath(todoCardRect, 16))
-        using (var tb = new SolidBrush(tHover ? Color.FromArgb(85, 46, 56, 80) : Color.FromArgb(65, 36, V3TimeBox, 66)))
+        using (var tb = new SolidBrush(tHover ? Color.FromArgb(85, 46, 56, 80) : Color.FromArgb(65, 36, 44, 66)))
         using (var tp2 = new Pen(Color.FromArgb(NestSinkDip, 255, 255, 255), 1f)) { g.FillPath(tb, tp); g.DrawPath(tp2, tp); }
 
         Rectangle tIconRect = new Rectangle(todoCardRect.X + 12, todoCardRect.Y + 8, 16, 16);

@@ -173,7 +173,7 @@ public partial class TileWindow
                     {
                         // The bundled folder image is inset by 2 and 4 px and is 40 px tall, not
                         // the full 48 px icon box.
-                        g.DrawImage(v3Img, new Rectangle(iconX + 2, iconY + 4, V3TimeBox, 40));
+                        g.DrawImage(v3Img, new Rectangle(iconX + 2, iconY + 4, 44, 40));
                     }
                     else
                     {

@@ -135,13 +135,13 @@ namespace VelteRix.Prototype.UI
 
             int innerW = drawW - 24;
             int gap = 6;
-            // Narrow windows under 320 pixels get two columns with taller 40-pixel cards; wider
-            // ones get three columns with V3TimeBox height.
+            // Narrow windows under 320 pixels get two columns with 40-pixel cards; wider
+            // ones get three columns with 44-pixel cards.
             int cols = drawW < 320 ? 2 : 3;
             // Integer division can leave up to cols-1 spare pixels on the right. For example,
             // drawW 360 gives innerW 336, and (336 - 12) / 3 = 108.
             int cardW = (innerW - gap * (cols - 1)) / cols;
-            int cardH = cols == 2 ? 40 : V3TimeBox;
+            int cardH = cols == 2 ? 40 : 44;
             // Ceiling division: six actions give 3 rows at two columns and 2 rows at three
             // columns.
             int rows = (actions.Length + cols - 1) / cols;

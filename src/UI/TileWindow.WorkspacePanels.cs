@@ -287,7 +287,7 @@ public partial class TileWindow : IDisposable
         // The menu glyph is painted without a hit area.
         g.DrawString("•••", smallFont, new SolidBrush(Color.FromArgb(180, 255, 255, 255)), more, center);
         
-        g.DrawString("发现桌面有 12 个散落文件，建议整理一下~", smallFont, Brushes.White, new Rectangle(geny.X + 14, geny.Y + V3TimeBox, geny.Width - 28, 20), left);
+        g.DrawString("发现桌面有 12 个散落文件，建议整理一下~", smallFont, Brushes.White, new Rectangle(geny.X + 14, geny.Y + 44, geny.Width - 28, 20), left);
 
         // V3: Primary action button
         var btnPrimary = new Rectangle(geny.X + 14, geny.Bottom - 38, 88, 28);
