@@ -612,7 +612,7 @@ public partial class TileWindow : IDisposable
                 {
                     using var hoverPath = ZenithGlassRenderer.CreateRoundedPath(textRect, 5);
                     Color hoverColor = Config.SkinStyle == "modern" || Config.SkinStyle == "apple" ? Color.FromArgb(40, 255, 255, 255) : Color.FromArgb(32, 255, 255, 255);
-                    Color hoverBorder = Color.FromArgb(NestSinkDip, 255, 255, 255);
+                    Color hoverBorder = Color.FromArgb(60, 255, 255, 255);
                     using var hoverBrush = new SolidBrush(hoverColor);
                     using var hoverBorderPen = new Pen(hoverBorder, 1f);
                     g.FillPath(hoverBrush, hoverPath);

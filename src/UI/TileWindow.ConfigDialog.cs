@@ -74,7 +74,7 @@ public partial class TileWindow : IDisposable
                 g.SetClip(cp);
                 using (var halo = new LinearGradientBrush(
                     new Rectangle(card.X, card.Y, card.Width, card.Height + 1),
-                    Color.FromArgb(0, accent), Color.FromArgb(NestSinkDip, accent), 90f))
+                    Color.FromArgb(0, accent), Color.FromArgb(60, accent), 90f))
                     g.FillRectangle(halo, card);
                 g.Restore(stV);
             }

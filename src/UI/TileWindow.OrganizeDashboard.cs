@@ -41,7 +41,7 @@ public partial class TileWindow : IDisposable
         bool addHover = addBtn.Contains(_lastHoverPoint);
         using (var ap = ZenithGlassRenderer.CreateRoundedPath(addBtn, 6))
         using (var ab = new SolidBrush(addHover ? Color.FromArgb(75, 255, 255, 255) : Color.FromArgb(35, 255, 255, 255)))
-        using (var ap2 = new Pen(Color.FromArgb(NestSinkDip, 255, 255, 255), 1f)) { g.FillPath(ab, ap); g.DrawPath(ap2, ap); }
+        using (var ap2 = new Pen(Color.FromArgb(60, 255, 255, 255), 1f)) { g.FillPath(ab, ap); g.DrawPath(ap2, ap); }
         using var boldSmallFont = ZenithFontManager.Create(9.5f, FontStyle.Regular);
         g.DrawString("+ 提醒", boldSmallFont, Brushes.White, addBtn, boldFmt);
         _todoHomeActionRects.Add((addBtn, "add_reminder"));
@@ -50,7 +50,7 @@ public partial class TileWindow : IDisposable
         bool setHover = setBtn.Contains(_lastHoverPoint);
         using (var sp = ZenithGlassRenderer.CreateRoundedPath(setBtn, 6))
         using (var sb = new SolidBrush(setHover ? Color.FromArgb(75, 255, 255, 255) : Color.FromArgb(35, 255, 255, 255)))
-        using (var sp2 = new Pen(Color.FromArgb(NestSinkDip, 255, 255, 255), 1f)) { g.FillPath(sb, sp); g.DrawPath(sp2, sp); }
+        using (var sp2 = new Pen(Color.FromArgb(60, 255, 255, 255), 1f)) { g.FillPath(sb, sp); g.DrawPath(sp2, sp); }
         Image? setIc = GetModernAppIconImage("sidebar_settings.png");
         if (setIc != null) g.DrawImage(setIc, new Rectangle(setBtn.X + 6, setBtn.Y + 3, 16, 16));
         else { using var setFnt = ZenithFontManager.Create(10f, FontStyle.Regular); g.DrawString("⚙", setFnt, Brushes.White, setBtn, boldFmt); }
@@ -60,7 +60,7 @@ public partial class TileWindow : IDisposable
         bool sliderHover = sliderBtn.Contains(_lastHoverPoint);
         using (var sp = ZenithGlassRenderer.CreateRoundedPath(sliderBtn, 6))
         using (var sb = new SolidBrush(sliderHover ? Color.FromArgb(75, 255, 255, 255) : Color.FromArgb(35, 255, 255, 255)))
-        using (var sp2 = new Pen(Color.FromArgb(NestSinkDip, 255, 255, 255), 1f)) { g.FillPath(sb, sp); g.DrawPath(sp2, sp); }
+        using (var sp2 = new Pen(Color.FromArgb(60, 255, 255, 255), 1f)) { g.FillPath(sb, sp); g.DrawPath(sp2, sp); }
         Image? panelSliderIcon = GetModernAppIconImage("panel_slider_icon.png");
         if (panelSliderIcon != null) g.DrawImage(panelSliderIcon, new Rectangle(sliderBtn.X + 4, sliderBtn.Y + 2, 18, 18));
         else { using var sliderFnt = ZenithFontManager.Create(11f, FontStyle.Bold); g.DrawString("🎛", sliderFnt, Brushes.White, sliderBtn, boldFmt); }
@@ -77,7 +77,7 @@ public partial class TileWindow : IDisposable
 
         using (var tp = ZenithGlassRenderer.CreateRoundedPath(todoCardRect, 16))
         using (var tb = new SolidBrush(tHover ? Color.FromArgb(85, 46, 56, 80) : Color.FromArgb(65, 36, 44, 66)))
-        using (var tp2 = new Pen(Color.FromArgb(NestSinkDip, 255, 255, 255), 1f)) { g.FillPath(tb, tp); g.DrawPath(tp2, tp); }
+        using (var tp2 = new Pen(Color.FromArgb(60, 255, 255, 255), 1f)) { g.FillPath(tb, tp); g.DrawPath(tp2, tp); }
 
         Rectangle tIconRect = new Rectangle(todoCardRect.X + 12, todoCardRect.Y + 8, 16, 16);
         Image? bClock = GetModernAppIconImage("badge_clock.png");
@@ -258,7 +258,7 @@ public partial class TileWindow : IDisposable
 
             using (var fp = ZenithGlassRenderer.CreateRoundedPath(folderRect, 16))
             using (var fb = new SolidBrush(hf ? Color.FromArgb(95, 52, 64, 88) : Color.FromArgb(70, 42, 52, 74)))
-            using (var fp2 = new Pen(Color.FromArgb(NestSinkDip, 255, 255, 255), 1f)) { g.FillPath(fb, fp); g.DrawPath(fp2, fp); }
+            using (var fp2 = new Pen(Color.FromArgb(60, 255, 255, 255), 1f)) { g.FillPath(fb, fp); g.DrawPath(fp2, fp); }
 
             Rectangle fIcon = new Rectangle(folderRect.X + 12, folderRect.Y + 8, 22, 19);
             Image? icon = GetModernAppIconImage(fd.folderIconName);

@@ -39,7 +39,7 @@ namespace VelteRix.Prototype.UI
                 Rectangle emptyRect = new Rectangle(12, y + 10, Config.Width - 24, Math.Min(220, contentHeight - 45));
                 using var cantoPath = ZenithGlassRenderer.CreateRoundedPath(emptyRect, 10);
                 using var cBrush = new SolidBrush(Color.FromArgb(25, 255, 255, 255));
-                using var cBorder = new Pen(Color.FromArgb(NestSinkDip, 255, 255, 255), 1f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash };
+                using var cBorder = new Pen(Color.FromArgb(60, 255, 255, 255), 1f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash };
                 g.FillPath(cBrush, cantoPath);
                 g.DrawPath(cBorder, cantoPath);
 
@@ -140,7 +140,7 @@ namespace VelteRix.Prototype.UI
                 {
                     if (btnCircleEditRect.Contains(_lastHoverPoint))
                     {
-                        using var eb = new SolidBrush(Color.FromArgb(NestSinkDip, 255, 255, 255));
+                        using var eb = new SolidBrush(Color.FromArgb(60, 255, 255, 255));
                         g.FillEllipse(eb, btnCircleEditRect);
                     }
                     VectorIconRenderer.DrawPencilIcon(g, btnCircleEditRect.X + 4, btnCircleEditRect.Y + 4, 12f);
