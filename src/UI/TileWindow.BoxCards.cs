@@ -388,7 +388,7 @@ public partial class TileWindow : IDisposable
 
                     // 时间段胶囊
                     string timeStr = rem.ReminderTime?.ToString("HH:mm") ?? "今天";
-                    var timeRect = new Rectangle(rowRect.X + EdgeHandleGap + 18, rowRect.Y + 6, V3TimeBox, 20);
+                    var timeRect = new Rectangle(rowRect.X + 10 + 18, rowRect.Y + 6, V3TimeBox, 20);
                     using (var timePath = ZenithGlassRenderer.CreateRoundedPath(timeRect, 5))
                     using (var timeBrush = new SolidBrush(Color.FromArgb(30, accent)))
                     {
@@ -416,7 +416,7 @@ public partial class TileWindow : IDisposable
                 }
 
                 // 底部添加时间提醒按钮
-                var addBtn1 = new Rectangle(rect.X + EdgeHandleGap, rect.Bottom - 24, rect.Width - 20, 20);
+                var addBtn1 = new Rectangle(rect.X + 10, rect.Bottom - 24, rect.Width - 20, 20);
                 bool isAddHover = addBtn1.Contains(hoverPoint);
                 using (var addPath = ZenithGlassRenderer.CreateRoundedPath(addBtn1, 6))
                 using (var addBrush = new SolidBrush(isAddHover ? Color.FromArgb(40, accent) : Color.FromArgb(16, accent)))
@@ -477,17 +477,17 @@ public partial class TileWindow : IDisposable
 
                         // 左侧事件标题
                         g.DrawString(ZenithGlassRenderer.SanitizeGdiString(cd.Title), smallFont, new SolidBrush(textMain),
-                            new Rectangle(cardRect.X + EdgeHandleGap, cardRect.Y + 4, cardRect.Width - 78, 18), left);
+                            new Rectangle(cardRect.X + 10, cardRect.Y + 4, cardRect.Width - 78, 18), left);
 
                         // 左侧目标日期
                         string dateStr = cd.TargetDate?.ToString("yyyy-MM-dd") ?? "未设目标日";
                         g.DrawString(dateStr, smallFont, new SolidBrush(Color.FromArgb(100, 116, 139)),
-                            new Rectangle(cardRect.X + EdgeHandleGap, cardRect.Y + 20, cardRect.Width - 78, 16), left);
+                            new Rectangle(cardRect.X + 10, cardRect.Y + 20, cardRect.Width - 78, 16), left);
                     }
                 }
 
                 // 底部新建倒计时按钮
-                var addBtn2 = new Rectangle(rect.X + EdgeHandleGap, rect.Bottom - 24, rect.Width - 20, 20);
+                var addBtn2 = new Rectangle(rect.X + 10, rect.Bottom - 24, rect.Width - 20, 20);
                 bool isAddHover2 = addBtn2.Contains(hoverPoint);
                 using (var addPath = ZenithGlassRenderer.CreateRoundedPath(addBtn2, 6))
                 using (var addBrush = new SolidBrush(isAddHover2 ? Color.FromArgb(40, accent) : Color.FromArgb(16, accent)))

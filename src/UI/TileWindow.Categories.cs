@@ -352,7 +352,7 @@ public partial class TileWindow : IDisposable
             }
             return -1;
         }
-        int barX = EdgeHandleGap;
+        int barX = 10;
         // Tabs split the width evenly, but each is never narrower than 36. With many categories
         // the bar can therefore run past the window, and x beyond the last tab returns -1. For
         // example, a width of 300 with 4 categories gives (300-20)/4 = 70 per tab.
@@ -469,7 +469,7 @@ public partial class TileWindow : IDisposable
             return;
         }
 
-        int barX = EdgeHandleGap;
+        int barX = 10;
         int barY = 42;
         // The tab width formula must stay identical to GetCategoryTabAt, or the drawn tabs and the
         // hit areas drift apart.
@@ -483,11 +483,11 @@ public partial class TileWindow : IDisposable
         // Liquid glass etched separator
         if (Config.SkinStyle == "mineradio")
         {
-            ZenithGlassRenderer.DrawMineradioEtchedLine(g, EdgeHandleGap, barY, Config.Width - EdgeHandleGap, accentColor);
+            ZenithGlassRenderer.DrawMineradioEtchedLine(g, 10, barY, Config.Width - 10, accentColor);
         }
         else
         {
-            ZenithGlassRenderer.DrawCinematicEtchedLine(g, EdgeHandleGap, barY, Config.Width - EdgeHandleGap, accentColor);
+            ZenithGlassRenderer.DrawCinematicEtchedLine(g, 10, barY, Config.Width - 10, accentColor);
         }
 
         // Draw base bar background
@@ -512,7 +512,7 @@ public partial class TileWindow : IDisposable
         else if (Config.SkinStyle == "cinematic")
         {
             using var barPath = ZenithGlassRenderer.CreateRoundedPath(barRect, 6);
-            using var barBrush = new SolidBrush(Color.FromArgb(120, EdgeHandleGap, 11, 14));
+            using var barBrush = new SolidBrush(Color.FromArgb(120, 10, 11, 14));
             using var barPen = new Pen(Color.FromArgb(65, 80, 88, 100), 1f);
             g.FillPath(barBrush, barPath);
             g.DrawPath(barPen, barPath);

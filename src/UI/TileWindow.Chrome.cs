@@ -74,7 +74,7 @@ public partial class TileWindow : IDisposable
                 g.DrawString(cleanName, afont, textBrush,
                     new RectangleF(bx.Right + 6, 0, width - bx.Right - EdgeHandleWidth, height), fmt);
                 GeniusIcons.Draw(g, "chevron-down",
-                    new RectangleF(width - 20, (height - EdgeHandleGap) / 2f, 12, 10),
+                    new RectangleF(width - 20, (height - 10) / 2f, 12, 10),
                     Color.White, 2f);
                 // The top handle returns early, so it is pushed here; the side handle is pushed
                 // once after the block.
@@ -101,7 +101,7 @@ public partial class TileWindow : IDisposable
                     }
                 }
                 GeniusIcons.Draw(g, hideRight ? "chevron-right" : "chevron-left",
-                    new RectangleF((width - EdgeHandleGap) / 2f, height - 22, 10, 12), Color.White, 2f);
+                    new RectangleF((width - 10) / 2f, height - 22, 10, 12), Color.White, 2f);
             }
         }
         GeniusDraw.PushLayered(Hwnd, frame, localHandleRect.X, localHandleRect.Y);
@@ -109,7 +109,7 @@ public partial class TileWindow : IDisposable
     private Rectangle EdgeTuckButtonRect()
     {
         return Config.EdgeSide == "left"
-            ? new Rectangle(EdgeHandleGap, 11, 28, 22)
+            ? new Rectangle(10, 11, 28, 22)
             : new Rectangle(Config.Width - 40, 11, 28, 22);
     }
 
@@ -126,7 +126,7 @@ public partial class TileWindow : IDisposable
         Config.Type == TileType.TileBox || Config.Type == TileType.FolderPortal;
 
     private Rectangle CollapsedExpandButtonRect()
-        => new(Config.Width - 40, EdgeHandleGap, 28, 22);
+        => new(Config.Width - 40, 10, 28, 22);
 
     private void DrawCollapsedExpandButton(Graphics g, bool isInteractive)
     {
@@ -314,7 +314,7 @@ public partial class TileWindow : IDisposable
         if (cats.Count < 2) return null;
         // Tabs start after the left padding, the edge inset and the title badge, for example 14 +
         // 0 + 26 + gap when no left tuck button is shown.
-        var left = 14 + BoxHeaderLeftInset + 26 + EdgeHandleGap;
+        var left = 14 + BoxHeaderLeftInset + 26 + 10;
         var maxX = Config.Width - BoxHeaderRightReserve - 4;
         using var tf = ZenithFontManager.Create(10.5f, FontStyle.Bold);
         // Try roomy spacing first and then tighter spacing. If neither fits, the cached result
@@ -395,7 +395,7 @@ public partial class TileWindow : IDisposable
 
     private void DrawPrireNoregoryBar(Graphics g, List<string> categories)
     {
-        var margin = EdgeHandleGap;
+        var margin = 10;
         // Each tab is at least 36 wide. With many categories the tabs can overflow the track,
         // because the track is clamped to the box width but tab positions are not.
         var tabWidth = Math.Max(36, (Config.Width - margin * 2) / categories.Count);
@@ -483,7 +483,7 @@ public partial class TileWindow : IDisposable
                         me.ShowFromEdge();
                         me.Config.EdgeDocked = false;
                         var work = Screen.FromPoint(
-                            new Point(me.Config.X + EdgeHandleGap, me.Config.Y + EdgeHandleGap)).WorkingArea;
+                            new Point(me.Config.X + 10, me.Config.Y + 10)).WorkingArea;
                         // The box is moved 40 logical pixels in from the edge it was docked to, so
                         // it no longer sits against that edge.
                         if (me.Config.EdgeSide == "top")

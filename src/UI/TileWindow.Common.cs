@@ -215,14 +215,14 @@ namespace VelteRix.Prototype.UI
             g.DrawPath(border, path);
             using Pen highlight = new(Color.FromArgb(hovered ? 230 : 170, Color.White), 1F);
             // The 1 px highlight on the top edge and the shade on the bottom edge are inset by
-            // EdgeHandleGap on both sides so they stay clear of the rounded corners.
-            g.DrawLine(highlight, rect.X + EdgeHandleGap, rect.Y + 1, rect.Right - EdgeHandleGap, rect.Y + 1);
+            // 10 px on both sides so they stay clear of the rounded corners.
+            g.DrawLine(highlight, rect.X + 10, rect.Y + 1, rect.Right - 10, rect.Y + 1);
             // The bottom shade is skipped on panels 12 px or shorter, where it would crowd the top
             // highlight.
             if (rect.Height > 12)
             {
                 using Pen shade = new(Color.FromArgb(35, 116, 138, 160), 1F);
-                g.DrawLine(shade, rect.X + EdgeHandleGap, rect.Bottom - 1, rect.Right - EdgeHandleGap, rect.Bottom - 1);
+                g.DrawLine(shade, rect.X + 10, rect.Bottom - 1, rect.Right - 10, rect.Bottom - 1);
             }
         }
 

@@ -86,7 +86,7 @@ public partial class TileWindow : IDisposable
                 g.DrawPath(pen, cp);
         }
 
-        var avatar = new Rectangle(card.X + EdgeHandleGap, card.Y + (card.Height - 32) / 2, 32, 32);
+        var avatar = new Rectangle(card.X + 10, card.Y + (card.Height - 32) / 2, 32, 32);
         if (pet)
         {
             using (var glow = new SolidBrush(Color.FromArgb(55, accent)))
@@ -243,9 +243,9 @@ public partial class TileWindow : IDisposable
         using (var bar = new SolidBrush(GeniusPalette.Accent))
         using (GraphicsPath barPath = ZenithGlassRenderer.CreateRoundedPath(new Rectangle(x + 1, y + 3, 3, 12), 1))
             g.FillPath(bar, barPath);
-        // The title gets at least EdgeHandleGap width, or half the row if that is wider. The hint
+        // The title gets at least 10 px width, or half the row if that is wider. The hint
         // uses the right half of the row.
-        g.DrawString(text, f, brush, new Rectangle(x + 9, y - 1, Math.Max(EdgeHandleGap, width / 2), 20), fmt);
+        g.DrawString(text, f, brush, new Rectangle(x + 9, y - 1, Math.Max(10, width / 2), 20), fmt);
         if (!string.IsNullOrEmpty(hint))
         {
             using var hf = ZenithFontManager.Create(8.2f, FontStyle.Regular);

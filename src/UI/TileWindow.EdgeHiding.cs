@@ -615,7 +615,7 @@ public partial class TileWindow : IDisposable
         _edgeAnimTimer?.Dispose();
         _edgeAnimating = true;
         var clock = Stopwatch.StartNew();
-        var timer = new System.Windows.Forms.Timer { Interval = EdgeHandleGap };
+        var timer = new System.Windows.Forms.Timer { Interval = 10 };
         _edgeAnimTimer = timer;
         timer.Tick += (_, _) =>
         {

@@ -101,7 +101,7 @@ public partial class TileWindow
 		g.FillEllipse(gloss, new Rectangle(r.X + 3, r.Y + 2, r.Width - 6, r.Height / 2));
 		using var pen = new Pen(Color.FromArgb(150, 255, 255, 255), 1f);
 		g.DrawEllipse(pen, r);
-		GeniusIcons.Draw(g, "plus", new RectangleF(r.X + (r.Width - EdgeHandleGap) / 2f, r.Y + (r.Height - EdgeHandleGap) / 2f, 10, 10),
+		GeniusIcons.Draw(g, "plus", new RectangleF(r.X + (r.Width - 10) / 2f, r.Y + (r.Height - 10) / 2f, 10, 10),
 			Color.White, 2f);
 	}
 
@@ -146,7 +146,7 @@ public partial class TileWindow
 		// 主页分段面板：canvasW - 28 宽、高 28、顶 50、左 14
 		int navW = cardWidth - 28;
 		var anchor = new Rectangle(14, GeniusNavTop, navW, 28);
-		using (var panelPath = ZenithGlassRenderer.CreateRoundedPath(anchor, EdgeHandleGap))
+		using (var panelPath = ZenithGlassRenderer.CreateRoundedPath(anchor, 10))
 		{
 			// 主页分段面板：白色低透明底 + 白色低透明描边
 			using var panelFill = new SolidBrush(Color.FromArgb(22, 255, 255, 255));
@@ -339,18 +339,18 @@ public partial class TileWindow
 			using var edge = new Pen(Color.FromArgb(heroHover ? 190 : 120, 255, 255, 255), 1f);
 			g.DrawPath(edge, cp);
 		}
-		var iconOrb = new Rectangle(hero.X + 11, hero.Y + EdgeHandleGap, 34, 34);
+		var iconOrb = new Rectangle(hero.X + 11, hero.Y + 10, 34, 34);
 		// 图标圆：半透明白底 + 细白边
 		using (var io = new SolidBrush(Color.FromArgb(60, 255, 255, 255))) g.FillEllipse(io, iconOrb);
 		using (var ip = new Pen(Color.FromArgb(90, 255, 255, 255), 1f)) g.DrawEllipse(ip, iconOrb);
-		GeniusIcons.Draw(g, "bolt", new RectangleF(iconOrb.X + EdgeHandleGap, iconOrb.Y + 9, 14, 16), Color.White, 1.9f);
+		GeniusIcons.Draw(g, "bolt", new RectangleF(iconOrb.X + 10, iconOrb.Y + 9, 14, 16), Color.White, 1.9f);
 		using (Font oneKey = ZenithFontManager.Create(10.5f, FontStyle.Bold))
 		using (Font subKey = ZenithFontManager.Create(8f, FontStyle.Regular))
 		{
-			g.DrawString("一键整理桌面", oneKey, ink, new Rectangle(iconOrb.Right + EdgeHandleGap, hero.Y + 9, rightX - 90, 20), l);
+			g.DrawString("一键整理桌面", oneKey, ink, new Rectangle(iconOrb.Right + 10, hero.Y + 9, rightX - 90, 20), l);
 			// 副标题略透明，形成主次层次
 			using var subInk = new SolidBrush(Color.FromArgb(210, 255, 255, 255));
-			g.DrawString("自动归类到收纳盒 · 可撤销", subKey, subInk, new Rectangle(iconOrb.Right + EdgeHandleGap, hero.Y + 29, rightX - 90, 16), l);
+			g.DrawString("自动归类到收纳盒 · 可撤销", subKey, subInk, new Rectangle(iconOrb.Right + 10, hero.Y + 29, rightX - 90, 16), l);
 		}
 		// 右侧 chevron
 		GeniusIcons.Draw(g, "chevron-right", new RectangleF(hero.Right - 22, hero.Y + 21.5f, 7, 12),

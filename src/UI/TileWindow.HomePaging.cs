@@ -104,7 +104,7 @@ namespace VelteRix.Prototype.UI
             });
             int startY = toolsY + 28;
             int columns = w < 560 ? 2 : 3;
-            int gap = EdgeHandleGap;
+            int gap = 10;
             // Cards are never narrower than 130 pixels, so on narrow widths the grid can run past
             // the right edge instead of squeezing the labels.
             int cardW = Math.Max(130, (w - 32 - gap * (columns - 1)) / columns);

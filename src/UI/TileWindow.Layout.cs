@@ -153,8 +153,8 @@ public unsafe partial class TileWindow : IDisposable {
 
         // The east band starts below the title bar, so dragging near the top right never starts a
         // resize.
-        bool nearEast = clientX >= Config.Width - EdgeHandleGap && clientX <= Config.Width + 4 && clientY > TileRenderer.TITLE_H;
-        bool nearSouth = clientY >= logicalHeight - EdgeHandleGap && clientY <= logicalHeight + 4;
+        bool nearEast = clientX >= Config.Width - 10 && clientX <= Config.Width + 4 && clientY > TileRenderer.TITLE_H;
+        bool nearSouth = clientY >= logicalHeight - 10 && clientY <= logicalHeight + 4;
         if (nearEast && nearSouth) return ResizeDirection.BottomRight;
         if (nearEast) return ResizeDirection.Right;
         if (nearSouth) return ResizeDirection.Bottom;

@@ -28,8 +28,8 @@ namespace VelteRix.Prototype.UI
             // cannot be hit through last frame's rectangle.
             _btnPortalRefreshRect = Rectangle.Empty;
             _portalBreadcrumbRects.Clear();
-            Rectangle track = new Rectangle(EdgeHandleGap, 46, Config.Width - 20, 26);
-            using (GraphicsPath trackPath = ZenithGlassRenderer.CreateRoundedPath(track, EdgeHandleGap))
+            Rectangle track = new Rectangle(10, 46, Config.Width - 20, 26);
+            using (GraphicsPath trackPath = ZenithGlassRenderer.CreateRoundedPath(track, 10))
             using (Brush trackFill = new SolidBrush(Color.FromArgb(26, 255, 255, 255)))
             using (Pen trackPen = new Pen(Color.FromArgb(46, 255, 255, 255)))
             {
@@ -253,10 +253,10 @@ namespace VelteRix.Prototype.UI
             // rest.
             int dlines = detail.Contains('\n') ? 2 : 1;
             // 82 covers icon, title and gaps, 18 is added per detail line, and 42 is added when
-            // there is a button row. The block is centred and shifted up by EdgeHandleGap, but
+            // there is a button row. The block is centred and shifted up by 10, but
             // never starts less than 8 px from the top.
             int blockH = 82 + dlines * 18 + (actionText != null ? 42 : 0);
-            int top = area.Y + Math.Max(8, (area.Height - blockH) / 2 - EdgeHandleGap);
+            int top = area.Y + Math.Max(8, (area.Height - blockH) / 2 - 10);
 
             // 图标：柔和的发光底 + 线条图标
             var sr = new Rectangle(area.X + (area.Width - 48) / 2, top, 48, 48);

@@ -62,9 +62,9 @@ public partial class TileWindow
             int itemIndex = visibleIndices[seq];
             var rect = GetItemBoundsBySeq(seq);
 
-            // Cull items wholly outside the viewport. The upper test allows an EdgeHandleGap
+            // Cull items wholly outside the viewport. The upper test allows a 10 px
             // margin so a partly scrolled-off row still draws under the clip.
-            if (rect.Bottom < top - EdgeHandleGap || rect.Top > windowHeight)
+            if (rect.Bottom < top - 10 || rect.Top > windowHeight)
                 continue;
 
             bool isSelected = _selectedIndices.Contains(itemIndex);
@@ -292,15 +292,14 @@ public partial class TileWindow
             overlayFrameIdx++;
             var rect = GetItemBoundsBySeq(seq);
 
-            if (rect.Bottom < top - EdgeHandleGap || rect.Top > windowHeight)
+            if (rect.Bottom < top - 10 || rect.Top > windowHeight)
                 continue;
 
             // The stripe is counted before culling, so the stripes stay fixed to items while
             // scrolling.
             if (overlayFrameIdx % 2 == 1)
             {
-                // EdgeHandleGap is used here as the tint alpha.
-                using var rowTint = new SolidBrush(Color.FromArgb(EdgeHandleGap, 255, 255, 255));
+                using var rowTint = new SolidBrush(Color.FromArgb(10, 255, 255, 255));
                 g.FillRectangle(rowTint, new Rectangle(6, rect.Y, Config.Width - 12, rect.Height));
             }
 
@@ -353,7 +352,7 @@ public partial class TileWindow
                     using var softBorder = new Pen(Color.FromArgb(85, ZenithGlassRenderer.BlendColor(hexThemeContent, Color.White, 0.40f)));
                     g.FillPath(softShadow, hoverShadow);
                     g.DrawPath(softBorder, hoverShadow);
-                    using var glowStrip = ZenithGlassRenderer.CreateCapsulePath(new Rectangle(rect.X + 2, rect.Y + 5, 3, rect.Height - EdgeHandleGap));
+                    using var glowStrip = ZenithGlassRenderer.CreateCapsulePath(new Rectangle(rect.X + 2, rect.Y + 5, 3, rect.Height - 10));
                     using var glowBrush = new SolidBrush(hexThemeContent);
                     g.FillPath(glowBrush, glowStrip);
                 }

@@ -85,12 +85,12 @@ namespace VelteRix.Prototype.UI
             // 48 minimum can make the row wider than the available width, and then no centering is
             // applied.
             int itemW = Math.Max(48, Math.Min(96, (available - (tags.Count - 1) * gap) / tags.Count));
-            int startX = EdgeHandleGap;
+            int startX = 10;
             int totalUsed = tags.Count * itemW + (tags.Count - 1) * gap;
             // When the pills fit, the leftover width is split evenly so the row is centered.
             if (totalUsed < available)
             {
-                startX = EdgeHandleGap + (available - totalUsed) / 2;
+                startX = 10 + (available - totalUsed) / 2;
             }
 
             var themeColor = ColorTranslator.FromHtml(Config.ThemeColorHex);
@@ -154,7 +154,7 @@ namespace VelteRix.Prototype.UI
             // The input box takes the full width except for 90 pixels, which holds the 85-wide
             // planning button and its gap. The button is right-aligned 10 pixels from the window
             // edge.
-            _todoQuickAddRect = new Rectangle(EdgeHandleGap, addY, available - 90, addH);
+            _todoQuickAddRect = new Rectangle(10, addY, available - 90, addH);
             _todoAdvancedPlanRect = new Rectangle(Config.Width - 95, addY, 85, addH);
 
             bool addHover = _todoQuickAddRect.Contains(_lastHoverPoint);

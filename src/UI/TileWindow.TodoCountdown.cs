@@ -183,7 +183,7 @@ namespace VelteRix.Prototype.UI
                 else
                 {
                     string clockLabel = isPassed ? "已过：" : "还剩：";
-                    var lblLabelRect = new Rectangle(cardX + EdgeHandleGap, clockY + 8, 42, 22);
+                    var lblLabelRect = new Rectangle(cardX + 10, clockY + 8, 42, 22);
                     using var lblClockBrush = new SolidBrush(Color.FromArgb(180, 215, 240));
                     using var lfv = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap };
                     using var cfv = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap };
@@ -208,7 +208,7 @@ namespace VelteRix.Prototype.UI
                         var seg = segments[i];
                         var segRect = new Rectangle(curX, capY + 2, seg.W, capH);
                         using var segPath = ZenithGlassRenderer.CreateRoundedPath(segRect, 6);
-                        using var segBg = new SolidBrush(Color.FromArgb(90, EdgeHandleGap, 16, 26));
+                        using var segBg = new SolidBrush(Color.FromArgb(90, 10, 16, 26));
                         g.FillPath(segBg, segPath);
                         
                         // A future target less than three days away draws the capsules with a red

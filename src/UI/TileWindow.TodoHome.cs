@@ -114,9 +114,9 @@ namespace VelteRix.Prototype.UI
                 }
             }
 
-            // The section heading sits EdgeHandleGap below the time block, and the cards begin 22
+            // The section heading sits 10 pixels below the time block, and the cards begin 22
             // pixels under the heading.
-            int sectionY = timeRect.Bottom + EdgeHandleGap;
+            int sectionY = timeRect.Bottom + 10;
             ZenithGlassRenderer.DrawDesktopTextWithHalo(g, "桌面工具", sectionFont, new PointF(14f, sectionY), Color.White);
             sectionY += 22;
 

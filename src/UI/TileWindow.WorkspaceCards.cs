@@ -300,7 +300,7 @@ public partial class TileWindow : IDisposable
         {
             DrawWorkspaceGlassPanel(g, rect, accent, hovered);
             g.DrawString("映射文件夹", bodyFont, new SolidBrush(Color.FromArgb(45, 49, 57)),
-                new Rectangle(rect.X + 12, rect.Y + EdgeHandleGap, rect.Width - 24, 20), left);
+                new Rectangle(rect.X + 12, rect.Y + 10, rect.Width - 24, 20), left);
             if (mapped.Count == 0)
             {
                 DrawWorkspaceEmptyState(g, new Rectangle(rect.X + 12, rect.Y + 36, rect.Width - 24, rect.Height - 44), accent, "暂无映射目录", "点击打开空间管理");
@@ -326,13 +326,13 @@ public partial class TileWindow : IDisposable
         {
             DrawWorkspaceGlassPanel(g, rect, accent, hovered);
             g.DrawString("图标分类", bodyFont, new SolidBrush(Color.FromArgb(45, 49, 57)),
-                new Rectangle(rect.X + 12, rect.Y + EdgeHandleGap, rect.Width - 24, 20), left);
+                new Rectangle(rect.X + 12, rect.Y + 10, rect.Width - 24, 20), left);
             // At most six categories are shown, in two columns of three rows.
             for (var i = 0; i < Math.Min(6, categories.Count); i++)
             {
                 var column = i % 2;
                 var row = i / 2;
-                var tabRect = new Rectangle(rect.X + EdgeHandleGap + column * ((rect.Width - 24) / 2), rect.Y + 38 + row * 27, (rect.Width - 30) / 2, 22);
+                var tabRect = new Rectangle(rect.X + 10 + column * ((rect.Width - 24) / 2), rect.Y + 38 + row * 27, (rect.Width - 30) / 2, 22);
                 using var path = ZenithGlassRenderer.CreateRoundedPath(tabRect, 6);
                 using var brush = new SolidBrush(Color.FromArgb(220, 246, 247, 249));
                 g.FillPath(brush, path);
@@ -346,7 +346,7 @@ public partial class TileWindow : IDisposable
         {
             DrawWorkspaceGlassPanel(g, rect, accent, hovered);
             g.DrawString("固定项", bodyFont, new SolidBrush(Color.FromArgb(45, 49, 57)),
-                new Rectangle(rect.X + 12, rect.Y + EdgeHandleGap, rect.Width - 24, 20), left);
+                new Rectangle(rect.X + 12, rect.Y + 10, rect.Width - 24, 20), left);
             if (fixedItems.Count == 0)
             {
                 DrawWorkspaceEmptyState(g, new Rectangle(rect.X + 12, rect.Y + 36, rect.Width - 24, rect.Height - 44), accent, "暂无固定图标", "设为桌面可见后显示");
@@ -359,7 +359,7 @@ public partial class TileWindow : IDisposable
             {
                 var column = i % 3;
                 var row = i / 3;
-                var itemRect = new Rectangle(rect.X + EdgeHandleGap + column * ((rect.Width - 28) / 3), rect.Y + 38 + row * 38, (rect.Width - 34) / 3, 32);
+                var itemRect = new Rectangle(rect.X + 10 + column * ((rect.Width - 28) / 3), rect.Y + 38 + row * 38, (rect.Width - 34) / 3, 32);
                 DrawWorkspaceGlassPanel(g, itemRect, accent, false);
                 DrawDashboardNativeIcon(g, new Rectangle(itemRect.X + 5, itemRect.Y + 6, 20, 20), fixedItems[i].item.FilePath, fixedItems[i].item.IsDirectory, accent, fixedItems[i].item.Title);
                 g.DrawString(GetDashboardItemTitle(fixedItems[i].item), smallFont, new SolidBrush(Color.FromArgb(61, 79, 87)), new Rectangle(itemRect.X + 28, itemRect.Y + 2, itemRect.Width - 31, 26), left);

@@ -193,7 +193,7 @@ public partial class TileWindow : IDisposable
         using (System.Drawing.Pen topLight = new(System.Drawing.Color.FromArgb(180, 255, 255, 255), 1.2f))
             g.DrawLine(topLight, rect.X + 22, rect.Y + 1, rect.Right - 22, rect.Y + 1);
 
-        System.Drawing.Rectangle badgeRect = new System.Drawing.Rectangle(rect.X + 14, rect.Y + EdgeHandleGap, 24, 24);
+        System.Drawing.Rectangle badgeRect = new System.Drawing.Rectangle(rect.X + 14, rect.Y + 10, 24, 24);
         // A badge image from resources takes precedence. Only when it is absent is the coloured
         // rounded badge drawn with a vector glyph.
         System.Drawing.Image badgeIconImg = GetModernAppIconImage($"badge_{badgeIcon}.png");
@@ -212,7 +212,7 @@ public partial class TileWindow : IDisposable
         // having a drop shadow.
         using (System.Drawing.SolidBrush titleShadow = new(System.Drawing.Color.FromArgb(80, 0, 0, 0)))
             g.DrawString(title, titleFont, titleShadow, new System.Drawing.Rectangle(badgeRect.Right + 9, rect.Y + 11, rect.Width - 90, 24), left);
-        g.DrawString(title, titleFont, System.Drawing.Brushes.White, new System.Drawing.Rectangle(badgeRect.Right + 8, rect.Y + EdgeHandleGap, rect.Width - 90, 24), left);
+        g.DrawString(title, titleFont, System.Drawing.Brushes.White, new System.Drawing.Rectangle(badgeRect.Right + 8, rect.Y + 10, rect.Width - 90, 24), left);
 
         System.Drawing.Rectangle gearRect = new System.Drawing.Rectangle(rect.Right - 36, rect.Y + 11, 24, 22);
         if (gearRect.Contains(hoverPoint))
@@ -273,7 +273,7 @@ public partial class TileWindow : IDisposable
 
                 // The label rectangle is wider than the cell and shifted 5 px left, giving titles
                 // more room before they are trimmed with an ellipsis.
-                System.Drawing.Rectangle labelRect = new System.Drawing.Rectangle(cellRect.X - 5, cellRect.Y + imgSize + 3, cellRect.Width + EdgeHandleGap, 15);
+                System.Drawing.Rectangle labelRect = new System.Drawing.Rectangle(cellRect.X - 5, cellRect.Y + imgSize + 3, cellRect.Width + 10, 15);
                 using (System.Drawing.SolidBrush labelShadow = new(System.Drawing.Color.FromArgb(90, 0, 0, 0)))
                     g.DrawString(item.Title, appFont, labelShadow, new System.Drawing.Rectangle(labelRect.X + 1, labelRect.Y + 1, labelRect.Width, labelRect.Height), center);
                 using (System.Drawing.SolidBrush labelBrush = new(System.Drawing.Color.White))

@@ -160,13 +160,13 @@ public partial class TileWindow : IDisposable
             // gives each box a highlight along its top edge.
             g.DrawLine(lineP, box1Rect.X + 22, box1Rect.Y + 1, box1Rect.Right - 22, box1Rect.Y + 1);
         }
-        var box1Icon = new Rectangle(box1Rect.X + 14, box1Rect.Y + EdgeHandleGap, 22, 22); // V3: Todo icon 22x22
+        var box1Icon = new Rectangle(box1Rect.X + 14, box1Rect.Y + 10, 22, 22); // V3: Todo icon 22x22
         var box1IconImg = GetModernAppIconImage("badge_calendar.png");
         if (box1IconImg != null) g.DrawImage(box1IconImg, box1Icon);
         else using (var gp = ZenithGlassRenderer.CreateRoundedPath(box1Icon, 5))
         using (var wb = new SolidBrush(Color.FromArgb(240, 249, 115, 22))) { g.FillPath(wb, gp); g.DrawString("📅", badgeFont, Brushes.White, box1Icon, center); }
-        g.DrawString("今日待办", titleFont, Brushes.White, new Rectangle(box1Icon.Right + 8, box1Rect.Y + EdgeHandleGap, 100, 22), left);
-        var addBtn = new Rectangle(box1Rect.Right - 32, box1Rect.Y + EdgeHandleGap, 20, 20);
+        g.DrawString("今日待办", titleFont, Brushes.White, new Rectangle(box1Icon.Right + 8, box1Rect.Y + 10, 100, 22), left);
+        var addBtn = new Rectangle(box1Rect.Right - 32, box1Rect.Y + 10, 20, 20);
         using (var gp = ZenithGlassRenderer.CreateRoundedPath(addBtn, 6)) using (var wb = new SolidBrush(Color.FromArgb(40, 255, 255, 255))) g.FillPath(wb, gp);
         g.DrawString("+", smallFont, Brushes.White, addBtn, center);
         actionRects.Add((addBtn, "work_add_reminder"));
@@ -218,12 +218,12 @@ public partial class TileWindow : IDisposable
         {
             g.DrawLine(lineP, box2Rect.X + 22, box2Rect.Y + 1, box2Rect.Right - 22, box2Rect.Y + 1);
         }
-        var box2Icon = new Rectangle(box2Rect.X + 14, box2Rect.Y + EdgeHandleGap, 22, 22);
+        var box2Icon = new Rectangle(box2Rect.X + 14, box2Rect.Y + 10, 22, 22);
         var box2IconImg = GetModernAppIconImage("badge_clock.png");
         if (box2IconImg != null) g.DrawImage(box2IconImg, box2Icon);
         else using (var gp = ZenithGlassRenderer.CreateRoundedPath(box2Icon, 5))
         using (var wb = new SolidBrush(Color.FromArgb(240, 100, 116, 139))) { g.FillPath(wb, gp); g.DrawString("🕒", badgeFont, Brushes.White, box2Icon, center); }
-        g.DrawString("最近使用", titleFont, Brushes.White, new Rectangle(box2Icon.Right + 8, box2Rect.Y + EdgeHandleGap, 100, 22), left);
+        g.DrawString("最近使用", titleFont, Brushes.White, new Rectangle(box2Icon.Right + 8, box2Rect.Y + 10, 100, 22), left);
         // This "view more" link is drawn only and is not added to actionRects, so it has no hit
         // area.
         g.DrawString("查看更多 ›", smallFont, new SolidBrush(Color.FromArgb(190, 215, 245)), new Rectangle(box2Rect.Right - 76, box2Rect.Y + 12, 66, 18), right);
@@ -275,7 +275,7 @@ public partial class TileWindow : IDisposable
             }
         }
         else { using (var gp = ZenithGlassRenderer.CreateRoundedPath(avRect, 23)) using (var wb = new SolidBrush(Color.FromArgb(240, 238, 242, 255))) { g.FillPath(wb, gp); } }
-        g.DrawString("天才喵助手", titleFont, Brushes.White, new Rectangle(avRect.Right + 8, geny.Y + EdgeHandleGap, 100, 22), left);
+        g.DrawString("天才喵助手", titleFont, Brushes.White, new Rectangle(avRect.Right + 8, geny.Y + 10, 100, 22), left);
         
         // The AI badge position is derived from the avatar, not the title text, so longer titles
         // may run into it.
@@ -283,7 +283,7 @@ public partial class TileWindow : IDisposable
         using (var gp = ZenithGlassRenderer.CreateRoundedPath(aiIcon, 4)) using (var wb = new SolidBrush(Color.FromArgb(235, 147, 51, 234))) g.FillPath(wb, gp);
         g.DrawString("AI", badgeFont, Brushes.White, aiIcon, center);
         
-        var more = new Rectangle(geny.Right - 32, geny.Y + EdgeHandleGap, 20, 20);
+        var more = new Rectangle(geny.Right - 32, geny.Y + 10, 20, 20);
         // The menu glyph is painted without a hit area.
         g.DrawString("•••", smallFont, new SolidBrush(Color.FromArgb(180, 255, 255, 255)), more, center);
         
