@@ -378,9 +378,9 @@ internal sealed partial class TodoCenterWindow : Form
                 // The first tile's badge gets dark glyph ink when it is not selected; every other
                 // badge uses white.
                 Color bfg = on || i != 0 ? Color.White : Color.FromArgb(29, 29, 31);
-                DrawTileGlyph(g, i, sx + CardGap + InsetDip, sty + CardGap + InsetDip, bfg);
+                DrawTileGlyph(g, i, sx + 25.0, sty + 25.0, bfg);
                 GeniusDesktopWidget.TodoText(g, cnt, GeniusDesktopWidget.TodoFont(22f, FontStyle.Bold, true), glyc, sx + MarginDip, sty + 10, sw - 40, 30.0, StringAlignment.Far);
-                GeniusDesktopWidget.TodoText(g, sN[i], GeniusDesktopWidget.TodoFont(12.5f), glyc, sx + CardGap, sty + sh - CardGap - 18, sw - 24, 18.0);
+                GeniusDesktopWidget.TodoText(g, sN[i], GeniusDesktopWidget.TodoFont(12.5f), glyc, sx + 12.0, sty + sh - 12.0 - 18, sw - 24, 18.0);
             }
             _sideHits.Add((new RectangleF((float)sx, (float)sty, (float)sw, (float)sh), "smart:" + i));
         }
@@ -464,7 +464,7 @@ internal sealed partial class TodoCenterWindow : Form
         DrawCircleBtn(g, ink, pw - CornerDip - 14.0 - 36.0, 34.0, "sort");
 
         using (var bar = RR(new RectangleF((float)lx, 88f, (float)mw, 34f), 10f)) using (var fill = new SolidBrush(ink.Fill)) g.FillPath(fill, bar);
-        DrawMagnifier(g, lx + CardGap, 99.0, ink.Ter);
+        DrawMagnifier(g, lx + 12.0, 99.0, ink.Ter);
         if (!showSearchBar)
         {
             if (_searchText.Length == 0)
@@ -558,7 +558,7 @@ internal sealed partial class TodoCenterWindow : Form
             double tw = Math.Min(mw - 40.0, 380.0);
             double th = 36.0;
             double tx = x0 + (mw - tw) / 2.0;
-            double ty = barY - CardGap - th;
+            double ty = barY - 12.0 - th;
             using (GraphicsPath bar = RR(new RectangleF((float)tx, (float)ty, (float)tw, (float)th), 18f)) using (SolidBrush brush = new SolidBrush(ink.Toast)) g.FillPath(brush, bar);
             string act = ZenithGlassRenderer.SanitizeGdiString(item.Title ?? "");
             // Long titles are cut to 14 characters plus an ellipsis so they fit in the notice's
