@@ -455,7 +455,7 @@ internal sealed partial class TodoCenterWindow : Form
             Smart.Done => "已完成",
             _ => _cat,
         };
-        GeniusDesktopWidget.TodoText(g, text, GeniusDesktopWidget.TodoFont(22f, FontStyle.Bold), ink.Text, lx, CardRadius, mw - 120.0, 36.0);
+        GeniusDesktopWidget.TodoText(g, text, GeniusDesktopWidget.TodoFont(22f, FontStyle.Bold), ink.Text, lx, 16.0, mw - 120.0, 36.0);
         DateTime today = DateTime.Today;
         int pending = _flat.Count((LayoutItem l) => !l.Item.IsCompleted);
         string hm = $"{today.Month} 月 {today.Day} 日 星期{Wd(today)}  ·  " + ((_smart == Smart.Done) ? $"{_cntDone} 项" : $"还有 {pending} 项");
@@ -564,7 +564,7 @@ internal sealed partial class TodoCenterWindow : Form
             // Long titles are cut to 14 characters plus an ellipsis so they fit in the notice's
             // width.
             if (act.Length > 14) act = act.Substring(0, 14) + "…";
-            GeniusDesktopWidget.TodoText(g, "已删除「" + act + "」", GeniusDesktopWidget.TodoFont(13f), ink.Text, tx + CardRadius, ty, tw - 110.0, th);
+            GeniusDesktopWidget.TodoText(g, "已删除「" + act + "」", GeniusDesktopWidget.TodoFont(13f), ink.Text, tx + 16.0, ty, tw - 110.0, th);
             GeniusDesktopWidget.TodoText(g, "撤销", GeniusDesktopWidget.TodoFont(13f, FontStyle.Bold), ink.AccentText, tx + tw - 80.0, ty, SideCompactW, th, StringAlignment.Far);
             // The undo hit area is the right 96 DIP of the notice, wider than the 80-offset label
             // so it is easier to hit.
