@@ -359,7 +359,7 @@ internal sealed partial class TodoCenterWindow : Form
             // Compact mode stacks the four tiles in one column. Otherwise they form a 2×2 grid
             // with an 8 DIP gap, which leaves 14 DIP on each side.
             if (_compact) { sw = SideCompactW - 16; sh = 44.0; sx = 8.0; sty = 62.0 + i * (sh + 6.0); }
-            else { sw = (sideW - 28 - 8.0) / 2.0; sh = NewBarBottom; sx = 14.0 + (i % 2) * (sw + 8.0); sty = 62.0 + (i / 2) * (sh + 8.0); }
+            else { sw = (sideW - 28 - 8.0) / 2.0; sh = 68.0; sx = 14.0 + (i % 2) * (sw + 8.0); sty = 62.0 + (i / 2) * (sh + 8.0); }
             // A tile is highlighted when the Smart enum value equals its index, so the enum order
             // must match sN and sC.
             bool on = (int)_smart == i;
@@ -379,7 +379,7 @@ internal sealed partial class TodoCenterWindow : Form
                 // badge uses white.
                 Color bfg = on || i != 0 ? Color.White : Color.FromArgb(29, 29, 31);
                 DrawTileGlyph(g, i, sx + 25.0, sty + 25.0, bfg);
-                GeniusDesktopWidget.TodoText(g, cnt, GeniusDesktopWidget.TodoFont(22f, FontStyle.Bold, true), glyc, sx + MarginDip, sty + 10, sw - 40, 30.0, StringAlignment.Far);
+                GeniusDesktopWidget.TodoText(g, cnt, GeniusDesktopWidget.TodoFont(22f, FontStyle.Bold, true), glyc, sx + 30.0, sty + 10, sw - 40, 30.0, StringAlignment.Far);
                 GeniusDesktopWidget.TodoText(g, sN[i], GeniusDesktopWidget.TodoFont(12.5f), glyc, sx + 12.0, sty + sh - 12.0 - 18, sw - 24, 18.0);
             }
             _sideHits.Add((new RectangleF((float)sx, (float)sty, (float)sw, (float)sh), "smart:" + i));
@@ -565,7 +565,7 @@ internal sealed partial class TodoCenterWindow : Form
             // width.
             if (act.Length > 14) act = act.Substring(0, 14) + "…";
             GeniusDesktopWidget.TodoText(g, "已删除「" + act + "」", GeniusDesktopWidget.TodoFont(13f), ink.Text, tx + 16.0, ty, tw - 110.0, th);
-            GeniusDesktopWidget.TodoText(g, "撤销", GeniusDesktopWidget.TodoFont(13f, FontStyle.Bold), ink.AccentText, tx + tw - 80.0, ty, SideCompactW, th, StringAlignment.Far);
+            GeniusDesktopWidget.TodoText(g, "撤销", GeniusDesktopWidget.TodoFont(13f, FontStyle.Bold), ink.AccentText, tx + tw - 80.0, ty, 64.0, th, StringAlignment.Far);
             // The undo hit area is the right 96 DIP of the notice, wider than the 80-offset label
             // so it is easier to hit.
             _sideHits.Add((new RectangleF((float)(tx + tw - 96.0), (float)ty, 96f, (float)th), "undo"));
