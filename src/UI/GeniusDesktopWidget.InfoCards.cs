@@ -18,7 +18,7 @@ internal sealed partial class GeniusDesktopWidget : Form
     private void DrawAnniversary(Graphics g, Rectangle rect)
     {
         var events = UpcomingEvents;
-        var iconRect = new Rectangle(rect.X + 16, rect.Y + 14, TodoPinCollapsedH, TodoPinCollapsedH);
+        var iconRect = new Rectangle(rect.X + 16, rect.Y + 14, 38, 38);
         using (var path = ZenithGlassRenderer.CreateRoundedPath(iconRect, 11))
         {
             using var fill = new LinearGradientBrush(new Rectangle(iconRect.X - 1, iconRect.Y - 1, iconRect.Width + 2, iconRect.Height + 2), Color.FromArgb(249, 168, 212), GeniusDraw.Mix(Accent, Color.FromArgb(219, 39, 119), 0.5f), 55f);

@@ -52,7 +52,7 @@ internal sealed partial class GeniusDesktopWidget : Form
                 path.AddLine(points[points.Length - 1], new PointF(points[points.Length - 1].X, bounds.Bottom));
                 path.AddLine(new PointF(points[points.Length - 1].X, bounds.Bottom), new PointF(points[0].X, bounds.Bottom));
                 path.CloseFigure();
-                using (var fillBrush = new SolidBrush(Color.FromArgb(TodoPinCollapsedH, strokeColor))) g.FillPath(fillBrush, path);
+                using (var fillBrush = new SolidBrush(Color.FromArgb(38, strokeColor))) g.FillPath(fillBrush, path);
             }
             using (var pen = new Pen(strokeColor, 1.5f) { LineJoin = System.Drawing.Drawing2D.LineJoin.Round }) g.DrawLines(pen, points);
             var lastPt = points[points.Length - 1];

@@ -63,7 +63,7 @@ internal sealed partial class GeniusDesktopWidget : Form
         int done = list.Count(i => i.IsCompleted), pending = list.Count - done;
 
         // ── 上半区——完成度进度环 ──
-        var ringR = new Rectangle(rect.X + 16, rect.Y + 14, TodoPinCollapsedH, TodoPinCollapsedH);
+        var ringR = new Rectangle(rect.X + 16, rect.Y + 14, 38, 38);
         using (var track = new Pen(Color.FromArgb(46, 255, 255, 255), 4))
             g.DrawEllipse(track, Rectangle.Inflate(ringR, -2, -2));
         // When nothing is done, no arc is drawn, so an empty ring reads as zero progress rather
