@@ -22,7 +22,7 @@ internal sealed partial class GeniusDesktopWidget : Form
             using (var hb = new SolidBrush(Color.FromArgb(22, 255, 255, 255)))
                 g.FillPath(hb, hp);
 
-        const int discSize = TodoRowH;
+        const int discSize = 44;
         // The block height is the icon disc plus the 10px gap plus the 20px title line plus the
         // 18px hint line. The same offsets, disc.Bottom + 10 and + 30, place the two strings
         // below.

@@ -339,7 +339,7 @@ internal sealed partial class GeniusDesktopWidget : Form
 
     private void DrawFooterLink(Graphics g, Rectangle rect, string action, string text = "查看全部")
     {
-        var link = new Rectangle(rect.Right - TodoCardH, rect.Bottom - 28, 84, 20);
+        var link = new Rectangle(rect.Right - 100, rect.Bottom - 28, 84, 20);
         var hover = IsHover(link);
         using var font = ZenithFontManager.Create(8.6f, FontStyle.Bold);
         using var center = GeniusDraw.Right();
