@@ -113,10 +113,10 @@ public sealed partial class NestWindow : WinForms.Form
         steps.Add((0, () => inst._boxList.DebugSetHover(0)));
         steps.Add((400, () => { }));
         AddMeasure(steps, "r3-点卡片(悬停预热)", () => DebugOpenFirstBox(inst), 500);
-        steps.Add((DwellLeadMs, () => { inst.CloseFolderNow(); inst._boxList.DebugSetHover(-1); }));
+        steps.Add((300, () => { inst.CloseFolderNow(); inst._boxList.DebugSetHover(-1); }));
         steps.Add((400, () => { }));
         AddMeasure(steps, "r3-点卡片(无预热)", () => DebugOpenFirstBox(inst), 500);
-        steps.Add((DwellLeadMs, () => inst.CloseFolderNow()));
+        steps.Add((300, () => inst.CloseFolderNow()));
         steps.Add((200, () => { inst.SetPage(false); inst.HideNestNow(); }));
 
         // 打开→收起 3 轮。
@@ -160,21 +160,21 @@ public sealed partial class NestWindow : WinForms.Form
             int rr = round;
             steps.Add((450, () => inst.HideNestNow()));
             AddMeasure(steps, "快捷键打开", () => inst.ShowFromHotkey(), 600);
-            AddMeasure(steps, "切到收纳盒", () => inst.SetPage(true), DwellLeadMs);
-            AddMeasure(steps, "切回收藏", () => inst.SetPage(false), DwellLeadMs);
-            if (groups.Count >= 2) AddMeasure(steps, "切换分组", () => { inst._activeGroup = groups[rr % 2 == 0 ? 1 : 0]; inst.ReloadData(); inst.UpdateLayoutAndSize(); inst.Invalidate(); }, DwellLeadMs);
+            AddMeasure(steps, "切到收纳盒", () => inst.SetPage(true), 300);
+            AddMeasure(steps, "切回收藏", () => inst.SetPage(false), 300);
+            if (groups.Count >= 2) AddMeasure(steps, "切换分组", () => { inst._activeGroup = groups[rr % 2 == 0 ? 1 : 0]; inst.ReloadData(); inst.UpdateLayoutAndSize(); inst.Invalidate(); }, 300);
             steps.Add((0, () => DebugShowBoxesTab()));
             AddMeasure(steps, "打开收纳盒卡片", () => DebugOpenFirstFolder(), 500);
-            steps.Add((DwellLeadMs, () => DebugCloseFolder()));
+            steps.Add((300, () => DebugCloseFolder()));
             steps.Add((0, () => DebugShowFavTab()));
-            steps.Add((DwellLeadMs, () => inst.HideNestNow()));
+            steps.Add((300, () => inst.HideNestNow()));
             AddMeasure(steps, "收起", () => inst.HideNestNow(), 400);
             AddMeasure(steps, "边缘弹出(不激活)", () => inst.ShowFromEdge(edge, wa.Top + wa.Height / 2, false), 600);
-            steps.Add((DwellLeadMs, () => inst.HideNestNow()));
+            steps.Add((300, () => inst.HideNestNow()));
             // The taskbar open is aimed 4 px above the working-area bottom at the horizontal
             // centre.
             AddMeasure(steps, "任务栏打开", () => inst.ShowFromTaskbar(wa.Left + wa.Width / 2, wa.Bottom - 4), 600);
-            steps.Add((DwellLeadMs, () => inst.HideNestNow()));
+            steps.Add((300, () => inst.HideNestNow()));
         }
         steps.Add((400, () => { inst._activeGroup = origGroup; DebugRestoreStart(); AuditLog("== feelaudit 结束，已写回测试开始时的设置：" + inst.StateText()); }));
         RunChain(steps, 0);
@@ -246,7 +246,7 @@ public sealed partial class NestWindow : WinForms.Form
         {
             (0, () => { PinLog("nestdrag 开始：" + inst.StateText()); if (!inst.Visible || inst._mode != NestMode.Pinned) { inst.HideNestNow(); inst.DebugShowPinnedNow(); } }),
             (900, () => { Rectangle wa = WinForms.Screen.FromControl(inst).WorkingArea; inst.Location = new Point(wa.Right - inst.Width - 80, wa.Top + 80); }),
-            (DwellLeadMs, () =>
+            (300, () =>
             {
                 before = inst.Size;
                 // The press lands 8 px inside the bottom-right corner, on the resize grip.
@@ -267,7 +267,7 @@ public sealed partial class NestWindow : WinForms.Form
         }
         steps.Add((80, () => mouse_event(0x0004, 0, 0, 0, System.UIntPtr.Zero)));   // LEFTUP
         steps.Add((900, () => { PinLog($"nestdrag 拉伸前尺寸={before} 拉伸后尺寸={inst.Size}"); DebugScreenShot(dir, "drag_after"); }));
-        steps.Add((DwellLeadMs, () =>
+        steps.Add((300, () =>
         {
             cfg.NestPinWidthDip = w0; cfg.NestPinHeightDip = h0; cfg.NestPinXDip = x0; cfg.NestPinYDip = y0;
             cfg.NestPinned = p0; cfg.NestPinScreen = s0;
@@ -330,12 +330,12 @@ public sealed partial class NestWindow : WinForms.Form
             inst.HideNestNow();
         }));
         steps.Add((400, () => GeniusSkins.ApplyAndSave("light")));
-        steps.Add((DwellLeadMs, () => GeniusSkins.ApplyAndSave("dark")));
+        steps.Add((300, () => GeniusSkins.ApplyAndSave("dark")));
         steps.Add((900, () => inst.ShowFromHotkey()));
         steps.Add((900, () => DebugProbe(inst, "dark")));
         steps.Add((900, () => { GeniusSkins.ApplyAndSave("light"); inst.Refresh(); DebugProbe(inst, "light"); }));
         steps.Add((900, () => DebugScreenShot(dir, "classic_light")));
-        steps.Add((DwellLeadMs, () =>
+        steps.Add((300, () =>
         {
             GeniusSkins.ApplyAndSave(startKey);
             // The accent is restored only when one was recorded; an empty start value leaves the

@@ -141,13 +141,13 @@ public sealed partial class NestWindow : WinForms.Form
             (600, () => PinLog($"A 左键单击卡片空白后 open={folder.IsOpen}（应为 True）")),
             (100, () => RightClickAt(folder.PointToScreen(folder.DebugFindCardBlank()))),
             (900, () => PinLog($"B 右键卡片空白后 open={folder.IsOpen}（应为 False）")),
-            (DwellLeadMs, () => DebugOpenFirstFolder()),
+            (300, () => DebugOpenFirstFolder()),
             (900, () => nest.RealClickAt(folder.PointToScreen(folder.DebugOutsidePoint()), 1)),
             (900, () => PinLog($"C 左键卡片外面后 open={folder.IsOpen}（应为 False）")),
-            (DwellLeadMs, () => DebugOpenFirstFolder()),
+            (300, () => DebugOpenFirstFolder()),
             (900, () => RightClickAt(folder.PointToScreen(folder.DebugTitleBoxCenter()))),
             (900, () => PinLog($"D 右键标题文字后 open={folder.IsOpen}（应为 False）")),
-            (DwellLeadMs, () => DebugOpenFirstFolder()),
+            (300, () => DebugOpenFirstFolder()),
             (900, () => nest.RealClickAt(folder.PointToScreen(folder.DebugTitleBoxCenter()), 1)),
             (700, () => PinLog($"E 左键单击标题文字后 open={folder.IsOpen}（应为 True）")),
             (200, () => RightClickAt(folder.PointToScreen(folder.DebugOutsidePoint()))),
@@ -195,17 +195,17 @@ public sealed partial class NestWindow : WinForms.Form
         }
         steps.Add((80, () => mouse_event(0x0004, 0, 0, 0, 0)));   // 左键抬起
         steps.Add((900, () => PinLog("拉伸后：" + nest.StateText())));
-        steps.Add((DwellLeadMs, () => DebugShowBoxesTab()));
+        steps.Add((300, () => DebugShowBoxesTab()));
         steps.Add((1200, () =>
         {
             shot?.Invoke("snapshot_nest_wide_boxes.png");
             DebugOpenFirstFolder();
         }));
         steps.Add((1600, () => shot?.Invoke("snapshot_nest_wide_folder.png")));
-        steps.Add((DwellLeadMs, () => DebugCloseFolder()));
+        steps.Add((300, () => DebugCloseFolder()));
         steps.Add((600, () => DebugShowFavTab()));
         steps.Add((1200, () => shot?.Invoke("snapshot_nest_wide_fav.png")));
-        steps.Add((DwellLeadMs, () => PinLog("resize 结束：" + nest.StateText())));
+        steps.Add((300, () => PinLog("resize 结束：" + nest.StateText())));
         RunChain(steps, 0);
     }
 

@@ -659,25 +659,25 @@ public sealed partial class NestWindow : Form
             // panel to settle.
             Step(700, ShowPinnedBoxes);
             Step(900, () => Shot(tag + "_pin_boxes"));
-            Step(DwellLeadMs, () => NestWindow.DebugShowFavTab());
+            Step(300, () => NestWindow.DebugShowFavTab());
             Step(700, () => Shot(tag + "_pin_fav"));
-            Step(DwellLeadMs, () =>
+            Step(300, () =>
             {
                 NestWindow.DebugShowBoxesTab();
                 NestWindow.DebugOpenFirstFolder();
             });
             Step(1000, () => Shot(tag + "_pin_folder"));
-            Step(DwellLeadMs, () => NestWindow.DebugCloseFolder());
-            Step(DwellLeadMs, () =>
+            Step(300, () => NestWindow.DebugCloseFolder());
+            Step(300, () =>
             {
                 NestWindow.DebugShowFavTab();
                 NestWindow.DebugTypeSearch("ai");
             });
             Step(800, () => Shot(tag + "_pin_search_ai"));
-            Step(DwellLeadMs, () => NestWindow.DebugCloseSearch());
-            Step(DwellLeadMs, ShowPopoverFav);
+            Step(300, () => NestWindow.DebugCloseSearch());
+            Step(300, ShowPopoverFav);
             Step(900, () => Shot(tag + "_pop_fav"));
-            Step(DwellLeadMs, () => NestWindow.DebugShowBoxesTab());
+            Step(300, () => NestWindow.DebugShowBoxesTab());
             Step(900, () => Shot(tag + "_pop_boxes"));
         }
 

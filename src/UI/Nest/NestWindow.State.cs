@@ -9,7 +9,7 @@ namespace VelteRix.Prototype.UI.Nest;
 public sealed partial class NestWindow : Form
 {
     // ---------- 设计口径（dip / 毫秒）----------
-    /// <summary>悬停切换的引导段：停够这么久才开始走进度线；自测步骤也拿它当「等一拍」。</summary>
+    /// <summary>悬停切换的引导段：停够这么久才开始走进度线。</summary>
     private const int DwellLeadMs = 300;
     /// <summary>默认面板高（dip），与配置里的默认弹出/固定高度一致。</summary>
     private const int HeightDip = 610;
