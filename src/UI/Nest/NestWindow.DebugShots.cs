@@ -411,9 +411,9 @@ public sealed partial class NestWindow : WinForms.Form
         nint style = GetWindowLongPtrNest(inspectedHwnd, -16);                  // GWL_STYLE
         nint exStyle = GetWindowLongPtrNest(inspectedHwnd, -20);                // GWL_EXSTYLE
         var rc = new Rectangle(r.left, r.top, r.right - r.left, r.bottom - r.top);
-        // Probe point is HTLEFT pixels below the window's top edge, at the horizontal middle; the
-        // log text calls it "10px", so it tracks whatever HTLEFT holds.
-        var pt = new NestPoint { x = r.left + rc.Width / 2, y = r.top + HTLEFT };   // 窗口顶部 10 px 处
+        // Probe point is 10 pixels below the window's top edge, at the horizontal middle, as the
+        // log text ("10px") says.
+        var pt = new NestPoint { x = r.left + rc.Width / 2, y = r.top + 10 };   // 窗口顶部 10 px 处
         nint whFromPoint = WindowFromPoint(pt);
         // ChildWindowFromPoint takes client-relative coordinates, so the screen point is shifted
         // by the window's top-left; a zero result or the window itself means no child control sits

@@ -422,7 +422,7 @@ public sealed partial class NestWindow : WinForms.Form
         if (ft != null && DbgGetWindowRect(ft.Hwnd, out var wr))
         {
             union = Rectangle.Union(union,
-                Rectangle.FromLTRB(wr.Left - S(HTTOP), wr.Top - S(HTTOP), wr.Right + S(HTTOP), wr.Bottom + S(HTTOP)));
+                Rectangle.FromLTRB(wr.Left - S(12), wr.Top - S(12), wr.Right + S(12), wr.Bottom + S(12)));
         }
         return union;
     }

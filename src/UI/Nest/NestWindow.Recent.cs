@@ -994,14 +994,14 @@ public sealed partial class NestWindow : Form
             origLoc = inst.Location;
             origSize = inst.Size;
             wa = Screen.FromControl(inst).WorkingArea;
-            grab = inst.PointToScreen(new Point(inst.S(200), inst.S(WM_ERASEBKGND)));
+            grab = inst.PointToScreen(new Point(inst.S(200), inst.S(20)));
             var found = false;
             // Scans the top band of the header in S(4) steps, starting from the middle of the
             // window and moving right, for the first blank point that can be used to drag. If none
             // is found, the fixed grab point above is kept.
-            for (int y = inst.S(WM_ERASEBKGND); y <= inst.S(40) && !found; y += inst.S(4))
+            for (int y = inst.S(20); y <= inst.S(40) && !found; y += inst.S(4))
             {
-                for (int x = inst.Width / 2; x < inst.Width - inst.S(HTTOP); x += inst.S(4))
+                for (int x = inst.Width / 2; x < inst.Width - inst.S(12); x += inst.S(4))
                 {
                     if (inst.IsHeaderBlankPublic(new Point(x, y)))
                     {
