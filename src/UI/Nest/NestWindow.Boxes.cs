@@ -451,8 +451,8 @@ public sealed partial class NestWindow : Form
         }
         // Fallback origin when the tile's card is not visible: an 89-pixel square near the list
         // centre.
-        return new Rectangle(_boxList.Left + _boxList.Width / 2 - S(RecentRowH),
-            _boxList.Top + _boxList.Height / 2 - S(RecentRowH), S(89), S(89));
+        return new Rectangle(_boxList.Left + _boxList.Width / 2 - S(44),
+            _boxList.Top + _boxList.Height / 2 - S(44), S(89), S(89));
     }
 
     private void OnFolderItemActivated(NestItem item)

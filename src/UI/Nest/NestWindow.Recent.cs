@@ -175,7 +175,7 @@ public sealed partial class NestWindow : Form
         {
             // 「最近」显示 24 小时内编辑过的文件。
             var all = await Task.Run(() =>
-                RecentChanges.GetRecentChangesAsync(TimeSpan.FromHours(RecentTitleH))).ConfigureAwait(false);
+                RecentChanges.GetRecentChangesAsync(TimeSpan.FromHours(24))).ConfigureAwait(false);
             // Newest first, capped at 50 entries. Directories and filtered paths are excluded
             // before the cap, so the 50 are all displayable files.
             list = all

@@ -381,10 +381,10 @@ public sealed partial class NestWindow : Form
         if (_showBoxes)
         {
             bool tray = _trayStrip != null && _openBox == null && !_searching && TrayStore.Count > 0;
-            int trayH = tray ? S(MinCaptionVisibleDip) + S(13) : 0;
+            int trayH = tray ? S(55) + S(13) : 0;
             if (_trayStrip != null)
             {
-                if (tray) _trayStrip.SetBounds(pageRect.X, pageRect.Y, pageRect.Width, S(MinCaptionVisibleDip));
+                if (tray) _trayStrip.SetBounds(pageRect.X, pageRect.Y, pageRect.Width, S(55));
                 _trayStrip.Visible = tray;                              // 详图/搜索时不抢视野
             }
             pageRect = new Rectangle(pageRect.X, pageRect.Y + trayH, pageRect.Width, Math.Max(0, pageRect.Height - trayH));

@@ -16,11 +16,11 @@ public sealed partial class NestWindow : Form
     private const int WidthDip = 377;
     private const int RecentRowH = 44;
     private const int RowGap = 0;
-    /// <summary>「最近」标题行高（dip）；最近文件也只看这么多小时内改过的。</summary>
+    /// <summary>「最近」标题行高（dip）。</summary>
     private const double RecentTitleH = 24;
     /// <summary>吸顶条带高（dip）。</summary>
     private const int BandDip = 34;
-    /// <summary>贴边时至少露在工作区内的宽度（dip）；收纳盒页的中转条也是这个高。</summary>
+    /// <summary>贴边时至少露在工作区内的宽度（dip）。</summary>
     private const int MinCaptionVisibleDip = 55;
     /// <summary>分组条末尾「+」的悬停序号（与页签序号不相交）。</summary>
     private const int PlusIndex = 9999;
