@@ -235,7 +235,7 @@ internal sealed class NestTodoPage : Control
 
     private double BarY   => H - 8 - BarH;
     private double ChipY  => BarY - 8 - ChipH;
-    private double HeadY  => HeroH;
+    private double HeadY  => 89.0;
     private double HeroY  => HeadY + HeadH + 8;
     /// <summary>
     /// The 97 DIPs reserved for the hero card are its 89 DIP height plus an 8 DIP gap. They apply
@@ -357,7 +357,7 @@ internal sealed class NestTodoPage : Control
             // one.
             var gly = (sel || i != 0) ? Color.White : InkDark;
             TodoCenterWindow.DrawTileGlyph(g, i, x + 11 + 12, y + 10 + 12, gly);
-            GeniusDesktopWidget.TodoText(g, _counts[i].ToString(), GeniusDesktopWidget.TodoFont(21, FontStyle.Bold, true), fg, x + 38, y + 7, tw - 38 - 11, GroupH, StringAlignment.Far);
+            GeniusDesktopWidget.TodoText(g, _counts[i].ToString(), GeniusDesktopWidget.TodoFont(21, FontStyle.Bold, true), fg, x + 38, y + 7, tw - 38 - 11, 30.0, StringAlignment.Far);
             GeniusDesktopWidget.TodoText(g, titles[i], GeniusDesktopWidget.TodoFont(12.5f), sel ? InkDark : ink.Sec, x + 12, y + TileH - 9 - 17, tw - 24, 17);
             _hits.Add((new RectangleF((float)x, (float)y, (float)tw, (float)TileH), $"smart:{i}"));
         }
@@ -412,7 +412,7 @@ internal sealed class NestTodoPage : Control
         // eyebrow dot + 「下一件」 + 剩余
         using (var b = new SolidBrush(TodoCenterWindow.TileBadge[0])) g.FillEllipse(b, 14, (float)y + 17, 7, 7);
         GeniusDesktopWidget.TodoText(g, "下一件 · " + remain, GeniusDesktopWidget.TodoFont(12), ink.Sec, 14 + 13, y + 10, W - 40, 20);
-        GeniusDesktopWidget.TodoText(g, ZenithGlassRenderer.SanitizeGdiString(it.Title), GeniusDesktopWidget.TodoFont(19, FontStyle.Bold), ink.Text, 14 - 1, y + 30, W - ChipH, HeadH);
+        GeniusDesktopWidget.TodoText(g, ZenithGlassRenderer.SanitizeGdiString(it.Title), GeniusDesktopWidget.TodoFont(19, FontStyle.Bold), ink.Text, 14 - 1, y + 30, W - 26.0, 28.0);
         GeniusDesktopWidget.TodoText(g, "⏰ " + remind.ToString("HH:mm"), GeniusDesktopWidget.TodoFont(12), ink.Sec, 14 - 1, y + 58, 120, 18);
 
         var created = it.CreatedAt.ToLocalTime();
@@ -486,7 +486,7 @@ internal sealed class NestTodoPage : Control
                     {
                         var c = title == "已过期" ? ink.Overdue : ink.Sec;
                         GeniusDesktopWidget.TodoText(g, title, GeniusDesktopWidget.TodoFont(12.5f, FontStyle.Bold), c, 8, y + 6, W / 2, 24);
-                        GeniusDesktopWidget.TodoText(g, items.Count.ToString(), GeniusDesktopWidget.TodoFont(12), ink.Ter, W - TileH - 8, y + 6, TileH, 24, StringAlignment.Far);
+                        GeniusDesktopWidget.TodoText(g, items.Count.ToString(), GeniusDesktopWidget.TodoFont(12), ink.Ter, W - 60.0 - 8, y + 6, 60.0, 24, StringAlignment.Far);
                     }
                 }
                 y += GroupH;
