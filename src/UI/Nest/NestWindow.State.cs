@@ -278,7 +278,7 @@ public sealed partial class NestWindow : Form
 
     private int CurWidthDip() => Math.Max(WidthDip, _mode == NestMode.Pinned ? NestCfg.NestPinWidthDip : NestCfg.NestPopWidthDip);
 
-    private int CurHeightDip() => Math.Max(WidthDip, _mode == NestMode.Pinned ? NestCfg.NestPinHeightDip : NestCfg.NestPopHeightDip);
+    private int CurHeightDip() => Math.Max(377, _mode == NestMode.Pinned ? NestCfg.NestPinHeightDip : NestCfg.NestPopHeightDip);
 
     /// <summary>「常用」页（分组条 + 收藏网格 + 刚用过）。</summary>
     private bool FavPage => !_showBoxes && _page == NestPage.Fav;
