@@ -314,7 +314,7 @@ public sealed partial class TopPeekDock : IDisposable
                 // The width is the measured text, plus 8 padding on each side, plus 18 when there
                 // is an icon. For example, text 30 wide with an icon gives 64.
                 int width = (int)Math.Ceiling(g.MeasureString(text, btnFont, 400, StringFormat.GenericTypographic).Width) + 16 + (iconName != null ? 18 : 0);
-                var rect = new Rectangle(buttonRight - width, footerY + 12, width, SegH);
+                var rect = new Rectangle(buttonRight - width, footerY + 12, width, 28);
                 buttonRight = rect.X - 4;
                 bool buttonHot = rect.Contains(_mouse);
                 if (buttonHot)
