@@ -30,7 +30,7 @@ namespace VelteRix.Prototype.UI
 
             using var txtFont = ZenithFontManager.Create(7.5f, isActive ? FontStyle.Bold : FontStyle.Regular);
             using var nameBrush = new SolidBrush(isActive ? Color.White : ZenithGlassCapsuleRenderer.TextSecondary);
-            using var freeBrush = new SolidBrush(isActive ? Color.FromArgb(SIDEBAR_WIDTH, 235, 255) : Color.FromArgb(130, 150, 180));
+            using var freeBrush = new SolidBrush(isActive ? Color.FromArgb(210, 235, 255) : Color.FromArgb(130, 150, 180));
 
             // The small drive icon is an 11 px rounded square with a line 7 px down, placed at the
             // pill's top-left. The name text starts at x + 24, just past the icon.

@@ -132,8 +132,8 @@ public partial class NovaDiskWindow : Form
             _rtbLog.Visible = true;
             _rtbLog.Location = new Point(16, hideTransferControls ? 364 : 530);
             // The log fills the space left below the controls and never gets shorter than
-            // HEADER_HEIGHT on a small panel.
-            _rtbLog.Size = new Size(388, Math.Max(HEADER_HEIGHT, _panelRight.Height - (hideTransferControls ? 372 : 538)));
+            // 54 px on a small panel.
+            _rtbLog.Size = new Size(388, Math.Max(54, _panelRight.Height - (hideTransferControls ? 372 : 538)));
         }
         else if (isQuarantineItem)
         {
@@ -161,7 +161,7 @@ public partial class NovaDiskWindow : Form
             _lblLogTitle.Location = new Point(16, 376);
             _rtbLog.Visible = true;
             _rtbLog.Location = new Point(16, 398);
-            _rtbLog.Size = new Size(388, Math.Max(HEADER_HEIGHT, _panelRight.Height - 406));
+            _rtbLog.Size = new Size(388, Math.Max(54, _panelRight.Height - 406));
         }
         else if (isWhaleItem)
         {
@@ -191,7 +191,7 @@ public partial class NovaDiskWindow : Form
             _lblLogTitle.Location = new Point(16, 376);
             _rtbLog.Visible = true;
             _rtbLog.Location = new Point(16, 398);
-            _rtbLog.Size = new Size(388, Math.Max(HEADER_HEIGHT, _panelRight.Height - 406));
+            _rtbLog.Size = new Size(388, Math.Max(54, _panelRight.Height - 406));
         }
         else
         {
@@ -212,7 +212,7 @@ public partial class NovaDiskWindow : Form
             _lblLogTitle.Location = new Point(16, 300);
             _rtbLog.Visible = true;
             _rtbLog.Location = new Point(16, 322);
-            _rtbLog.Size = new Size(388, Math.Max(HEADER_HEIGHT, _panelRight.Height - 330));
+            _rtbLog.Size = new Size(388, Math.Max(54, _panelRight.Height - 330));
         }
 
         _panelRight.Invalidate();
@@ -358,7 +358,7 @@ public partial class NovaDiskWindow : Form
         const int leftX = 20;
         const int maxWidth = 380;
         DrawText(g, _currentSourceDrive + " 盘概况", 11, FontStyle.Bold, ZenithGlassCapsuleRenderer.TextPrimary, new Rectangle(leftX, 18, maxWidth, 24));
-        var healthCard = new Rectangle(leftX, RECLAIM_BUCKET_HEIGHT, maxWidth, 96);
+        var healthCard = new Rectangle(leftX, 52, maxWidth, 96);
         FillRound(g, healthCard, 10, Color.FromArgb(10, 255, 255, 255), Color.FromArgb(16, 255, 255, 255));
 
         DrawText(g, $"已用 {_driveUsedGB:0.0} GB / {_driveTotalGB:0.0} GB", 9.5f, FontStyle.Regular, ZenithGlassCapsuleRenderer.TextPrimary, new Rectangle(leftX + 16, healthCard.Y + 14, maxWidth - 32, 20));
@@ -383,7 +383,7 @@ public partial class NovaDiskWindow : Form
         for (int i = 0; i < topItems.Count; i++)
         {
             var item = topItems[i];
-            var row = new Rectangle(leftX, y + i * RECLAIM_BUCKET_HEIGHT, maxWidth, 46);
+            var row = new Rectangle(leftX, y + i * 52, maxWidth, 46);
             FillRound(g, row, 10, Color.FromArgb(8, 255, 255, 255), Color.FromArgb(14, 255, 255, 255));
             GeniusIcons.Draw(g, IconKeyFor(item.Icon), new RectangleF(row.X + 14, row.Y + 15, 16, 16), ZenithGlassCapsuleRenderer.TextSecondary);
             DrawText(g, item.Name, 9.5f, FontStyle.Regular, ZenithGlassCapsuleRenderer.TextPrimary, new Rectangle(row.X + 42, row.Y + 5, maxWidth - 130, 20));

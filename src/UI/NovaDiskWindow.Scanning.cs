@@ -478,7 +478,7 @@ public partial class NovaDiskWindow : Form
         _btnReclaimUndo = new Rectangle(ClientSize.Width - 16 - 88, btnY, 88, 30);
 
         // 初始化回溯按钮与多维过滤层定位
-        _btnBreadcrumbUpRect = new Rectangle(_treemapRect.X + 75, 62, RECLAIM_BUCKET_HEIGHT, 28);
+        _btnBreadcrumbUpRect = new Rectangle(_treemapRect.X + 75, 62, 52, 28);
         
         // The filter buttons shift right while drilled into a parent, which leaves room for the
         // back button.
@@ -489,7 +489,7 @@ public partial class NovaDiskWindow : Form
         _btnFilterSafeRect = new Rectangle(_btnFilterCautionRect.Right + 6, fY, 84, 28);
         _btnFilterCriticalRect = new Rectangle(_btnFilterSafeRect.Right + 6, fY, 96, 28);
         
-        _btnViewTreeRect = new Rectangle(_treemapRect.Right - 112, fY, RECLAIM_BUCKET_HEIGHT, 28);
+        _btnViewTreeRect = new Rectangle(_treemapRect.Right - 112, fY, 52, 28);
         _btnViewTreemapRect = new Rectangle(_treemapRect.Right - 60, fY, 60, 28);
 
         if (_currentMode == "WHALE")

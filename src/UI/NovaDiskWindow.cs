@@ -642,7 +642,7 @@ public partial class NovaDiskWindow : Form
             Font = Services.ZenithFontManager.Create(9F),
             BorderStyle = BorderStyle.None,
             Location = new Point(16, 595),
-            Size = new Size(388, Math.Max(HEADER_HEIGHT, _panelRight.Height - 603)),
+            Size = new Size(388, Math.Max(54, _panelRight.Height - 603)),
             DetectUrls = false
         };
 
