@@ -302,7 +302,7 @@ sealed partial class BoardView : Control, IFilesView
     {
         string? text = _dragIn ? _dropHint : null;
         if (string.IsNullOrEmpty(text)) return;
-        Size sz = TextRenderer.MeasureText(g, text, FinderTheme.Small, new Size(Math.Max(HeaderDip, Width - P(60)), P(30)),
+        Size sz = TextRenderer.MeasureText(g, text, FinderTheme.Small, new Size(Math.Max(40, Width - P(60)), P(30)),
             TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
         // The pill is capped at the control's width minus P(40), and EndEllipsis trims any longer
         // hint.

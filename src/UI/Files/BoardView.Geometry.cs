@@ -186,13 +186,13 @@ internal sealed partial class BoardView : Control, IFilesView
 
             // ── 看板窄：操作条只剩“n 项”和图标按钮，且整条仍在看板里 ──
             ph.Width = v.P(400.0);
-            await Task.Delay(MinColDip);
+            await Task.Delay(200);
             gc = v.AbLayout();
             Ok(gc.Narrow && v.ClientRectangle.Contains(gc.Bar), "看板窄：只留“n 项”和图标按钮，且整条仍在看板里", $"窄={gc.Narrow} 条 {gc.Bar} 看板 {v.ClientRectangle}");
             // Width is restored to 1100 so the later steps run against the same layout as the
             // full-width checks.
             ph.Width = 1100;
-            await Task.Delay(MinColDip);
+            await Task.Delay(200);
 
             // ── ×：全清空，条隐藏 ──
             v.ClearAllSelection();

@@ -301,7 +301,7 @@ namespace VelteRix.Prototype.UI.Files
         /// Measurement uses a wide box so single-line text is never wrapped or clipped while being
         /// measured.
         /// </summary>
-        private int AbTw(string s, Font f) => TextRenderer.MeasureText(s, f, new Size(4000, MinColDip), MeasureFlags).Width;
+        private int AbTw(string s, Font f) => TextRenderer.MeasureText(s, f, new Size(4000, 200), MeasureFlags).Width;
 
         /// <summary>
         /// The bar needs at least two selected items. It also needs no drag in either direction, no
