@@ -2059,7 +2059,7 @@ internal sealed class ColumnView : Control, IFilesView
             if (msg is null && !c.Loading && c.Loaded) msg = "空文件夹";
             if (msg != null)
             {
-                var r = new Rectangle(colRect.X + S(13), S(21), Math.Max(0, colRect.Width - S(RowDip)), S(34));
+                var r = new Rectangle(colRect.X + S(13), S(21), Math.Max(0, colRect.Width - S(26)), S(34));
                 bool emphasize = c.TimedOut || c.Error != null;
                 TextRenderer.DrawText(g, msg, FinderTheme.Small, r,
                     emphasize ? FinderTheme.TextSecondary : FinderTheme.TextTertiary,
