@@ -36,9 +36,9 @@ public partial class SettingsCenterWindow : Form
 
         // ---- 0. 皮肤 + 背景模糊 ----
         int skinRows = (GeniusSkins.All.Length + 2) / 3;
-        // Grid height is a 32 px top offset, plus (rows-1) row pitches of HeaderHeight, plus one
+        // Grid height is a 32 px top offset, plus (rows-1) row pitches of 72 px, plus one
         // 64 px card. The card group adds 8 px of gap, a 48 px blur row and 4 px below that.
-        int skinGridH = 32 + (skinRows - 1) * HeaderHeight + 64;
+        int skinGridH = 32 + (skinRows - 1) * 72 + 64;
         var styleGroup = new SettingsCardGroup("皮肤")
         {
             Location = new Point(0, y),
@@ -55,7 +55,7 @@ public partial class SettingsCenterWindow : Form
             var sk = GeniusSkins.All[i];
             var card = new SkinOptionCard(sk)
             {
-                Location = new Point(14 + i % 3 * (cardWidth3 + 10), 32 + i / 3 * HeaderHeight),
+                Location = new Point(14 + i % 3 * (cardWidth3 + 10), 32 + i / 3 * 72),
                 Size = new Size(cardWidth3, 64),
                 IsSelected = sk.Key == GeniusSkins.Current.Key
             };

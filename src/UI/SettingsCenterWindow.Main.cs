@@ -15,7 +15,7 @@ namespace VelteRix.Prototype.UI;
 public partial class SettingsCenterWindow
 {
     private const int FormW = 920, FormH = 700, SidebarW = 220, TabItemH = 36;
-    /// <summary>顶栏高度，也是外观页皮肤卡片的行距（卡片 64 高 + 8 间隔）。</summary>
+    /// <summary>顶栏高度。</summary>
     private const int HeaderHeight = 72;
     /// <summary>流式页面（NewPage）里一行卡片 / 色块的总宽。</summary>
     private const int CardsWidth = 608;
