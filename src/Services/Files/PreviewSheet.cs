@@ -154,9 +154,9 @@ internal static class PreviewSheet
             else if (ch.Name.LocalName == "r")
                 foreach (var t in ch.Elements().Where(x => x.Name.LocalName == "t")) sb.Append(t.Value);
             // Past 1000 chars the remaining runs are not appended.
-            if (sb.Length > MaxRows) break;       // 最终格子也就 1000 字，早截免把超长串整个摸出来
+            if (sb.Length > 1000) break;       // 最终格子也就 1000 字，早截免把超长串整个摸出来
         }
-        return PreviewHtml.Cut(sb.ToString(), MaxRows);
+        return PreviewHtml.Cut(sb.ToString(), 1000);
     }
 
     /// <summary>styles.xml 把每个 xf 按 numFmtId 归一：0 数字 / 1 日期 / 2 百分比。</summary>
@@ -311,7 +311,7 @@ internal static class PreviewSheet
 
             case "str":                                          // 公式的字符串结果
             case "e":
-                return new Cell { Text = PreviewHtml.Cut(v ?? "", MaxRows) };
+                return new Cell { Text = PreviewHtml.Cut(v ?? "", 1000) };
 
             case "d":                                            // ISO 日期型单元格（少见）
                 return new Cell { Text = v };
@@ -349,7 +349,7 @@ internal static class PreviewSheet
                 }
                 // Text that does not parse as a number is shown as it stands, capped at 1000
                 // chars.
-                return new Cell { Text = PreviewHtml.Cut(v, MaxRows) };
+                return new Cell { Text = PreviewHtml.Cut(v, 1000) };
         }
     }
 
