@@ -46,12 +46,13 @@ public class TileConfig
         set
         {
             _use360NativeSkin = value;
+            bool nativeAlias = _skinStyle == "classic360" || _skinStyle == "classic_glow" || _skinStyle == "360";
             if (value)
             {
-                if (!(_skinStyle == "classic360" || _skinStyle == "classic_glow" || _skinStyle == "360"))
+                if (!nativeAlias)
                     _skinStyle = "classic360";
             }
-            else if (_skinStyle == "classic360" || _skinStyle == "classic_glow" || _skinStyle == "360")
+            else if (nativeAlias)
             {
                 _skinStyle = "cinematic";
             }
