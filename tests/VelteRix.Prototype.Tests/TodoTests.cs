@@ -38,31 +38,6 @@ public class TodoTests
     }
 
     [Fact]
-    public void TheTodayWidgetsRowTitleEndsShortOfTheRowsRightEdge()
-    {
-        using var run = new ProgramRun();
-        // One todo whose title is wider than its row; the widget draws its rows at x 21, 298 wide.
-        File.WriteAllText(Path.Combine(run.DataDir, "zenith_state.json"),
-            "{\"Tiles\":[{\"Id\":\"t1\",\"Title\":\"待办\",\"Type\":1,\"HasDesktopAssistantHome\":true," +
-            "\"Items\":[{\"Id\":\"i1\",\"Title\":\"给房东打电话说热水器又坏了需要周末之前上门修理\"}]}]}");
-        var resident = run.Start();
-        run.WaitForPump();
-        string dir = Path.GetDirectoryName(run.BootLog)!, shot = Path.Combine(dir, "snapshot_widget_Todo.png");
-        File.WriteAllText(Path.Combine(dir, "snapshot.request"), "sysinfo\n");
-        for (int i = 0; i < 80 && !File.Exists(shot); i++) Thread.Sleep(250);
-        run.Run(30000, "--action", "exit");
-        run.Wait(resident, 30000);
-        // The title stops 8 px short of the row's right edge (x 319): right of it, beside the first row, only the
-        // widget's background shows.
-        using var frame = new Bitmap(shot);
-        var colors = new HashSet<int>();
-        for (int x = 312; x < 336; x++)
-            for (int y = 64; y < 104; y++)
-                colors.Add(frame.GetPixel(x, y).ToArgb());
-        Assert.Single(colors);
-    }
-
-    [Fact]
     public void QuickTimeWordsAreParsedAndStrippedFromTheTitle()
     {
         var now = new DateTime(2026, 11, 4, 10, 0, 0); // 周三 10:00

@@ -73,6 +73,25 @@ public class WidgetsTests
     }
 
     [Fact]
+    public void TheTodayWidgetsRowTitleEndsShortOfTheRowsRightEdge()
+    {
+        using var run = new ProgramRun();
+        // One todo whose title is wider than its row; the widget draws its rows at x 21, 298 wide.
+        File.WriteAllText(Path.Combine(run.DataDir, "zenith_state.json"),
+            "{\"Tiles\":[{\"Id\":\"t1\",\"Title\":\"待办\",\"Type\":1,\"HasDesktopAssistantHome\":true," +
+            "\"Items\":[{\"Id\":\"i1\",\"Title\":\"给房东打电话说热水器又坏了需要周末之前上门修理\"}]}]}");
+        var found = ResidentSnapshot(run, "sysinfo", "snapshot_widget_Todo.png");
+        // The title stops 8 px short of the row's right edge (x 319): right of it, beside the first row, only the
+        // widget's background shows.
+        using var frame = new Bitmap(Path.Combine(Path.GetDirectoryName(run.BootLog)!, found.Single()));
+        var colors = new HashSet<int>();
+        for (int x = 312; x < 336; x++)
+            for (int y = 64; y < 104; y++)
+                colors.Add(frame.GetPixel(x, y).ToArgb());
+        Assert.Single(colors);
+    }
+
+    [Fact]
     public void TheTodayWidgetsQuickAddKeepsABareTimeAsTheTitle()
     {
         using var run = new ProgramRun();
