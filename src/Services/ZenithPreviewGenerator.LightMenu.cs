@@ -146,29 +146,12 @@ namespace VelteRix.Prototype.Services
                             g.DrawLine(arrowPen, startX + w - 14, curY + 11, startX + w - 10, curY + 15);
                             g.DrawLine(arrowPen, startX + w - 10, curY + 15, startX + w - 14, curY + 19);
 
-                            // Overlapping child menu (Submenu of New)
-                            int subX = startX + w - 1;
-                            // The submenu is raised 65 px so that it sits above the "新建" row and
-                            // still overlaps it. With its 94 px height, it ends 29 px below the
-                            // row's top.
-                            int subY = curY - 65;
-                            int subW = 168;
-                            // Three 29 px rows plus the 4 px top padding use 91 of the 94 px.
-                            int subH = 94;
-                            g.FillRectangle(whiteBgBrush, subX, subY, subW, subH);
-                            g.DrawRectangle(whiteBorderPen, subX, subY, subW - 1, subH - 1);
-                            int subCurY = subY + 4;
-                            g.DrawString("收纳盒", itemFont, itemTextBrush, subX + 28, subCurY + 6);
-                            subCurY += itemH;
-                            g.DrawString("文件夹", itemFont, itemTextBrush, subX + 28, subCurY + 6);
-                            subCurY += itemH;
-                            g.DrawString("文本文档", itemFont, itemTextBrush, subX + 28, subCurY + 6);
-
                             // 2. Right Context Menu (Desktop Empty Area)
                             int rightX = startX + w + 20;
                             int rightY = 66;
                             // The content here fills 257 px: 4 padding, 7 rows and three
-                            // separators. The rest of the 340 stays blank.
+                            // separators. The rest of the 340 stays blank except where the
+                            // "新建" submenu, drawn after this menu, lies over it.
                             int rightH = 340;
                             g.FillRectangle(whiteBgBrush, rightX, rightY, w, rightH);
                             g.DrawRectangle(whiteBorderPen, rightX, rightY, w - 1, rightH - 1);
@@ -218,6 +201,25 @@ namespace VelteRix.Prototype.Services
                             g.DrawImage(VelteRix.Prototype.UI.ZenithMenuIcons.Properties, new Rectangle(rightX + 10, rCurY + 6, 16, 16));
                             g.DrawString("桌面全局设置…", itemFont, itemTextBrush, rightX + 34, rCurY + 6);
                             rCurY += itemH;
+
+                            // Overlapping child menu (Submenu of New), drawn after the desktop
+                            // menu so that it lies on top of that menu's white fill.
+                            int subX = startX + w - 1;
+                            // The submenu is raised 65 px so that it sits above the "新建" row and
+                            // still overlaps it. With its 94 px height, it ends 29 px below the
+                            // row's top.
+                            int subY = curY - 65;
+                            int subW = 168;
+                            // Three 29 px rows plus the 4 px top padding use 91 of the 94 px.
+                            int subH = 94;
+                            g.FillRectangle(whiteBgBrush, subX, subY, subW, subH);
+                            g.DrawRectangle(whiteBorderPen, subX, subY, subW - 1, subH - 1);
+                            int subCurY = subY + 4;
+                            g.DrawString("收纳盒", itemFont, itemTextBrush, subX + 28, subCurY + 6);
+                            subCurY += itemH;
+                            g.DrawString("文件夹", itemFont, itemTextBrush, subX + 28, subCurY + 6);
+                            subCurY += itemH;
+                            g.DrawString("文本文档", itemFont, itemTextBrush, subX + 28, subCurY + 6);
 
                             // 3. Right Context Menu (Desktop Icon)
                             int iconX = rightX + w + 20;

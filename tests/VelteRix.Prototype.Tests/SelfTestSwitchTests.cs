@@ -24,6 +24,9 @@ public class SelfTestSwitchTests
         var pngs = Directory.GetFiles(dir, "preview_*.png");
         Assert.True(pngs.Length >= 29, string.Join("\n", pngs));
         Assert.All(pngs, p => Assert.True(new FileInfo(p).Length > 0, p));
+        // The light menu's "新建" submenu lies over the desktop menu; its first label (收纳盒, from x 257, y 326) must show.
+        using var menu = new Bitmap(Path.Combine(dir, "preview_360_light_menu.png"));
+        Assert.Contains(Enumerable.Range(257, 40).SelectMany(x => Enumerable.Range(326, 14), (x, y) => menu.GetPixel(x, y)), c => c.R < 128);
     }
 
     [Fact]
