@@ -438,7 +438,9 @@ public unsafe partial class TileWindow : IDisposable {
     void ImportDesktopFile() {
         string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
         // The dialog runs on a background thread so the window thread stays responsive.
-        // AddFileItem, _onStateChanged and Render are also called from that thread.
+        // The picked files are posted back to the calling window thread, where CutFileToBox,
+        // AddFileItem, _onStateChanged and Render run.
+        var ui = SynchronizationContext.Current;
         new Thread(() => {
             var ofn = new Win32.OPENFILENAME { lStructSize = Marshal.SizeOf<Win32.OPENFILENAME>(), hwndOwner = Hwnd, lpstrFilter = "桌面文件与快捷方式 (*.lnk;*.exe;*.*)\0*.lnk;*.exe;*.*\0所有文件 (*.*)\0*.*\0\0" };
             // 8192 bytes holds 4096 UTF-16 characters. The buffer is zeroed first, and nMaxFile is
@@ -450,17 +452,19 @@ public unsafe partial class TileWindow : IDisposable {
                 // A single selection returns one full path. A multiple selection returns the
                 // folder followed by bare file names, all separated by nulls.
                 var files = (Marshal.PtrToStringUni(p, 4096) ?? "").Split('\0', StringSplitOptions.RemoveEmptyEntries);
-                if (files.Length == 1) {
-                    string movedPath = WorkspaceManager.CutFileToBox(this, files[0]);
-                    AddFileItem(movedPath);
-                } else if (files.Length > 1) {
-                    string dir = files[0];
-                    for (int i = 1; i < files.Length; i++) {
-                        string movedPath = WorkspaceManager.CutFileToBox(this, Path.Combine(dir, files[i]));
+                ui.Post(_ => {
+                    if (files.Length == 1) {
+                        string movedPath = WorkspaceManager.CutFileToBox(this, files[0]);
                         AddFileItem(movedPath);
+                    } else if (files.Length > 1) {
+                        string dir = files[0];
+                        for (int i = 1; i < files.Length; i++) {
+                            string movedPath = WorkspaceManager.CutFileToBox(this, Path.Combine(dir, files[i]));
+                            AddFileItem(movedPath);
+                        }
                     }
-                }
-                _onStateChanged(); Render();
+                    _onStateChanged(); Render();
+                }, null);
             }
             // The buffer is freed whether or not the dialog returned a selection.
             Marshal.FreeHGlobal(p);
