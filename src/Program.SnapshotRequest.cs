@@ -369,7 +369,7 @@ namespace VelteRix.Prototype
                             return;
                         }
                         GeniusPetManager.SetClockStyle(styles[si]);
-                        FocusClockWindow.ShowClock();
+                        FocusClockWindow.ShowPreview();
                         System.Windows.Forms.Timer ct1 = new System.Windows.Forms.Timer { Interval = 700 };
                         ct1.Tick += (_, _) =>
                         {
@@ -388,7 +388,6 @@ namespace VelteRix.Prototype
                         ct1.Start();
                     }
                     ct.Tick += (_, _) => { ct.Stop(); ct.Dispose(); CtNext(); };
-                    CtNext();
                     ct.Start();
                 }
                 if (SnapshotKeywords.Has(triggerContent, "focusclock"))

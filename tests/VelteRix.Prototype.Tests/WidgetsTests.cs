@@ -118,6 +118,21 @@ public class WidgetsTests
     }
 
     [Fact]
+    public void ClockStylesShotsTakeEachStyleInTurnWithTheDesktopClockOff()
+    {
+        using var run = new ProgramRun();
+        var files = Enumerable.Range(0, 5).Select(i => $"snapshot_clock_{i}.png").ToArray();
+        Assert.Equal(files, ResidentSnapshot(run, "clockstyles", files));
+        // The fifth shot is the cinema style, whose digits are gold.
+        using var cinema = new Bitmap(Path.Combine(Path.GetDirectoryName(run.BootLog)!, files[4]));
+        bool gold = false;
+        for (int x = 0; x < cinema.Width && !gold; x++)
+            for (int y = 0; y < cinema.Height && !gold; y++)
+                gold = cinema.GetPixel(x, y).ToArgb() == Color.FromArgb(250, 204, 21).ToArgb();
+        Assert.True(gold);
+    }
+
+    [Fact]
     public void WeatherForACityComesFromTheForecastAndAnUnknownCityShowsTheFailureText()
     {
         string wx = WeatherFolder(withIp: false);
