@@ -303,7 +303,8 @@ public partial class SettingsCenterWindow
             {
                 card.Click += (s, e) =>
                 {
-                    if (((MouseEventArgs)e).Button == MouseButtons.Left) RunGesture();
+                    // 徽章区（Y ≥ 80）的点击只由 MouseUp 打开选择器，不执行。
+                    if (((MouseEventArgs)e).Button == MouseButtons.Left && ((MouseEventArgs)e).Y < 80) RunGesture();
                 };
             }
             else
