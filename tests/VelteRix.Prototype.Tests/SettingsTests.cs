@@ -1,4 +1,6 @@
+using System.Reflection;
 using VelteRix.Prototype.Services;
+using VelteRix.Prototype.UI;
 
 namespace VelteRix.Prototype.Tests;
 
@@ -94,5 +96,51 @@ public class SettingsTests
             Environment.SetEnvironmentVariable("ZENITH_DATA_DIR", before);
             try { Directory.Delete(dir, true); } catch { }
         }
+    }
+
+    [Fact]
+    public void CustomCardPickerKeepsTheKeyCombination()
+    {
+        WithQuickKeyData(dir =>
+        {
+            PrireNorHotKeyManager.SetSlotTarget(-1, Path.Combine(dir, "a.exe"), "A", QuickKeyTargetType.Application, "", "Ctrl+Alt+K", 3, 0x4B);
+            var item = PrireNorHotKeyManager.Items.First(x => x.Position == -1);
+            PickFromCardMenu("CreateCustomKeyCard", new object[] { item, (Action)(() => { }) }, "更换/录入快捷键…", Path.Combine(dir, "b.exe"), "B", QuickKeyTargetType.Application, "");
+            Assert.Equal("B", item.DisplayName);
+            Assert.Equal("Ctrl+Alt+K", item.KeyLabel);
+        });
+    }
+
+    static void WithQuickKeyData(Action<string> body)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "vrx-qk-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        Directory.CreateDirectory(dir);
+        string? before = Environment.GetEnvironmentVariable("ZENITH_DATA_DIR");
+        Environment.SetEnvironmentVariable("ZENITH_DATA_DIR", dir);
+        try { PrireNorHotKeyManager.LoadConfig(); body(dir); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ZENITH_DATA_DIR", before);
+            try { Directory.Delete(dir, true); } catch { }
+        }
+    }
+
+    // 点卡片右键菜单的一项，在它打开的选择器里按“保存”交回给定目标（保存按钮调用的正是 _onSelected）
+    static void PickFromCardMenu(string cardMethod, object[] args, string entry, string target, string name, QuickKeyTargetType type, string launchArgs)
+    {
+        using var win = new SettingsCenterWindow(null!);
+        var card = (Panel)typeof(SettingsCenterWindow).GetMethod(cardMethod, BindingFlags.NonPublic | BindingFlags.Instance, null, args.Select(a => a.GetType()).ToArray(), null)!.Invoke(win, args)!;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var picker = Application.OpenForms.OfType<QuickKeyPickerWindow>().FirstOrDefault();
+            if (picker == null) return;
+            timer.Stop();
+            ((Action<string, string, QuickKeyTargetType, string>)typeof(QuickKeyPickerWindow).GetField("_onSelected", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(picker)!)(target, name, type, launchArgs);
+            picker.Close();
+        };
+        timer.Start();
+        card.ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text == entry).PerformClick();
+        Application.DoEvents();   // 菜单动作在菜单关闭后 BeginInvoke 执行
     }
 }
