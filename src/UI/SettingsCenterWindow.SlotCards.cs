@@ -213,8 +213,8 @@ public partial class SettingsCenterWindow : Form
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     // Slot positions go to PrireNorHotKeyManager negated, so position 3 is passed
-                    // as -3. Every call in this file that targets a numbered slot (set, remove,
-                    // swap) uses the same sign convention.
+                    // as -3. Every SetQuickSlot, RemoveQuickSlot and SwapQuickSlots call in this
+                    // file uses the same sign convention.
                     VelteRix.Prototype.Services.PrireNorHotKeyManager.SetQuickSlot(-position, dlg.FileName);
                     onRefresh();
                 }
@@ -230,11 +230,11 @@ public partial class SettingsCenterWindow : Form
             }, ZenithMenuIcons.Folder);
             ctxMenu.AddCustomItem("配置网站与 CDP 启动…", () =>
             {
-                // The picker callback ignores the type and args it receives. Only target and name
-                // reach SetQuickSlot.
+                // Type and args from the picker are saved too, so this calls SetSlotTarget with
+                // the plain position (SetQuickSlot has no type or args).
                 using var picker = new QuickKeyPickerWindow(-position, (target, name, type, args) =>
                 {
-                    VelteRix.Prototype.Services.PrireNorHotKeyManager.SetQuickSlot(-position, target, name);
+                    VelteRix.Prototype.Services.PrireNorHotKeyManager.SetSlotTarget(position, target, name, type, args);
                     onRefresh();
                 }, item);
                 picker.ShowDialog(GetQuickActionsDialogOwner());
@@ -457,7 +457,7 @@ public partial class SettingsCenterWindow : Form
         ctxMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
         ctxMenu.AddCustomItem("立即运行", () => _ = VelteRix.Prototype.Services.QuickKeyManager.Instance.ExecuteAsync(item), ZenithMenuIcons.Play, null, false, "Enter");
         // The picker changes the target only; KeyLabel keeps the card's key combination.
-        ctxMenu.AddCustomItem("更换/录入快捷键…", () => { using var picker = new QuickKeyPickerWindow(item.Id, (t, n, k, a) => { item.TargetPath = t; item.DisplayName = n; item.TargetType = k; _ = VelteRix.Prototype.Services.QuickKeyManager.Instance.UpdateItemAsync(item); onRefresh(); }, item); picker.ShowDialog(GetQuickActionsDialogOwner()); }, ZenithMenuIcons.Lightning);
+        ctxMenu.AddCustomItem("更换/录入快捷键…", () => { using var picker = new QuickKeyPickerWindow(item.Id, (t, n, k, a) => { item.TargetPath = t; item.DisplayName = n; item.TargetType = k; item.TargetArguments = a; _ = VelteRix.Prototype.Services.QuickKeyManager.Instance.UpdateItemAsync(item); onRefresh(); }, item); picker.ShowDialog(GetQuickActionsDialogOwner()); }, ZenithMenuIcons.Lightning);
         ctxMenu.AddCustomItem("更换应用程序…", () => { using var dlg = new System.Windows.Forms.OpenFileDialog { Title = "选择新应用程序", Filter = "程序文件|*.exe;*.lnk;*.cmd;*.bat;*.ps1;*.js|所有文件|*.*" }; if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK) { item.TargetPath = dlg.FileName; _ = VelteRix.Prototype.Services.QuickKeyManager.Instance.UpdateItemAsync(item); onRefresh(); } }, ZenithMenuIcons.App);
         ctxMenu.AddCustomItem("更换为系统文件夹…", () => { using var fbd = new System.Windows.Forms.FolderBrowserDialog { Description = "选择直达目录" }; if (fbd.ShowDialog() == System.Windows.Forms.DialogResult.OK) { item.TargetPath = $"folder://{fbd.SelectedPath}"; _ = VelteRix.Prototype.Services.QuickKeyManager.Instance.UpdateItemAsync(item); onRefresh(); } }, ZenithMenuIcons.Folder);
         ctxMenu.AddCustomItem("配置网站与 CDP 启动…", () => { using var picker = new QuickKeyPickerWindow(item.Id, (t, n, k, a) => { item.TargetPath = t; item.DisplayName = n; item.TargetType = k; item.TargetArguments = a; _ = VelteRix.Prototype.Services.QuickKeyManager.Instance.UpdateItemAsync(item); onRefresh(); }, item); picker.ShowDialog(GetQuickActionsDialogOwner()); }, ZenithMenuIcons.Search);

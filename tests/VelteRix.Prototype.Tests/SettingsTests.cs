@@ -111,6 +111,24 @@ public class SettingsTests
         });
     }
 
+    [Fact]
+    public void SlotCardPickerSavesTypeAndArguments()
+    {
+        WithQuickKeyData(dir =>
+        {
+            PrireNorHotKeyManager.SetQuickSlot(-1, Path.Combine(dir, "a.exe"), "A");
+            var item = PrireNorHotKeyManager.Items.First(x => x.Position == 1);
+            PickFromCardMenu("CreateQuickKeySlotCard", new object[] { 1, item, (Action)(() => { }) }, "配置网站与 CDP 启动…", "mycmd", "C", QuickKeyTargetType.Command, "-x");
+            Assert.Equal(QuickKeyTargetType.Command, item.TargetType);
+            Assert.Equal("-x", item.CustomArgs);
+
+            PrireNorHotKeyManager.SetSlotTarget(-1, Path.Combine(dir, "a.exe"), "A", QuickKeyTargetType.Application, "-old");
+            var custom = PrireNorHotKeyManager.Items.First(x => x.Position == -1);
+            PickFromCardMenu("CreateCustomKeyCard", new object[] { custom, (Action)(() => { }) }, "更换/录入快捷键…", "mycmd", "C", QuickKeyTargetType.Command, "-y");
+            Assert.Equal("-y", custom.CustomArgs);
+        });
+    }
+
     static void WithQuickKeyData(Action<string> body)
     {
         string dir = Path.Combine(Path.GetTempPath(), "vrx-qk-" + Guid.NewGuid().ToString("N").Substring(0, 8));
