@@ -1035,7 +1035,8 @@ public class WorkspaceManager : IDisposable
 
     private void TriggerAiSummary()
     {
-        Task.Run(async () =>
+        // 在界面线程上起跑：分析在后台做完后回到界面线程，再改配置、重建盒子窗口
+        new Func<Task>(async () =>
         {
             var result = await LocalAiAssistant.AnalyzeDesktopAsync();
             var insightTile = _config.Tiles.FirstOrDefault(t => t.Title.Contains("AI 洞察") || t.Title.Contains("AI 桌面洞察"));
@@ -1065,7 +1066,7 @@ public class WorkspaceManager : IDisposable
             }
             SaveState();
             RebuildTiles();
-        });
+        })();
     }
 
     /// <summary>

@@ -201,6 +201,22 @@ public class StartTests
     }
 
     [Fact]
+    public void TheAiSummaryOfTheQuickRunnerAddsItsTileAndTheRebuiltBoxesStillTakeMessages()
+    {
+        using var run = new ProgramRun();
+        var resident = StartResident(run);
+        Assert.Equal(0, run.Run(30000, "--action", "search").ExitCode);
+        Thread.Sleep(1500);
+        System.Diagnostics.Process.Start("xdotool", "key Down Down Down Down Return")!.WaitForExit(); // 第五项：本地AI 一键分析
+        Assert.True(WaitFor(() => Titles(run).Contains("本地 AI 桌面洞察")));
+        Thread.Sleep(1500);
+        PostToHost(run, 0x0203, 1, 20 << 16 | 100, "\n办公文件\n"); // 重建出的盒子窗口要由界面线程收消息
+        Assert.True(WaitFor(() => Tiles(run).Single(t => t.GetProperty("Title").GetString() == "办公文件").GetProperty("IsCollapsed").GetBoolean()));
+        Assert.Equal(0, run.Run(30000, "--action", "exit").ExitCode);
+        run.Wait(resident, 30000);
+    }
+
+    [Fact]
     public void ACollapsedBoxWhoseDockSlotIsTakenAtTheFarEndOfAnEdgeDocksBesideTheOtherBox()
     {
         using var run = new ProgramRun();
