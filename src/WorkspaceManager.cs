@@ -2070,8 +2070,9 @@ public class WorkspaceManager : IDisposable
 
         try
         {
-            // Anything that failed to move is deleted with the source folder here.
-            if (Directory.Exists(sourceFolder)) Directory.Delete(sourceFolder, true);
+            // This delete is non-recursive: if anything failed to move, it throws, it is caught,
+            // and the source folder is kept with its contents.
+            if (Directory.Exists(sourceFolder)) Directory.Delete(sourceFolder, false);
         }
         catch (Exception) { }
 
