@@ -2101,7 +2101,7 @@ public class WorkspaceManager : IDisposable
     }
 
     /// <summary>
-    /// 右键菜单一键散开：每个收纳盒显示在自己的收纳范围，彻底清空收纳目录
+    /// 右键菜单一键散开：每个收纳盒显示在自己的收纳范围，清空收纳目录（搬不出去的留在原处）
     /// </summary>
     public void RestoreAllBoxesToDesktop()
     {
@@ -2153,7 +2153,8 @@ public class WorkspaceManager : IDisposable
                         }
                         catch (Exception) { }
                     }
-                    Directory.Delete(boxSubDir, true);
+                    // Non-recursive: a folder still holding anything that failed to move is kept.
+                    Directory.Delete(boxSubDir, false);
                 }
                 catch (Exception) { }
             }

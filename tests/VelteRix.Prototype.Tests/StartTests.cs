@@ -217,6 +217,37 @@ public class StartTests
     }
 
     [Fact]
+    public void PuttingAllBoxesBackOnTheDesktopKeepsAStoredFolderThatCannotMoveThere()
+    {
+        using var run = new ProgramRun();
+        // 桌面在另一块盘上（/dev/shm）：盒子里存的文件夹搬不过去，要留在盒子目录里
+        string data = Path.Combine(run.Home, ".local", "share", "ZenithWorkspace"), photos = Path.Combine(data, "Boxes", "b1", "photos");
+        string desktop = Path.Combine("/dev/shm", Path.GetFileName(run.Home)), state = Path.Combine(data, "zenith_state.json");
+        run.Environment["ZENITH_DATA_DIR"] = data; // 不设时的数据目录，收纳盒目录就在它下面
+        run.Environment["XDG_DESKTOP_DIR"] = desktop;
+        Directory.CreateDirectory(desktop);
+        Directory.CreateDirectory(photos);
+        File.WriteAllText(Path.Combine(photos, "a.jpg"), "jpg");
+        File.WriteAllText(state, "{\"Tiles\":[{\"Id\":\"b1\",\"Title\":\"相册\",\"Type\":0,\"Items\":[{\"FilePath\":" + JsonSerializer.Serialize(photos) + "}]}]}");
+        try
+        {
+            var resident = StartResident(run);
+            Assert.Equal(0, run.Run(30000, "--action", "desktop_menu").ExitCode);
+            Thread.Sleep(1500);
+            Xdotool("mousemove 73 63 click 1 sleep 1.5 mousemove 290 208 click 1 sleep 2"); // 按类型整理 › 全部放回桌面…
+            Xdotool("mousemove 960 530 click 1 sleep 0.5 key Return"); // 确认框：是
+            Assert.True(WaitFor(() => !File.ReadAllText(state).Contains("\"b1\"")));
+            Assert.True(File.Exists(Path.Combine(photos, "a.jpg")));
+            Xdotool("key Return"); // 还原完成
+            Assert.Equal(0, run.Run(30000, "--action", "exit").ExitCode);
+            run.Wait(resident, 30000);
+        }
+        finally { Directory.Delete(desktop, true); }
+    }
+
+    static void Xdotool(string args) => System.Diagnostics.Process.Start("xdotool", args)!.WaitForExit();
+
+    [Fact]
     public void ACollapsedBoxWhoseDockSlotIsTakenAtTheFarEndOfAnEdgeDocksBesideTheOtherBox()
     {
         using var run = new ProgramRun();
