@@ -2315,9 +2315,14 @@ public class WorkspaceManager : IDisposable
         if (result == DialogResult.Yes)
         {
             RestoreAllBoxesToDesktop();
-            // The app drawer's config is kept; every other icon box config is removed after its
-            // files are back.
+            // The app drawer is kept; every other icon box, its config and its window, is removed
+            // after its files are back.
             _config.Tiles.RemoveAll(t => t.Type == TileType.IconBox && t.Id != "box_desktop_apps");
+            foreach (var box in _tiles.Where(t => t.Config.Type == TileType.IconBox && t.Config.Id != "box_desktop_apps").ToList())
+            {
+                _tiles.Remove(box);
+                box.Dispose();
+            }
             _tiles.FirstOrDefault(t => t.Config.Type == TileType.TodoBox)?.Render();
             DesktopIconManager.ShowNativeDesktopIcons(saveAndBroadcast: true);
             DesktopIconManager.UnhideAllDesktopFiles();

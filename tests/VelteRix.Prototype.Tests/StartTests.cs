@@ -217,7 +217,7 @@ public class StartTests
     }
 
     [Fact]
-    public void PuttingAllBoxesBackOnTheDesktopKeepsAStoredFolderThatCannotMoveThere()
+    public void PuttingAllBoxesBackOnTheDesktopKeepsAStoredFolderThatCannotMoveThereAndClosesTheBoxes()
     {
         using var run = new ProgramRun();
         // 桌面在另一块盘上（/dev/shm）：盒子里存的文件夹搬不过去，要留在盒子目录里
@@ -238,6 +238,8 @@ public class StartTests
             Xdotool("mousemove 960 530 click 1 sleep 0.5 key Return"); // 确认框：是
             Assert.True(WaitFor(() => !File.ReadAllText(state).Contains("\"b1\"")));
             Assert.True(File.Exists(Path.Combine(photos, "a.jpg")));
+            string windows = Directory.GetDirectories(Path.Combine(run.Home, "run"), "winapi-standin-*").Single();
+            Assert.DoesNotContain(Directory.GetFiles(windows, "*.wnd"), f => File.ReadAllText(f).Contains("\n相册\n")); // 解散的盒子窗口也关掉
             Xdotool("key Return"); // 还原完成
             Assert.Equal(0, run.Run(30000, "--action", "exit").ExitCode);
             run.Wait(resident, 30000);
