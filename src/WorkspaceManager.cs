@@ -2329,7 +2329,12 @@ public class WorkspaceManager : IDisposable
             DesktopIconManager.NotifyDesktopChanged();
             SaveState();
             Win32.NotifyShellChange();
-            MessageBox.Show("已将全部收纳盒文件安全放回 Windows 桌面！", "还原完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            // 搬不回桌面的（例如桌面在另一块盘上时的文件夹）留在收纳目录里，这时不报成功
+            var boxesRootDir = Path.Combine(Storage.ConfigurationService.ConfigDir, "Boxes");
+            if (Directory.Exists(boxesRootDir) && Directory.GetDirectories(boxesRootDir).Length > 0)
+                MessageBox.Show("有文件没能放回桌面，仍留在收纳目录：\n" + boxesRootDir, "还原未完成", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            else
+                MessageBox.Show("已将全部收纳盒文件安全放回 Windows 桌面！", "还原完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
     }
 

@@ -240,14 +240,21 @@ public class StartTests
             Assert.True(File.Exists(Path.Combine(photos, "a.jpg")));
             string windows = Directory.GetDirectories(Path.Combine(run.Home, "run"), "winapi-standin-*").Single();
             Assert.DoesNotContain(Directory.GetFiles(windows, "*.wnd"), f => File.ReadAllText(f).Contains("\n相册\n")); // 解散的盒子窗口也关掉
-            Xdotool("key Return"); // 还原完成
+            Assert.True(WaitFor(() => Xdotool("search --name . getwindowname %@").Contains("还原未完成"))); // 留下了东西就不报成功
+            Xdotool("key Return");
             Assert.Equal(0, run.Run(30000, "--action", "exit").ExitCode);
             run.Wait(resident, 30000);
         }
         finally { Directory.Delete(desktop, true); }
     }
 
-    static void Xdotool(string args) => System.Diagnostics.Process.Start("xdotool", args)!.WaitForExit();
+    static string Xdotool(string args)
+    {
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        string output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output;
+    }
 
     [Fact]
     public void ACollapsedBoxWhoseDockSlotIsTakenAtTheFarEndOfAnEdgeDocksBesideTheOtherBox()
