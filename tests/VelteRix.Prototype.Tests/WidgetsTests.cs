@@ -105,7 +105,10 @@ public class WidgetsTests
         for (int i = 0; i < 80 && !log().Contains("newrow commit"); i++) Thread.Sleep(250);
         run.Run(30000, "--action", "exit");
         run.Wait(resident, 30000);
-        Assert.Matches(@"newrow commit title=8:30 when=\d{4}-\d\d-\d\d 08:30", log());
+        // Between 8:30 and 20:30 a bare "8:30" is read as 20:30 (TodoQuickTime: the morning is gone, the evening not yet).
+        var now = DateTime.Now.TimeOfDay;
+        string hour = now > new TimeSpan(8, 30, 0) && now < new TimeSpan(20, 30, 0) ? "20" : "08";
+        Assert.Matches(@"newrow commit title=8:30 when=\d{4}-\d\d-\d\d " + hour + ":30", log());
     }
 
     [Fact]
