@@ -34,7 +34,7 @@ public class ClipboardTests : IDisposable
     static void CopyEach(Func<string, bool> taken, Func<bool> done, params string[] texts)
     {
         void Pump(Func<bool> until) { for (int i = 0; i < 600 && !until(); i++) { Application.DoEvents(); Thread.Sleep(25); } }
-        var t = new Thread(() =>
+        UiThread.Run(() =>
         {
             foreach (var text in texts)
             {
@@ -46,9 +46,6 @@ public class ClipboardTests : IDisposable
             XSetSelectionOwner(d, XInternAtom(d, "CLIPBOARD", false), IntPtr.Zero, IntPtr.Zero);
             XCloseDisplay(d);
         });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
     }
 
     [Fact]

@@ -78,3 +78,27 @@ sealed class ProgramRun : IDisposable
         try { Directory.Delete(Home, true); } catch { }
     }
 }
+
+/// <summary>The one STA thread that every in-process Windows Forms test runs on: Mono's Windows Forms hands posted work to
+/// the first thread that used it, so a test on a thread of its own would wait on a thread that has ended.</summary>
+static class UiThread
+{
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new();
+
+    static UiThread()
+    {
+        var t = new Thread(() => { foreach (var work in Work.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+    }
+
+    /// <summary>Runs body there and waits for it; an exception of body is thrown here.</summary>
+    public static void Run(Action body)
+    {
+        Exception? error = null;
+        using var done = new ManualResetEventSlim();
+        Work.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+        done.Wait();
+        if (error != null) throw new Exception(error.Message, error);
+    }
+}

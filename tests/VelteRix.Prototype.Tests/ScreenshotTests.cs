@@ -285,13 +285,5 @@ public class ScreenshotTests
         prop.SetValue(toolbar, Enum.Parse(type, tool));
     }
 
-    static void OnStaThread(Action body)
-    {
-        Exception? error = null;
-        var t = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
-        if (error != null) throw new Exception(error.Message, error);
-    }
+    static void OnStaThread(Action body) => UiThread.Run(body);
 }

@@ -146,19 +146,22 @@ public class SettingsTests
     // 点卡片右键菜单的一项，在它打开的选择器里按“保存”交回给定目标（保存按钮调用的正是 _onSelected）
     static void PickFromCardMenu(string cardMethod, object[] args, string entry, string target, string name, QuickKeyTargetType type, string launchArgs)
     {
-        using var win = new SettingsCenterWindow(null!);
-        var card = (Panel)typeof(SettingsCenterWindow).GetMethod(cardMethod, BindingFlags.NonPublic | BindingFlags.Instance, null, args.Select(a => a.GetType()).ToArray(), null)!.Invoke(win, args)!;
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        UiThread.Run(() =>
         {
-            var picker = Application.OpenForms.OfType<QuickKeyPickerWindow>().FirstOrDefault();
-            if (picker == null) return;
-            timer.Stop();
-            ((Action<string, string, QuickKeyTargetType, string>)typeof(QuickKeyPickerWindow).GetField("_onSelected", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(picker)!)(target, name, type, launchArgs);
-            picker.Close();
-        };
-        timer.Start();
-        card.ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text == entry).PerformClick();
-        Application.DoEvents();   // 菜单动作在菜单关闭后 BeginInvoke 执行
+            using var win = new SettingsCenterWindow(null!);
+            var card = (Panel)typeof(SettingsCenterWindow).GetMethod(cardMethod, BindingFlags.NonPublic | BindingFlags.Instance, null, args.Select(a => a.GetType()).ToArray(), null)!.Invoke(win, args)!;
+            using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
+            {
+                var picker = Application.OpenForms.OfType<QuickKeyPickerWindow>().FirstOrDefault();
+                if (picker == null) return;
+                timer.Stop();
+                ((Action<string, string, QuickKeyTargetType, string>)typeof(QuickKeyPickerWindow).GetField("_onSelected", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(picker)!)(target, name, type, launchArgs);
+                picker.Close();
+            };
+            timer.Start();
+            card.ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text == entry).PerformClick();
+            Application.DoEvents();   // 菜单动作在菜单关闭后 BeginInvoke 执行
+        });
     }
 }
