@@ -58,13 +58,8 @@ public class SettingsTests
     [Fact]
     public void QuickSlotsAreSetSwappedRemovedAndConflictsFound()
     {
-        string dir = Path.Combine(Path.GetTempPath(), "vrx-qk-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-        Directory.CreateDirectory(dir);
-        string? before = Environment.GetEnvironmentVariable("ZENITH_DATA_DIR");
-        Environment.SetEnvironmentVariable("ZENITH_DATA_DIR", dir);
-        try
+        WithQuickKeyData(dir =>
         {
-            PrireNorHotKeyManager.LoadConfig();
             PrireNorHotKeyManager.SetQuickSlot(1, "https://example.com/a", "A");
             PrireNorHotKeyManager.SetQuickSlot(2, dir, "B");
             QuickKeyItem Slot(int n) => PrireNorHotKeyManager.Items.First(x => x.Position == -n);
@@ -90,12 +85,7 @@ public class SettingsTests
             File.WriteAllText(PrireNorHotKeyManager.ConfigFilePath, "[{\"Position\": -1, \"Disp");
             PrireNorHotKeyManager.LoadConfig();
             Assert.Equal("B", Slot(1).DisplayName);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("ZENITH_DATA_DIR", before);
-            try { Directory.Delete(dir, true); } catch { }
-        }
+        });
     }
 
     [Fact]

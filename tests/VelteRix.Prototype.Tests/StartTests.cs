@@ -207,7 +207,7 @@ public class StartTests
         var resident = StartResident(run);
         Assert.Equal(0, run.Run(30000, "--action", "search").ExitCode);
         Thread.Sleep(1500);
-        System.Diagnostics.Process.Start("xdotool", "key Down Down Down Down Return")!.WaitForExit(); // 第五项：本地AI 一键分析
+        Xdotool("key Down Down Down Down Return"); // 第五项：本地AI 一键分析
         Assert.True(WaitFor(() => Titles(run).Contains("本地 AI 桌面洞察")));
         Thread.Sleep(1500);
         PostToHost(run, 0x0203, 1, 20 << 16 | 100, "\n办公文件\n"); // 重建出的盒子窗口要由界面线程收消息
