@@ -80,14 +80,22 @@ sealed class ProgramRun : IDisposable
 }
 
 /// <summary>The one STA thread that every in-process Windows Forms test runs on: Mono's Windows Forms hands posted work to
-/// the first thread that used it, so a test on a thread of its own would wait on a thread that has ended.</summary>
+/// the first thread that used it, so a test on a thread of its own would wait on a thread that has ended. Between tests
+/// it keeps pumping, so what the tests' forms still own (the clipboard, windows) answers the programs started later.</summary>
 static class UiThread
 {
     static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new();
 
     static UiThread()
     {
-        var t = new Thread(() => { foreach (var work in Work.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        var t = new Thread(() =>
+        {
+            while (true)
+            {
+                if (Work.TryTake(out var work, 25)) work();
+                else Application.DoEvents();
+            }
+        }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
     }
